@@ -510,7 +510,7 @@ namespace MonoScan
 					try
 					{
 						XmlNode systemXmlNode = (XmlNode)systemsXmlNodeList[systemIndex];
-						if(protocol == Protocol.Auto)
+						if(protocol == Protocol.VagAuto)
 						{
 							ExploreVagAuto(systemXmlNode);
 						}
@@ -940,10 +940,10 @@ namespace MonoScan
 				string              usedStartCommType;
 				uint                supportedBaudRate      = 0;
 
-				// Auto tries slow then fast, FastSlow tries fast then slow; the fallback happens
+				// SlowFast tries slow then fast, FastSlow tries fast then slow; the fallback happens
 				// only on ReceiveNoAnswer. usedStartCommType records the init that produced the
 				// final status and is saved with the system.
-				if(startCommType == StartCommType.Auto)
+				if(startCommType == StartCommType.SlowFast)
 				{
 					usedStartCommType = "Slow";
 					// Try slow first

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using System.Xml;
-using MonoComm;
+using Status = MonoScan.MonoComm.Status;
 
 namespace MonoScan.Scanners.Iso
 {
