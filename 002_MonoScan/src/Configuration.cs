@@ -1,3 +1,7 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.Globalization;
 using System.Xml;
 using System.Windows.Forms;
 
@@ -9,6 +13,11 @@ namespace MonoScan
     /// </summary>
     public class Configuration
     {
+        // The shared description tables, filled by Read: code -> text.
+        private static Hashtable faultDescriptions = new Hashtable();
+        private static Hashtable subFaultDescriptions = new Hashtable();
+        private static Hashtable zoneStrings = new Hashtable();
+
         private Configuration()
         {
         }
@@ -146,6 +155,154 @@ namespace MonoScan
         {
             // Setting InnerText replaces any child elements of the node with a single text node.
             xmlNode.InnerText = value;
+        }
+
+        /// <summary>
+        /// Creates the document element and appends it to the document.
+        /// </summary>
+        public static XmlNode CreateRootXmlNode(XmlDocument xmlDocument, string nodeName)
+        {
+            XmlNode rootXmlNode = xmlDocument.CreateElement(nodeName);
+            xmlDocument.AppendChild(rootXmlNode);
+
+            return rootXmlNode;
+        }
+
+        /// <summary>
+        /// Creates an element that belongs to the document but is not yet in it; the caller
+        /// appends it later.
+        /// </summary>
+        public static XmlNode CreateXmlNode(XmlDocument xmlDocument, string nodeName)
+        {
+            return xmlDocument.CreateElement(nodeName);
+        }
+
+        public static void CreateChildXmlComment(XmlNode parentXmlNode, string text)
+        {
+            parentXmlNode.AppendChild(parentXmlNode.OwnerDocument.CreateComment(text));
+        }
+
+        /// <summary>
+        /// Loads the shared description tables from MonoScan.xml (the MonoScan element):
+        ///   Vag/Faults/Fault[@Code,@Description]          fault code -> description
+        ///   Vag/SubFaults/SubFault[@Code,@Description]    sub fault code -> description
+        ///                                                 (ISO sub codes are stored as 128 + code)
+        ///   Vag/ZoneStrings/ZoneString[@Code,@Text]       string zone value -> text
+        /// Codes are decimal. A missing table leaves that lookup empty.
+        /// </summary>
+        public static void Read(XmlNode monoScanXmlNode)
+        {
+            faultDescriptions = ReadTable(monoScanXmlNode, "Vag/Faults/Fault", "Description");
+            subFaultDescriptions = ReadTable(monoScanXmlNode, "Vag/SubFaults/SubFault", "Description");
+            zoneStrings = ReadTable(monoScanXmlNode, "Vag/ZoneStrings/ZoneString", "Text");
+        }
+
+        private static Hashtable ReadTable(XmlNode monoScanXmlNode, string path, string textAttributeName)
+        {
+            Hashtable table = new Hashtable();
+            XmlNodeList xmlNodes = FindXmlNodes(monoScanXmlNode, path);
+            if (xmlNodes != null)
+            {
+                foreach (XmlNode xmlNode in xmlNodes)
+                {
+                    int code = int.Parse(GetXmlNodeAttribute(xmlNode, "Code"), CultureInfo.InvariantCulture);
+                    table[code] = GetXmlNodeAttribute(xmlNode, textAttributeName);
+                }
+            }
+
+            return table;
+        }
+
+        /// <summary>
+        /// The shared description of a fault code, or null when it is unknown.
+        /// </summary>
+        public static string GetFaultDescription(int code)
+        {
+            return (string)faultDescriptions[code];
+        }
+
+        public static string GetSubFaultDescription(int subCode)
+        {
+            return (string)subFaultDescriptions[subCode];
+        }
+
+        public static string GetZoneStringText(int code)
+        {
+            return (string)zoneStrings[code];
+        }
+
+        /// <summary>
+        /// The low 'length' bits of value, most significant first: '1' set, '0' clear, and '-'
+        /// for a bit outside mask. For example (4, 0xE, 0x5) gives "010-".
+        /// </summary>
+        public static string GetValueStatusText(int length, uint mask, int value)
+        {
+            char[] text = new char[length];
+            for (int bit = 0; bit < length; bit++)
+            {
+                int index = length - 1 - bit;
+                if (bit < 32 && (mask & (1u << bit)) == 0)
+                    text[index] = '-';
+                else if (bit < 32 && (value & (1 << bit)) != 0)
+                    text[index] = '1';
+                else
+                    text[index] = '0';
+            }
+
+            return new string(text);
+        }
+
+        /// <summary>
+        /// value * 10^weight as text. A negative weight keeps that many decimals (-2 turns 1234
+        /// into 12.34); a positive weight multiplies and prints no decimals.
+        /// </summary>
+        public static string GetValueNumericText(int weight, int value)
+        {
+            if (weight != 0)
+            {
+                string format = weight < 0 ? "F" + (-weight).ToString() : "F0";
+                return (value * Math.Pow(10, weight)).ToString(format);
+            }
+            else
+                return value.ToString();
+        }
+
+        /// <summary>
+        /// Piecewise linear conversion along the points (X strictly increasing). Values outside
+        /// the X span extrapolate from the first or last segment, and integer division truncates
+        /// toward zero: with (0,0) and (10,100), 3 gives 30.
+        /// </summary>
+        public static int GetPointedValue(Point[] points, int value)
+        {
+            int pos1, pos2;
+            if (value <= points[0].X)
+            {
+                pos1 = 0;
+                pos2 = 1;
+            }
+            else if (value >= points[points.Length - 1].X)
+            {
+                pos1 = points.Length - 2;
+                pos2 = points.Length - 1;
+            }
+            else
+            {
+                // Binary search that keeps points[pos1].X <= value < points[pos2].X.
+                pos1 = 0;
+                pos2 = points.Length - 1;
+                while (pos2 - pos1 > 1)
+                {
+                    int pos0 = (pos1 + pos2) / 2;
+                    if (value < points[pos0].X)
+                        pos2 = pos0;
+                    else
+                        pos1 = pos0;
+                }
+            }
+
+            Point point1 = points[pos1];
+            Point point2 = points[pos2];
+            return point1.Y + (int)((long)(value - point1.X) * (point2.Y - point1.Y) / (point2.X - point1.X));
         }
     }
 }

@@ -42,7 +42,6 @@ namespace MonoScan
 			// at least one entry (0), so an empty log still counts as one line.
 			lineArrayList = new ArrayList();
 			lineArrayList.Add(0);
-			clientRectangle = ClientRectangle;
 			using (Graphics graphics = Graphics.FromHwnd(Handle)) {
 				SizeF sizeF = graphics.MeasureString("X", Font);
 				// One line's height, measured from "X" and rounded up so lines never overlap.
@@ -50,6 +49,8 @@ namespace MonoScan
 				lineHeight = (int)Math.Ceiling(sizeF.Height);
 				charWidth = (int)Math.Ceiling(sizeF.Width);
 			}
+			// Taken after the handle exists: creating it may resize the client area.
+			clientRectangle = ClientRectangle;
 			// Only whole lines count toward the page. A partly visible last row is not included.
 			pageLineCount = clientRectangle.Height / lineHeight;
 			// Order: scrollInfo is local.
@@ -355,6 +356,11 @@ namespace MonoScan
 
 		protected override void OnResize(EventArgs e)
 		{
+			// Creating the handle in the constructor may resize before the lines are measured.
+			if (lineHeight == 0) {
+				base.OnResize(e);
+				return;
+			}
 			Rectangle lastRectangle = ClientRectangle;
 			if (lastRectangle.Height != clientRectangle.Height) {
 				pageLineCount = lastRectangle.Height / lineHeight;

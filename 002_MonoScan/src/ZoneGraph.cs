@@ -984,7 +984,7 @@ namespace MonoScan
                   Point[] newPoints = new Point[pointsCount];
                   for (int pointIndex = 0; pointIndex < pointsCount; ++pointIndex)
                   {
-                    Point point;
+                    Point point = new Point();
                     point.X = binaryReader.ReadInt32();
                     point.Y = binaryReader.ReadInt32();
                     newPoints[pointIndex] = point;

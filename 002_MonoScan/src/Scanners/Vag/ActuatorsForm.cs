@@ -6,12 +6,15 @@ using System.IO;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
-using MonoCore;
-using MonoComm.Vag;
-using MonoScan.Indicators;
 
 namespace MonoScan.Scanners.Vag
 {
+	// Inside the block, so Iso is MonoComm.Vag.Iso (not the namespace MonoScan.Scanners.Iso)
+	// and the zone indicators are MonoScan.Indicators (not the older copies in MonoScan).
+	using MonoScan.Indicators;
+	using Iso = MonoScan.MonoComm.Vag.Iso;
+	using Zone = MonoScan.MonoComm.Vag.Zone;
+
 	/// <summary>
 	/// Tests a control unit's output devices one at a time. Each device's readings are shown either
 	/// as indicators or, when graphing, as a time graph in place of the indicators.
@@ -333,10 +336,10 @@ namespace MonoScan.Scanners.Vag
         testButton.Text = "&Start";
         // Update zone indicators
         ArrayList list = new ArrayList();
-        XmlNode xmlNode = Configuration.FindXmlNode(actuatorXmlNode, "Zones");
-        if (xmlNode != null)
+        XmlNode zonesXmlNode = Configuration.FindXmlNode(actuatorXmlNode, "Zones");
+        if (zonesXmlNode != null)
         {
-            XmlNodeList xmlNodeList = xmlNode.ChildNodes;
+            XmlNodeList xmlNodeList = zonesXmlNode.ChildNodes;
             for (int i = 0; i < xmlNodeList.Count; i++)
             {
                 XmlNode zoneXmlNode = xmlNodeList[i];
@@ -973,7 +976,7 @@ namespace MonoScan.Scanners.Vag
         private bool zoneTypesSet;
         private bool zonesAvailable;
         private Zone[] zones;
-        private MonoScan.Scanners.Vag.ZoneGraph zoneGraph;
+        private ZoneGraph zoneGraph;
         private int[] graphZones;
 
 	}

@@ -4,11 +4,10 @@ using System.IO;
 using System.Windows.Forms;
 using System.Xml;
 
-using MonoCore;
-
-using MonoComm;
-using MonoComm.Vag.Diag;
-using MonoComm.Vag.Iso;
+using IdentificationGeneral = MonoScan.MonoComm.Vag.Iso.IdentificationGeneral;
+using Status = MonoScan.MonoComm.Status;
+using VagDiag = MonoScan.MonoComm.Vag;
+using VagIso = MonoScan.MonoComm.Vag.Iso;
 
 namespace MonoScan.Scanners.Vag
 {

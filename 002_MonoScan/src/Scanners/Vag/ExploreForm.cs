@@ -7,11 +7,11 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 
-using Capabilities = MonoComm.Vag.Iso.Capabilities;
-using MeasurementMode = MonoComm.Vag.MeasurementMode;
-using Status = MonoComm.Status;
-using TestActuatorOption = MonoComm.Vag.Iso.TestActuatorOption;
-using Zone = MonoComm.Vag.Zone;
+using Capabilities = MonoScan.MonoComm.Vag.Iso.Capabilities;
+using MeasurementMode = MonoScan.MonoComm.Vag.MeasurementMode;
+using Status = MonoScan.MonoComm.Status;
+using TestActuatorOption = MonoScan.MonoComm.Vag.Iso.TestActuatorOption;
+using Zone = MonoScan.MonoComm.Vag.Zone;
 
 namespace MonoScan.Scanners.Vag
 {

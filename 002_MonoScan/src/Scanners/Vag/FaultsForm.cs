@@ -3,8 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using System.Xml;
-using MonoCore;
-using MonoComm;
 
 namespace MonoScan.Scanners.Vag
 {

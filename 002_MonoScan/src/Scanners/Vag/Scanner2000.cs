@@ -1,15 +1,15 @@
 using System;
 using System.Xml;
 using System.Windows.Forms;
-using MonoCore;
-using MonoComm;
-using MonoComm.Vag;
 using MonoScan.Properties;
 using Exception = System.Exception;
-using Iso = MonoComm.Vag.Iso;
+using Status = MonoScan.MonoComm.Status;
 
 namespace MonoScan.Scanners.Vag
 {
+    // Inside the block, so Iso is MonoComm.Vag.Iso and not the namespace MonoScan.Scanners.Iso.
+    using Iso = MonoScan.MonoComm.Vag.Iso;
+
     public class Scanner2000 : Scanner
     {
         private XmlNode controlUnitXmlNode;

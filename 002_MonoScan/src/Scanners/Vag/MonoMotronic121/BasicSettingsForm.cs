@@ -7,9 +7,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 
-using MonoComm;
-
-using MonoScan.Indicators;
+using Status = MonoScan.MonoComm.Status;
 
 using MonoScan.Properties;
 
@@ -17,6 +15,10 @@ using Exception = System.Exception;
 
 namespace MonoScan.Scanners.Vag.MonoMotronic121
 {
+    // Inside the block, so the zone indicators are MonoScan.Indicators and not the older copies
+    // in namespace MonoScan.
+    using MonoScan.Indicators;
+
     public class BasicSettingsForm : ZonesForm
     {
         private IContainer components;

@@ -1,0 +1,34 @@
+using System;
+using System.Windows.Forms;
+
+namespace MonoScan
+{
+	/// <summary>
+	/// The entry point: builds the main window and runs it.
+	/// </summary>
+	public static class Program
+	{
+		[STAThread]
+		public static void Main()
+		{
+			// Inside the MonoScan namespace, Application is MonoScan.Application, so the Windows
+			// Forms one is named in full.
+			System.Windows.Forms.Application.EnableVisualStyles();
+			ToolStripManager.Renderer = new ToolStripStandardRenderer(new ToolStripStandardColorTable());
+
+			MainForm mainForm;
+			try
+			{
+				mainForm = new MainForm();
+			}
+			catch (Exception ex)
+			{
+				// MainForm does not exist yet, so a plain message box reports why the program
+				// cannot start (for example MonoScan.xml missing or of another schema version).
+				MessageBox.Show(ex.Message, "MonoScan", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				return;
+			}
+			System.Windows.Forms.Application.Run(mainForm);
+		}
+	}
+}

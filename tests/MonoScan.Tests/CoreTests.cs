@@ -1,0 +1,186 @@
+using System;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using Xunit;
+
+namespace MonoScan.Tests
+{
+	public class CoreTests
+	{
+		public CoreTests()
+		{
+			Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+		}
+
+		[Fact]
+		public void NumericTextScalesByPowerOfTen()
+		{
+			Assert.Equal("12.3", Configuration.GetValueNumericText(-1, 123));
+			Assert.Equal("0.05", Configuration.GetValueNumericText(-2, 5));
+			Assert.Equal("500", Configuration.GetValueNumericText(2, 5));
+			Assert.Equal("-7", Configuration.GetValueNumericText(0, -7));
+		}
+
+		[Fact]
+		public void StatusTextShowsBitsMostSignificantFirstAndMasksTheRest()
+		{
+			// As FaultsForm shows a status zone: the high byte is the mask, the low byte the bits.
+			Assert.Equal("1010----", Configuration.GetValueStatusText(8, 0xF0, 0xA5));
+			Assert.Equal("1000000000000001", Configuration.GetValueStatusText(16, uint.MaxValue, 0x8001));
+		}
+
+		[Fact]
+		public void PointedValueInterpolatesAndExtrapolates()
+		{
+			Point[] points = { new Point(0, 0), new Point(10, 100), new Point(20, 50) };
+			Assert.Equal(30, Configuration.GetPointedValue(points, 3));
+			Assert.Equal(100, Configuration.GetPointedValue(points, 10));
+			Assert.Equal(75, Configuration.GetPointedValue(points, 15));
+			Assert.Equal(-50, Configuration.GetPointedValue(points, -5));
+			Assert.Equal(0, Configuration.GetPointedValue(points, 30));
+		}
+
+		[Fact]
+		public void ReadLoadsTheSharedDescriptionTables()
+		{
+			XmlDocument xmlDocument = new XmlDocument();
+			xmlDocument.LoadXml("<MonoScan><Vag>" +
+				"<Faults><Fault Code=\"65535\" Description=\"Internal control module memory error\"/></Faults>" +
+				"<SubFaults><SubFault Code=\"35\" Description=\"Open circuit\"/></SubFaults>" +
+				"<ZoneStrings><ZoneString Code=\"2\" Text=\"Idle\"/></ZoneStrings>" +
+				"</Vag></MonoScan>");
+			Configuration.Read(xmlDocument.DocumentElement);
+			Assert.Equal("Internal control module memory error", Configuration.GetFaultDescription((ushort)65535));
+			Assert.Equal("Open circuit", Configuration.GetSubFaultDescription((byte)35));
+			Assert.Equal("Idle", Configuration.GetZoneStringText((ushort)2));
+			Assert.Null(Configuration.GetFaultDescription(1));
+			Assert.Null(Configuration.GetZoneStringText(3));
+		}
+
+		private static string WriteData(Action<DataWriter> write, out MemoryStream stream)
+		{
+			stream = new MemoryStream();
+			write(new DataWriter(stream));
+			return Encoding.ASCII.GetString(stream.ToArray());
+		}
+
+		[Fact]
+		public void DataWriterWritesBinaryIntelHexAndText()
+		{
+			MemoryStream stream;
+			// Binary: the trailing empty cells are left out.
+			WriteData(w => w.Write(0, 4, new ushort[] { 0x41, 0x42, 0x100, 0x100 }), out stream);
+			Assert.Equal(new byte[] { 0x41, 0x42 }, stream.ToArray());
+			// Binary cannot hold a gap.
+			Assert.Throws<Exception>(() => WriteData(w => w.Write(0, 3, new ushort[] { 1, 0x100, 2 }), out stream));
+
+			// Intel HEX: a record per run, the gap skipped, then the end record.
+			Assert.Equal(":020010000102EB\r\n:00000001FF",
+				WriteData(w => w.WriteIntelHex(0x10, 2, new ushort[] { 1, 2 }, 16), out stream));
+			Assert.Equal(":0100000001FE\r\n:0100020002FB\r\n:00000001FF",
+				WriteData(w => w.WriteIntelHex(0, 3, new ushort[] { 1, 0x100, 2 }, 16), out stream));
+
+			// Text: lineSize cells a line, empty cells as XX.
+			Assert.Equal("\r\n  0100 :  12 XX\r\n  0102 :  34",
+				WriteData(w => w.WriteText(0x100, 3, new ushort[] { 0x12, 0x100, 0x34 }, 2), out stream));
+		}
+
+		[Fact]
+		public void ZoneGraphReadsBackWhatItWrote()
+		{
+			ZoneNumeric rpm = new ZoneNumeric();
+			rpm.Caption = "Engine speed";
+			rpm.Code = 1;
+			rpm.Range = new Range(0, 255);
+			rpm.Weight = 1;
+			rpm.Unit = "/min";
+			ZoneNumeric temperature = new ZoneNumeric();
+			temperature.Caption = "Coolant temperature";
+			temperature.Code = 2;
+			temperature.Signed = true;
+			temperature.Range = new Range(0, 200);
+			temperature.NormalRange = new Range(80, 110);
+			temperature.Points = new Point[] { new Point(0, -40), new Point(200, 160) };
+
+			byte[] file;
+			string table;
+			using (ZoneGraph zoneGraph = new ZoneGraph())
+			{
+				zoneGraph.Zones = new ZoneNumeric[] { rpm, temperature };
+				zoneGraph.Capacity = 100;
+				zoneGraph.AddValues(1000, new int[] { 80, 100 });
+				zoneGraph.AddValues(1200, new int[] { 90, int.MinValue });
+				StringWriter writer = new StringWriter();
+				zoneGraph.Write(writer);
+				table = writer.ToString();
+				MemoryStream stream = new MemoryStream();
+				zoneGraph.Write(new BinaryWriter(stream));
+				file = stream.ToArray();
+			}
+
+			using (ZoneGraph zoneGraph = new ZoneGraph())
+			{
+				zoneGraph.Read(new BinaryReader(new MemoryStream(file)));
+				Assert.Equal(2, zoneGraph.Zones.Length);
+				ZoneNumeric zone = zoneGraph.Zones[1];
+				Assert.Equal("Coolant temperature", zone.Caption);
+				Assert.True(zone.Signed);
+				Assert.Equal(110, zone.NormalRange.Max);
+				Assert.Equal(new Point(200, 160), zone.Points[1]);
+				Assert.Null(zoneGraph.Zones[0].Points);
+				StringWriter writer = new StringWriter();
+				zoneGraph.Write(writer);
+				Assert.Equal(table, writer.ToString());
+			}
+			Assert.Contains("0; 800; 60", table);
+			Assert.Contains("200; 900; NA", table);
+		}
+
+		[Fact]
+		public void IdleTimerDoesNotReenterItsHandler()
+		{
+			// A modal dialog shown from a tick runs its own message loop, which on Windows delivers
+			// the next WM_TIMER at once: OnTick is called again while the handler still runs.
+			MethodInfo onTick = typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance);
+			int ticks = 0, depth = 0, maxDepth = 0;
+			using (IdleTimer idleTimer = new IdleTimer())
+			{
+				idleTimer.Interval = 10;
+				idleTimer.Tick += delegate
+				{
+					depth++;
+					maxDepth = Math.Max(maxDepth, depth);
+					ticks++;
+					Assert.True(idleTimer.Enabled);
+					if (depth == 1)
+						onTick.Invoke(idleTimer, new object[] { EventArgs.Empty });
+					depth--;
+				};
+				idleTimer.Start();
+				PumpMessages(300);
+				idleTimer.Stop();
+				int stoppedTicks = ticks;
+				onTick.Invoke(idleTimer, new object[] { EventArgs.Empty });
+				PumpMessages(50);
+				Assert.Equal(stoppedTicks, ticks);
+			}
+			Assert.Equal(1, maxDepth);
+			Assert.True(ticks > 1);
+		}
+
+		private static void PumpMessages(int milliseconds)
+		{
+			DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+			while (DateTime.Now < end)
+			{
+				System.Windows.Forms.Application.DoEvents();
+				Thread.Sleep(1);
+			}
+		}
+	}
+}

@@ -1,0 +1,195 @@
+// Shared test helpers: any test class may use them.
+//
+//   MainForm form = TestHelpers.CreateMainForm();   // the main window as Program.Main creates it, shown;
+//                                                    // MonoScan.xml, the manuals and the native stand-ins
+//                                                    // lie beside the test binaries (Application.InstallationFolder)
+//   ... form.Dispose();                              // as on exit: closes the windows, writes MonoScan.cfg
+//   TestHelpers.DeleteConfiguration();               // removes MonoScan.cfg, so the next MainForm starts from defaults
+//
+//   using (DialogAnswerer answerer = new DialogAnswerer(f => { ...; return true; })) {
+//       TestHelpers.Click(form, "Connection", "Connect", "Instruments");   // a menu item, as the user clicks it
+//   }
+//   While the answerer lives, each modal form that opens (MessageForm, OptionsForm, AboutForm, LoginForm, a file
+//   dialog, ...) is handed to the function on the UI thread (from a timer inside the dialog's own loop); return true
+//   when the function closed it (or will), false to get the default answer: a MessageForm presses its first button
+//   (OK / Yes), any other form is cancelled. answerer.Texts lists the text of every MessageForm seen (its labels).
+//   TestHelpers.ChooseFile(f, path) fills a (Mono) file dialog with path and presses Open/Save; false if f is no file dialog.
+//   TestHelpers.Pump(ms) runs the message loop; TestHelpers.Call(obj, "name", args) calls a private method by name;
+//   TestHelpers.Get<T>(obj, "field") reads a private field.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using MonoScan;
+
+public static class TestHelpers
+{
+	public static string Folder
+	{
+		get { return MonoScan.Application.InstallationFolder; }
+	}
+
+	public static MainForm CreateMainForm()
+	{
+		MainForm mainForm = new MainForm();
+		mainForm.Show();
+		Pump(100);
+		return mainForm;
+	}
+
+	public static void DeleteConfiguration()
+	{
+		File.Delete(Path.Combine(Folder, "MonoScan.cfg"));
+	}
+
+	/// <summary>
+	/// Runs the message loop for about ms milliseconds.
+	/// </summary>
+	public static void Pump(int ms)
+	{
+		DateTime end = DateTime.Now.AddMilliseconds(ms);
+		do
+		{
+			System.Windows.Forms.Application.DoEvents();
+			Thread.Sleep(10);
+		} while (DateTime.Now < end);
+	}
+
+	/// <summary>
+	/// Clicks a menu item of the main menu found by its path of texts (trimmed; "&amp;" ignored),
+	/// opening each parent drop-down first as the user does (so DropDownOpening runs).
+	/// </summary>
+	public static void Click(Form form, params string[] path)
+	{
+		ToolStripMenuItem item = FindMenuItem(form.MainMenuStrip.Items, path[0]);
+		for (int i = 1; i < path.Length; i++)
+		{
+			item.ShowDropDown();
+			item = FindMenuItem(item.DropDownItems, path[i]);
+		}
+		item.PerformClick();
+		Pump(50);
+	}
+
+	public static ToolStripMenuItem FindMenuItem(ToolStripItemCollection items, string text)
+	{
+		foreach (ToolStripItem item in items)
+		{
+			if (item is ToolStripMenuItem && Clean(item.Text) == Clean(text))
+				return (ToolStripMenuItem)item;
+		}
+		throw new InvalidOperationException("No menu item '" + text + "'");
+	}
+
+	private static string Clean(string text)
+	{
+		return text.Replace("&", "").Trim();
+	}
+
+	public static object Call(object obj, string name, params object[] args)
+	{
+		MethodInfo method = obj.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+		try
+		{
+			return method.Invoke(obj, args);
+		}
+		catch (TargetInvocationException ex)
+		{
+			throw ex.InnerException;
+		}
+	}
+
+	public static T Get<T>(object obj, string name)
+	{
+		for (Type type = obj.GetType(); type != null; type = type.BaseType)
+		{
+			FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+			if (field != null)
+				return (T)field.GetValue(obj);
+		}
+		throw new InvalidOperationException("No field '" + name + "'");
+	}
+
+	/// <summary>
+	/// The file dialog behind a Mono file dialog form, or null.
+	/// </summary>
+	public static FileDialog GetFileDialog(Form form)
+	{
+		FieldInfo field = form.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic);
+		return field != null ? field.GetValue(form) as FileDialog : null;
+	}
+
+	public static bool ChooseFile(Form form, string path)
+	{
+		FileDialog fileDialog = GetFileDialog(form);
+		if (fileDialog == null)
+			return false;
+		Get<ComboBox>(fileDialog, "fileNameComboBox").Text = path;
+		Call(fileDialog, "OnClickOpenSaveButton", null, EventArgs.Empty);
+		return true;
+	}
+
+	/// <summary>
+	/// The texts of the labels of a form, one per line.
+	/// </summary>
+	public static string TextOf(Control control)
+	{
+		string text = "";
+		foreach (Control child in control.Controls)
+		{
+			if (child is Label)
+				text += child.Text + "\n";
+			else
+				text += TextOf(child);
+		}
+		return text;
+	}
+}
+
+public class DialogAnswerer : IDisposable
+{
+	private Func<Form, bool> answer;
+	private System.Windows.Forms.Timer timer;
+	private HashSet<Form> seen = new HashSet<Form>();
+	public List<string> Texts = new List<string>();
+	public List<Form> Forms = new List<Form>();
+
+	public DialogAnswerer(Func<Form, bool> answer)
+	{
+		this.answer = answer;
+		timer = new System.Windows.Forms.Timer();
+		timer.Interval = 100;
+		timer.Tick += OnTick;
+		timer.Start();
+	}
+
+	private void OnTick(object sender, EventArgs e)
+	{
+		List<Form> forms = new List<Form>();
+		foreach (Form form in System.Windows.Forms.Application.OpenForms)
+			forms.Add(form);
+		foreach (Form form in forms)
+		{
+			if (!form.Modal || !form.Visible || seen.Contains(form))
+				continue;
+			seen.Add(form);
+			Forms.Add(form);
+			if (form is MessageForm)
+				Texts.Add(TestHelpers.TextOf(form));
+			if (answer != null && answer(form))
+				continue;
+			if (form is MessageForm)
+				((Button)form.AcceptButton).PerformClick();
+			else
+				form.DialogResult = DialogResult.Cancel;
+		}
+	}
+
+	public void Dispose()
+	{
+		timer.Stop();
+		timer.Dispose();
+	}
+}
