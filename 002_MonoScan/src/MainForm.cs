@@ -2175,6 +2175,13 @@ namespace MonoScan
                 this.logger.Visible = false;
             }
             else {
+                // Under Mono the logger's window, made in its constructor before it had a parent,
+                // stays outside the form while hidden; adding it again moves it in, at its place
+                // in the docking order.
+                int index = this.Controls.GetChildIndex(this.logger);
+                this.Controls.Remove(this.logger);
+                this.Controls.Add(this.logger);
+                this.Controls.SetChildIndex(this.logger, index);
                 Rectangle rectangle = this.ClientRectangle;
                 // The logger is placed just above the status bar before it is shown, so docking
                 // restores it at the bottom and keeps its remembered height.

@@ -41,8 +41,12 @@ void McMessage(unsigned level, const char *format, ...)
         return;
     length = snprintf(text, sizeof(text), "MonoComm %s: ", levelNames[level]);
     va_start(args, format);
-    vsnprintf(text + length, sizeof(text) - length, format, args);
+    length += vsnprintf(text + length, sizeof(text) - length - 2, format, args);
     va_end(args);
+    if (length > (int)sizeof(text) - 3)
+        length = sizeof(text) - 3;
+    /* The log window takes whole lines. */
+    strcpy(text + length, "\r\n");
     messageHandler(messageContext, text);
 }
 

@@ -8,9 +8,9 @@ using System.Windows.Forms;
 namespace MonoScan.Scanners.Vag
 {
 	/// <summary>
-	/// Child window that reads the RAM, EPROM or EEPROM of the connected control unit over the
-	/// 16-bit address space into a hex view, and saves it as binary, Intel HEX or text. Reading
-	/// starts when the window is shown and runs on the idle timer; Finished is raised once it stops.
+	/// Child window that reads the RAM, EPROM or EEPROM of the connected control unit from address
+	/// 0 into a hex view, and saves it as binary, Intel HEX or text. Reading starts when the window
+	/// is shown and runs on the idle timer; Finished is raised once it stops.
 	/// </summary>
 	public class DataForm : ChildForm
 	{
@@ -429,14 +429,16 @@ namespace MonoScan.Scanners.Vag
 
 
 		/// <summary>
-		/// Reads blocks for about 50 ms per tick, so the window stays responsive. Addresses the
-		/// unit refuses (status 0x100 and up) stay marked as not read; a link failure aborts.
+		/// Reads blocks for about 50 ms per tick, so the window stays responsive. Status 0x100 (not
+		/// available) marks the end of the memory. Addresses the unit refuses otherwise (status
+		/// above 0x100, such as a protected range) stay marked as not read; a link failure aborts.
 		/// </summary>
 		private void idleTimer_Tick(object sender, EventArgs e)
 		{
 			try
 			{
 				StringBuilder text = new StringBuilder();
+				bool end = false;
 				int startTime = Environment.TickCount;
 				do
 				{
@@ -461,6 +463,12 @@ namespace MonoScan.Scanners.Vag
 						}
 					}
 					else
+						if (status == (MonoComm.Status)0x100)
+					{
+						end = true;
+						break;
+					}
+					else
 						if ((uint)status < 0x100)
 						throw new MonoComm.Exception(status);
 
@@ -470,10 +478,14 @@ namespace MonoScan.Scanners.Vag
 
 				if (text.Length != 0)
 					richTextBox.AppendText(text.ToString());
-				progressBar.Value = dataSize;
 
-				if (dataSize == DataSize)
+				if (end || (dataSize == DataSize))
+				{
+					progressBar.Value = progressBar.Maximum;
 					Stop();
+				}
+				else
+					progressBar.Value = dataSize;
 			}
 			catch (Exception ex)
 			{

@@ -1,0 +1,187 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+namespace MonoScan.Tests
+{
+	/// <summary>
+	/// The ISO/OBD system (address 33 of the stand-in vehicle) through the main window's menus,
+	/// with the protocol set to Iso2000 in Tools > Options.
+	/// </summary>
+	public class IsoTests
+	{
+		private static void SetOptions(MainForm mainForm, StartCommType startCommType)
+		{
+			using (DialogAnswerer answerer = new DialogAnswerer(f =>
+			{
+				OptionsForm optionsForm = f as OptionsForm;
+				if (optionsForm == null)
+					return false;
+				optionsForm.Protocol = Protocol.Iso2000;
+				optionsForm.StartCommType = startCommType;
+				optionsForm.MessageLevel = MonoComm.MessageLevel.Log1;
+				optionsForm.DialogResult = DialogResult.OK;
+				return true;
+			}))
+			{
+				TestHelpers.Click(mainForm, "Tools", "Options...");
+			}
+		}
+
+		private static MainForm ConnectIso(StartCommType startCommType)
+		{
+			TestHelpers.DeleteConfiguration();
+			MainForm mainForm = TestHelpers.CreateMainForm();
+			SetOptions(mainForm, startCommType);
+			using (DialogAnswerer answerer = new DialogAnswerer(null))
+			{
+				TestHelpers.Click(mainForm, "Connection", "Connect", "OBD-II");
+				Assert.Empty(answerer.Texts);
+			}
+			Assert.True(TestHelpers.Get<bool>(mainForm, "connected"));
+			return mainForm;
+		}
+
+		private static string ReadFaults(MainForm mainForm, out Form faultsForm)
+		{
+			using (DialogAnswerer answerer = new DialogAnswerer(null))
+			{
+				TestHelpers.Click(mainForm, "Control Unit", "Read Faults");
+				Assert.Empty(answerer.Texts);
+			}
+			faultsForm = mainForm.ActiveMdiChild;
+			Assert.IsType<MonoScan.Scanners.Iso.FaultsForm>(faultsForm);
+			return TestHelpers.Get<RichTextBox>(faultsForm, "richTextBox").Text;
+		}
+
+		private static void Close(MainForm mainForm)
+		{
+			mainForm.Dispose();
+			TestHelpers.DeleteConfiguration();
+		}
+
+		[Fact]
+		public void ConnectReachesTheIsoSystemUnderEachStartType()
+		{
+			// The first init the log shows for each start type (the OBD system answers both).
+			StartCommType[] types = { StartCommType.SlowFast, StartCommType.FastSlow, StartCommType.Slow, StartCommType.Fast };
+			string[] inits = { "5-baud", "fast", "5-baud", "fast" };
+			TestHelpers.DeleteConfiguration();
+			MainForm mainForm = TestHelpers.CreateMainForm();
+			try
+			{
+				for (int i = 0; i < types.Length; i++)
+				{
+					SetOptions(mainForm, types[i]);
+					mainForm.ClearLogMessages();
+					using (DialogAnswerer answerer = new DialogAnswerer(null))
+					{
+						TestHelpers.Click(mainForm, "Connection", "Connect", "OBD-II");
+						Assert.Empty(answerer.Texts);
+					}
+					Assert.True(TestHelpers.Get<bool>(mainForm, "connected"), types[i].ToString());
+					string log = TestHelpers.Get<Logger>(mainForm, "logger").Text;
+					Assert.Contains("KW2000 " + inits[i] + " init of 33", log);
+					Assert.Equal(Protocol.Iso2000, mainForm.ConnectionProtocol);
+					Assert.True(mainForm.ControlUnitMenuItem.Visible);
+
+					TestHelpers.Click(mainForm, "Connection", "Disconnect");
+					Assert.False(TestHelpers.Get<bool>(mainForm, "connected"));
+				}
+			}
+			finally
+			{
+				Close(mainForm);
+			}
+		}
+
+		[Fact]
+		public void ReadFaultsShowsStoredCodesWithTheirDescriptionsAndSavesThem()
+		{
+			MainForm mainForm = ConnectIso(StartCommType.SlowFast);
+			string folder = Path.Combine(Path.GetTempPath(), "IsoTests-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			try
+			{
+				Form faultsForm;
+				string text = ReadFaults(mainForm, out faultsForm);
+				Assert.Contains("Faults count : 3", text);
+				// Descriptions from Iso/Faults of MonoScan.xml, keyed by the P-code mnemonic.
+				Assert.Contains("Fault : Mass or Volume Air Flow Circuit Range/Performance", text);
+				Assert.Contains("Fault : O2 Sensor Circuit (Bank 1 Sensor 1)", text);
+				Assert.Contains("Fault : Catalyst System Efficiency Below Threshold (Bank 1)", text);
+
+				RichTextBox richTextBox = TestHelpers.Get<RichTextBox>(faultsForm, "richTextBox");
+				bool wrap = richTextBox.WordWrap;
+				TestHelpers.Click(mainForm, "Faults", "Wrap");
+				Assert.NotEqual(wrap, richTextBox.WordWrap);
+				TestHelpers.Click(mainForm, "Faults", "Select All");
+				Assert.NotEqual(0, richTextBox.SelectionLength);
+				TestHelpers.Click(mainForm, "Faults", "Copy");
+				Assert.Contains("Faults count : 3", Clipboard.GetText());
+
+				foreach (string name in new string[] { "faults.rtf", "faults.txt" })
+				{
+					string path = Path.Combine(folder, name);
+					using (DialogAnswerer answerer = new DialogAnswerer(f => TestHelpers.ChooseFile(f, path)))
+					{
+						TestHelpers.Click(mainForm, "Faults", "Save As...");
+						Assert.Empty(answerer.Texts);
+					}
+					string saved = File.ReadAllText(path);
+					Assert.Contains("Catalyst System Efficiency Below Threshold", saved);
+					Assert.Equal(name.EndsWith(".rtf"), saved.StartsWith(@"{\rtf"));
+				}
+			}
+			finally
+			{
+				Close(mainForm);
+				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
+		public void ClearFaultsEmptiesTheFaultMemory()
+		{
+			MainForm mainForm = ConnectIso(StartCommType.Fast);
+			try
+			{
+				using (DialogAnswerer answerer = new DialogAnswerer(null))
+				{
+					TestHelpers.Click(mainForm, "Control Unit", "Clear Faults...");
+					// Only the confirmation was asked (and answered OK), no error.
+					Assert.Single(answerer.Texts);
+					Assert.Contains("fault memory will be cleared", answerer.Texts[0]);
+				}
+				Form faultsForm;
+				string text = ReadFaults(mainForm, out faultsForm);
+				Assert.Contains("No faults", text);
+				Assert.DoesNotContain("Faults count", text);
+			}
+			finally
+			{
+				Close(mainForm);
+			}
+		}
+
+		[Fact]
+		public void IdleKeepsTheSessionWithTesterPresent()
+		{
+			MainForm mainForm = ConnectIso(StartCommType.Slow);
+			try
+			{
+				int start = TestHelpers.Get<Logger>(mainForm, "logger").Text.Length;
+				// The scanner idles every quarter of the block time the system gave (2000 ms).
+				TestHelpers.Pump(1500);
+				string log = TestHelpers.Get<Logger>(mainForm, "logger").Text;
+				Assert.Contains("Tester present: ok", log.Substring(start));
+				Assert.True(TestHelpers.Get<bool>(mainForm, "connected"));
+			}
+			finally
+			{
+				Close(mainForm);
+			}
+		}
+	}
+}
