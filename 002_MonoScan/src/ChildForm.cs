@@ -100,6 +100,10 @@ namespace MonoScan
 		/// <param name="disposing">true to release both managed and unmanaged resources; false to release only unmanaged resources.</param>
 		protected override void Dispose(bool disposing)
 		{
+			// Mono's MDI client disposes a closed child and Form.WmClose disposes it again; a second
+			// pass would raise Disposed twice (the scanners pop their status messages there).
+			if (IsDisposed)
+				return;
 			if (disposing)
 			{
 				// Clean up any components being used.

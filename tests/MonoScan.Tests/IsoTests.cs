@@ -11,7 +11,7 @@ namespace MonoScan.Tests
 	/// </summary>
 	public class IsoTests
 	{
-		private static void SetOptions(MainForm mainForm, StartCommType startCommType)
+		private static void SetOptions(MainForm mainForm, StartCommType startCommType, MonoComm.MessageLevel messageLevel = MonoComm.MessageLevel.Log1)
 		{
 			using (DialogAnswerer answerer = new DialogAnswerer(f =>
 			{
@@ -20,7 +20,7 @@ namespace MonoScan.Tests
 					return false;
 				optionsForm.Protocol = Protocol.Iso2000;
 				optionsForm.StartCommType = startCommType;
-				optionsForm.MessageLevel = MonoComm.MessageLevel.Log1;
+				optionsForm.MessageLevel = messageLevel;
 				optionsForm.DialogResult = DialogResult.OK;
 				return true;
 			}))
@@ -29,11 +29,11 @@ namespace MonoScan.Tests
 			}
 		}
 
-		private static MainForm ConnectIso(StartCommType startCommType)
+		private static MainForm ConnectIso(StartCommType startCommType, MonoComm.MessageLevel messageLevel = MonoComm.MessageLevel.Log1)
 		{
 			TestHelpers.DeleteConfiguration();
 			MainForm mainForm = TestHelpers.CreateMainForm();
-			SetOptions(mainForm, startCommType);
+			SetOptions(mainForm, startCommType, messageLevel);
 			using (DialogAnswerer answerer = new DialogAnswerer(null))
 			{
 				TestHelpers.Click(mainForm, "Connection", "Connect", "OBD-II");
@@ -168,14 +168,15 @@ namespace MonoScan.Tests
 		[Fact]
 		public void IdleKeepsTheSessionWithTesterPresent()
 		{
-			MainForm mainForm = ConnectIso(StartCommType.Slow);
+			MainForm mainForm = ConnectIso(StartCommType.Slow, MonoComm.MessageLevel.Log2);
 			try
 			{
 				int start = TestHelpers.Get<Logger>(mainForm, "logger").Text.Length;
 				// The scanner idles every quarter of the block time the system gave (2000 ms).
 				TestHelpers.Pump(1500);
 				string log = TestHelpers.Get<Logger>(mainForm, "logger").Text;
-				Assert.Contains("Tester present: ok", log.Substring(start));
+				// The tester-present block (service 3E) sent to system 33, as the Log2 level shows it.
+				Assert.Contains("TX 81 33 F1 3E", log.Substring(start));
 				Assert.True(TestHelpers.Get<bool>(mainForm, "connected"));
 			}
 			finally

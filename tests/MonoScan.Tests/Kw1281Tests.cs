@@ -101,7 +101,7 @@ public class Kw1281Tests : IDisposable
 		Assert.Contains("Part Number : 1H0919033A", text);
 		Assert.Contains("Coding : 01102", text);
 		Assert.Contains("Workshop Code : 12345", text);
-		CheckTextWindow(form, "desctiptions", "Component : KOMBI+WEGFAHRSP VDO V05");
+		CheckTextWindow(form, "descriptions", "Component : KOMBI+WEGFAHRSP VDO V05");
 	}
 
 	[Fact]
@@ -183,7 +183,7 @@ public class Kw1281Tests : IDisposable
 		try
 		{
 			Connect("Immobilizer");
-			Form form = Open<MonoScan.Scanners.Vag.ExploreForm>("Control Unit", "Explore...");
+			Form form = Open<MonoScan.Scanners.Vag.ExploreForm>("Control Unit", "Advanced", "Explore...");
 
 			// Groups, zones and adaptions take one code per tick: left out here
 			TestHelpers.Get<CheckBox>(form, "groupsCheckBox").Checked = false;

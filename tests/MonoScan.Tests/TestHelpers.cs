@@ -11,7 +11,8 @@
 //   }
 //   While the answerer lives, each modal form that opens (MessageForm, OptionsForm, AboutForm, LoginForm, a file
 //   dialog, ...) is handed to the function on the UI thread (from a timer inside the dialog's own loop); return true
-//   when the function closed it (or will), false to get the default answer: a MessageForm presses its first button
+//   when the function closed it (or will), false to get the default answer (an exception it throws goes to
+//   answerer.Errors, the form gets the default answer and Dispose throws it): a MessageForm presses its first button
 //   (OK / Yes), any other form is cancelled. answerer.Texts lists the text of every MessageForm seen (its labels).
 //   TestHelpers.ChooseFile(f, path) fills a (Mono) file dialog with path and presses Open/Save; false if f is no file dialog.
 //   TestHelpers.Pump(ms) runs the message loop; TestHelpers.Call(obj, "name", args) calls a private method by name;
@@ -77,7 +78,7 @@ public static class TestHelpers
 	{
 		foreach (ToolStripItem item in items)
 		{
-			if (item is ToolStripMenuItem && Clean(item.Text) == Clean(text))
+			if (item is ToolStripMenuItem && item.Text != null && Clean(item.Text) == Clean(text))
 				return (ToolStripMenuItem)item;
 		}
 		throw new InvalidOperationException("No menu item '" + text + "'");
@@ -90,7 +91,9 @@ public static class TestHelpers
 
 	public static object Call(object obj, string name, params object[] args)
 	{
-		MethodInfo method = obj.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+		MethodInfo method = null;
+		for (Type type = obj.GetType(); method == null && type != null; type = type.BaseType)
+			method = type.GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
 		try
 		{
 			return method.Invoke(obj, args);
@@ -127,7 +130,7 @@ public static class TestHelpers
 		if (fileDialog == null)
 			return false;
 		Get<ComboBox>(fileDialog, "fileNameComboBox").Text = path;
-		Call(fileDialog, "OnClickOpenSaveButton", null, EventArgs.Empty);
+		Get<Button>(fileDialog, "openSaveButton").PerformClick();
 		return true;
 	}
 
@@ -155,6 +158,7 @@ public class DialogAnswerer : IDisposable
 	private HashSet<Form> seen = new HashSet<Form>();
 	public List<string> Texts = new List<string>();
 	public List<Form> Forms = new List<Form>();
+	public List<Exception> Errors = new List<Exception>();
 
 	public DialogAnswerer(Func<Form, bool> answer)
 	{
@@ -178,8 +182,16 @@ public class DialogAnswerer : IDisposable
 			Forms.Add(form);
 			if (form is MessageForm)
 				Texts.Add(TestHelpers.TextOf(form));
-			if (answer != null && answer(form))
-				continue;
+			try
+			{
+				if (answer != null && answer(form))
+					continue;
+			}
+			catch (Exception ex)
+			{
+				// Kept for the test to look at; the dialog is then cancelled.
+				Errors.Add(ex);
+			}
 			if (form is MessageForm)
 				((Button)form.AcceptButton).PerformClick();
 			else
@@ -191,5 +203,7 @@ public class DialogAnswerer : IDisposable
 	{
 		timer.Stop();
 		timer.Dispose();
+		if (Errors.Count != 0)
+			throw new InvalidOperationException("The dialog answer failed", Errors[0]);
 	}
 }
