@@ -2560,9 +2560,9 @@ namespace MonoScan
             try {
                 if (this.MdiChildren.Length > 1) {
                     Application.Update();
-                    // WM_MDINEXT with lParam 0 activates the next child and with 1 the previous
-                    // one.
-                    Win32.SendMessage(this.mdiClient.Handle, Win32.WM_MDINEXT, UIntPtr.Zero, (IntPtr)0);
+                    // Mono's MDI client does not handle WM_MDINEXT (lParam 0 activates the next
+                    // child and 1 the previous one), so the child is activated directly.
+                    this.ActivateNextMdiChild(1);
                 }
             }
             catch (Exception ex) {
@@ -2574,12 +2574,18 @@ namespace MonoScan
             try {
                 if (this.MdiChildren.Length > 1) {
                     Application.Update();
-                    Win32.SendMessage(this.mdiClient.Handle, Win32.WM_MDINEXT, UIntPtr.Zero, (IntPtr)1);
+                    this.ActivateNextMdiChild(-1);
                 }
             }
             catch (Exception ex) {
                 this.HandleException("Could not select window", ex);
             }
+        }
+
+        private void ActivateNextMdiChild(int step) {
+            Form[] forms = this.MdiChildren;
+            int index = Array.IndexOf(forms, this.ActiveMdiChild);
+            forms[(index + step + forms.Length) % forms.Length].Activate();
         }
 
         private void windowSelectMenuItem_Click(object sender, EventArgs e) {
@@ -2619,7 +2625,7 @@ namespace MonoScan
             try {
                 Application.Update();
                 string manualFile = Path.Combine(Application.InstallationFolder, "MonoScan.pdf");
-                Process.Start(manualFile);
+                OpenManual(manualFile);
             }
             catch (Exception ex) {
                 this.HandleException("Could not open MonoScan manual", ex);
@@ -2631,7 +2637,7 @@ namespace MonoScan
             try {
                 Application.Update();
                 string manualFile = Path.Combine(Path.Combine(Path.Combine(Application.InstallationFolder, "Adapters"), "USB-KL"), "USB-KL.pdf");
-                Process.Start(manualFile);
+                OpenManual(manualFile);
             }
             catch (Exception ex) {
                 this.HandleException("Could not open USB-KL manual", ex);
@@ -2643,10 +2649,21 @@ namespace MonoScan
             try {
                 Application.Update();
                 string manualFile = Path.Combine(Path.Combine(Path.Combine(Application.InstallationFolder, "Adapters"), "RS232-KL"), "RS232-KL.pdf");
-                Process.Start(manualFile);
+                OpenManual(manualFile);
             }
             catch (Exception ex) {
                 this.HandleException("Could not open RS232-KL manual", ex);
+            }
+        }
+
+        private static void OpenManual(string manualFile) {
+            // Mono opens an existing document that is not executable with "Access denied" instead
+            // of through the system's viewer, so on Unix the viewer is started directly.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) {
+                Process.Start("xdg-open", "\"" + manualFile + "\"");
+            }
+            else {
+                Process.Start(manualFile);
             }
         }
 
@@ -2816,6 +2833,9 @@ namespace MonoScan
                         int.Parse(Configuration.GetXmlNodeAttribute(windowXmlNode, "Top")),
                         int.Parse(Configuration.GetXmlNodeAttribute(windowXmlNode, "Width")),
                         int.Parse(Configuration.GetXmlNodeAttribute(windowXmlNode, "Height")));
+                    // The saved bounds are final; scaling them on load (always under Mono, whose
+                    // font differs from AutoScaleBaseSize) would widen the window at every start.
+                    this.AutoScale = false;
 
                     // Bounds are captured before the state is applied, so a window saved as
                     // maximised still remembers its normal size.

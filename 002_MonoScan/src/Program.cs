@@ -23,9 +23,13 @@ namespace MonoScan
 			}
 			catch (Exception ex)
 			{
-				// MainForm does not exist yet, so a plain message box reports why the program
-				// cannot start (for example MonoScan.xml missing or of another schema version).
-				MessageBox.Show(ex.Message, "MonoScan", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				// MainForm does not exist yet, so the message box is shown without it: why the
+				// program cannot start (for example MonoScan.xml missing or of another schema
+				// version).
+				using (MessageForm messageForm = new MessageForm("MonoScan", ex.Message, MessageFormIcon.Error, MessageFormButtons.Ok))
+				{
+					messageForm.ShowDialog();
+				}
 				return;
 			}
 			System.Windows.Forms.Application.Run(mainForm);

@@ -311,7 +311,7 @@ uint32_t McVagDisconnect(void)
 uint32_t McVagIdle(void)
 {
     uint32_t status = Request(SESSION_KW1281, "Idle", 0x09, NULL, 0);
-    return status != MC_OK ? status : VehicleIdle(sessionAddress);
+    return status != MC_OK ? status : Result("Idle", VehicleIdle(sessionAddress));
 }
 
 uint32_t McVagGetDescriptions(char ***descriptionsPtr)
@@ -397,7 +397,8 @@ uint32_t McVagGetGroupMeasurements(uint32_t mode, uint8_t group, uint32_t *count
 
 uint32_t McVagCloseGroupMeasurements(uint8_t group)
 {
-    return Request(SESSION_KW1281, "Close group", 0x09, &group, 1);
+    uint32_t status = Request(SESSION_KW1281, "Close group", 0x09, &group, 1);
+    return status != MC_OK ? status : Result("Close group", MC_OK);
 }
 
 uint32_t McVagGetMeasurement(uint8_t zone, uint16_t *value)
@@ -548,7 +549,8 @@ uint32_t McIsoStopCommunication(void)
 
 uint32_t McIsoTesterPresent(void)
 {
-    return Request(SESSION_KW2000, "Tester present", 0x3E, NULL, 0);
+    uint32_t status = Request(SESSION_KW2000, "Tester present", 0x3E, NULL, 0);
+    return status != MC_OK ? status : Result("Tester present", MC_OK);
 }
 
 uint32_t McIsoClearDiagnosticInformation(void)

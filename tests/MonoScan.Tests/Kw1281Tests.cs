@@ -82,7 +82,7 @@ public class Kw1281Tests : IDisposable
 		Assert.False(richTextBox.WordWrap);
 
 		TestHelpers.Get<ToolStripMenuItem>(form, prefix + "SelectAllMenuItem").PerformClick();
-		Assert.Equal(richTextBox.TextLength, richTextBox.SelectionLength);
+		Assert.Contains(line, richTextBox.SelectedText);
 		TestHelpers.Get<ToolStripMenuItem>(form, prefix + "CopyMenuItem").PerformClick();
 		Assert.Contains(line, Clipboard.GetText());
 

@@ -89,7 +89,7 @@ public class Kw2000Tests : IDisposable
 	[Fact]
 	public void ClearFaults()
 	{
-		Connect("ABS Brakes", "Control Unit");
+		Connect("ABS Brakes - KW2000, Fast", "Control Unit");
 		Assert.Contains("ABS Hydraulic Pump (V64)", Text(Open<FaultsForm>("Read Faults")));
 		using (DialogAnswerer answerer = new DialogAnswerer(null))
 		{
@@ -175,7 +175,7 @@ public class Kw2000Tests : IDisposable
 	[Fact]
 	public void Explore()
 	{
-		Connect("ABS Brakes", "Control Unit");
+		Connect("ABS Brakes - KW2000, Fast", "Control Unit");
 		ExploreForm form = Open<ExploreForm>("Advanced", "Explore...");
 		bool finished = false;
 		form.Finished += delegate { finished = true; };
@@ -194,7 +194,7 @@ public class Kw2000Tests : IDisposable
 			OptionsForm optionsForm = f as OptionsForm;
 			if (optionsForm == null)
 				return false;
-			optionsForm.MessageLevel = MonoComm.MessageLevel.Log1;
+			optionsForm.MessageLevel = MonoComm.MessageLevel.Log2;
 			optionsForm.DialogResult = DialogResult.OK;
 			return true;
 		}))
@@ -202,6 +202,7 @@ public class Kw2000Tests : IDisposable
 		Connect("Auto Trans", "Transmission");
 		mainForm.ClearLogMessages();
 		TestHelpers.Pump(1200);
-		Assert.Contains("Tester present: ok", TestHelpers.Get<Logger>(mainForm, "logger").Text);
+		// The blocks sent while idle: TesterPresent (3E) from the scanner to the gearbox
+		Assert.Contains("TX 81 02 F1 3E", TestHelpers.Get<Logger>(mainForm, "logger").Text);
 	}
 }

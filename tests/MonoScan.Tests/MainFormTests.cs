@@ -44,7 +44,7 @@ public class MainFormTests
 			Assert.Equal("Airbags", ((ToolStripMenuItem)items[5]).DropDownItems[0].Text);
 			Assert.Contains("Loaded '", TestHelpers.Get<Logger>(form, "logger").Text);
 
-			form.SetBounds(40, 50, 700, 500);
+			form.SetBounds(40, 50, 1000, 600);
 			TestHelpers.Click(form, "Connection", "Logging");
 		}
 		finally
@@ -53,17 +53,42 @@ public class MainFormTests
 		}
 
 		string cfg = File.ReadAllText(Path.Combine(TestHelpers.Folder, "MonoScan.cfg"));
-		Assert.Contains("<Window Left=\"40\" Top=\"50\" Width=\"700\" Height=\"500\" State=\"Normal\" />", cfg);
+		Assert.Contains("<Window Left=\"40\" Top=\"50\" Width=\"1000\" Height=\"600\" State=\"Normal\" />", cfg);
 
 		form = TestHelpers.CreateMainForm();
 		try
 		{
-			Assert.Equal(new System.Drawing.Rectangle(40, 50, 700, 500), form.Bounds);
+			Assert.Equal(new System.Drawing.Rectangle(40, 50, 1000, 600), form.Bounds);
 			Assert.True(TestHelpers.Get<Logger>(form, "logger").Visible);
 		}
 		finally
 		{
 			form.Dispose();
+			TestHelpers.DeleteConfiguration();
+		}
+	}
+
+	[Fact]
+	public void StartWithOtherSchemaVersionShowsWhy()
+	{
+		TestHelpers.DeleteConfiguration();
+		string xmlFile = Path.Combine(TestHelpers.Folder, "MonoScan.xml");
+		string xml = File.ReadAllText(xmlFile);
+		File.WriteAllText(xmlFile, xml.Replace("SchemaVersion=\"10\"", "SchemaVersion=\"9\""));
+		try
+		{
+			using (DialogAnswerer answerer = new DialogAnswerer(null))
+			{
+				// Returns once the message is closed: the main window is never run.
+				Program.Main();
+				Assert.Single(answerer.Texts);
+				Assert.Contains("Could not load MonoScan.xml", answerer.Texts[0]);
+				Assert.Contains("MonoScan.xml schema version is invalid 9 vs 10", answerer.Texts[0]);
+			}
+		}
+		finally
+		{
+			File.WriteAllText(xmlFile, xml);
 			TestHelpers.DeleteConfiguration();
 		}
 	}
@@ -279,6 +304,7 @@ public class MainFormTests
 		{
 			ZoneNumeric zone = new ZoneNumeric();
 			zone.Caption = "Engine Speed";
+			graph.Capacity = 100;
 			graph.Zones = new ZoneNumeric[] { zone };
 			graph.AddValues(0, new int[] { 850 });
 			graph.AddValues(100, new int[] { 900 });

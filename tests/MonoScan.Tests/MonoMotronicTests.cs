@@ -174,14 +174,17 @@ public class MonoMotronicTests : IDisposable
 	public void ReadRam()
 	{
 		DataForm form = Open<DataForm>("Read RAM...");
-		bool finished = false;
-		form.Finished += delegate { finished = true; };
-		for (int i = 0; i < 50 && !finished; i++)
+		for (int i = 0; i < 50 && !TestHelpers.Get<bool>(form, "finished"); i++)
 			TestHelpers.Pump(100);
-		Assert.True(finished);
-		// 0x30..0x35 are the basic-settings bytes; the first line is address 0000.
+		Assert.True(TestHelpers.Get<bool>(form, "finished"));
+		// RAM ends at 0x00FF; 0x0080-0x00FF is protected and stays unread.
+		Assert.Equal(0x100, TestHelpers.Get<int>(form, "dataSize"));
 		string text = TestHelpers.Get<RichTextBox>(form, "richTextBox").Text;
-		Assert.Contains("0000", text);
-		Assert.Equal(0x80, TestHelpers.Get<int>(form, "dataSize"));
+		Assert.Contains("0070 :", text);
+		Assert.DoesNotContain("0080 :", text);
+		// The other functions are offered again once reading is over.
+		mainForm.ControlUnitMenuItem.ShowDropDown();
+		Assert.True(TestHelpers.FindMenuItem(mainForm.ControlUnitMenuItem.DropDownItems, "Basic Settings").Enabled);
+		mainForm.ControlUnitMenuItem.HideDropDown();
 	}
 }

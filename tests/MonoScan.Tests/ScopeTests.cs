@@ -154,6 +154,25 @@ namespace MonoScan.Tests
 		}
 
 		[Fact]
+		public void F12OpensNoMultimeterWhileTheOscilloscopeIsOpen()
+		{
+			TestHelpers.Click(mainForm, "Connection", "Connect Scope");
+			TestHelpers.Click(mainForm, "Scope", "Oscilloscope");
+			OscilloscopeForm oscilloscope = mainForm.MdiChildren.OfType<OscilloscopeForm>().Single();
+			// F12 clicks the item with the drop-down closed, where it is enabled.
+			ToolStripMenuItem multimeter = ScopeItems().First();
+			Assert.True(multimeter.Enabled);
+			multimeter.PerformClick();
+			Assert.Empty(mainForm.MdiChildren.OfType<MultimeterForm>());
+
+			oscilloscope.Close();
+			TestHelpers.Pump(100);
+			multimeter.PerformClick();
+			Assert.Single(mainForm.MdiChildren.OfType<MultimeterForm>());
+			Assert.Empty(answerer.Texts);
+		}
+
+		[Fact]
 		public void VellemanShowsAndHidesTheVendorPanel()
 		{
 			TestHelpers.Click(mainForm, "Connection", "Connect Scope");

@@ -1,4 +1,7 @@
 // Shared test helpers: any test class may use them.
+// The tests must run without xunit's shadow copies (else MonoScan.exe is loaded from a temporary folder without
+// MonoScan.xml and the native stand-ins): xunit.runner.json {"shadowCopy": false} beside the test binaries, or
+// dotnet test ... -- RunConfiguration.DisableAppDomain=true
 //
 //   MainForm form = TestHelpers.CreateMainForm();   // the main window as Program.Main creates it, shown;
 //                                                    // MonoScan.xml, the manuals and the native stand-ins

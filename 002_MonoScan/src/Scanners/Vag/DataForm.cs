@@ -138,7 +138,7 @@ namespace MonoScan.Scanners.Vag
 			actionLabel.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
 			actionLabel.Location = new Point(2, 30);
 			actionLabel.Name = "actionLabel";
-			actionLabel.Size = new Size(587, 13);
+			actionLabel.Size = new Size(587, 14);
 			actionLabel.TabIndex = 1;
 			//
 			// stopButton

@@ -1,0 +1,135 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using System.Xml;
+using Xunit;
+
+namespace MonoScan.Tests
+{
+	/// <summary>
+	/// Connection > Explore (MonoScan.ExploreForm): the scan of the stand-in vehicle's Vag/Systems.
+	/// </summary>
+	public class ExploreTests
+	{
+		private static bool ConnectEnabled(MainForm mainForm)
+		{
+			ToolStripMenuItem connectionMenuItem = TestHelpers.FindMenuItem(mainForm.MainMenuStrip.Items, "Connection");
+			connectionMenuItem.ShowDropDown();
+			bool enabled = TestHelpers.FindMenuItem(connectionMenuItem.DropDownItems, "Connect").Enabled;
+			connectionMenuItem.HideDropDown();
+			TestHelpers.Pump(50);
+			return enabled;
+		}
+
+		[Fact]
+		public void ExploreReportsEachUnitAndSavesTheSystemsForTheNextStart()
+		{
+			string installedXml = Path.Combine(TestHelpers.Folder, "MonoScan.xml");
+			string original = File.ReadAllText(installedXml);
+			string folder = Path.Combine(Path.GetTempPath(), "ExploreTests-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			TestHelpers.DeleteConfiguration();
+			MainForm mainForm = TestHelpers.CreateMainForm();
+			try
+			{
+				using (DialogAnswerer answerer = new DialogAnswerer(null))
+				{
+					TestHelpers.Click(mainForm, "Connection", "Explore...");
+					ExploreForm exploreForm = (ExploreForm)mainForm.ActiveMdiChild;
+					TestHelpers.Get<Button>(exploreForm, "exploreButton").PerformClick();
+					// While the scan runs the link is taken: no Connect.
+					Assert.False(ConnectEnabled(mainForm));
+					DateTime end = DateTime.Now.AddSeconds(60);
+					while (TestHelpers.Get<ExploreForm>(mainForm, "exploreForm") != null && DateTime.Now < end)
+						TestHelpers.Pump(100);
+					Assert.Empty(answerer.Texts);
+					// Finished made the main window forget the window.
+					Assert.Null(TestHelpers.Get<ExploreForm>(mainForm, "exploreForm"));
+					Assert.True(ConnectEnabled(mainForm));
+
+					RichTextBox richTextBox = TestHelpers.Get<RichTextBox>(exploreForm, "richTextBox");
+					string text = richTextBox.Text;
+					Assert.Contains("Engine, KW1281, 9600 baud, 3A0907311", text);
+					Assert.Contains("Auto Trans, KW2000, 01M927733", text);
+					Assert.Contains("ABS Brakes, KW2000, ", text);
+					Assert.Contains("Instruments, KW1281, 9600 baud, 1H0919033A", text);
+					Assert.Contains("Immobilizer, KW1281, 4800 baud", text);
+					Assert.DoesNotContain("Airbags", text);
+					Assert.Contains("Systems : 5 systems found", text);
+
+					TestHelpers.Click(mainForm, "Explore", "Select All");
+					ToolStripMenuItem em = TestHelpers.FindMenuItem(mainForm.MainMenuStrip.Items, "Explore");
+					em.ShowDropDown();
+					string st = em.Enabled + ":";
+					foreach (ToolStripItem it in em.DropDownItems) st += it.Text + "=" + it.Enabled + "," + it.Available + ";";
+					em.HideDropDown();
+					ToolStripMenuItem own = TestHelpers.Get<ToolStripMenuItem>(exploreForm, "exploreSelectAllMenuItem");
+					st += " same=" + ReferenceEquals(own, TestHelpers.FindMenuItem(em.DropDownItems, "Select All"));
+					int clicks = 0; own.Click += (o, e) => clicks++;
+					richTextBox.TextChanged += (o, e) => st += " TEXTCHANGED";
+					richTextBox.SelectionChanged += (o, e) => st += " sel" + richTextBox.SelectionLength;
+					TestHelpers.Click(mainForm, "Explore", "Select All");
+					st += " viaMenu=" + clicks + "/" + richTextBox.SelectionLength;
+					own.PerformClick(); TestHelpers.Pump(50);
+					st += " afterOwn=" + richTextBox.SelectionLength;
+					richTextBox.SelectionLength = 0;
+					TestHelpers.Call(exploreForm, "selectAllMenuItem_Click", null, EventArgs.Empty);
+					st += " afterCall=" + richTextBox.SelectionLength;
+					int sel0 = richTextBox.SelectionLength;
+					richTextBox.SelectAll();
+					string sel = sel0 + "/" + richTextBox.SelectionLength + "/" + richTextBox.TextLength + "/" + richTextBox.ReadOnly + "/" + richTextBox.Enabled + "/" + richTextBox.IsHandleCreated;
+					TestHelpers.Click(mainForm, "Explore", "Copy");
+					System.IO.File.WriteAllText("/tmp/iso-sel.txt", st + " " + TestHelpers.Get<bool>(exploreForm, "finished") + " " + sel + " " + (mainForm.ActiveMdiChild == exploreForm) + " " + TestHelpers.FindMenuItem(mainForm.MainMenuStrip.Items, "Explore").DropDownItems.Count + " [" + Clipboard.GetText() + "]");
+					Assert.Contains("Systems : 5 systems found", Clipboard.GetText());
+
+					foreach (string name in new string[] { "explore.rtf", "explore.txt", "explore.xml" })
+					{
+						string path = Path.Combine(folder, name);
+						using (DialogAnswerer saveAnswerer = new DialogAnswerer(f => TestHelpers.ChooseFile(f, path)))
+						{
+							TestHelpers.Click(mainForm, "Explore", "Save As...");
+							Assert.Empty(saveAnswerer.Texts);
+						}
+						Assert.Contains("Instruments", File.ReadAllText(path));
+					}
+
+					// The XML file: the answering units with their protocol, the silent address
+					// under Other.
+					XmlDocument saved = new XmlDocument();
+					saved.Load(Path.Combine(folder, "explore.xml"));
+					Assert.Equal("10", saved.SelectSingleNode("/MonoScan/@SchemaVersion").Value);
+					Assert.Equal("4800", saved.SelectSingleNode("/MonoScan/Vag/Systems/System[@Code='25']/@BaudRate").Value);
+					Assert.Equal("Slow", saved.SelectSingleNode("/MonoScan/Vag/Systems/System[@Code='02']/@StartCommType").Value);
+					Assert.Equal("Fast", saved.SelectSingleNode("/MonoScan/Vag/Systems/System[@Code='03']/@StartCommType").Value);
+					Assert.NotNull(saved.SelectSingleNode("/MonoScan/Vag/Systems/Other/System[@Code='15']"));
+
+					// Save: into the installed MonoScan.xml, which the next start reads.
+					TestHelpers.Click(mainForm, "Explore", "Save");
+					Assert.Empty(answerer.Texts);
+				}
+				mainForm.Dispose();
+
+				mainForm = TestHelpers.CreateMainForm();
+				ToolStripMenuItem connectMenuItem = TestHelpers.FindMenuItem(TestHelpers.FindMenuItem(mainForm.MainMenuStrip.Items, "Connection").DropDownItems, "Connect");
+				string captions = "";
+				foreach (ToolStripItem item in connectMenuItem.DropDownItems)
+					captions += item.Text + "\n";
+				Assert.Contains("Auto Trans - KW2000, Slow", captions);
+				Assert.Contains("Immobilizer - KW1281, 4800", captions);
+				Assert.Contains("Other", captions);
+				XmlDocument installed = new XmlDocument();
+				installed.Load(installedXml);
+				// The rest of the data file is kept.
+				Assert.NotNull(installed.SelectSingleNode("/MonoScan/Iso/Faults"));
+				Assert.NotNull(installed.SelectSingleNode("/MonoScan/Vag/ControlUnits"));
+			}
+			finally
+			{
+				mainForm.Dispose();
+				TestHelpers.DeleteConfiguration();
+				File.WriteAllText(installedXml, original);
+				Directory.Delete(folder, true);
+			}
+		}
+	}
+}
