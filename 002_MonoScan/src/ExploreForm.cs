@@ -1316,7 +1316,8 @@ namespace MonoScan
 				if(richTextBox.TextLength != 0)
 				{
 					Application.Update();	// Because of selection highlight changes
-					richTextBox.SelectAll();
+					// Mono's SelectAll selects nothing while the caret is at the end of the text
+					richTextBox.Select(0, richTextBox.TextLength);
 				}
 			}
 			catch(Exception exception)

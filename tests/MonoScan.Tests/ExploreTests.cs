@@ -32,10 +32,11 @@ namespace MonoScan.Tests
 			MainForm mainForm = TestHelpers.CreateMainForm();
 			try
 			{
+				ExploreForm exploreForm;
 				using (DialogAnswerer answerer = new DialogAnswerer(null))
 				{
 					TestHelpers.Click(mainForm, "Connection", "Explore...");
-					ExploreForm exploreForm = (ExploreForm)mainForm.ActiveMdiChild;
+					exploreForm = (ExploreForm)mainForm.ActiveMdiChild;
 					TestHelpers.Get<Button>(exploreForm, "exploreButton").PerformClick();
 					// While the scan runs the link is taken: no Connect.
 					Assert.False(ConnectEnabled(mainForm));
@@ -58,52 +59,34 @@ namespace MonoScan.Tests
 					Assert.Contains("Systems : 5 systems found", text);
 
 					TestHelpers.Click(mainForm, "Explore", "Select All");
-					ToolStripMenuItem em = TestHelpers.FindMenuItem(mainForm.MainMenuStrip.Items, "Explore");
-					em.ShowDropDown();
-					string st = em.Enabled + ":";
-					foreach (ToolStripItem it in em.DropDownItems) st += it.Text + "=" + it.Enabled + "," + it.Available + ";";
-					em.HideDropDown();
-					ToolStripMenuItem own = TestHelpers.Get<ToolStripMenuItem>(exploreForm, "exploreSelectAllMenuItem");
-					st += " same=" + ReferenceEquals(own, TestHelpers.FindMenuItem(em.DropDownItems, "Select All"));
-					int clicks = 0; own.Click += (o, e) => clicks++;
-					richTextBox.TextChanged += (o, e) => st += " TEXTCHANGED";
-					richTextBox.SelectionChanged += (o, e) => st += " sel" + richTextBox.SelectionLength;
-					TestHelpers.Click(mainForm, "Explore", "Select All");
-					st += " viaMenu=" + clicks + "/" + richTextBox.SelectionLength;
-					own.PerformClick(); TestHelpers.Pump(50);
-					st += " afterOwn=" + richTextBox.SelectionLength;
-					richTextBox.SelectionLength = 0;
-					TestHelpers.Call(exploreForm, "selectAllMenuItem_Click", null, EventArgs.Empty);
-					st += " afterCall=" + richTextBox.SelectionLength;
-					int sel0 = richTextBox.SelectionLength;
-					richTextBox.SelectAll();
-					string sel = sel0 + "/" + richTextBox.SelectionLength + "/" + richTextBox.TextLength + "/" + richTextBox.ReadOnly + "/" + richTextBox.Enabled + "/" + richTextBox.IsHandleCreated;
 					TestHelpers.Click(mainForm, "Explore", "Copy");
-					System.IO.File.WriteAllText("/tmp/iso-sel.txt", st + " " + TestHelpers.Get<bool>(exploreForm, "finished") + " " + sel + " " + (mainForm.ActiveMdiChild == exploreForm) + " " + TestHelpers.FindMenuItem(mainForm.MainMenuStrip.Items, "Explore").DropDownItems.Count + " [" + Clipboard.GetText() + "]");
 					Assert.Contains("Systems : 5 systems found", Clipboard.GetText());
+				}
 
-					foreach (string name in new string[] { "explore.rtf", "explore.txt", "explore.xml" })
+				foreach (string name in new string[] { "explore.rtf", "explore.txt", "explore.xml" })
+				{
+					string path = Path.Combine(folder, name);
+					using (DialogAnswerer answerer = new DialogAnswerer(f => TestHelpers.ChooseFile(f, path)))
 					{
-						string path = Path.Combine(folder, name);
-						using (DialogAnswerer saveAnswerer = new DialogAnswerer(f => TestHelpers.ChooseFile(f, path)))
-						{
-							TestHelpers.Click(mainForm, "Explore", "Save As...");
-							Assert.Empty(saveAnswerer.Texts);
-						}
-						Assert.Contains("Instruments", File.ReadAllText(path));
+						TestHelpers.Click(mainForm, "Explore", "Save As...");
+						Assert.Empty(answerer.Texts);
 					}
+					Assert.Contains("Instruments", File.ReadAllText(path));
+				}
 
-					// The XML file: the answering units with their protocol, the silent address
-					// under Other.
-					XmlDocument saved = new XmlDocument();
-					saved.Load(Path.Combine(folder, "explore.xml"));
-					Assert.Equal("10", saved.SelectSingleNode("/MonoScan/@SchemaVersion").Value);
-					Assert.Equal("4800", saved.SelectSingleNode("/MonoScan/Vag/Systems/System[@Code='25']/@BaudRate").Value);
-					Assert.Equal("Slow", saved.SelectSingleNode("/MonoScan/Vag/Systems/System[@Code='02']/@StartCommType").Value);
-					Assert.Equal("Fast", saved.SelectSingleNode("/MonoScan/Vag/Systems/System[@Code='03']/@StartCommType").Value);
-					Assert.NotNull(saved.SelectSingleNode("/MonoScan/Vag/Systems/Other/System[@Code='15']"));
+				// The XML file: the answering units with their protocol, the silent address under
+				// Other.
+				XmlDocument saved = new XmlDocument();
+				saved.Load(Path.Combine(folder, "explore.xml"));
+				Assert.Equal("10", saved.SelectSingleNode("/MonoScan/@SchemaVersion").Value);
+				Assert.Equal("4800", saved.SelectSingleNode("/MonoScan/Vag/Systems/System[@Code='25']/@BaudRate").Value);
+				Assert.Equal("Slow", saved.SelectSingleNode("/MonoScan/Vag/Systems/System[@Code='02']/@StartCommType").Value);
+				Assert.Equal("Fast", saved.SelectSingleNode("/MonoScan/Vag/Systems/System[@Code='03']/@StartCommType").Value);
+				Assert.NotNull(saved.SelectSingleNode("/MonoScan/Vag/Systems/Other/System[@Code='15']"));
 
-					// Save: into the installed MonoScan.xml, which the next start reads.
+				// Save: into the installed MonoScan.xml, which the next start reads.
+				using (DialogAnswerer answerer = new DialogAnswerer(null))
+				{
 					TestHelpers.Click(mainForm, "Explore", "Save");
 					Assert.Empty(answerer.Texts);
 				}

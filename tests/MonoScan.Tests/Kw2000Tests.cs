@@ -183,7 +183,7 @@ public class Kw2000Tests : IDisposable
 		for (int i = 0; i < 300 && !finished; i++)
 			TestHelpers.Pump(100);
 		Assert.True(finished);
-		Assert.Contains("Group", Text(form));
+		Assert.Contains("Measurement groups : 2 measurement groups found", Text(form));
 	}
 
 	[Fact]

@@ -130,9 +130,16 @@ public class MonoMotronicTests : IDisposable
 		string text = File.ReadAllText(SaveAs(form, Path.Combine(Path.GetTempPath(), "mm-basic.txt")));
 		Assert.Contains("Throttle Angle (0.5 °)", text);
 
-		// Closing gives the menu back to the other functions.
+		// Closing gives the menu back to the other functions; Mono disposes a closed MDI child
+		// twice, and the status message must be popped only once.
+		Exception thrown = null;
+		System.Threading.ThreadExceptionEventHandler handler = (s, e) => thrown = e.Exception;
+		System.Windows.Forms.Application.ThreadException += handler;
 		form.Close();
 		TestHelpers.Pump(100);
+		System.Windows.Forms.Application.ThreadException -= handler;
+		Assert.Null(thrown);
+		Assert.DoesNotContain("Basic Settings", StatusText());
 		mainForm.ControlUnitMenuItem.ShowDropDown();
 		Assert.True(TestHelpers.FindMenuItem(mainForm.ControlUnitMenuItem.DropDownItems, "Read Faults").Enabled);
 		mainForm.ControlUnitMenuItem.HideDropDown();
