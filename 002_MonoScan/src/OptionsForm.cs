@@ -66,7 +66,7 @@ namespace MonoScan
 			this.protocolComboBox = AddComboBox(this.generalTabPage, 0, "Protocol", Enum.GetValues(typeof(Protocol)));
 			this.messageLevelComboBox = AddComboBox(this.generalTabPage, 1, "Messages level", Enum.GetValues(typeof(MonoComm.MessageLevel)));
 			this.logCapacityNumericUpDown = AddNumericUpDown(this.generalTabPage, 2, "Log capacity (thousands of characters)", 0, int.MaxValue / 1000);
-			this.workshopCodeNumericUpDown = AddNumericUpDown(this.generalTabPage, 3, "Workshop code", 0, 99999);
+			this.workshopCodeNumericUpDown = AddNumericUpDown(this.generalTabPage, 3, "Workshop code", 0, uint.MaxValue);
 			// 
 			// kw2000TabPage
 			// 
@@ -91,11 +91,11 @@ namespace MonoScan
 			// adapterTabPage
 			// 
 			this.adapterTabPage.Text = "Adapter and Display";
-			this.portNumericUpDown = AddNumericUpDown(this.adapterTabPage, 0, "COM port", 1, 255);
+			this.portNumericUpDown = AddNumericUpDown(this.adapterTabPage, 0, "COM port", 0, int.MaxValue);
 			this.enableDtrCheckBox = AddCheckBox(this.adapterTabPage, 1, "Enable DTR");
 			this.graphBlackBackgroundCheckBox = AddCheckBox(this.adapterTabPage, 2, "Graph black background");
 			this.graphCursorTypeComboBox = AddComboBox(this.adapterTabPage, 3, "Graph cursor", Enum.GetValues(typeof(ZoneGraphCursorType)));
-			this.graphCapacityNumericUpDown = AddNumericUpDown(this.adapterTabPage, 4, "Graph capacity (values)", 1, int.MaxValue);
+			this.graphCapacityNumericUpDown = AddNumericUpDown(this.adapterTabPage, 4, "Graph capacity (values)", 0, int.MaxValue);
 			// 
 			// tabControl
 			// 

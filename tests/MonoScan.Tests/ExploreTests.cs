@@ -84,6 +84,15 @@ namespace MonoScan.Tests
 				Assert.Equal("Fast", saved.SelectSingleNode("/MonoScan/Vag/Systems/System[@Code='03']/@StartCommType").Value);
 				Assert.NotNull(saved.SelectSingleNode("/MonoScan/Vag/Systems/Other/System[@Code='15']"));
 
+				// With the window done, Connect works again.
+				using (DialogAnswerer answerer = new DialogAnswerer(null))
+				{
+					TestHelpers.Click(mainForm, "Connection", "Connect", "Instruments");
+					Assert.Empty(answerer.Texts);
+				}
+				Assert.True(TestHelpers.Get<bool>(mainForm, "connected"));
+				TestHelpers.Click(mainForm, "Connection", "Disconnect");
+
 				// Save: into the installed MonoScan.xml, which the next start reads.
 				using (DialogAnswerer answerer = new DialogAnswerer(null))
 				{

@@ -193,7 +193,7 @@ public class Kw1281Tests : IDisposable
 			for (int i = 0; i < 50 && !TestHelpers.Get<bool>(form, "finished"); i++)
 				TestHelpers.Pump(100);
 
-			Assert.Contains("Descriptions : 5 descriptions found", Text(form));
+			CheckTextWindow(form, "explore", "Descriptions : 5 descriptions found");
 			TestHelpers.Get<ToolStripMenuItem>(form, "exploreSaveMenuItem").PerformClick();
 
 			string xml = File.ReadAllText(xmlPath);
