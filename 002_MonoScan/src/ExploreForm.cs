@@ -1316,7 +1316,7 @@ namespace MonoScan
 				if(richTextBox.TextLength != 0)
 				{
 					Application.Update();	// Because of selection highlight changes
-					// Mono's SelectAll selects nothing while the caret is at the end of the text
+					// Mono's SelectAll may select nothing (caret at the end, or all already selected)
 					richTextBox.Select(0, richTextBox.TextLength);
 				}
 			}

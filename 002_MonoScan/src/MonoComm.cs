@@ -876,7 +876,7 @@ namespace MonoScan
                 static extern Status ReadActuatorData(out uint count, out IntPtr zonesPtr);
 
                 /// <summary>
-                /// zones[0].Int is the running actuator's code; no zones means the sequence ended.
+                /// zones[0].Int is the selected actuator's code; no zones means the sequence ended.
                 /// </summary>
                 public static Status ReadActuatorData(ref Zone[] zones)
                 {

@@ -159,11 +159,16 @@
  *   Local IDs (ReadDataByLocalId; others NotAvailable):
  *     1: [1 engine speed] [7 vehicle speed] [String selected gear "P"]
  *     2: [5 gearbox oil temp] [6 supply voltage]
- *     3: [16 solenoids mask 0x07: N88 N89 N90, set by the actuator test] [23 lock-up slip 0.0]
+ *     3: [16 solenoids mask 0x07: N88 N89 N90, the running actuator's bit switching every
+ *        0.5 s] [23 lock-up slip 0.0]
  *   Actuators (TestActuator Start=GetFirstOrCurrent / Next=GetNextOrFirst, ReadActuatorData):
- *     1 solenoid valve 1 (N88), 2 solenoid valve 2 (N89), then end (ReadActuatorData returns
- *     no zones); Next after the end starts at 1. Zones: [254 actuator code] [6 solenoid voltage,
- *     14.10 V / 0.00 V switching every 0.5 s] [16 output mask 0x01, bit 0 on].
+ *     1 solenoid valve 1 (N88), 2 solenoid valve 2 (N89). Two steps each: Start selects
+ *     actuator 1 (stopping any that runs); Next runs the selected actuator; the next Next stops
+ *     it and selects the following one, and so on; Next on the last one ends the test (none
+ *     selected: ReadActuatorData returns no zones); Next with none selected selects 1.
+ *     ReadActuatorData: a selected actuator gives [254 actuator code]; a running one
+ *     [254 actuator code] [6 solenoid voltage, 14.10 V / 0.00 V switching every 0.5 s]
+ *     [16 output mask 0x01, bit 0 on].
  *
  * UNIT 03  ABS BRAKES  (KW2000 fast init only; not in ControlUnits -> Default2000)
  *   IdentificationGeneral: "1J0907379G", "ABS/ASR 20 IE CAN", coding 18463, workshopCode 12345,
@@ -172,9 +177,10 @@
  *     unit); AllGroups both. Freeze frames: 1276 [7 speed 0] [6 supply voltage 13.85];
  *     283 [7 speed 31] [16 mask 0x03: bit 0 brake light, bit 1 pump running; 0x01].
  *   Local IDs: 1: wheel speeds [7 front left = 0 (sensor G47 faulty)] [7 FR] [7 RL] [7 RR]
- *     (all 0 at standstill); 2: [6 supply voltage] [16 mask 0x03 brake light / pump].
- *   Actuators: 1 return pump (V39), 2 inlet valve FL (N101), 3 outlet valve FL (N99); zones
- *     as for unit 02.
+ *     (all 0 at standstill); 2: [6 supply voltage] [16 mask 0x03 brake light / pump (while
+ *     actuator 1 runs)].
+ *   Actuators: 1 return pump (V39), 2 inlet valve FL (N101), 3 outlet valve FL (N99); steps
+ *     and zones as for unit 02.
  *
  * ADDRESS 15  AIRBAGS: nothing answers.
  *
@@ -259,8 +265,8 @@ typedef struct
     Fault faults[4];
     int faultCount;
     int loggedIn;
-    int actuator;            /* KW1281: actuators already run; KW2000: running index, 0 none */
-    int actuatorEnded;
+    int actuator;            /* KW1281: actuators already run; KW2000: selected index, 0 none */
+    int actuatorRunning;     /* KW2000: the selected actuator runs */
     uint32_t session;        /* KW2000 diagnostic session */
     double busyUntil;
     uint16_t adaption[256];
@@ -363,7 +369,7 @@ uint32_t VehicleKw2000Init(uint8_t address, int fast)
         return MC_NO_ANSWER;
     unit->session = 0x81;
     unit->actuator = 0;
-    unit->actuatorEnded = 0;
+    unit->actuatorRunning = 0;
     return MC_OK;
 }
 
@@ -375,6 +381,7 @@ void VehicleSessionEnd(uint8_t address)
         unit->loggedIn = 0;
         unit->session = 0x81;
         unit->actuator = 0;
+        unit->actuatorRunning = 0;
     }
 }
 
@@ -902,7 +909,7 @@ uint32_t VehicleLocalId(uint8_t address, uint8_t localId, McZones *zones)
             Zone(zones, 6, Round(Voltage(t) * 100));
             return MC_OK;
         case 3:
-            Zone(zones, 16, 0x0700 | (unit->actuator != 0 && SolenoidOn(t) ? 1 << (unit->actuator - 1) : 0));
+            Zone(zones, 16, 0x0700 | (unit->actuatorRunning && SolenoidOn(t) ? 1 << (unit->actuator - 1) : 0));
             Zone(zones, 23, 0);
             return MC_OK;
         }
@@ -919,7 +926,7 @@ uint32_t VehicleLocalId(uint8_t address, uint8_t localId, McZones *zones)
             return MC_OK;
         case 2:
             Zone(zones, 6, Round(Voltage(t) * 100));
-            Zone(zones, 16, 0x0300 | (unit->actuator == 1 && SolenoidOn(t) ? 0x02 : 0));
+            Zone(zones, 16, 0x0300 | (unit->actuatorRunning && unit->actuator == 1 && SolenoidOn(t) ? 0x02 : 0));
             return MC_OK;
         }
     }
@@ -936,23 +943,20 @@ uint32_t VehicleIsoActuator(uint8_t address, uint32_t option)
         return MC_REJECTED;
     if (option == 0)
     {
-        /* Start: the running actuator, or the first one. */
-        if (unit->actuator == 0)
-            unit->actuator = 1;
-        unit->actuatorEnded = 0;
-    }
-    else if (unit->actuatorEnded || unit->actuator == 0)
-    {
+        /* Start: select the first actuator, stopping one that runs. */
         unit->actuator = 1;
-        unit->actuatorEnded = 0;
+        unit->actuatorRunning = 0;
     }
-    else if (unit->actuator == last)
-    {
-        unit->actuator = 0;
-        unit->actuatorEnded = 1;
-    }
+    else if (unit->actuator != 0 && !unit->actuatorRunning)
+        /* Next on a selected actuator runs it. */
+        unit->actuatorRunning = 1;
     else
-        unit->actuator++;
+    {
+        /* Next on a running actuator stops it and selects the following one (none past the
+           last: the end); with none selected it selects the first. */
+        unit->actuator = unit->actuator == last ? 0 : unit->actuator + 1;
+        unit->actuatorRunning = 0;
+    }
     return MC_OK;
 }
 
@@ -967,6 +971,8 @@ uint32_t VehicleIsoActuatorData(uint8_t address, McZones *zones)
     if (unit->actuator == 0)
         return MC_OK;
     Zone(zones, 254, unit->actuator);
+    if (!unit->actuatorRunning)
+        return MC_OK;
     Zone(zones, 6, on ? Round(Voltage(t) * 100) : 0);
     Zone(zones, 16, 0x0100 | on);
     return MC_OK;

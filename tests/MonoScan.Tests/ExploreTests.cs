@@ -123,5 +123,46 @@ namespace MonoScan.Tests
 				Directory.Delete(folder, true);
 			}
 		}
+
+		[Fact]
+		public void CancelPutsTheSystemsNotYetProbedUnderOther()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "ExploreTests-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			TestHelpers.DeleteConfiguration();
+			MainForm mainForm = TestHelpers.CreateMainForm();
+			try
+			{
+				string path = Path.Combine(folder, "canceled.xml");
+				using (DialogAnswerer answerer = new DialogAnswerer(null))
+				{
+					TestHelpers.Click(mainForm, "Connection", "Explore...");
+					ExploreForm exploreForm = (ExploreForm)mainForm.ActiveMdiChild;
+					Button exploreButton = TestHelpers.Get<Button>(exploreForm, "exploreButton");
+					exploreButton.PerformClick();
+					Assert.Equal("Cancel", exploreButton.Text);
+					exploreButton.PerformClick();
+					Assert.Empty(answerer.Texts);
+					Assert.False(exploreButton.Enabled);
+					Assert.Null(TestHelpers.Get<ExploreForm>(mainForm, "exploreForm"));
+				}
+				using (DialogAnswerer answerer = new DialogAnswerer(f => TestHelpers.ChooseFile(f, path)))
+				{
+					TestHelpers.Click(mainForm, "Explore", "Save As...");
+					Assert.Empty(answerer.Texts);
+				}
+				XmlDocument saved = new XmlDocument();
+				saved.Load(path);
+				// Nothing was probed: every configured system (Airbags from Other too) is kept.
+				Assert.Null(saved.SelectSingleNode("/MonoScan/Vag/Systems/System"));
+				Assert.Equal(6, saved.SelectNodes("/MonoScan/Vag/Systems/Other/System").Count);
+			}
+			finally
+			{
+				mainForm.Dispose();
+				TestHelpers.DeleteConfiguration();
+				Directory.Delete(folder, true);
+			}
+		}
 	}
 }

@@ -184,5 +184,17 @@ namespace MonoScan.Tests
 				Close(mainForm);
 			}
 		}
+
+		[Fact]
+		public void MnemonicLetterComesFromTheTopTwoBits()
+		{
+			using (MonoScan.Scanners.Iso.FaultsForm faultsForm = new MonoScan.Scanners.Iso.FaultsForm(null, null))
+			{
+				Assert.Equal("P0420", TestHelpers.Call(faultsForm, "GetCodeMnemonic", (ushort)0x0420));
+				Assert.Equal("C0123", TestHelpers.Call(faultsForm, "GetCodeMnemonic", (ushort)0x4123));
+				Assert.Equal("B3FFF", TestHelpers.Call(faultsForm, "GetCodeMnemonic", (ushort)0xBFFF));
+				Assert.Equal("U0001", TestHelpers.Call(faultsForm, "GetCodeMnemonic", (ushort)0xC001));
+			}
+		}
 	}
 }

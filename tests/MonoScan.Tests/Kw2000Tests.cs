@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using System.Xml;
 using MonoScan;
 using MonoScan.Scanners.Vag;
 using ExploreForm = MonoScan.Scanners.Vag.ExploreForm;
@@ -131,13 +132,13 @@ public class Kw2000Tests : IDisposable
 		Assert.Equal(" Solenoid Valve 1 (N88)", caption.Text);
 		Assert.Equal("OFF", status.Text);
 
-		// Start: the actuator runs and its zones are polled
+		// Start: the selected actuator runs and its data (code, voltage, output) are polled
 		button.PerformClick();
 		TestHelpers.Pump(600);
 		Assert.Equal("ON", status.Text);
 		Assert.Equal("&Next", button.Text);
 		MonoComm.Vag.Zone[] zones = TestHelpers.Get<MonoComm.Vag.Zone[]>(form, "zones");
-		Assert.Equal(1, zones[0].Int);
+		Assert.Equal(new[] { 1, 3 }, new[] { zones[0].Int, zones.Length });
 
 		// Graphing, Copy, Save As .msg, Clear, back to indicators, Save As .txt
 		ZoneGraph zoneGraph = TestHelpers.Get<ZoneGraph>(form, "zoneGraph");
@@ -165,7 +166,8 @@ public class Kw2000Tests : IDisposable
 		Assert.Equal("OFF", status.Text);
 		button.PerformClick();
 		TestHelpers.Pump(300);
-		Assert.Equal(2, TestHelpers.Get<MonoComm.Vag.Zone[]>(form, "zones")[0].Int);
+		zones = TestHelpers.Get<MonoComm.Vag.Zone[]>(form, "zones");
+		Assert.Equal(new[] { 2, 3 }, new[] { zones[0].Int, zones.Length });
 		button.PerformClick();
 		TestHelpers.Pump(100);
 		Assert.True(form.IsDisposed);
@@ -175,7 +177,7 @@ public class Kw2000Tests : IDisposable
 	[Fact]
 	public void Explore()
 	{
-		Connect("ABS Brakes - KW2000, Fast", "Control Unit");
+		Connect("Auto Trans", "Transmission");
 		ExploreForm form = Open<ExploreForm>("Advanced", "Explore...");
 		bool finished = false;
 		form.Finished += delegate { finished = true; };
@@ -183,7 +185,13 @@ public class Kw2000Tests : IDisposable
 		for (int i = 0; i < 300 && !finished; i++)
 			TestHelpers.Pump(100);
 		Assert.True(finished);
-		Assert.Contains("Measurement groups : 2 measurement groups found", Text(form));
+		Assert.Contains("Measurement groups : 3 measurement groups found", Text(form));
+		// Every actuator with the data read while it ran: its own code first, then voltage and output
+		Assert.Contains("Actuator 1, 3 zones\n     Actuator 2, 3 zones\n\n     Actuators : 2 actuators found", Text(form));
+		XmlNodeList actuators = TestHelpers.Get<XmlNode>(form, "actuatorsXmlNode").SelectNodes("Actuator");
+		Assert.Equal(new[] { "1", "2" }, actuators.Cast<XmlNode>().Select(a => a.Attributes["Code"].Value));
+		foreach (XmlNode actuator in actuators)
+			Assert.Equal(actuator.Attributes["Code"].Value, actuator.SelectSingleNode("Zones/comment()").Value.Trim());
 	}
 
 	[Fact]

@@ -165,12 +165,13 @@ namespace MonoScan.Tests
 
             Assert.Equal(Status.Rejected, VagIso.TestActuator(VagIso.TestActuatorOption.Start));
             Assert.Equal(Status.Ok, VagIso.StartDiagnosticSession(VagIso.DiagnosticSessionMode.ExtendedDiagnostics));
-            List<int> codes = new List<int>();
+            // Start selects actuator 1; Next runs the selected one, the next Next selects the following one.
+            List<string> steps = new List<string>();
             zones = null;
             for (Status status = VagIso.TestActuator(VagIso.TestActuatorOption.Start); status == Status.Ok && VagIso.ReadActuatorData(ref zones) == Status.Ok && zones.Length != 0;
                 status = VagIso.TestActuator(VagIso.TestActuatorOption.Next))
-                codes.Add(zones[0].Int);
-            Assert.Equal(new[] { 1, 2 }, codes);
+                steps.Add(zones[0].Int + "/" + zones.Length);
+            Assert.Equal(new[] { "1/1", "1/3", "2/1", "2/3" }, steps);
 
             // The ABS is no emissions unit: the callers retry with all groups.
             Assert.Equal(Status.Ok, VagIso.StartCommunication(Port, IsoStart.Fast, 0x03, out blockCharTime));

@@ -403,8 +403,8 @@ namespace MonoScan.Scanners.Vag
     }
     private void StartActuator()
     {
-        // Start testing the selected (current) actuator; GetNextOrFirst would step past it
-        MonoComm.Status status = Iso.TestActuator(Iso.TestActuatorOption.GetFirstOrCurrent);
+        // Start testing
+        MonoComm.Status status = Iso.TestActuator(Iso.TestActuatorOption.GetNextOrFirst);
         if (status != MonoComm.Status.OK)
         {
             throw new MonoComm.Exception(status);
