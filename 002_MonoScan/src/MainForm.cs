@@ -1020,6 +1020,14 @@ namespace MonoScan
                     // title, the first one found is the one ended.
                     IntPtr handle = Win32.FindWindow(null, this.dialogTitle);
                     Win32.EndDialog(handle, IntPtr.Zero);
+                    // Under Mono the file dialog is a form of its own, which the native calls
+                    // above do not reach; it is ended like the other dialogs.
+                    foreach (Form form in System.Windows.Forms.Application.OpenForms) {
+                        if (form.Modal && form.Text == this.dialogTitle) {
+                            form.DialogResult = DialogResult.Cancel;
+                            break;
+                        }
+                    }
                 }
                 else {
                     // Setting DialogResult ends the modal loop; the OK value is never used as a

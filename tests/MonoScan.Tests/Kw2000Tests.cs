@@ -181,13 +181,24 @@ public class Kw2000Tests : IDisposable
 		ExploreForm form = Open<ExploreForm>("Advanced", "Explore...");
 		bool finished = false;
 		form.Finished += delegate { finished = true; };
-		TestHelpers.Get<Button>(form, "exploreButton").PerformClick();
+		Button button = TestHelpers.Get<Button>(form, "exploreButton");
+		// Actuators only when the user opts in; each one runs until the user clicks Next
+		TestHelpers.Get<CheckBox>(form, "actuatorsCheckBox").Checked = true;
+		using (DialogAnswerer answerer = new DialogAnswerer(null))
+		{
+			button.PerformClick();
+			Assert.Contains("Make sure the engine is stopped", answerer.Texts.Single());
+		}
 		for (int i = 0; i < 300 && !finished; i++)
+		{
 			TestHelpers.Pump(100);
+			if (button.Text == "Next")
+				button.PerformClick();
+		}
 		Assert.True(finished);
 		Assert.Contains("Measurement groups : 3 measurement groups found", Text(form));
 		// Every actuator with the data read while it ran: its own code first, then voltage and output
-		Assert.Contains("Actuator 1, 3 zones\n     Actuator 2, 3 zones\n\n     Actuators : 2 actuators found", Text(form));
+		Assert.Contains("Actuator 1, 3 zones\r\n     Actuator 2, 3 zones\r\n\r\n     Actuators : 2 actuators found", Text(form));
 		XmlNodeList actuators = TestHelpers.Get<XmlNode>(form, "actuatorsXmlNode").SelectNodes("Actuator");
 		Assert.Equal(new[] { "1", "2" }, actuators.Cast<XmlNode>().Select(a => a.Attributes["Code"].Value));
 		foreach (XmlNode actuator in actuators)

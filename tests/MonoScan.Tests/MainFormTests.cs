@@ -211,10 +211,57 @@ public class MainFormTests
 			form.Dispose();
 		}
 		string cfg = File.ReadAllText(Path.Combine(TestHelpers.Folder, "MonoScan.cfg"));
-		TestHelpers.DeleteConfiguration();
 		Assert.Contains("Protocol=\"Iso2000\"", cfg);
 		Assert.Contains("<Adapter Port=\"3\"", cfg);
 		Assert.Contains("<Kw1281 BlockTimeout=\"800\"", cfg);
+
+		// The next start reads them back.
+		form = TestHelpers.CreateMainForm();
+		try
+		{
+			Assert.Equal(MonoScan.Protocol.Iso2000, form.Protocol);
+			Assert.Equal(3, form.Port);
+			Assert.Equal(new uint[] { 4800, 9600 }, form.BaudRates);
+			Assert.Equal("OBD-II", ConnectMenu(form).DropDownItems[0].Text);
+		}
+		finally
+		{
+			form.Dispose();
+			TestHelpers.DeleteConfiguration();
+		}
+	}
+
+	[Fact]
+	public void OptionsWithInvalidBaudRatesApplyNothing()
+	{
+		TestHelpers.DeleteConfiguration();
+		MainForm form = TestHelpers.CreateMainForm();
+		try
+		{
+			using (DialogAnswerer answerer = new DialogAnswerer(f =>
+			{
+				if (!(f is OptionsForm))
+					return false;
+				((OptionsForm)f).Protocol = MonoScan.Protocol.Iso2000;
+				TestHelpers.Get<TextBox>(f, "baudRatesTextBox").Text = "9600, fast";
+				f.DialogResult = DialogResult.OK;
+				return true;
+			}))
+			{
+				TestHelpers.Click(form, "Tools", "Options...");
+				Assert.Single(answerer.Texts);
+				Assert.Contains("Could not apply options", answerer.Texts[0]);
+			}
+			// Every value is read before any is applied.
+			Assert.Equal(MonoScan.Protocol.VagAuto, form.Protocol);
+			Assert.Equal(new uint[] { 9600, 10400, 4800, 2000, 1200 }, form.BaudRates);
+			Assert.Equal("Engine", ConnectMenu(form).DropDownItems[0].Text);
+		}
+		finally
+		{
+			form.Dispose();
+			TestHelpers.DeleteConfiguration();
+		}
 	}
 
 	[Fact]
@@ -240,6 +287,35 @@ public class MainFormTests
 			TestHelpers.Click(form, "Connection", "Disconnect");
 			Assert.Equal("", Protocol(form));
 			Assert.False(form.ControlUnitMenuItem.Visible);
+		}
+		finally
+		{
+			form.Dispose();
+			TestHelpers.DeleteConfiguration();
+		}
+	}
+
+	[Fact]
+	public void ErrorDuringFileDialogEndsItAndIsThrown()
+	{
+		TestHelpers.DeleteConfiguration();
+		MainForm form = TestHelpers.CreateMainForm();
+		try
+		{
+			using (SaveFileDialog saveFileDialog = new SaveFileDialog())
+			using (DialogAnswerer answerer = new DialogAnswerer(f =>
+			{
+				// An error that arrives while the dialog is open (a measurement, the link).
+				form.HandleException(null, new IOException("Link lost"));
+				return true;
+			}))
+			{
+				saveFileDialog.Title = " Save Measurements";
+				IOException ex = Assert.Throws<IOException>(() => form.ShowDialogFile(form, saveFileDialog, ShowDialogOptions.Throw));
+				Assert.Equal("Link lost", ex.Message);
+				Assert.Single(answerer.Forms);
+				Assert.False(answerer.Forms[0].Visible);
+			}
 		}
 		finally
 		{
