@@ -81,8 +81,7 @@ public class Kw1281Tests : IDisposable
 		TestHelpers.Get<ToolStripMenuItem>(form, "wrapMenuItem").PerformClick();
 		Assert.False(richTextBox.WordWrap);
 
-		// (Mono's SelectAll clears a selection that already spans the whole text)
-		richTextBox.Select(0, 0);
+		richTextBox.Select(richTextBox.TextLength, 0);
 		TestHelpers.Get<ToolStripMenuItem>(form, prefix + "SelectAllMenuItem").PerformClick();
 		Assert.Contains(line, richTextBox.SelectedText);
 		TestHelpers.Get<ToolStripMenuItem>(form, prefix + "CopyMenuItem").PerformClick();

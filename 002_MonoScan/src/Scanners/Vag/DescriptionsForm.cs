@@ -440,7 +440,8 @@ namespace MonoScan.Scanners.Vag
 					Application.Update();
 
 					// select all
-					richTextBox.SelectAll();
+					// Mono's SelectAll may select nothing (caret at the end, or all already selected)
+					richTextBox.Select(0, richTextBox.TextLength);
 				}
 			}
 			catch (System.Exception exception)

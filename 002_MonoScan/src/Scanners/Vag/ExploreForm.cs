@@ -1911,7 +1911,8 @@ namespace MonoScan.Scanners.Vag
                 {
                     Application.Update();
 
-                    richTextBox.SelectAll();
+                    // Mono's SelectAll may select nothing (caret at the end, or all already selected)
+                    richTextBox.Select(0, richTextBox.TextLength);
                 }
             }
             catch (Exception ex)

@@ -564,7 +564,8 @@ namespace MonoScan.Scanners.Vag
 				if (richTextBox.TextLength != 0)
 				{
 					Application.Update();
-					richTextBox.SelectAll();
+					// Mono's SelectAll may select nothing (caret at the end, or all already selected)
+					richTextBox.Select(0, richTextBox.TextLength);
 				}
 			}
 			catch (System.Exception exception)
