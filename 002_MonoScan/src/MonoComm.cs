@@ -54,7 +54,6 @@ namespace MonoScan
             Error                   = 0x100,
             NotAvailable            = Error,
             ReadFailed              = Error,
-            MeasurementsUnavailable = Error,
             Rejected                = 0x110,
             ErrorEcu                = Rejected,
             Busy                    = 0x121,
@@ -88,7 +87,7 @@ namespace MonoScan
                 switch (status)
                 {
                     case Status.Error:
-                        return "Not available";
+                        return "Error";
                     case Status.BaudRateOperationOutOfRange:
                         return "No answer";
                     case Status.InvalidChecksum:
@@ -118,7 +117,7 @@ namespace MonoScan
                     case Status.ErrorImpl:
                         return "Not implemented";
                     case Status.ErrorEcu:
-                        return "Rejected by the control unit";
+                        return "ECU error";
                     case Status.ErrorConnect:
                         return "Communication error";
                     case Status.ErrorConnectPort:
@@ -488,10 +487,8 @@ namespace MonoScan
             public enum MeasurementMode : uint
             {
                 Normal = 0,
-                Default = Normal,
                 ReadFromRam = Normal,
                 Basic = 1,
-                BasicSettings = Basic,
                 Body = Basic
             }
 

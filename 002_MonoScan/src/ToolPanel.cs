@@ -7,8 +7,5 @@ namespace MonoScan
 	/// </summary>
 	public class ToolPanel : Panel
 	{
-		public ToolPanel()
-		{
-		}
 	}
 }

@@ -1,15 +1,13 @@
 namespace MonoScan
 {
 	/// <summary>
-	/// Kind of reading a zone indicator holds. None and NotAvailable are one value, and so are
-	/// Int and Integer.
+	/// Kind of reading a zone indicator holds. None and NotAvailable are one value.
 	/// </summary>
 	public enum ValueType
 	{
 		None = 0,
 		NotAvailable = None,
 		Int,
-		Integer = Int,
 		String
 	}
 

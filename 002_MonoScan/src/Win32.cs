@@ -18,7 +18,6 @@ namespace MonoScan
 		public const int WM_SETREDRAW = 0x000B;
 		public const int WM_VSCROLL = 0x0115;
 		public const int WM_POWERBROADCAST = 0x0218;
-		public const int WM_MDINEXT = 0x0224;
 
 		public const uint SWP_NOSIZE = 0x0001;
 

@@ -492,7 +492,7 @@ public class MainFormTests
 	public void HelpOpensManualsAndAbout()
 	{
 		TestHelpers.DeleteConfiguration();
-		// A stand-in for the system's viewer: Mono's Process.Start opens a document with xdg-open
+		// A stand-in for the system's viewer: on Unix the program opens a manual with xdg-open
 		// found on PATH; this one records what it was asked to open.
 		string bin = Path.Combine(Path.GetTempPath(), "MainFormTests-bin-" + Guid.NewGuid().ToString("N"));
 		string opened = Path.Combine(bin, "opened.txt");

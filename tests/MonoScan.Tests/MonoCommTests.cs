@@ -46,7 +46,7 @@ namespace MonoScan.Tests
             foreach (Status link in new[] { Status.ReceiveNoAnswer, Status.ProtocolError, Status.KeywordMismatch,
                 Status.NoResponse, Status.NotConnected, Status.EcuSessionLost, Status.InvalidBlockLength })
                 Assert.InRange((uint)link, 1u, 0xFFu);
-            foreach (Status soft in new[] { Status.NotAvailable, Status.ReadFailed, Status.MeasurementsUnavailable })
+            foreach (Status soft in new[] { Status.NotAvailable, Status.ReadFailed })
                 Assert.Equal(0x100u, (uint)soft);
             Assert.True((int)Status.Busy >= 0x100 && Status.Rejected >= Status.Error && Status.FirstManufacturerError > Status.Busy);
             Assert.Equal("MonoComm: Control unit asks for KW2000", new MonoComm.Exception(Status.KeywordMismatch).Message);

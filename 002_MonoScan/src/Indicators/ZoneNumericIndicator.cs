@@ -6,8 +6,7 @@ namespace MonoScan.Indicators
 {
     /// <summary>
     /// Base of the numeric gauges (arrow, bar). It keeps the reading and its scaling, and works out
-    /// what the subclasses paint: the mapped value, ranges and texts. Values pass through the
-    /// optional Points curve before display, and double-click toggles to raw values.
+    /// what the subclasses paint: the value, ranges and texts. Double-click toggles to raw values.
     /// </summary>
     public class ZoneNumericIndicator : ZoneIndicator
     {
@@ -21,8 +20,6 @@ namespace MonoScan.Indicators
         protected Range normalRange;
         protected int weight;
         protected string unit;
-        protected Point[] points;
-        protected int pointsDelta;
         protected bool signed;
         protected int code;
         protected Value value;
@@ -90,33 +87,11 @@ namespace MonoScan.Indicators
         }
 
         /// <summary>
-        /// Conversion table from raw to shown values, or null for none. X must strictly increase
-        /// and every Y step must go the same way.
-        /// </summary>
-        public Point[] Points
-        {
-            get { return points; }
-            set
-            {
-                if (value == null) { points = null; pointsDelta = 0; UpdatePaint(); return; }
-                if (value.Length < 2) throw new ArgumentException("Invalid points array");
-                int delta = value[value.Length - 1].Y - value[0].Y;
-                for (int i = 1; i < value.Length; i++)
-                {
-                    if (value[i].X - value[i - 1].X <= 0) throw new ArgumentException("Invalid points array");
-                    if ((value[i].Y - value[i - 1].Y) * delta < 0) throw new ArgumentException("Invalid points array");
-                }
-                points = value; pointsDelta = delta; UpdatePaint();
-            }
-        }
-
-        /// <summary>
         /// Signed zones read bytes and words as two's complement.
         /// </summary>
         public bool Signed
         {
             get { return signed; }
-            set { signed = value; }
         }
 
         public override int Code
@@ -175,28 +150,10 @@ namespace MonoScan.Indicators
 
         protected virtual void UpdatePaint()
         {
-            int rawValue = value.Type == ValueType.Int ? value.Int : NotAvailable;
+            rangePaint = range; normalRangePaint = normalRange;
+            valuePaint = value.Type == ValueType.Int ? value.Int : NotAvailable;
             if (!rawMode)
             {
-                if (points != null)
-                {
-                    // Descending points are supported, so the painted range is swapped for them.
-                    if (pointsDelta > 0)
-                    {
-                        rangePaint.Min = GetPointedValue(range.Min); rangePaint.Max = GetPointedValue(range.Max);
-                        normalRangePaint.Min = GetPointedValue(normalRange.Min); normalRangePaint.Max = GetPointedValue(normalRange.Max);
-                    }
-                    else
-                    {
-                        rangePaint.Min = GetPointedValue(range.Max); rangePaint.Max = GetPointedValue(range.Min);
-                        normalRangePaint.Min = GetPointedValue(normalRange.Max); normalRangePaint.Max = GetPointedValue(normalRange.Min);
-                    }
-                    valuePaint = GetPointedValue(rawValue);
-                }
-                else
-                {
-                    rangePaint = range; normalRangePaint = normalRange; valuePaint = rawValue;
-                }
                 minRangeText = Configuration.GetValueNumericText(weight, rangePaint.Min);
                 maxRangeText = Configuration.GetValueNumericText(weight, rangePaint.Max);
                 if (normalRangePaint.Min != normalRangePaint.Max)
@@ -206,7 +163,6 @@ namespace MonoScan.Indicators
             }
             else
             {
-                rangePaint = range; normalRangePaint = normalRange; valuePaint = rawValue;
                 minRangeText = rangePaint.Min.ToString(); maxRangeText = rangePaint.Max.ToString();
                 if (normalRangePaint.Min != normalRangePaint.Max)
                     normalText = normalRangePaint.Min.ToString() + ".." + normalRangePaint.Max.ToString();
@@ -227,12 +183,6 @@ namespace MonoScan.Indicators
             else valueText = Configuration.GetValueNumericText(weight, valuePaint);
 
             Invalidate();
-        }
-
-        private int GetPointedValue(int value)
-        {
-            if (value == NotAvailable) return NotAvailable;
-            return Configuration.GetPointedValue(points, value);
         }
     }
 }

@@ -48,11 +48,6 @@ namespace MonoScan.Scanners.Vag
 
         protected override void Dispose(bool disposing)
         {
-            // Mono disposes a closed MDI child twice (when it closes, and again after); Disposed,
-            // whose handlers pop the scanner's status message, must be raised only once.
-            if (IsDisposed)
-                return;
-
             if (disposing)
                 this.idleTimer.Dispose();
 
