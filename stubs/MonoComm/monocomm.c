@@ -168,6 +168,14 @@ static char **CopyStrings(const McStrings *strings)
     return array;
 }
 
+/* A copy that the caller releases with McFree; an empty answer is still a block. */
+static void *CopyBlock(const void *data, size_t size)
+{
+    void *copy = malloc(size + 1);
+    memcpy(copy, data, size);
+    return copy;
+}
+
 /* The zones and their texts in one block, so one McFree releases both. */
 static McZone *CopyZones(const McZones *zones)
 {
@@ -340,8 +348,7 @@ uint32_t McVagGetFaults(uint32_t *count, McFault **faultsPtr)
     if (status == MC_OK)
     {
         *count = n;
-        *faultsPtr = malloc(n * sizeof(McFault));
-        memcpy(*faultsPtr, faults, n * sizeof(McFault));
+        *faultsPtr = CopyBlock(faults, n * sizeof(McFault));
     }
     return Result("Read faults", status);
 }
@@ -421,8 +428,7 @@ uint32_t McVagGetMeasurements(uint32_t mode, uint32_t *count, uint8_t **zonesPtr
     if (status == MC_OK)
     {
         *count = n;
-        *zonesPtr = malloc(n + 1);
-        memcpy(*zonesPtr, bytes, n);
+        *zonesPtr = CopyBlock(bytes, n);
         Block("RX", 0xF4, bytes, n);
     }
     return Result("Read basic settings", status);
@@ -572,8 +578,7 @@ uint32_t McIsoReadDtc(uint32_t *count, uint16_t **codesPtr)
     if (status == MC_OK)
     {
         *count = n;
-        *codesPtr = malloc(n * sizeof(uint16_t) + 1);
-        memcpy(*codesPtr, codes, n * sizeof(uint16_t));
+        *codesPtr = CopyBlock(codes, n * sizeof(uint16_t));
     }
     return Result("Read DTC", status);
 }
@@ -632,8 +637,7 @@ uint32_t McVagIsoReadDtcByStatusExtended(uint32_t dtcStatus, uint32_t group, uin
     if (status == MC_OK)
     {
         *count = n;
-        *dtcsPtr = malloc(n * sizeof(McFault) + 1);
-        memcpy(*dtcsPtr, dtcs, n * sizeof(McFault));
+        *dtcsPtr = CopyBlock(dtcs, n * sizeof(McFault));
     }
     return Result("Read DTC by status", status);
 }

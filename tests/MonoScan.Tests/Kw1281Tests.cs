@@ -141,7 +141,7 @@ public class Kw1281Tests : IDisposable
 
 		using (DialogAnswerer answerer = new DialogAnswerer(f =>
 		{
-			TestHelpers.Get<NumericUpDown>(f, "codingNumericUpDown").Value = 1234;
+			TestHelpers.Get<NumericUpDown>(f, "codeNumericUpDown").Value = 1234;
 			f.DialogResult = DialogResult.OK;
 			return true;
 		}))
@@ -162,7 +162,7 @@ public class Kw1281Tests : IDisposable
 			{
 				if (!(f is LoginForm))
 					return false;
-				TestHelpers.Get<NumericUpDown>(f, "passCodeNumericUpDown").Value = passCode;
+				TestHelpers.Get<NumericUpDown>(f, "codeNumericUpDown").Value = passCode;
 				f.DialogResult = DialogResult.OK;
 				return true;
 			}))

@@ -20,7 +20,6 @@ namespace MonoScan.Indicators
         protected Range normalRange;
         protected int weight;
         protected string unit;
-        protected bool signed;
         protected int code;
         protected Value value;
         protected bool rawMode;
@@ -86,14 +85,6 @@ namespace MonoScan.Indicators
             set { if (value != unit) { unit = value; UpdatePaint(); } }
         }
 
-        /// <summary>
-        /// Signed zones read bytes and words as two's complement.
-        /// </summary>
-        public bool Signed
-        {
-            get { return signed; }
-        }
-
         public override int Code
         {
             get { return code; }
@@ -116,12 +107,12 @@ namespace MonoScan.Indicators
 
         public override void SetShortValue(ushort value)
         {
-            SetIntValue(signed ? (int)(short)value : value);
+            SetIntValue(value);
         }
 
         public override void SetByteValue(byte value)
         {
-            SetIntValue(signed ? (int)(sbyte)value : value);
+            SetIntValue(value);
         }
 
         public override void SetStringValue(string value)

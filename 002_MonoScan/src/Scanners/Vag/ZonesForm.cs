@@ -160,7 +160,6 @@ namespace MonoScan.Scanners.Vag
 
         protected void SetGraphZoneType(ZoneNumeric zone, ZoneNumericIndicator zoneIndicator)
         {
-            zone.Signed = zoneIndicator.Signed;
             zone.Unit = zoneIndicator.Unit;
             zone.Weight = zoneIndicator.Weight;
             zone.Range = zoneIndicator.Range;
