@@ -347,6 +347,11 @@ namespace MonoScan.Scanners.Vag {
                     // The items are cleared and the handlers removed, so a later scanner can
                     // rebuild the same shared menu without getting old entries or duplicate
                     // events.
+                    // Mono keeps a removed item's shortcut working (its handler would run on this disposed
+                    // scanner), so the shortcuts are cleared first.
+                    foreach (ToolStripItem item in controlUnitMenuItem.DropDownItems)
+                        if (item is ToolStripMenuItem)
+                            ((ToolStripMenuItem)item).ShortcutKeys = Keys.None;
                     controlUnitMenuItem.DropDownItems.Clear();
                     controlUnitMenuItem.DropDownClosed -=
                         new EventHandler(controlUnitMenuItem_DropDownClosed);

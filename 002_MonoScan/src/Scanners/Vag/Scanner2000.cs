@@ -191,6 +191,11 @@ namespace MonoScan.Scanners.Vag
                     menuItem.Visible = false;
                     // Clearing the items and removing both handlers leaves the shared main menu
                     // item ready for the next scanner, which adds its own.
+                    // Mono keeps a removed item's shortcut working (its handler would run on this disposed
+                    // scanner), so the shortcuts are cleared first.
+                    foreach (ToolStripItem item in menuItem.DropDownItems)
+                        if (item is ToolStripMenuItem)
+                            ((ToolStripMenuItem)item).ShortcutKeys = Keys.None;
                     menuItem.DropDownItems.Clear();
                     menuItem.DropDownClosed -= new EventHandler(controlUnitMenuItem_DropDownClosed);
                     menuItem.DropDownOpening -= new EventHandler(controlUnitMenuItem_DropDownOpening);

@@ -218,6 +218,11 @@ namespace MonoScan.Scanners.Vag.MonoMotronic121
                     ToolStripMenuItem monoMotronicMenuItem = mainForm.ControlUnitMenuItem;
 
                     monoMotronicMenuItem.Visible = false;
+                    // Mono keeps a removed item's shortcut working (its handler would run on this disposed
+                    // scanner), so the shortcuts are cleared first.
+                    foreach (ToolStripItem item in monoMotronicMenuItem.DropDownItems)
+                        if (item is ToolStripMenuItem)
+                            ((ToolStripMenuItem)item).ShortcutKeys = Keys.None;
                     monoMotronicMenuItem.DropDownItems.Clear();
 
                     monoMotronicMenuItem.DropDownOpening -= this.monoMotronicMenuItem_DropDownOpening;
