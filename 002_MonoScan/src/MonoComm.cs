@@ -88,32 +88,6 @@ namespace MonoScan
                 {
                     case Status.Error:
                         return "Error";
-                    case Status.BaudRateOperationOutOfRange:
-                        return "No answer";
-                    case Status.InvalidChecksum:
-                        return "Invalid checksum";
-                    case Status.UseKwp2000InitComm:
-                        return "Control unit asks for KW2000";
-                    case Status.NoResponse:
-                        return "No response";
-                    case Status.FaultyResponse:
-                        return "Faulty response";
-                    case Status.EcuSessionLost:
-                        return "ECU session lost";
-                    case Status.InvalidConfiguration:
-                        return "Invalid configuration";
-                    case Status.InvalidBlockChecksum:
-                        return "Invalid block checksum";
-                    case Status.InvalidBlockEnd:
-                        return "Invalid block end";
-                    case Status.InvalidBlockHeader:
-                        return "Invalid block header";
-                    case Status.InvalidBlockLength:
-                        return "Invalid block length";
-                    case Status.Busy:
-                        return "Control unit busy";
-                    case Status.AccessDenied:
-                        return "Access denied";
                     case Status.ErrorImpl:
                         return "Not implemented";
                     case Status.ErrorEcu:

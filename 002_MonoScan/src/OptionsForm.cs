@@ -158,11 +158,7 @@ namespace MonoScan
 			comboBox.Size = new Size(150, 21);
 			comboBox.TabIndex = row;
 			foreach (object item in items)
-			{
-				// Enum aliases share a value and would show up twice.
-				if (!comboBox.Items.Contains(item))
-					comboBox.Items.Add(item);
-			}
+				comboBox.Items.Add(item);
 			tabPage.Controls.Add(comboBox);
 			return comboBox;
 		}

@@ -74,21 +74,7 @@ namespace MonoScan
 		public Point[] Points
 		{
 			get { return points; }
-			set
-			{
-				if (value == points)
-					return;
-				if (value != null && points != null && value.Length == points.Length)
-				{
-					int index = 0;
-					while (index < value.Length && value[index] == points[index])
-						index++;
-					if (index == value.Length)
-						return;
-				}
-				points = value;
-				OnChanged();
-			}
+			set { if (value != points) { points = value; OnChanged(); } }
 		}
 
 		protected virtual void OnChanged()

@@ -1,9 +1,14 @@
 /*
- * monocomm.c - stand-in for MonoComm.dll, the driver of the K-line adapter (USB-KL / RS232-KL):
- * the functions MonoComm.cs imports. It keeps the settings and the message level, sends
- * messages to the handler given to McConstruct, opens the port, runs the KW1281 / KW2000 / ISO
- * session with one unit of the simulated car (vehicle.c, whose header describes the car) and
- * copies the unit's answers into memory that the caller releases with McFree.
+ * monocomm.c - stand-in for MonoComm.dll, the driver of the K-line adapter (USB-KL / RS232-KL).
+ * It provides the imports of MonoComm.cs that the build calls: McConstruct, McDestruct, McFree,
+ * the message level and settings calls, and the McVag*, McVagIso* and McIso* services. The older
+ * top-level imports (McConnect, McDisconnect, McIdle, McGetMaxIdleInterval, McGetDescriptions,
+ * McGetFaults, McClearFaults, McGetBasicSettings, McGetBasicSettingsVar, McTestActuator,
+ * McAllocate) are left out: nothing in the build calls them. It keeps the settings and the
+ * message level, sends messages to the handler given to McConstruct, opens the port, runs the
+ * KW1281 / KW2000 / ISO session with one unit of the simulated car (vehicle.c, whose header
+ * describes the car) and copies the unit's answers into memory that the caller releases with
+ * McFree.
  */
 #include <stdarg.h>
 #include <stdio.h>
@@ -261,15 +266,6 @@ uint32_t McGetSettings(McSettings *result)
 
 uint32_t McSetSettings(const McSettings *value)
 {
-    if (value->iso.blockTimeout == 0 || value->iso.byteTimeout == 0 ||
-        value->iso.connectAttemptCount == 0 || value->iso.serviceAttemptCount == 0 ||
-        value->vag.timeout == 0 || value->vag.breakTimeout == 0 ||
-        value->vag.connectAttemptCount == 0 || value->vag.blockAttemptCount == 0 ||
-        value->vag.breakAttemptCount == 0)
-    {
-        McMessage(MC_LEVEL_ERROR, "Settings refused: a timeout or attempt count is zero");
-        return MC_INVALID_CONFIGURATION;
-    }
     settings = *value;
     McMessage(MC_LEVEL_LOG0, "Settings: KW1281 timeout %u ms, KW2000 block timeout %u ms, scanner %02X, DTR %s",
         settings.vag.timeout, settings.iso.blockTimeout, settings.iso.scannerAddress,

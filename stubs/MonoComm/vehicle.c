@@ -3,7 +3,7 @@
  * control units, their state, and the answers they compute from that state and the time.
  * (monocomm.c stands in for the adapter driver itself: ports, sessions, settings, messages.)
  *
- * This comment is the contract for MonoScan.xml and the tests. Numbers are decimal unless
+ * This comment describes the car that MonoScan.xml configures. Numbers are decimal unless
  * written 0x..; fault codes are as MonoScan shows them (decimal); system codes are the hex
  * addresses of MonoScan.xml.
  *
@@ -50,9 +50,8 @@
  *   Settings start as iso {blockTimeout 50, byteTimeout 20, connectAttemptCount 3,
  *   serviceAttemptCount 3, scannerAddress 0xF1}, vag {timeout 1000, breakTimeout 60,
  *   connectAttemptCount 3, blockAttemptCount 3, breakAttemptCount 3}, port {enableDtr 1}.
- *   SetSettings refuses a zero timeout or attempt count with InvalidConfiguration (0x09) and
- *   keeps the old settings. Vag.Connect returns blockCharTime = vag.timeout; the KW2000/ISO
- *   StartCommunication return blockCharTime = 2000 (ms; the program idles every quarter).
+ *   Vag.Connect returns blockCharTime = vag.timeout; the KW2000/ISO StartCommunication return
+ *   blockCharTime = 2000 (ms; the program idles every quarter).
  *   A unit that does not answer is tried connectAttemptCount times (each logged as Warning).
  *   Message levels: None 0, Error 1, Warning 2, Log0 3 (sessions), Log1 4 (each service),
  *   Log2 5 (the simulated block bytes); a higher value gives InvalidConfiguration.
@@ -62,9 +61,8 @@
  *   0x02 InvalidChecksum=ProtocolError (answer at a wrong baud rate: garbled sync/keywords),
  *   0x03 UseKwp2000InitComm=KeywordMismatch (KW2000 keywords in the answer at 10400 baud),
  *   0x07 NotConnected, 0x08 EcuSessionLost, 0x09 InvalidConfiguration.
- *   Unit: 0x100 NotAvailable=Error=ReadFailed=MeasurementsUnavailable (no such data),
- *   0x110 Rejected (service or value refused), 0x121 Busy, 0x133 AccessDenied (login needed or
- *   wrong passcode, protected memory).
+ *   Unit: 0x100 NotAvailable=Error=ReadFailed (no such data), 0x110 Rejected (service or value
+ *   refused), 0x121 Busy, 0x133 AccessDenied (login needed or wrong passcode, protected memory).
  *
  * HOW EACH ADDRESS ANSWERS A CONNECT
  *   Vag.Connect (KW1281, 5-baud init at the given baud rate):

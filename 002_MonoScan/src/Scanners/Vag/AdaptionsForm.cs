@@ -1052,7 +1052,7 @@ namespace MonoScan.Scanners.Vag
                 // let windows process the key
                 e.SuppressKeyPress = false;
             }
-            else if (((e.KeyCode >= Keys.D0) && (e.KeyCode <= Keys.D9)) || ((e.KeyCode >= Keys.NumPad0) && (e.KeyCode <= Keys.NumPad9)))
+            else if ((e.KeyCode >= Keys.D0) && (e.KeyCode <= Keys.D9))
             {
                 // let windows process the key
                 e.SuppressKeyPress = false;
@@ -1371,13 +1371,18 @@ namespace MonoScan.Scanners.Vag
         private int GetNewValue()
         {
             int newValue;
-            // An empty box, or text that is no int (a long run of digits, or text pasted through
-            // the box's own menu), counts as 0 and is filled in, then clamped to minValue below if
-            // 0 is out of range.
-            if (!int.TryParse(newTextBox.Text, out newValue))
+            // An empty box counts as 0 and is filled in, then clamped to minValue below if 0 is
+            // out of range.
+            if (newTextBox.Text == "")
             {
                 newValue = 0;
                 newTextBox.Text = "0";
+            }
+            else
+            {
+                // int.Parse throws on text that is too large for an int; the key filter below only
+                // admits digits, so a long run of digits is the way this fails.
+                newValue = int.Parse(newTextBox.Text);
             }
 
             // force the new value to be in range

@@ -6,7 +6,7 @@ namespace MonoScan.Scanners.Vag
 	public class CodingForm : CodeForm
 	{
 		// KW1281 codings are 15-bit numbers of up to five digits.
-		public CodingForm() : base("Recode", "Coding", 32767)
+		public CodingForm() : base(" Recode", "Coding", 32767)
 		{
 		}
 

@@ -369,11 +369,7 @@ namespace MonoScan.Scanners.Vag
 			{
 				// Closing the window while reading stops it, and the scanner always learns that
 				// reading is over.
-				try
-				{
-					Stop();
-				}
-				catch { }
+				Stop();
 				if (!finished)
 				{
 					finished = true;

@@ -6,7 +6,7 @@ namespace MonoScan.Scanners.Vag
 	public class LoginForm : CodeForm
 	{
 		// Login pass codes are 16-bit numbers of up to five digits.
-		public LoginForm() : base("Login", "Pass Code", 65535)
+		public LoginForm() : base(" Login", "Pass Code", 65535)
 		{
 		}
 
