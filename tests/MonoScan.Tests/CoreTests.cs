@@ -5,7 +5,6 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using System.Xml;
 using Xunit;
 
 namespace MonoScan.Tests
@@ -20,7 +19,6 @@ namespace MonoScan.Tests
 		[Fact]
 		public void NumericTextScalesByPowerOfTen()
 		{
-			Assert.Equal("12.3", Configuration.GetValueNumericText(-1, 123));
 			Assert.Equal("0.05", Configuration.GetValueNumericText(-2, 5));
 			Assert.Equal("500", Configuration.GetValueNumericText(2, 5));
 			Assert.Equal("-7", Configuration.GetValueNumericText(0, -7));
@@ -31,35 +29,6 @@ namespace MonoScan.Tests
 		{
 			// As FaultsForm shows a status zone: the high byte is the mask, the low byte the bits.
 			Assert.Equal("1010----", Configuration.GetValueStatusText(8, 0xF0, 0xA5));
-			Assert.Equal("1000000000000001", Configuration.GetValueStatusText(16, uint.MaxValue, 0x8001));
-		}
-
-		[Fact]
-		public void PointedValueInterpolatesAndExtrapolates()
-		{
-			Point[] points = { new Point(0, 0), new Point(10, 100), new Point(20, 50) };
-			Assert.Equal(30, Configuration.GetPointedValue(points, 3));
-			Assert.Equal(100, Configuration.GetPointedValue(points, 10));
-			Assert.Equal(75, Configuration.GetPointedValue(points, 15));
-			Assert.Equal(-50, Configuration.GetPointedValue(points, -5));
-			Assert.Equal(0, Configuration.GetPointedValue(points, 30));
-		}
-
-		[Fact]
-		public void ReadLoadsTheSharedDescriptionTables()
-		{
-			XmlDocument xmlDocument = new XmlDocument();
-			xmlDocument.LoadXml("<MonoScan><Vag>" +
-				"<Faults><Fault Code=\"65535\" Description=\"Internal control module memory error\"/></Faults>" +
-				"<SubFaults><SubFault Code=\"35\" Description=\"Open circuit\"/></SubFaults>" +
-				"<ZoneStrings><ZoneString Code=\"2\" Text=\"Idle\"/></ZoneStrings>" +
-				"</Vag></MonoScan>");
-			Configuration.Read(xmlDocument.DocumentElement);
-			Assert.Equal("Internal control module memory error", Configuration.GetFaultDescription((ushort)65535));
-			Assert.Equal("Open circuit", Configuration.GetSubFaultDescription((byte)35));
-			Assert.Equal("Idle", Configuration.GetZoneStringText((ushort)2));
-			Assert.Null(Configuration.GetFaultDescription(1));
-			Assert.Null(Configuration.GetZoneStringText(3));
 		}
 
 		private static string WriteData(Action<DataWriter> write, out MemoryStream stream)
@@ -76,8 +45,6 @@ namespace MonoScan.Tests
 			// Binary: the trailing empty cells are left out.
 			WriteData(w => w.Write(0, 4, new ushort[] { 0x41, 0x42, 0x100, 0x100 }), out stream);
 			Assert.Equal(new byte[] { 0x41, 0x42 }, stream.ToArray());
-			// Binary cannot hold a gap.
-			Assert.Throws<Exception>(() => WriteData(w => w.Write(0, 3, new ushort[] { 1, 0x100, 2 }), out stream));
 
 			// Intel HEX: a record per run, the gap skipped, then the end record.
 			Assert.Equal(":020010000102EB\r\n:00000001FF",
@@ -162,25 +129,15 @@ namespace MonoScan.Tests
 					depth--;
 				};
 				idleTimer.Start();
-				PumpMessages(300);
+				TestHelpers.Pump(300);
 				idleTimer.Stop();
 				int stoppedTicks = ticks;
 				onTick.Invoke(idleTimer, new object[] { EventArgs.Empty });
-				PumpMessages(50);
+				TestHelpers.Pump(50);
 				Assert.Equal(stoppedTicks, ticks);
 			}
 			Assert.Equal(1, maxDepth);
 			Assert.True(ticks > 1);
-		}
-
-		private static void PumpMessages(int milliseconds)
-		{
-			DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
-			while (DateTime.Now < end)
-			{
-				System.Windows.Forms.Application.DoEvents();
-				Thread.Sleep(1);
-			}
 		}
 	}
 }

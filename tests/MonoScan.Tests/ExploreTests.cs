@@ -13,12 +13,7 @@ namespace MonoScan.Tests
 	{
 		private static bool ConnectEnabled(MainForm mainForm)
 		{
-			ToolStripMenuItem connectionMenuItem = TestHelpers.FindMenuItem(mainForm.MainMenuStrip.Items, "Connection");
-			connectionMenuItem.ShowDropDown();
-			bool enabled = TestHelpers.FindMenuItem(connectionMenuItem.DropDownItems, "Connect").Enabled;
-			connectionMenuItem.HideDropDown();
-			TestHelpers.Pump(50);
-			return enabled;
+			return TestHelpers.Enabled(TestHelpers.FindMenuItem(mainForm.MainMenuStrip.Items, "Connection"), "Connect");
 		}
 
 		[Fact]
@@ -48,8 +43,7 @@ namespace MonoScan.Tests
 					Assert.Null(TestHelpers.Get<ExploreForm>(mainForm, "exploreForm"));
 					Assert.True(ConnectEnabled(mainForm));
 
-					RichTextBox richTextBox = TestHelpers.Get<RichTextBox>(exploreForm, "richTextBox");
-					string text = richTextBox.Text;
+					string text = TestHelpers.Text(exploreForm);
 					Assert.Contains("Engine, KW1281, 9600 baud, 3A0907311", text);
 					Assert.Contains("Auto Trans, KW2000, 01M927733", text);
 					Assert.Contains("ABS Brakes, KW2000, ", text);

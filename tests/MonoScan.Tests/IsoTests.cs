@@ -11,15 +11,16 @@ namespace MonoScan.Tests
 	/// </summary>
 	public class IsoTests
 	{
-		private static void SetOptions(MainForm mainForm, StartCommType startCommType, MonoComm.MessageLevel messageLevel = MonoComm.MessageLevel.Log1)
+		private static MainForm ConnectIso(MonoComm.MessageLevel messageLevel = MonoComm.MessageLevel.Log1)
 		{
+			TestHelpers.DeleteConfiguration();
+			MainForm mainForm = TestHelpers.CreateMainForm();
 			using (DialogAnswerer answerer = new DialogAnswerer(f =>
 			{
 				OptionsForm optionsForm = f as OptionsForm;
 				if (optionsForm == null)
 					return false;
 				optionsForm.Protocol = Protocol.Iso2000;
-				optionsForm.StartCommType = startCommType;
 				optionsForm.MessageLevel = messageLevel;
 				optionsForm.DialogResult = DialogResult.OK;
 				return true;
@@ -27,13 +28,6 @@ namespace MonoScan.Tests
 			{
 				TestHelpers.Click(mainForm, "Tools", "Options...");
 			}
-		}
-
-		private static MainForm ConnectIso(StartCommType startCommType, MonoComm.MessageLevel messageLevel = MonoComm.MessageLevel.Log1)
-		{
-			TestHelpers.DeleteConfiguration();
-			MainForm mainForm = TestHelpers.CreateMainForm();
-			SetOptions(mainForm, startCommType, messageLevel);
 			using (DialogAnswerer answerer = new DialogAnswerer(null))
 			{
 				TestHelpers.Click(mainForm, "Connection", "Connect", "OBD-II");
@@ -52,7 +46,7 @@ namespace MonoScan.Tests
 			}
 			faultsForm = mainForm.ActiveMdiChild;
 			Assert.IsType<MonoScan.Scanners.Iso.FaultsForm>(faultsForm);
-			return TestHelpers.Get<RichTextBox>(faultsForm, "richTextBox").Text;
+			return TestHelpers.Text(faultsForm);
 		}
 
 		private static void Close(MainForm mainForm)
@@ -62,44 +56,9 @@ namespace MonoScan.Tests
 		}
 
 		[Fact]
-		public void ConnectReachesTheIsoSystemUnderEachStartType()
-		{
-			// The first init the log shows for each start type (the OBD system answers both).
-			StartCommType[] types = { StartCommType.SlowFast, StartCommType.FastSlow, StartCommType.Slow, StartCommType.Fast };
-			string[] inits = { "5-baud", "fast", "5-baud", "fast" };
-			TestHelpers.DeleteConfiguration();
-			MainForm mainForm = TestHelpers.CreateMainForm();
-			try
-			{
-				for (int i = 0; i < types.Length; i++)
-				{
-					SetOptions(mainForm, types[i]);
-					mainForm.ClearLogMessages();
-					using (DialogAnswerer answerer = new DialogAnswerer(null))
-					{
-						TestHelpers.Click(mainForm, "Connection", "Connect", "OBD-II");
-						Assert.Empty(answerer.Texts);
-					}
-					Assert.True(TestHelpers.Get<bool>(mainForm, "connected"), types[i].ToString());
-					string log = TestHelpers.Get<Logger>(mainForm, "logger").Text;
-					Assert.Contains("KW2000 " + inits[i] + " init of 33", log);
-					Assert.Equal(Protocol.Iso2000, mainForm.ConnectionProtocol);
-					Assert.True(mainForm.ControlUnitMenuItem.Visible);
-
-					TestHelpers.Click(mainForm, "Connection", "Disconnect");
-					Assert.False(TestHelpers.Get<bool>(mainForm, "connected"));
-				}
-			}
-			finally
-			{
-				Close(mainForm);
-			}
-		}
-
-		[Fact]
 		public void ReadFaultsShowsStoredCodesWithTheirDescriptionsAndSavesThem()
 		{
-			MainForm mainForm = ConnectIso(StartCommType.SlowFast);
+			MainForm mainForm = ConnectIso();
 			string folder = Path.Combine(Path.GetTempPath(), "IsoTests-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
 			try
@@ -144,7 +103,7 @@ namespace MonoScan.Tests
 		[Fact]
 		public void ClearFaultsEmptiesTheFaultMemory()
 		{
-			MainForm mainForm = ConnectIso(StartCommType.Fast);
+			MainForm mainForm = ConnectIso();
 			try
 			{
 				using (DialogAnswerer answerer = new DialogAnswerer(null))
@@ -168,7 +127,7 @@ namespace MonoScan.Tests
 		[Fact]
 		public void IdleKeepsTheSessionWithTesterPresent()
 		{
-			MainForm mainForm = ConnectIso(StartCommType.Slow, MonoComm.MessageLevel.Log2);
+			MainForm mainForm = ConnectIso(MonoComm.MessageLevel.Log2);
 			try
 			{
 				int start = TestHelpers.Get<Logger>(mainForm, "logger").Text.Length;

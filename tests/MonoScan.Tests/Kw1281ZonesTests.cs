@@ -1,204 +1,161 @@
 // The zone windows of a KW1281 unit (the stand-in's instruments, address 17), opened through the
 // Control Unit menu that Scanner1281 builds, as the user opens them.
 using System;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using MonoScan;
-using MonoScan.Indicators;
-using ZoneIndicator = MonoScan.Indicators.ZoneIndicator;
-using ZoneStatusIndicator = MonoScan.Indicators.ZoneStatusIndicator;
-using ValueType = MonoScan.ValueType;
 using MonoScan.Scanners.Vag;
 using Xunit;
 
-public class Kw1281ZonesTests : IDisposable
+namespace MonoScan.Tests
 {
-	private MainForm mainForm;
+	using ZoneIndicator = MonoScan.Indicators.ZoneIndicator;
+	using ZoneStatusIndicator = MonoScan.Indicators.ZoneStatusIndicator;
 
-	public Kw1281ZonesTests()
+	public class Kw1281ZonesTests : IDisposable
 	{
-		TestHelpers.DeleteConfiguration();
-		mainForm = TestHelpers.CreateMainForm();
-		TestHelpers.Click(mainForm, "Connection", "Connect", "Instruments");
-		TestHelpers.Pump(200);
-	}
+		private MainForm mainForm;
 
-	public void Dispose()
-	{
-		mainForm.Dispose();
-		TestHelpers.DeleteConfiguration();
-	}
-
-	private T OpenWindow<T>(string function) where T : Form
-	{
-		TestHelpers.Click(mainForm, "Instruments", function);
-		TestHelpers.Pump(300);
-		return mainForm.MdiChildren.OfType<T>().Single();
-	}
-
-	private static int ValueCount(ZoneGraph zoneGraph)
-	{
-		return TestHelpers.Get<int>(zoneGraph, "valuesCount");
-	}
-
-	private static string SaveAs(Form form, string menuItem, string path)
-	{
-		File.Delete(path);
-		using (DialogAnswerer answerer = new DialogAnswerer(f => TestHelpers.ChooseFile(f, path)))
-			TestHelpers.Get<ToolStripMenuItem>(form, menuItem).PerformClick();
-		return path;
-	}
-
-	// Graphing, Copy, Clear and Save As (.txt while showing indicators, .msg while graphing)
-	private static void CheckViews(Form form, string prefix, string caption)
-	{
-		ZoneGraph zoneGraph = TestHelpers.Get<ZoneGraph>(form, "zoneGraph");
-
-		TestHelpers.Get<ToolStripMenuItem>(form, "copyMenuItem").PerformClick();
-		Assert.Contains(caption, Clipboard.GetText());
-
-		string text = File.ReadAllText(SaveAs(form, "saveAsMenuItem", Path.Combine(Path.GetTempPath(), prefix + ".txt")));
-		Assert.Contains(caption, text);
-
-		TestHelpers.Get<ToolStripMenuItem>(form, "graphingMenuItem").PerformClick();
-		Assert.Contains(zoneGraph, form.Controls.Cast<Control>());
-		Assert.True(ValueCount(zoneGraph) > 1);
-
-		using (BinaryReader reader = new BinaryReader(File.OpenRead(SaveAs(form, "saveAsMenuItem", Path.Combine(Path.GetTempPath(), prefix + ".msg")))))
+		public Kw1281ZonesTests()
 		{
-			Assert.Contains(caption, reader.ReadString());
-			new ZoneGraph().Read(reader);
+			TestHelpers.DeleteConfiguration();
+			mainForm = TestHelpers.CreateMainForm();
+			TestHelpers.Connect(mainForm, "Instruments");
 		}
 
-		TestHelpers.Get<ToolStripMenuItem>(form, "clearMenuItem").PerformClick();
-		Assert.True(ValueCount(zoneGraph) <= 1);
-		TestHelpers.Pump(300);
-		Assert.True(ValueCount(zoneGraph) > 1);
-
-		TestHelpers.Get<ToolStripMenuItem>(form, "graphingMenuItem").PerformClick();
-		Assert.DoesNotContain(zoneGraph, form.Controls.Cast<Control>());
-	}
-
-	[Fact]
-	public void MeasureGroups()
-	{
-		MeasurementsForm form = OpenWindow<MeasurementsForm>("Measure Groups");
-		ZoneIndicator[] zoneIndicators = TestHelpers.Get<ZoneIndicator[]>(form, "zoneIndicators");
-		ZoneGraph zoneGraph = TestHelpers.Get<ZoneGraph>(form, "zoneGraph");
-
-		// Group 1: speed, engine speed (idling, with ripple), two texts from the unit
-		Assert.Equal(4, zoneIndicators.Length);
-		Assert.StartsWith("Engine Speed : ", zoneIndicators[1].ToString());
-		Assert.EndsWith("/min", zoneIndicators[1].ToString());
-		Assert.InRange(zoneIndicators[1].Value.Int, 800, 1200);
-		Assert.Equal("Oil pressure OK", zoneIndicators[2].Value.String);
-		int count = ValueCount(zoneGraph);
-		TestHelpers.Pump(500);
-		Assert.True(ValueCount(zoneGraph) > count);
-
-		CheckViews(form, "kw1281-groups", "Speeds");
-
-		// Group 3 ends in the warning lamps (status bits)
-		ComboBox groupComboBox = TestHelpers.Get<ComboBox>(form, "groupComboBox");
-		groupComboBox.SelectedIndex = 2;
-		TestHelpers.Call(form, "groupComboBox_SelectionChangeCommitted", groupComboBox, EventArgs.Empty);
-		zoneIndicators = TestHelpers.Get<ZoneIndicator[]>(form, "zoneIndicators");
-		Assert.IsType<ZoneStatusIndicator>(zoneIndicators[3]);
-		Assert.Equal(ValueType.Int, zoneIndicators[3].Value.Type);
-
-		form.Close();
-		TestHelpers.Pump(100);
-		Assert.Empty(mainForm.MdiChildren);
-	}
-
-	[Fact]
-	public void MeasureZones()
-	{
-		MeasurementsForm form = OpenWindow<MeasurementsForm>("Measure Zones");
-		ComboBox groupComboBox = TestHelpers.Get<ComboBox>(form, "groupComboBox");
-		groupComboBox.SelectedIndex = 1;
-		TestHelpers.Call(form, "groupComboBox_SelectionChangeCommitted", groupComboBox, EventArgs.Empty);
-
-		ZoneIndicator zoneIndicator = TestHelpers.Get<ZoneIndicator[]>(form, "zoneIndicators").Single();
-		ZoneGraph zoneGraph = TestHelpers.Get<ZoneGraph>(form, "zoneGraph");
-		Assert.InRange(zoneIndicator.Value.Int, 800, 1200);
-		int count = ValueCount(zoneGraph);
-		TestHelpers.Pump(500);
-		Assert.True(ValueCount(zoneGraph) > count);
-
-		CheckViews(form, "kw1281-zones", "Engine Speed");
-	}
-
-	[Fact]
-	public void TestActuators()
-	{
-		string[] captions = { "Speedometer", "Tachometer", "Fuel Gauge", "Coolant Temperature Gauge" };
-		StatusBarPanel statusBarPanel = TestHelpers.Get<StatusBarPanel>(mainForm, "mainStatusBarPanel");
-		using (DialogAnswerer answerer = new DialogAnswerer(null))
+		public void Dispose()
 		{
-			TestHelpers.Click(mainForm, "Instruments", "Test Actuators...");
-			for (int i = 0; i < captions.Length; i++)
+			mainForm.Dispose();
+			TestHelpers.DeleteConfiguration();
+		}
+
+		private T OpenWindow<T>(string function) where T : Form
+		{
+			return TestHelpers.Open<T>(mainForm, "Instruments", function);
+		}
+
+		private static int ValueCount(ZoneGraph zoneGraph)
+		{
+			return TestHelpers.Get<int>(zoneGraph, "valuesCount");
+		}
+
+		[Fact]
+		public void MeasureGroups()
+		{
+			MeasurementsForm form = OpenWindow<MeasurementsForm>("Measure Groups");
+			ZoneIndicator[] zoneIndicators = TestHelpers.Get<ZoneIndicator[]>(form, "zoneIndicators");
+			ZoneGraph zoneGraph = TestHelpers.Get<ZoneGraph>(form, "zoneGraph");
+
+			// Group 1: speed, engine speed (idling, with ripple), two texts from the unit
+			Assert.Equal(4, zoneIndicators.Length);
+			Assert.StartsWith("Engine Speed : ", zoneIndicators[1].ToString());
+			Assert.EndsWith("/min", zoneIndicators[1].ToString());
+			Assert.InRange(zoneIndicators[1].Value.Int, 800, 1200);
+			Assert.Equal("Oil pressure OK", zoneIndicators[2].Value.String);
+			int count = ValueCount(zoneGraph);
+			TestHelpers.Pump(500);
+			Assert.True(ValueCount(zoneGraph) > count);
+
+			TestHelpers.CheckGraphing(form, "measurements", "Speeds", "Engine Speed");
+
+			// Group 3: the oil level through the ZoneStrings table, ending in the warning lamps (status bits)
+			ComboBox groupComboBox = TestHelpers.Get<ComboBox>(form, "groupComboBox");
+			groupComboBox.SelectedIndex = 2;
+			TestHelpers.Call(form, "groupComboBox_SelectionChangeCommitted", groupComboBox, EventArgs.Empty);
+			zoneIndicators = TestHelpers.Get<ZoneIndicator[]>(form, "zoneIndicators");
+			Assert.Equal("Oil level OK", zoneIndicators[1].Value.String);
+			Assert.IsType<ZoneStatusIndicator>(zoneIndicators[3]);
+			Assert.Equal(MonoScan.ValueType.Int, zoneIndicators[3].Value.Type);
+
+			form.Close();
+			TestHelpers.Pump(100);
+			Assert.Empty(mainForm.MdiChildren);
+		}
+
+		[Fact]
+		public void MeasureZones()
+		{
+			MeasurementsForm form = OpenWindow<MeasurementsForm>("Measure Zones");
+			ComboBox groupComboBox = TestHelpers.Get<ComboBox>(form, "groupComboBox");
+			groupComboBox.SelectedIndex = 1;
+			TestHelpers.Call(form, "groupComboBox_SelectionChangeCommitted", groupComboBox, EventArgs.Empty);
+
+			ZoneIndicator zoneIndicator = TestHelpers.Get<ZoneIndicator[]>(form, "zoneIndicators").Single();
+			ZoneGraph zoneGraph = TestHelpers.Get<ZoneGraph>(form, "zoneGraph");
+			Assert.InRange(zoneIndicator.Value.Int, 800, 1200);
+			int count = ValueCount(zoneGraph);
+			TestHelpers.Pump(500);
+			Assert.True(ValueCount(zoneGraph) > count);
+		}
+
+		[Fact]
+		public void TestActuators()
+		{
+			string[] captions = { "Speedometer", "Tachometer", "Fuel Gauge", "Coolant Temperature Gauge" };
+			using (DialogAnswerer answerer = new DialogAnswerer(null))
 			{
-				Assert.EndsWith("Actuators - " + captions[i], statusBarPanel.Text);
-				TestHelpers.Click(mainForm, "Instruments", "Next Actuator");
+				TestHelpers.Click(mainForm, "Instruments", "Test Actuators...");
+				for (int i = 0; i < captions.Length; i++)
+				{
+					Assert.EndsWith("Actuators - " + captions[i], TestHelpers.Status(mainForm));
+					TestHelpers.Click(mainForm, "Instruments", "Next Actuator");
+				}
+				TestHelpers.Pump(300);
+				Assert.Contains("Actuators test completed", string.Join("", answerer.Texts));
 			}
-			TestHelpers.Pump(300);
-			Assert.Contains("Actuators test completed", string.Join("", answerer.Texts));
+			Assert.DoesNotContain("Actuators", TestHelpers.Status(mainForm));
+			TestHelpers.FindMenuItem(mainForm.ControlUnitMenuItem.DropDownItems, "Test Actuators...");
 		}
-		Assert.DoesNotContain("Actuators", statusBarPanel.Text);
-		TestHelpers.FindMenuItem(mainForm.ControlUnitMenuItem.DropDownItems, "Test Actuators...");
-	}
 
-	private static AdaptionsForm SelectChannel(AdaptionsForm form, int index)
-	{
-		ComboBox channelComboBox = TestHelpers.Get<ComboBox>(form, "channelComboBox");
-		channelComboBox.SelectedIndex = index;
-		TestHelpers.Call(form, "channelComboBox_SelectionChangeCommitted", channelComboBox, EventArgs.Empty);
-		return form;
-	}
+		private static AdaptionsForm SelectChannel(AdaptionsForm form, int index)
+		{
+			ComboBox channelComboBox = TestHelpers.Get<ComboBox>(form, "channelComboBox");
+			channelComboBox.SelectedIndex = index;
+			TestHelpers.Call(form, "channelComboBox_SelectionChangeCommitted", channelComboBox, EventArgs.Empty);
+			return form;
+		}
 
-	[Fact]
-	public void ReadAdaptions()
-	{
-		AdaptionsForm form = SelectChannel(OpenWindow<AdaptionsForm>("Read Adaptions"), 2);
-		TextBox currentTextBox = TestHelpers.Get<TextBox>(form, "currentTextBox");
-		TextBox newTextBox = TestHelpers.Get<TextBox>(form, "newTextBox");
-		CheckBox testCheckBox = TestHelpers.Get<CheckBox>(form, "testCheckBox");
-		Assert.Equal("128", currentTextBox.Text);
-		Assert.Equal("128", newTextBox.Text);
+		[Fact]
+		public void ReadAdaptions()
+		{
+			AdaptionsForm form = SelectChannel(OpenWindow<AdaptionsForm>("Read Adaptions"), 2);
+			TextBox currentTextBox = TestHelpers.Get<TextBox>(form, "currentTextBox");
+			TextBox newTextBox = TestHelpers.Get<TextBox>(form, "newTextBox");
+			CheckBox testCheckBox = TestHelpers.Get<CheckBox>(form, "testCheckBox");
+			Assert.Equal("128", currentTextBox.Text);
+			Assert.Equal("128", newTextBox.Text);
 
-		// Test shows the new value without storing it
-		newTextBox.Text = "140";
-		TestHelpers.Call(testCheckBox, "OnClick", EventArgs.Empty);
-		TestHelpers.Pump(300);
-		Assert.Equal("140", currentTextBox.Text);
-		TestHelpers.Call(testCheckBox, "OnClick", EventArgs.Empty);
-		TestHelpers.Pump(300);
-		Assert.Equal("128", currentTextBox.Text);
+			// Test shows the new value without storing it
+			newTextBox.Text = "140";
+			TestHelpers.Call(testCheckBox, "OnClick", EventArgs.Empty);
+			TestHelpers.Pump(300);
+			Assert.Equal("140", currentTextBox.Text);
+			TestHelpers.Call(testCheckBox, "OnClick", EventArgs.Empty);
+			TestHelpers.Pump(300);
+			Assert.Equal("128", currentTextBox.Text);
 
-		using (DialogAnswerer answerer = new DialogAnswerer(null))
-			TestHelpers.Get<Button>(form, "saveButton").PerformClick();
-		TestHelpers.Pump(300);
-		Assert.Equal("140", currentTextBox.Text);
-		form.Close();
-		TestHelpers.Pump(100);
+			using (DialogAnswerer answerer = new DialogAnswerer(null))
+				TestHelpers.Get<Button>(form, "saveButton").PerformClick();
+			TestHelpers.Pump(300);
+			Assert.Equal("140", currentTextBox.Text);
+			form.Close();
+			TestHelpers.Pump(100);
 
-		// Another window reads the saved value from the unit
-		form = SelectChannel(OpenWindow<AdaptionsForm>("Read Adaptions"), 2);
-		Assert.Equal("140", TestHelpers.Get<TextBox>(form, "currentTextBox").Text);
-	}
+			// Another window reads the saved value from the unit
+			form = SelectChannel(OpenWindow<AdaptionsForm>("Read Adaptions"), 2);
+			Assert.Equal("140", TestHelpers.Get<TextBox>(form, "currentTextBox").Text);
+		}
 
-	[Fact]
-	public void ClearAdaptions()
-	{
-		ushort value;
-		MonoComm.Vag.Zone[] zones = null;
-		Assert.Equal(MonoComm.Status.Ok, MonoComm.Vag.SaveGroupAdaption(12345, 30, 150, out value, ref zones));
+		[Fact]
+		public void ClearAdaptions()
+		{
+			ushort value;
+			MonoComm.Vag.Zone[] zones = null;
+			Assert.Equal(MonoComm.Status.Ok, MonoComm.Vag.SaveGroupAdaption(12345, 30, 150, out value, ref zones));
 
-		using (DialogAnswerer answerer = new DialogAnswerer(null))
-			TestHelpers.Click(mainForm, "Instruments", "Clear Adaptions...");
-		AdaptionsForm form = SelectChannel(OpenWindow<AdaptionsForm>("Read Adaptions"), 2);
-		Assert.Equal("128", TestHelpers.Get<TextBox>(form, "currentTextBox").Text);
+			using (DialogAnswerer answerer = new DialogAnswerer(null))
+				TestHelpers.Click(mainForm, "Instruments", "Clear Adaptions...");
+			AdaptionsForm form = SelectChannel(OpenWindow<AdaptionsForm>("Read Adaptions"), 2);
+			Assert.Equal("128", TestHelpers.Get<TextBox>(form, "currentTextBox").Text);
+		}
 	}
 }

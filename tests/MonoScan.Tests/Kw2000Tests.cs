@@ -1,227 +1,193 @@
 // The KW2000 units of the stand-in (02 gearbox, 5-baud init; 03 ABS, fast init only) through the
 // Control Unit menu that Scanner2000 builds from their configurations, as the user clicks it.
 using System;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
-using MonoScan;
 using MonoScan.Scanners.Vag;
-using ExploreForm = MonoScan.Scanners.Vag.ExploreForm;
 using Xunit;
 
-public class Kw2000Tests : IDisposable
+namespace MonoScan.Tests
 {
-	private MainForm mainForm;
-	private string menu;
+	using ExploreForm = MonoScan.Scanners.Vag.ExploreForm;
 
-	public Kw2000Tests()
+	public class Kw2000Tests : IDisposable
 	{
-		TestHelpers.DeleteConfiguration();
-		mainForm = TestHelpers.CreateMainForm();
-	}
+		private MainForm mainForm;
+		private string menu;
 
-	public void Dispose()
-	{
-		mainForm.Dispose();
-		TestHelpers.DeleteConfiguration();
-	}
-
-	private void Connect(string system, string menu)
-	{
-		this.menu = menu;
-		using (DialogAnswerer answerer = new DialogAnswerer(null))
+		public Kw2000Tests()
 		{
-			TestHelpers.Click(mainForm, "Connection", "Connect", system);
-			TestHelpers.Pump(200);
-			Assert.Empty(answerer.Texts);
+			TestHelpers.DeleteConfiguration();
+			mainForm = TestHelpers.CreateMainForm();
 		}
-		Assert.Equal(Protocol.Vag2000, mainForm.ConnectionProtocol);
-	}
 
-	private T Open<T>(params string[] function) where T : Form
-	{
-		TestHelpers.Click(mainForm, new[] { menu }.Concat(function).ToArray());
-		TestHelpers.Pump(300);
-		return mainForm.MdiChildren.OfType<T>().Single();
-	}
-
-	private static string Text(Form form)
-	{
-		return TestHelpers.Get<RichTextBox>(form, "richTextBox").Text;
-	}
-
-	// Enabled state of each item while the menu is open, as DropDownOpening sets it
-	private bool[] MenuEnabled(params string[] items)
-	{
-		mainForm.ControlUnitMenuItem.ShowDropDown();
-		bool[] enabled = items.Select(i => TestHelpers.FindMenuItem(mainForm.ControlUnitMenuItem.DropDownItems, i).Enabled).ToArray();
-		mainForm.ControlUnitMenuItem.HideDropDown();
-		return enabled;
-	}
-
-	private static string SaveAs(Form form, string path)
-	{
-		File.Delete(path);
-		using (DialogAnswerer answerer = new DialogAnswerer(f => TestHelpers.ChooseFile(f, path)))
-			TestHelpers.Get<ToolStripMenuItem>(form, "actuatorsSaveAsMenuItem").PerformClick();
-		return path;
-	}
-
-	[Fact]
-	public void ReadDescriptions()
-	{
-		Connect("Auto Trans", "Transmission");
-		string text = Text(Open<DescriptionsForm>("Read Descriptions"));
-		Assert.Contains("01M927733", text);
-		Assert.Contains("AG4 Getriebe 01M", text);
-	}
-
-	[Fact]
-	public void ReadFaultsWithFreezeFrames()
-	{
-		Connect("Auto Trans", "Transmission");
-		string text = Text(Open<FaultsForm>("Read Faults"));
-		Assert.Contains("Transmission Input Speed Sender (G182)", text);
-		Assert.Contains("2450", text);
-		Assert.Contains("Gearbox Oil Temperature", text);
-	}
-
-	[Fact]
-	public void ClearFaults()
-	{
-		Connect("ABS Brakes - KW2000, Fast", "Control Unit");
-		Assert.Contains("ABS Hydraulic Pump (V64)", Text(Open<FaultsForm>("Read Faults")));
-		using (DialogAnswerer answerer = new DialogAnswerer(null))
+		public void Dispose()
 		{
-			TestHelpers.Click(mainForm, menu, "Clear Faults...");
-			Assert.Contains("fault memory will be cleared", answerer.Texts.Single());
+			mainForm.Dispose();
+			TestHelpers.DeleteConfiguration();
 		}
-		mainForm.MdiChildren.Single().Close();
-		Assert.DoesNotContain("V64", Text(Open<FaultsForm>("Read Faults")));
-	}
 
-	[Fact]
-	public void MeasureGroupsDisablesTheOtherFunctionsWhileOpen()
-	{
-		Connect("Auto Trans", "Transmission");
-		// The gearbox reports every capability: measurements and actuators are offered.
-		Assert.Equal(new[] { true, true, true }, MenuEnabled("Measure Groups", "Test Actuators...", "Read Faults"));
-		MeasurementsForm form = Open<MeasurementsForm>("Measure Groups");
-		TestHelpers.Pump(300);
-		Assert.True(TestHelpers.Get<bool>(form, "zonesAvailable"));
-		Assert.Equal(new[] { false, false, false }, MenuEnabled("Measure Groups", "Test Actuators...", "Read Faults"));
-		form.Close();
-		TestHelpers.Pump(100);
-		Assert.Equal(new[] { true, true }, MenuEnabled("Measure Groups", "Test Actuators..."));
-	}
-
-	[Fact]
-	public void TestActuators()
-	{
-		Connect("Auto Trans", "Transmission");
-		ActuatorsForm form;
-		using (DialogAnswerer answerer = new DialogAnswerer(null))
+		private void Connect(string system, string menu)
 		{
-			form = Open<ActuatorsForm>("Test Actuators...");
-			Assert.Contains("Make sure the engine is stopped", answerer.Texts.Single());
+			this.menu = menu;
+			using (DialogAnswerer answerer = new DialogAnswerer(null))
+			{
+				TestHelpers.Connect(mainForm, system);
+				Assert.Empty(answerer.Texts);
+			}
+			Assert.Equal(Protocol.Vag2000, mainForm.ConnectionProtocol);
 		}
-		TextBox caption = TestHelpers.Get<TextBox>(form, "captionTextBox");
-		TextBox status = TestHelpers.Get<TextBox>(form, "statusTextBox");
-		Button button = TestHelpers.Get<Button>(form, "testButton");
-		Assert.Equal(" Solenoid Valve 1 (N88)", caption.Text);
-		Assert.Equal("OFF", status.Text);
 
-		// Start: the selected actuator runs and its data (code, voltage, output) are polled
-		button.PerformClick();
-		TestHelpers.Pump(600);
-		Assert.Equal("ON", status.Text);
-		Assert.Equal("&Next", button.Text);
-		MonoComm.Vag.Zone[] zones = TestHelpers.Get<MonoComm.Vag.Zone[]>(form, "zones");
-		Assert.Equal(new[] { 1, 3 }, new[] { zones[0].Int, zones.Length });
-
-		// Graphing, Copy, Save As .msg, Clear, back to indicators, Save As .txt
-		ZoneGraph zoneGraph = TestHelpers.Get<ZoneGraph>(form, "zoneGraph");
-		TestHelpers.Get<ToolStripMenuItem>(form, "actuatorsGraphingMenuItem").PerformClick();
-		TestHelpers.Pump(300);
-		Assert.Contains(zoneGraph, form.Controls.Cast<Control>());
-		Assert.True(TestHelpers.Get<int>(zoneGraph, "valuesCount") > 2);
-		TestHelpers.Get<ToolStripMenuItem>(form, "actuatorsCopyMenuItem").PerformClick();
-		Assert.Contains("Actuator 'Solenoid Valve 1 (N88)'", Clipboard.GetText());
-		using (BinaryReader reader = new BinaryReader(File.OpenRead(SaveAs(form, Path.Combine(Path.GetTempPath(), "kw2000-actuator.msg")))))
+		private T Open<T>(params string[] function) where T : Form
 		{
-			Assert.Equal("Actuator 'Solenoid Valve 1 (N88)'", reader.ReadString());
-			new ZoneGraph().Read(reader);
+			return TestHelpers.Open<T>(mainForm, new[] { menu }.Concat(function).ToArray());
 		}
-		TestHelpers.Get<ToolStripMenuItem>(form, "actuatorsClearMenuItem").PerformClick();
-		Assert.True(TestHelpers.Get<int>(zoneGraph, "valuesCount") <= 1);
-		TestHelpers.Get<ToolStripMenuItem>(form, "actuatorsGraphingMenuItem").PerformClick();
-		Assert.DoesNotContain(zoneGraph, form.Controls.Cast<Control>());
-		Assert.Contains("Solenoid Voltage", File.ReadAllText(SaveAs(form, Path.Combine(Path.GetTempPath(), "kw2000-actuator.txt"))));
 
-		// Next: the second actuator, stopped until started; after the last one the window closes
-		button.PerformClick();
-		TestHelpers.Pump(100);
-		Assert.Equal(" Solenoid Valve 2 (N89)", caption.Text);
-		Assert.Equal("OFF", status.Text);
-		button.PerformClick();
-		TestHelpers.Pump(300);
-		zones = TestHelpers.Get<MonoComm.Vag.Zone[]>(form, "zones");
-		Assert.Equal(new[] { 2, 3 }, new[] { zones[0].Int, zones.Length });
-		button.PerformClick();
-		TestHelpers.Pump(100);
-		Assert.True(form.IsDisposed);
-		Assert.Equal(new[] { true }, MenuEnabled("Test Actuators..."));
-	}
-
-	[Fact]
-	public void Explore()
-	{
-		Connect("Auto Trans", "Transmission");
-		ExploreForm form = Open<ExploreForm>("Advanced", "Explore...");
-		bool finished = false;
-		form.Finished += delegate { finished = true; };
-		Button button = TestHelpers.Get<Button>(form, "exploreButton");
-		// Actuators only when the user opts in; each one runs until the user clicks Next
-		TestHelpers.Get<CheckBox>(form, "actuatorsCheckBox").Checked = true;
-		using (DialogAnswerer answerer = new DialogAnswerer(null))
+		private bool[] MenuEnabled(params string[] items)
 		{
-			button.PerformClick();
-			Assert.Contains("Make sure the engine is stopped", answerer.Texts.Single());
+			return items.Select(i => TestHelpers.Enabled(mainForm.ControlUnitMenuItem, i)).ToArray();
 		}
-		for (int i = 0; i < 300 && !finished; i++)
+
+		[Fact]
+		public void ReadDescriptions()
 		{
+			Connect("Auto Trans", "Transmission");
+			string text = TestHelpers.Text(Open<DescriptionsForm>("Read Descriptions"));
+			Assert.Contains("01M927733", text);
+			Assert.Contains("AG4 Getriebe 01M", text);
+		}
+
+		[Fact]
+		public void ReadFaultsWithFreezeFrames()
+		{
+			Connect("Auto Trans", "Transmission");
+			string text = TestHelpers.Text(Open<FaultsForm>("Read Faults"));
+			Assert.Contains("Transmission Input Speed Sender (G182)", text);
+			Assert.Contains("2450", text);
+			// The Dtc structures the driver fills: the sporadic flag and the sub code (ISO sub codes are 128 + code in SubFaults)
+			Assert.Contains("Sporadic fault : Gearbox Oil Temperature Sender (G93) / Signal Outside Tolerance", text);
+		}
+
+		[Fact]
+		public void ClearFaults()
+		{
+			Connect("ABS Brakes - KW2000, Fast", "Control Unit");
+			Assert.Contains("ABS Hydraulic Pump (V64)", TestHelpers.Text(Open<FaultsForm>("Read Faults")));
+			using (DialogAnswerer answerer = new DialogAnswerer(null))
+			{
+				TestHelpers.Click(mainForm, menu, "Clear Faults...");
+				Assert.Contains("fault memory will be cleared", answerer.Texts.Single());
+			}
+			mainForm.MdiChildren.Single().Close();
+			Assert.DoesNotContain("V64", TestHelpers.Text(Open<FaultsForm>("Read Faults")));
+		}
+
+		[Fact]
+		public void MeasureGroupsDisablesTheOtherFunctionsWhileOpen()
+		{
+			Connect("Auto Trans", "Transmission");
+			// The gearbox reports every capability: measurements and actuators are offered.
+			Assert.Equal(new[] { true, true, true }, MenuEnabled("Measure Groups", "Test Actuators...", "Read Faults"));
+			MeasurementsForm form = Open<MeasurementsForm>("Measure Groups");
+			TestHelpers.Pump(300);
+			Assert.True(TestHelpers.Get<bool>(form, "zonesAvailable"));
+			Assert.Equal(new[] { false, false, false }, MenuEnabled("Measure Groups", "Test Actuators...", "Read Faults"));
+			form.Close();
 			TestHelpers.Pump(100);
-			if (button.Text == "Next")
-				button.PerformClick();
+			Assert.Equal(new[] { true, true }, MenuEnabled("Measure Groups", "Test Actuators..."));
 		}
-		Assert.True(finished);
-		Assert.Contains("Measurement groups : 3 measurement groups found", Text(form));
-		// Every actuator with the data read while it ran: its own code first, then voltage and output
-		Assert.Contains("Actuator 1, 3 zones\r\n     Actuator 2, 3 zones\r\n\r\n     Actuators : 2 actuators found", Text(form));
-		XmlNodeList actuators = TestHelpers.Get<XmlNode>(form, "actuatorsXmlNode").SelectNodes("Actuator");
-		Assert.Equal(new[] { "1", "2" }, actuators.Cast<XmlNode>().Select(a => a.Attributes["Code"].Value));
-		foreach (XmlNode actuator in actuators)
-			Assert.Equal(actuator.Attributes["Code"].Value, actuator.SelectSingleNode("Zones/comment()").Value.Trim());
-	}
 
-	[Fact]
-	public void TesterPresentKeepsTheSessionWhileIdle()
-	{
-		using (DialogAnswerer answerer = new DialogAnswerer(f =>
+		[Fact]
+		public void TestActuators()
 		{
-			OptionsForm optionsForm = f as OptionsForm;
-			if (optionsForm == null)
-				return false;
-			optionsForm.MessageLevel = MonoComm.MessageLevel.Log2;
-			optionsForm.DialogResult = DialogResult.OK;
-			return true;
-		}))
-			TestHelpers.Click(mainForm, "Tools", "Options...");
-		Connect("Auto Trans", "Transmission");
-		mainForm.ClearLogMessages();
-		TestHelpers.Pump(1200);
-		// The blocks sent while idle: TesterPresent (3E) from the scanner to the gearbox
-		Assert.Contains("TX 81 02 F1 3E", TestHelpers.Get<Logger>(mainForm, "logger").Text);
+			Connect("Auto Trans", "Transmission");
+			ActuatorsForm form;
+			using (DialogAnswerer answerer = new DialogAnswerer(null))
+			{
+				form = Open<ActuatorsForm>("Test Actuators...");
+				Assert.Contains("Make sure the engine is stopped", answerer.Texts.Single());
+			}
+			TextBox caption = TestHelpers.Get<TextBox>(form, "captionTextBox");
+			TextBox status = TestHelpers.Get<TextBox>(form, "statusTextBox");
+			Button button = TestHelpers.Get<Button>(form, "testButton");
+			Assert.Equal(" Solenoid Valve 1 (N88)", caption.Text);
+			Assert.Equal("OFF", status.Text);
+
+			// Start: the selected actuator runs and its data (code, voltage, output) are polled
+			button.PerformClick();
+			TestHelpers.Pump(600);
+			Assert.Equal("ON", status.Text);
+			Assert.Equal("&Next", button.Text);
+			MonoComm.Vag.Zone[] zones = TestHelpers.Get<MonoComm.Vag.Zone[]>(form, "zones");
+			Assert.Equal(new[] { 1, 3 }, new[] { zones[0].Int, zones.Length });
+
+			TestHelpers.CheckGraphing(form, "actuators", "Actuator 'Solenoid Valve 1 (N88)'", "Solenoid Voltage");
+
+			// Next: the second actuator, stopped until started; after the last one the window closes
+			button.PerformClick();
+			TestHelpers.Pump(100);
+			Assert.Equal(" Solenoid Valve 2 (N89)", caption.Text);
+			Assert.Equal("OFF", status.Text);
+			button.PerformClick();
+			TestHelpers.Pump(300);
+			zones = TestHelpers.Get<MonoComm.Vag.Zone[]>(form, "zones");
+			Assert.Equal(new[] { 2, 3 }, new[] { zones[0].Int, zones.Length });
+			button.PerformClick();
+			TestHelpers.Pump(100);
+			Assert.True(form.IsDisposed);
+			Assert.Equal(new[] { true }, MenuEnabled("Test Actuators..."));
+		}
+
+		[Fact]
+		public void Explore()
+		{
+			Connect("Auto Trans", "Transmission");
+			ExploreForm form = Open<ExploreForm>("Advanced", "Explore...");
+			bool finished = false;
+			form.Finished += delegate { finished = true; };
+			Button button = TestHelpers.Get<Button>(form, "exploreButton");
+			// Actuators only when the user opts in; each one runs until the user clicks Next
+			TestHelpers.Get<CheckBox>(form, "actuatorsCheckBox").Checked = true;
+			using (DialogAnswerer answerer = new DialogAnswerer(null))
+			{
+				button.PerformClick();
+				Assert.Contains("Make sure the engine is stopped", answerer.Texts.Single());
+			}
+			for (int i = 0; i < 300 && !finished; i++)
+			{
+				TestHelpers.Pump(100);
+				if (button.Text == "Next")
+					button.PerformClick();
+			}
+			Assert.True(finished);
+			Assert.Contains("Measurement groups : 3 measurement groups found", TestHelpers.Text(form));
+			// Every actuator with the data read while it ran: its own code first, then voltage and output
+			Assert.Contains("Actuator 1, 3 zones\r\n     Actuator 2, 3 zones\r\n\r\n     Actuators : 2 actuators found", TestHelpers.Text(form));
+			XmlNodeList actuators = TestHelpers.Get<XmlNode>(form, "actuatorsXmlNode").SelectNodes("Actuator");
+			Assert.Equal(new[] { "1", "2" }, actuators.Cast<XmlNode>().Select(a => a.Attributes["Code"].Value));
+			foreach (XmlNode actuator in actuators)
+				Assert.Equal(actuator.Attributes["Code"].Value, actuator.SelectSingleNode("Zones/comment()").Value.Trim());
+		}
+
+		[Fact]
+		public void TesterPresentKeepsTheSessionWhileIdle()
+		{
+			using (DialogAnswerer answerer = new DialogAnswerer(f =>
+			{
+				OptionsForm optionsForm = f as OptionsForm;
+				if (optionsForm == null)
+					return false;
+				optionsForm.MessageLevel = MonoComm.MessageLevel.Log2;
+				optionsForm.DialogResult = DialogResult.OK;
+				return true;
+			}))
+				TestHelpers.Click(mainForm, "Tools", "Options...");
+			Connect("Auto Trans", "Transmission");
+			mainForm.ClearLogMessages();
+			TestHelpers.Pump(1200);
+			// The blocks sent while idle: TesterPresent (3E) from the scanner to the gearbox
+			Assert.Contains("TX 81 02 F1 3E", TestHelpers.Get<Logger>(mainForm, "logger").Text);
+		}
 	}
 }

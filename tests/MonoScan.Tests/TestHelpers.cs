@@ -1,7 +1,7 @@
-// Shared test helpers: any test class may use them.
+// The helpers the test classes share: the main window as Program.Main creates it, its menus, the modal
+// dialogs it shows, and the texts and files of its windows.
 // The tests must run without xunit's shadow copies (else MonoScan.exe is loaded from a temporary folder without
-// MonoScan.xml and the native stand-ins): xunit.runner.json {"shadowCopy": false} beside the test binaries, or
-// dotnet test ... -- RunConfiguration.DisableAppDomain=true
+// MonoScan.xml and the native stand-ins): xunit.runner.json {"shadowCopy": false} beside the test binaries.
 //
 //   MainForm form = TestHelpers.CreateMainForm();   // the main window as Program.Main creates it, shown;
 //                                                    // MonoScan.xml, the manuals and the native stand-ins
@@ -23,190 +23,291 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using MonoScan;
+using Xunit;
 
-public static class TestHelpers
+namespace MonoScan.Tests
 {
-	public static string Folder
+	public static class TestHelpers
 	{
-		get { return MonoScan.Application.InstallationFolder; }
-	}
-
-	public static MainForm CreateMainForm()
-	{
-		MainForm mainForm = new MainForm();
-		mainForm.Show();
-		Pump(100);
-		return mainForm;
-	}
-
-	public static void DeleteConfiguration()
-	{
-		File.Delete(Path.Combine(Folder, "MonoScan.cfg"));
-	}
-
-	/// <summary>
-	/// Runs the message loop for about ms milliseconds.
-	/// </summary>
-	public static void Pump(int ms)
-	{
-		DateTime end = DateTime.Now.AddMilliseconds(ms);
-		do
+		public static string Folder
 		{
-			System.Windows.Forms.Application.DoEvents();
-			Thread.Sleep(10);
-		} while (DateTime.Now < end);
-	}
-
-	/// <summary>
-	/// Clicks a menu item of the main menu found by its path of texts (trimmed; "&amp;" ignored),
-	/// opening each parent drop-down first as the user does (so DropDownOpening runs).
-	/// </summary>
-	public static void Click(Form form, params string[] path)
-	{
-		ToolStripMenuItem item = FindMenuItem(form.MainMenuStrip.Items, path[0]);
-		for (int i = 1; i < path.Length; i++)
-		{
-			item.ShowDropDown();
-			item = FindMenuItem(item.DropDownItems, path[i]);
+			get { return MonoScan.Application.InstallationFolder; }
 		}
-		item.PerformClick();
-		Pump(50);
-	}
 
-	public static ToolStripMenuItem FindMenuItem(ToolStripItemCollection items, string text)
-	{
-		foreach (ToolStripItem item in items)
+		public static MainForm CreateMainForm()
 		{
-			if (item is ToolStripMenuItem && item.Text != null && Clean(item.Text) == Clean(text))
-				return (ToolStripMenuItem)item;
+			MainForm mainForm = new MainForm();
+			mainForm.Show();
+			Pump(100);
+			return mainForm;
 		}
-		throw new InvalidOperationException("No menu item '" + text + "'");
-	}
 
-	private static string Clean(string text)
-	{
-		return text.Replace("&", "").Trim();
-	}
-
-	public static object Call(object obj, string name, params object[] args)
-	{
-		MethodInfo method = null;
-		for (Type type = obj.GetType(); method == null && type != null; type = type.BaseType)
-			method = type.GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
-		try
+		public static void DeleteConfiguration()
 		{
-			return method.Invoke(obj, args);
+			File.Delete(Path.Combine(Folder, "MonoScan.cfg"));
 		}
-		catch (TargetInvocationException ex)
+
+		/// <summary>
+		/// Runs the message loop for about ms milliseconds.
+		/// </summary>
+		public static void Pump(int ms)
 		{
-			throw ex.InnerException;
+			DateTime end = DateTime.Now.AddMilliseconds(ms);
+			do
+			{
+				System.Windows.Forms.Application.DoEvents();
+				Thread.Sleep(10);
+			} while (DateTime.Now < end);
 		}
-	}
 
-	public static T Get<T>(object obj, string name)
-	{
-		for (Type type = obj.GetType(); type != null; type = type.BaseType)
+		/// <summary>
+		/// Clicks a menu item of the main menu found by its path of texts (trimmed; "&amp;" ignored),
+		/// opening each parent drop-down first as the user does (so DropDownOpening runs).
+		/// </summary>
+		public static void Click(Form form, params string[] path)
 		{
-			FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
-			if (field != null)
-				return (T)field.GetValue(obj);
+			ToolStripMenuItem item = FindMenuItem(form.MainMenuStrip.Items, path[0]);
+			for (int i = 1; i < path.Length; i++)
+			{
+				item.ShowDropDown();
+				item = FindMenuItem(item.DropDownItems, path[i]);
+			}
+			item.PerformClick();
+			Pump(50);
 		}
-		throw new InvalidOperationException("No field '" + name + "'");
-	}
 
-	/// <summary>
-	/// The file dialog behind a Mono file dialog form, or null.
-	/// </summary>
-	public static FileDialog GetFileDialog(Form form)
-	{
-		FieldInfo field = form.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic);
-		return field != null ? field.GetValue(form) as FileDialog : null;
-	}
-
-	public static bool ChooseFile(Form form, string path)
-	{
-		FileDialog fileDialog = GetFileDialog(form);
-		if (fileDialog == null)
-			return false;
-		Get<ComboBox>(fileDialog, "fileNameComboBox").Text = path;
-		Get<Button>(fileDialog, "openSaveButton").PerformClick();
-		return true;
-	}
-
-	/// <summary>
-	/// The texts of the labels of a form, one per line.
-	/// </summary>
-	public static string TextOf(Control control)
-	{
-		string text = "";
-		foreach (Control child in control.Controls)
+		public static ToolStripMenuItem FindMenuItem(ToolStripItemCollection items, string text)
 		{
-			if (child is Label)
-				text += child.Text + "\n";
-			else
-				text += TextOf(child);
+			foreach (ToolStripItem item in items)
+			{
+				if (item is ToolStripMenuItem && item.Text != null && Clean(item.Text) == Clean(text))
+					return (ToolStripMenuItem)item;
+			}
+			throw new InvalidOperationException("No menu item '" + text + "'");
 		}
-		return text;
-	}
-}
 
-public class DialogAnswerer : IDisposable
-{
-	private Func<Form, bool> answer;
-	private System.Windows.Forms.Timer timer;
-	private HashSet<Form> seen = new HashSet<Form>();
-	public List<string> Texts = new List<string>();
-	public List<Form> Forms = new List<Form>();
-	public List<Exception> Errors = new List<Exception>();
-
-	public DialogAnswerer(Func<Form, bool> answer)
-	{
-		this.answer = answer;
-		timer = new System.Windows.Forms.Timer();
-		timer.Interval = 100;
-		timer.Tick += OnTick;
-		timer.Start();
-	}
-
-	private void OnTick(object sender, EventArgs e)
-	{
-		List<Form> forms = new List<Form>();
-		foreach (Form form in System.Windows.Forms.Application.OpenForms)
-			forms.Add(form);
-		foreach (Form form in forms)
+		private static string Clean(string text)
 		{
-			if (!form.Modal || !form.Visible || seen.Contains(form))
-				continue;
-			seen.Add(form);
-			Forms.Add(form);
-			if (form is MessageForm)
-				Texts.Add(TestHelpers.TextOf(form));
+			return text.Replace("&", "").Trim();
+		}
+
+		public static object Call(object obj, string name, params object[] args)
+		{
+			MethodInfo method = null;
+			for (Type type = obj.GetType(); method == null && type != null; type = type.BaseType)
+				method = type.GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
 			try
 			{
-				if (answer != null && answer(form))
-					continue;
+				return method.Invoke(obj, args);
 			}
-			catch (Exception ex)
+			catch (TargetInvocationException ex)
 			{
-				// Kept for the test to look at; the dialog is then cancelled.
-				Errors.Add(ex);
+				throw ex.InnerException;
 			}
-			if (form is MessageForm)
-				((Button)form.AcceptButton).PerformClick();
-			else
-				form.DialogResult = DialogResult.Cancel;
+		}
+
+		public static T Get<T>(object obj, string name)
+		{
+			for (Type type = obj.GetType(); type != null; type = type.BaseType)
+			{
+				FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+				if (field != null)
+					return (T)field.GetValue(obj);
+			}
+			throw new InvalidOperationException("No field '" + name + "'");
+		}
+
+		/// <summary>
+		/// Connects to a system of the Connection > Connect menu.
+		/// </summary>
+		public static void Connect(MainForm mainForm, params string[] system)
+		{
+			Click(mainForm, new[] { "Connection", "Connect" }.Concat(system).ToArray());
+			Pump(200);
+		}
+
+		/// <summary>
+		/// Clicks a menu item that opens a window and returns the newest window of type T.
+		/// </summary>
+		public static T Open<T>(MainForm mainForm, params string[] path) where T : Form
+		{
+			Click(mainForm, path);
+			Pump(300);
+			return mainForm.MdiChildren.OfType<T>().Last();
+		}
+
+		/// <summary>
+		/// Whether an item of a menu is enabled while the menu is open, as its DropDownOpening sets it.
+		/// </summary>
+		public static bool Enabled(ToolStripMenuItem menu, string item)
+		{
+			menu.ShowDropDown();
+			bool enabled = FindMenuItem(menu.DropDownItems, item).Enabled;
+			menu.HideDropDown();
+			return enabled;
+		}
+
+		/// <summary>
+		/// The text of a window's richTextBox.
+		/// </summary>
+		public static string Text(Form form)
+		{
+			return Get<RichTextBox>(form, "richTextBox").Text;
+		}
+
+		/// <summary>
+		/// The main window's status text.
+		/// </summary>
+		public static string Status(MainForm mainForm)
+		{
+			return Get<StatusBarPanel>(mainForm, "mainStatusBarPanel").Text;
+		}
+
+		/// <summary>
+		/// Saves through a window's Save As item (the field menuItem) into path, chosen in the file
+		/// dialog; errors gets the texts of the message boxes shown.
+		/// </summary>
+		public static string SaveAs(Form form, string menuItem, string path, out string errors)
+		{
+			File.Delete(path);
+			using (DialogAnswerer answerer = new DialogAnswerer(f => ChooseFile(f, path)))
+			{
+				Get<ToolStripMenuItem>(form, menuItem).PerformClick();
+				errors = String.Join("\n", answerer.Texts);
+			}
+			return path;
+		}
+
+		/// <summary>
+		/// The same, where no message box may show.
+		/// </summary>
+		public static string SaveAs(Form form, string menuItem, string path)
+		{
+			string errors;
+			SaveAs(form, menuItem, path, out errors);
+			if (errors != "")
+				throw new InvalidOperationException(errors);
+			return path;
+		}
+
+		/// <summary>
+		/// The graph view of a window with zone indicators, through the window's menu (prefix +
+		/// "GraphingMenuItem" and so on): Graphing (values keep coming), Copy and Save As .msg with the
+		/// window's caption, Clear, back to the indicators, Save As .txt with zoneCaption.
+		/// </summary>
+		public static void CheckGraphing(Form form, string prefix, string caption, string zoneCaption)
+		{
+			ZoneGraph zoneGraph = Get<ZoneGraph>(form, "zoneGraph");
+			Get<ToolStripMenuItem>(form, prefix + "GraphingMenuItem").PerformClick();
+			Pump(500);
+			Assert.Contains(zoneGraph, form.Controls.Cast<Control>());
+			Assert.True(Get<int>(zoneGraph, "valuesCount") > 2);
+			Get<ToolStripMenuItem>(form, prefix + "CopyMenuItem").PerformClick();
+			Assert.Contains(caption, Clipboard.GetText());
+			string path = Path.Combine(Path.GetTempPath(), prefix);
+			using (BinaryReader reader = new BinaryReader(File.OpenRead(SaveAs(form, prefix + "SaveAsMenuItem", path + ".msg"))))
+				Assert.Contains(caption, reader.ReadString());
+			Get<ToolStripMenuItem>(form, prefix + "ClearMenuItem").PerformClick();
+			Assert.True(Get<int>(zoneGraph, "valuesCount") <= 1);
+			Get<ToolStripMenuItem>(form, prefix + "GraphingMenuItem").PerformClick();
+			Assert.DoesNotContain(zoneGraph, form.Controls.Cast<Control>());
+			Assert.Contains(zoneCaption, File.ReadAllText(SaveAs(form, prefix + "SaveAsMenuItem", path + ".txt")));
+		}
+
+		/// <summary>
+		/// The file dialog behind a Mono file dialog form, or null.
+		/// </summary>
+		public static FileDialog GetFileDialog(Form form)
+		{
+			FieldInfo field = form.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic);
+			return field != null ? field.GetValue(form) as FileDialog : null;
+		}
+
+		public static bool ChooseFile(Form form, string path)
+		{
+			FileDialog fileDialog = GetFileDialog(form);
+			if (fileDialog == null)
+				return false;
+			Get<ComboBox>(fileDialog, "fileNameComboBox").Text = path;
+			Get<Button>(fileDialog, "openSaveButton").PerformClick();
+			return true;
+		}
+
+		/// <summary>
+		/// The texts of the labels of a form, one per line.
+		/// </summary>
+		public static string TextOf(Control control)
+		{
+			string text = "";
+			foreach (Control child in control.Controls)
+			{
+				if (child is Label)
+					text += child.Text + "\n";
+				else
+					text += TextOf(child);
+			}
+			return text;
 		}
 	}
 
-	public void Dispose()
+	public class DialogAnswerer : IDisposable
 	{
-		timer.Stop();
-		timer.Dispose();
-		if (Errors.Count != 0)
-			throw new InvalidOperationException("The dialog answer failed", Errors[0]);
+		private Func<Form, bool> answer;
+		private System.Windows.Forms.Timer timer;
+		private HashSet<Form> seen = new HashSet<Form>();
+		public List<string> Texts = new List<string>();
+		public List<Form> Forms = new List<Form>();
+		public List<Exception> Errors = new List<Exception>();
+
+		public DialogAnswerer(Func<Form, bool> answer)
+		{
+			this.answer = answer;
+			timer = new System.Windows.Forms.Timer();
+			timer.Interval = 100;
+			timer.Tick += OnTick;
+			timer.Start();
+		}
+
+		private void OnTick(object sender, EventArgs e)
+		{
+			List<Form> forms = new List<Form>();
+			foreach (Form form in System.Windows.Forms.Application.OpenForms)
+				forms.Add(form);
+			foreach (Form form in forms)
+			{
+				if (!form.Modal || !form.Visible || seen.Contains(form))
+					continue;
+				seen.Add(form);
+				Forms.Add(form);
+				if (form is MessageForm)
+					Texts.Add(TestHelpers.TextOf(form));
+				try
+				{
+					if (answer != null && answer(form))
+						continue;
+				}
+				catch (Exception ex)
+				{
+					// Kept for the test to look at; the dialog is then cancelled.
+					Errors.Add(ex);
+				}
+				if (form is MessageForm)
+					((Button)form.AcceptButton).PerformClick();
+				else
+					form.DialogResult = DialogResult.Cancel;
+			}
+		}
+
+		public void Dispose()
+		{
+			timer.Stop();
+			timer.Dispose();
+			if (Errors.Count != 0)
+				throw new InvalidOperationException("The dialog answer failed", Errors[0]);
+		}
 	}
 }
