@@ -189,20 +189,20 @@ namespace MonoScan.Tests
 			// The blocks sent while idle: TesterPresent (3E) from the scanner to the gearbox
 			Assert.Contains("TX 81 02 F1 3E", TestHelpers.Get<Logger>(mainForm, "logger").Text);
 		}
-	}
 
-	[Fact]
-	public void ShortcutAfterReconnectReachesTheNewUnit()
-	{
-		Connect("Auto Trans", "Transmission");
-		TestHelpers.Click(mainForm, "Connection", "Disconnect");
-		Connect("ABS Brakes - KW2000, Fast", "Control Unit");
-		// F8 through the main window's key handling, as the user presses it
-		Message message = Message.Create(mainForm.Handle, 0x100, (IntPtr)Keys.F8, IntPtr.Zero);
-		TestHelpers.Call(mainForm, "ProcessCmdKey", message, Keys.F8);
-		TestHelpers.Pump(300);
-		// The ABS unit's default configuration shows whatever it sends: its four wheel speeds
-		MeasurementsForm form = mainForm.MdiChildren.OfType<MeasurementsForm>().Single();
-		Assert.Equal(Enumerable.Repeat("0 km/h", 4), TestHelpers.Get<MonoScan.Indicators.ZoneIndicator[]>(form, "zoneIndicators").Select(i => i.ToString().Split(':')[1].Trim()));
+		[Fact]
+		public void ShortcutAfterReconnectReachesTheNewUnit()
+		{
+			Connect("Auto Trans", "Transmission");
+			TestHelpers.Click(mainForm, "Connection", "Disconnect");
+			Connect("ABS Brakes - KW2000, Fast", "Control Unit");
+			// F8 through the main window's key handling, as the user presses it
+			Message message = Message.Create(mainForm.Handle, 0x100, (IntPtr)Keys.F8, IntPtr.Zero);
+			TestHelpers.Call(mainForm, "ProcessCmdKey", message, Keys.F8);
+			TestHelpers.Pump(300);
+			// The ABS unit's default configuration shows whatever it sends: its four wheel speeds
+			MeasurementsForm form = mainForm.MdiChildren.OfType<MeasurementsForm>().Single();
+			Assert.Equal(Enumerable.Repeat("0 km/h", 4), TestHelpers.Get<Indicators.ZoneIndicator[]>(form, "zoneIndicators").Select(i => i.ToString().Split(':')[1].Trim()));
+		}
 	}
 }
