@@ -46,6 +46,7 @@ namespace MonoScan
 		/// </summary>
 		public void Execute(string path)
 		{
+			_ = richTextBox.Handle; // Mono drops the formatting of text written before the handle exists
 			if (string.Equals(Path.GetExtension(path), ".rtf", StringComparison.OrdinalIgnoreCase))
 			{
 				richTextBox.LoadFile(path, RichTextBoxStreamType.RichText);

@@ -283,4 +283,14 @@ public class Kw1281Tests : IDisposable
 		TestHelpers.Get<ToolStripMenuItem>(form, "copyMenuItem").PerformClick();
 		Assert.Contains("  01F0 :  FF FF", Clipboard.GetText());
 	}
+
+	[Fact]
+	public void ReadFaultsShowsACurrentFaultInRed()
+	{
+		Connect("Instruments");
+		RichTextBox richTextBox = TestHelpers.Get<RichTextBox>(Open<FaultsForm>("Instruments", "Read Faults"), "richTextBox");
+
+		richTextBox.Select(richTextBox.Text.IndexOf("Fault : Coolant"), 1);
+		Assert.Equal(System.Drawing.Color.Red.ToArgb(), richTextBox.SelectionColor.ToArgb());
+	}
 }

@@ -532,4 +532,27 @@ public class MainFormTests
 			TestHelpers.DeleteConfiguration();
 		}
 	}
+
+	[Fact]
+	public void OpenFileKeepsTheFormattingOfARichTextFile()
+	{
+		TestHelpers.DeleteConfiguration();
+		string rtf = TempFile(".rtf");
+		File.WriteAllText(rtf, @"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 plain \b bold\b0\par}");
+		MainForm form = TestHelpers.CreateMainForm();
+		try
+		{
+			using (DialogAnswerer answerer = new DialogAnswerer(f => TestHelpers.ChooseFile(f, rtf)))
+				TestHelpers.Click(form, "Tools", "Open File...");
+			RichTextBox box = TestHelpers.Get<RichTextBox>(form.ActiveMdiChild, "richTextBox");
+			box.Select(box.Text.IndexOf("bold"), 4);
+			Assert.True(box.SelectionFont.Bold);
+		}
+		finally
+		{
+			form.Dispose();
+			File.Delete(rtf);
+			TestHelpers.DeleteConfiguration();
+		}
+	}
 }

@@ -33,6 +33,7 @@ namespace MonoScan.Scanners.Iso
 
         public void Execute()
         {
+            _ = richTextBox.Handle; // Mono drops the formatting of text written before the handle exists
             ushort[] codes;
             // ReadDtc fills codes only on success; any other status is raised as an exception, so
             // the code below never sees an unread array.

@@ -248,6 +248,7 @@ namespace MonoScan.Scanners.Vag
 		/// </summary>
 		public void Execute()
 		{
+			_ = richTextBox.Handle; // Mono drops the formatting of text written before the handle exists
 			// check protocol
 			if (scanner.MainForm.ConnectionProtocol == Protocol.Vag2000)
 			{

@@ -267,6 +267,7 @@ namespace MonoScan.Scanners.Vag
 			int earlyFaultsIndex;
 			XmlNode xmlSubfaultNode;
 
+			_ = richTextBox.Handle; // Mono drops the formatting of text written before the handle exists
 			// The newer protocol uses the ISO fault read with freeze frames, and every other
 			// protocol uses the older fault list without zones.
 			if (scanner.MainForm.ConnectionProtocol == Protocol.Vag2000)
