@@ -462,6 +462,7 @@ namespace MonoScan
 				// which is cheaper than redrawing the page.
 				Win32.ScrollWindowEx(Handle, 0, -lineCount * lineHeight, ref scrollRectangle, ref scrollRectangle,
 					IntPtr.Zero, out invalidateRectangle, WSW.INVALIDATE);
+				Invalidate(); // Mono: ScrollWindowEx (the user32 stand-in) moves and repaints nothing
 			}
 		}
 
