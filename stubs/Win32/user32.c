@@ -15,7 +15,6 @@
  */
 #include <stdint.h>
 #include <stdlib.h>
-#include <string.h>
 
 typedef int BOOL;
 typedef unsigned int UINT;
@@ -43,50 +42,58 @@ typedef struct {
 #define NULLREGION 1
 #define SIMPLEREGION 2
 
-/* Scroll bars, one entry per window and bar (SB_HORZ, SB_VERT, SB_CTL). */
+/* Values kept per window: one table of scroll bars (key SB_HORZ, SB_VERT, SB_CTL) and one of
+ * class values (key the index). */
 typedef struct {
 	HWND hwnd;
-	int bar;
+	int key;
 	int min, max;
 	UINT page;
 	int pos;
-} ScrollBar;
+	intptr_t value;
+} Entry;
 
-static ScrollBar *scrollBars;
-static size_t scrollBarCount, scrollBarCapacity;
+typedef struct {
+	Entry *entries;
+	size_t count, capacity;
+} Table;
 
-static ScrollBar *find_scroll_bar(HWND hwnd, int bar, int create)
+static Table scrollBars, classLongs;
+
+/* A new window's bar has the range 0..100, as on Windows; a new class value is 0. */
+static const Entry newScrollBar = { .max = 100 }, newClassLong;
+
+/* Finds the entry of the window and key; when there is none, adds a copy of fresh (NULL: none). */
+static Entry *find_entry(Table *table, HWND hwnd, int key, const Entry *fresh)
 {
 	size_t i;
-	for (i = 0; i < scrollBarCount; i++)
-		if (scrollBars[i].hwnd == hwnd && scrollBars[i].bar == bar)
-			return &scrollBars[i];
-	if (!create)
+	for (i = 0; i < table->count; i++)
+		if (table->entries[i].hwnd == hwnd && table->entries[i].key == key)
+			return &table->entries[i];
+	if (!fresh)
 		return NULL;
-	if (scrollBarCount == scrollBarCapacity) {
-		size_t capacity = scrollBarCapacity ? scrollBarCapacity * 2 : 16;
-		ScrollBar *grown = realloc(scrollBars, capacity * sizeof(ScrollBar));
+	if (table->count == table->capacity) {
+		size_t capacity = table->capacity ? table->capacity * 2 : 16;
+		Entry *grown = realloc(table->entries, capacity * sizeof(Entry));
 		if (!grown)
 			return NULL;
-		scrollBars = grown;
-		scrollBarCapacity = capacity;
+		table->entries = grown;
+		table->capacity = capacity;
 	}
-	memset(&scrollBars[scrollBarCount], 0, sizeof(ScrollBar));
-	scrollBars[scrollBarCount].hwnd = hwnd;
-	scrollBars[scrollBarCount].bar = bar;
-	/* A new window's bar has the range 0..100, as on Windows. */
-	scrollBars[scrollBarCount].max = 100;
-	return &scrollBars[scrollBarCount++];
+	table->entries[table->count] = *fresh;
+	table->entries[table->count].hwnd = hwnd;
+	table->entries[table->count].key = key;
+	return &table->entries[table->count++];
 }
 
 int SetScrollInfo(HWND hwnd, int bar, const SCROLLINFO *info, BOOL redraw)
 {
-	ScrollBar *sb;
+	Entry *sb;
 	int maxPos;
 	(void)redraw;
 	if (!info)
 		return 0;
-	sb = find_scroll_bar(hwnd, bar, 1);
+	sb = find_entry(&scrollBars, hwnd, bar, &newScrollBar);
 	if (!sb)
 		return 0;
 	if (info->fMask & SIF_RANGE) {
@@ -111,7 +118,7 @@ int SetScrollInfo(HWND hwnd, int bar, const SCROLLINFO *info, BOOL redraw)
 
 BOOL GetScrollInfo(HWND hwnd, int bar, SCROLLINFO *info)
 {
-	ScrollBar *sb = find_scroll_bar(hwnd, bar, 0);
+	Entry *sb = find_entry(&scrollBars, hwnd, bar, NULL);
 	if (!sb || !info)
 		return 0;
 	/* Every field is filled: the caller's mask may not reach here through out-marshalling. */
@@ -150,47 +157,15 @@ int ScrollWindowEx(HWND hwnd, int dx, int dy, const RECT *scroll, const RECT *cl
 	return (u.right > u.left && u.bottom > u.top) ? SIMPLEREGION : NULLREGION;
 }
 
-/* Class values, one entry per window and index. */
-typedef struct {
-	HWND hwnd;
-	int index;
-	intptr_t value;
-} ClassLong;
-
-static ClassLong *classLongs;
-static size_t classLongCount, classLongCapacity;
-
-static ClassLong *find_class_long(HWND hwnd, int index, int create)
-{
-	size_t i;
-	for (i = 0; i < classLongCount; i++)
-		if (classLongs[i].hwnd == hwnd && classLongs[i].index == index)
-			return &classLongs[i];
-	if (!create)
-		return NULL;
-	if (classLongCount == classLongCapacity) {
-		size_t capacity = classLongCapacity ? classLongCapacity * 2 : 16;
-		ClassLong *grown = realloc(classLongs, capacity * sizeof(ClassLong));
-		if (!grown)
-			return NULL;
-		classLongs = grown;
-		classLongCapacity = capacity;
-	}
-	classLongs[classLongCount].hwnd = hwnd;
-	classLongs[classLongCount].index = index;
-	classLongs[classLongCount].value = 0;
-	return &classLongs[classLongCount++];
-}
-
 intptr_t GetClassLongPtrW(HWND hwnd, int index)
 {
-	ClassLong *cl = find_class_long(hwnd, index, 0);
+	Entry *cl = find_entry(&classLongs, hwnd, index, NULL);
 	return cl ? cl->value : 0;
 }
 
 intptr_t SetClassLongPtrW(HWND hwnd, int index, intptr_t value)
 {
-	ClassLong *cl = find_class_long(hwnd, index, 1);
+	Entry *cl = find_entry(&classLongs, hwnd, index, &newClassLong);
 	intptr_t previous;
 	if (!cl)
 		return 0;
