@@ -187,6 +187,7 @@ namespace MonoScan
       // Double buffering together with painting only in WM_PAINT avoids flicker, since OnPaint
       // redraws the whole control.
       SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.DoubleBuffer, true);
+      ResizeRedraw = true; // Mono ignores the class styles CS_HREDRAW/CS_VREDRAW (CreateParams)
     }
 
     private void InitializeComponent()
