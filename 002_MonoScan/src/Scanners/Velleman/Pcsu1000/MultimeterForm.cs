@@ -856,6 +856,7 @@ namespace MonoScan.Scanners.Velleman.Pcsu1000
                     // of the collection. Their Top docking then claims space before the Fill graph
                     // takes the rest.
                     Controls.Add(zoneGraph);
+                    zoneGraph.BringToFront(); // Mono ignores adding a control again, so the Fill graph would be docked first
                     Controls.Add(toolPanel);
                     Controls.Add(mainMenu);
                     ResumeLayout();

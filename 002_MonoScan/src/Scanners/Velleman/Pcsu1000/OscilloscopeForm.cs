@@ -136,6 +136,7 @@ public class OscilloscopeForm: ChildForm
 		
 		SuspendLayout();
 		Controls.Add(zoneGraph);
+		zoneGraph.BringToFront(); // Mono ignores adding a control again, so the Fill graph would be docked first
 		Controls.Add(topToolPanel);
 		Controls.Add(bottomToolPanel);
 		Controls.Add(mainMenu);
