@@ -2198,6 +2198,7 @@ namespace MonoScan
                 this.logger.Visible = true;
             }
             this.ResumeLayout();
+            this.logSplitter.PerformLayout(); // Mono's Splitter finds its target (the log) only on its own layout
         }
 
         private void toolsOpenMenuItem_Click(object sender, EventArgs e) {
