@@ -2606,6 +2606,8 @@ namespace MonoScan
                         form.Hide();
                         form.Activate();
                         form.Show();
+                        form.SendToBack(); // Mono leaves the window shown again behind and restacks only a window whose place changes
+                        form.BringToFront();
                     }
                 }
             }
