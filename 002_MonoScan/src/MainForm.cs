@@ -2198,6 +2198,7 @@ namespace MonoScan
                 this.logger.Visible = true;
             }
             this.ResumeLayout();
+            this.logSplitter.PerformLayout(); // Mono's Splitter finds its target (the log) only on its own layout
         }
 
         private void toolsOpenMenuItem_Click(object sender, EventArgs e) {
@@ -2605,6 +2606,8 @@ namespace MonoScan
                         form.Hide();
                         form.Activate();
                         form.Show();
+                        form.SendToBack(); // Mono leaves the window shown again behind and restacks only a window whose place changes
+                        form.BringToFront();
                     }
                 }
             }

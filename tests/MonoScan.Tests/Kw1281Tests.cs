@@ -234,4 +234,14 @@ namespace MonoScan.Tests
 			return line;
 		}
 	}
+
+	[Fact]
+	public void ReadFaultsShowsACurrentFaultInRed()
+	{
+		Connect("Instruments");
+		RichTextBox richTextBox = TestHelpers.Get<RichTextBox>(Open<FaultsForm>("Instruments", "Read Faults"), "richTextBox");
+
+		richTextBox.Select(richTextBox.Text.IndexOf("Fault : Coolant"), 1);
+		Assert.Equal(System.Drawing.Color.Red.ToArgb(), richTextBox.SelectionColor.ToArgb());
+	}
 }
