@@ -75,6 +75,10 @@ namespace MonoScan.Tests
 			Assert.Contains("Faults count : 3", text);
 			Assert.Contains("Sporadic fault : Fuel Level Sender (G) / Open or Short to Plus", text);
 			Assert.Contains("Fault : Coolant Temperature Sender (G2) / Short to Ground", text);
+			// A current fault is red
+			RichTextBox richTextBox = TestHelpers.Get<RichTextBox>(form, "richTextBox");
+			richTextBox.Select(text.IndexOf("Fault : Coolant"), 1);
+			Assert.Equal(System.Drawing.Color.Red.ToArgb(), richTextBox.SelectionColor.ToArgb());
 			CheckTextWindow(form, "faults", "Load Voltage Terminal 30 / Implausible Signal");
 		}
 
@@ -233,15 +237,5 @@ namespace MonoScan.Tests
 				line += String.Format(" {0:X2}", (i * 7 + 3) & 0xFF);
 			return line;
 		}
-	}
-
-	[Fact]
-	public void ReadFaultsShowsACurrentFaultInRed()
-	{
-		Connect("Instruments");
-		RichTextBox richTextBox = TestHelpers.Get<RichTextBox>(Open<FaultsForm>("Instruments", "Read Faults"), "richTextBox");
-
-		richTextBox.Select(richTextBox.Text.IndexOf("Fault : Coolant"), 1);
-		Assert.Equal(System.Drawing.Color.Red.ToArgb(), richTextBox.SelectionColor.ToArgb());
 	}
 }

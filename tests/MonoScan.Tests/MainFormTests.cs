@@ -385,11 +385,7 @@ namespace MonoScan.Tests
 					graph.Write(writer);
 				}
 			}
-			using (RichTextBox box = new RichTextBox())
-			{
-				box.Text = "Faults of 17";
-				box.SaveFile(rtf, RichTextBoxStreamType.RichText);
-			}
+			File.WriteAllText(rtf, @"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 Faults of \b 17\b0\par}");
 			File.WriteAllText(txt, "Descriptions of 17");
 			File.WriteAllText(other, "?");
 
@@ -413,6 +409,10 @@ namespace MonoScan.Tests
 				string texts = TestHelpers.Get<RichTextBox>(textForms[0], "richTextBox").Text + "|" + TestHelpers.Get<RichTextBox>(textForms[1], "richTextBox").Text;
 				Assert.Contains("Faults of 17", texts);
 				Assert.Contains("Descriptions of 17", texts);
+				// The rich text keeps its formatting
+				RichTextBox box = TestHelpers.Get<RichTextBox>(Array.Find(textForms, t => t.Text.Contains(Path.GetFileName(rtf))), "richTextBox");
+				box.Select(box.Text.IndexOf("17"), 2);
+				Assert.True(box.SelectionFont.Bold);
 
 				using (DialogAnswerer answerer = new DialogAnswerer(f => TestHelpers.ChooseFile(f, other)))
 				{
@@ -524,29 +524,6 @@ namespace MonoScan.Tests
 				Directory.Delete(bin, true);
 				TestHelpers.DeleteConfiguration();
 			}
-		}
-	}
-
-	[Fact]
-	public void OpenFileKeepsTheFormattingOfARichTextFile()
-	{
-		TestHelpers.DeleteConfiguration();
-		string rtf = TempFile(".rtf");
-		File.WriteAllText(rtf, @"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 plain \b bold\b0\par}");
-		MainForm form = TestHelpers.CreateMainForm();
-		try
-		{
-			using (DialogAnswerer answerer = new DialogAnswerer(f => TestHelpers.ChooseFile(f, rtf)))
-				TestHelpers.Click(form, "Tools", "Open File...");
-			RichTextBox box = TestHelpers.Get<RichTextBox>(form.ActiveMdiChild, "richTextBox");
-			box.Select(box.Text.IndexOf("bold"), 4);
-			Assert.True(box.SelectionFont.Bold);
-		}
-		finally
-		{
-			form.Dispose();
-			File.Delete(rtf);
-			TestHelpers.DeleteConfiguration();
 		}
 	}
 }
