@@ -17,8 +17,6 @@ namespace MonoScan.Scanners.Vag
 
         private XmlNode xmlNode;
 
-        private ushort actuatorCode;
-
         private int statusMessageId;
 
         #endregion
@@ -33,7 +31,6 @@ namespace MonoScan.Scanners.Vag
         {
             this.scanner = scanner;
             this.xmlNode = xmlNode;
-            this.actuatorCode = 0;
             this.statusMessageId = -1;
         }
 
@@ -55,17 +52,18 @@ namespace MonoScan.Scanners.Vag
         /// </summary>
         public bool Next()
         {
-            MonoComm.Status status = MonoComm.Vag.TestActuator(out this.actuatorCode);
+            ushort actuatorCode;
+            MonoComm.Status status = MonoComm.Vag.TestActuator(out actuatorCode);
             if (status != 0)
                 throw new MonoComm.Exception(status);
 
             // Show the running actuator in the status bar
             PopStatusMessage();
-            if (this.actuatorCode == 0)
+            if (actuatorCode == 0)
                 return false;
-            string caption = Configuration.FindXmlNodeAttribute(Configuration.FindXmlNode(this.xmlNode, "Actuator[@Code=\"{0}\"]", this.actuatorCode), "Caption");
+            string caption = Configuration.FindXmlNodeAttribute(Configuration.FindXmlNode(this.xmlNode, "Actuator[@Code=\"{0}\"]", actuatorCode), "Caption");
             if (caption == null)
-                caption = "Actuator " + this.actuatorCode.ToString();
+                caption = "Actuator " + actuatorCode.ToString();
             this.statusMessageId = this.scanner.MainForm.PushStatusMessage(caption);
 
             return true;

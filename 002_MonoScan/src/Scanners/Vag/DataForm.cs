@@ -321,7 +321,8 @@ namespace MonoScan.Scanners.Vag
 
 
 		/// <summary>
-		/// Reading starts once the window is shown, so the scanner can attach Finished first.
+		/// Reading starts once the window is shown; it runs on timer ticks, which come only after
+		/// the scanner has attached Finished.
 		/// </summary>
 		protected override void OnShown(EventArgs e)
 		{
@@ -370,12 +371,6 @@ namespace MonoScan.Scanners.Vag
 				// Closing the window while reading stops it, and the scanner always learns that
 				// reading is over.
 				Stop();
-				if (!finished)
-				{
-					finished = true;
-					if (Finished != null)
-						Finished(this, EventArgs.Empty);
-				}
 				if (components != null)
 					components.Dispose();
 			}
@@ -402,7 +397,9 @@ namespace MonoScan.Scanners.Vag
 						count++;
 				actionLabel.Text = String.Format("{0} bytes of {1} read from 0x0000 to 0x{2:X4}",
 					count, memoryName, Math.Max(dataSize - 1, 0));
-
+			}
+			if (!finished)
+			{
 				finished = true;
 				if (Finished != null)
 					Finished(this, EventArgs.Empty);
@@ -436,10 +433,10 @@ namespace MonoScan.Scanners.Vag
 				StringBuilder text = new StringBuilder();
 				bool end = false;
 				int startTime = Environment.TickCount;
+				byte[] block = new byte[BlockSize];
 				do
 				{
 					byte checksum;
-					byte[] block = new byte[BlockSize];
 					MonoComm.Status status;
 					if (kind == DataFormKind.Ram)
 						status = MonoComm.Vag.GetRamData((ushort)dataSize, BlockSize, out checksum, block);

@@ -28,7 +28,7 @@ namespace MonoScan.Scanners.Vag
 
         /// <summary>
         /// Creates the idle timer, also for designer instances, but does not start it: the
-        /// subclasses start it in Execute after stopping the scanner's idle polling.
+        /// subclasses start it after stopping the scanner's idle polling.
         /// </summary>
         public ZonesForm()
         {
@@ -92,7 +92,6 @@ namespace MonoScan.Scanners.Vag
                     string normalMaxText = Configuration.FindXmlNodeAttribute(xmlNode, "NormalMax");
                     if (normalMinText != null && normalMaxText != null)
                         zoneIndicator.NormalRange = new Range(int.Parse(normalMinText), int.Parse(normalMaxText));
-                    zoneIndicator.SetNotAvailableValue();
                     return zoneIndicator;
                 }
 
@@ -101,7 +100,6 @@ namespace MonoScan.Scanners.Vag
                     ZoneTextIndicator zoneIndicator = new ZoneTextIndicator();
                     zoneIndicator.Code = code;
                     zoneIndicator.Caption = caption;
-                    zoneIndicator.SetNotAvailableValue();
                     return zoneIndicator;
                 }
 
@@ -121,7 +119,6 @@ namespace MonoScan.Scanners.Vag
                             bitList.Add(new ZoneStatusBit(index, description != null ? description : "Bit " + index.ToString()));
                         }
                     zoneIndicator.Bits = (ZoneStatusBit[])bitList.ToArray(typeof(ZoneStatusBit));
-                    zoneIndicator.SetNotAvailableValue();
                     return zoneIndicator;
                 }
             }
@@ -198,7 +195,7 @@ namespace MonoScan.Scanners.Vag
 
         /// <summary>
         /// Lays the indicators out in a grid over the rectangle: four columns when the rectangle is
-        /// taller than wide, else three, then the columns are rebalanced to the row count.
+        /// not wider than tall, else three, then the columns are rebalanced to the row count.
         /// </summary>
         protected void LayoutZoneIndicators(ZoneIndicator[] zoneIndicators, Rectangle rectangle)
         {
