@@ -40,10 +40,24 @@ namespace MonoScan.Tests
 
 		public static MainForm CreateMainForm()
 		{
+			StartFileDialogsInFolder();
 			MainForm mainForm = new MainForm();
 			mainForm.Show();
 			Pump(100);
 			return mainForm;
+		}
+
+		/// <summary>
+		/// Mono's file dialogs open in the folder the last one showed, which ~/.mono/mwf_config keeps for
+		/// every process of the machine; where that folder is gone (another work tree's), they show a
+		/// Desktop folder that may not exist either, and Save then shows an error box from inside the
+		/// answerer's tick, where no tick closes it. They open in the folder of the test binaries instead.
+		/// </summary>
+		private static void StartFileDialogsInFolder()
+		{
+			Type config = typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig");
+			if (config != null)
+				config.GetMethod("SetValue", BindingFlags.Static | BindingFlags.Public).Invoke(null, new object[] { "FileDialog", "LastFolder", Folder });
 		}
 
 		public static void DeleteConfiguration()
