@@ -35,9 +35,7 @@ namespace MonoScan.Tests
 					TestHelpers.Get<Button>(exploreForm, "exploreButton").PerformClick();
 					// While the scan runs the link is taken: no Connect.
 					Assert.False(ConnectEnabled(mainForm));
-					DateTime end = DateTime.Now.AddSeconds(60);
-					while (TestHelpers.Get<ExploreForm>(mainForm, "exploreForm") != null && DateTime.Now < end)
-						TestHelpers.Pump(100);
+					TestHelpers.PumpUntil(() => TestHelpers.Get<ExploreForm>(mainForm, "exploreForm") == null, 60000);
 					Assert.Empty(answerer.Texts);
 					// Finished made the main window forget the window.
 					Assert.Null(TestHelpers.Get<ExploreForm>(mainForm, "exploreForm"));
@@ -79,11 +77,7 @@ namespace MonoScan.Tests
 				Assert.NotNull(saved.SelectSingleNode("/MonoScan/Vag/Systems/Other/System[@Code='15']"));
 
 				// With the window done, Connect works again.
-				using (DialogAnswerer answerer = new DialogAnswerer(null))
-				{
-					TestHelpers.Click(mainForm, "Connection", "Connect", "Instruments");
-					Assert.Empty(answerer.Texts);
-				}
+				TestHelpers.Connect(mainForm, "Instruments");
 				Assert.True(TestHelpers.Get<bool>(mainForm, "connected"));
 				TestHelpers.Click(mainForm, "Connection", "Disconnect");
 

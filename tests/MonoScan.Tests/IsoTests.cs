@@ -15,24 +15,12 @@ namespace MonoScan.Tests
 		{
 			TestHelpers.DeleteConfiguration();
 			MainForm mainForm = TestHelpers.CreateMainForm();
-			using (DialogAnswerer answerer = new DialogAnswerer(f =>
+			TestHelpers.SetOptions(mainForm, options =>
 			{
-				OptionsForm optionsForm = f as OptionsForm;
-				if (optionsForm == null)
-					return false;
-				optionsForm.Protocol = Protocol.Iso2000;
-				optionsForm.MessageLevel = messageLevel;
-				optionsForm.DialogResult = DialogResult.OK;
-				return true;
-			}))
-			{
-				TestHelpers.Click(mainForm, "Tools", "Options...");
-			}
-			using (DialogAnswerer answerer = new DialogAnswerer(null))
-			{
-				TestHelpers.Click(mainForm, "Connection", "Connect", "OBD-II");
-				Assert.Empty(answerer.Texts);
-			}
+				options.Protocol = Protocol.Iso2000;
+				options.MessageLevel = messageLevel;
+			});
+			TestHelpers.Connect(mainForm, "OBD-II");
 			Assert.True(TestHelpers.Get<bool>(mainForm, "connected"));
 			return mainForm;
 		}

@@ -23,11 +23,7 @@ namespace MonoScan.Tests
 		{
 			mainForm.Dispose();
 			TestHelpers.DeleteConfiguration();
-		}
-
-		private static string TempFile(string extension)
-		{
-			return Path.Combine(Path.GetTempPath(), "Kw1281Tests" + extension);
+			TestHelpers.DeleteTempFiles();
 		}
 
 		// Wrap, Select All, Copy and Save As .rtf/.txt of a text window
@@ -46,8 +42,8 @@ namespace MonoScan.Tests
 			TestHelpers.Get<ToolStripMenuItem>(form, prefix + "CopyMenuItem").PerformClick();
 			Assert.Contains(line, Clipboard.GetText());
 
-			Assert.Contains(line, File.ReadAllText(TestHelpers.SaveAs(form, prefix + "SaveAsMenuItem", TempFile(".txt"))));
-			Assert.StartsWith("{\\rtf", File.ReadAllText(TestHelpers.SaveAs(form, "saveAsMenuItem", TempFile(".rtf"))));
+			Assert.Contains(line, File.ReadAllText(TestHelpers.SaveAs(form, prefix + "SaveAsMenuItem", TestHelpers.TempFile(".txt"))));
+			Assert.StartsWith("{\\rtf", File.ReadAllText(TestHelpers.SaveAs(form, "saveAsMenuItem", TestHelpers.TempFile(".rtf"))));
 		}
 
 		[Fact]
@@ -154,8 +150,7 @@ namespace MonoScan.Tests
 				TestHelpers.Get<CheckBox>(form, "zonesCheckBox").Checked = false;
 				TestHelpers.Get<CheckBox>(form, "adaptionsCheckBox").Checked = false;
 				TestHelpers.Get<Button>(form, "exploreButton").PerformClick();
-				for (int i = 0; i < 50 && !TestHelpers.Get<bool>(form, "finished"); i++)
-					TestHelpers.Pump(100);
+				TestHelpers.PumpUntil(() => TestHelpers.Get<bool>(form, "finished"), 5000);
 
 				CheckTextWindow(form, "explore", "Descriptions : 5 descriptions found");
 				TestHelpers.Get<ToolStripMenuItem>(form, "exploreSaveMenuItem").PerformClick();
@@ -176,9 +171,7 @@ namespace MonoScan.Tests
 		{
 			TestHelpers.Connect(mainForm, "Instruments");
 			DataForm form = TestHelpers.Open<DataForm>(mainForm, "Instruments", "Advanced", function);
-			for (int i = 0; i < 100 && !TestHelpers.Get<bool>(form, "finished"); i++)
-				TestHelpers.Pump(100);
-			Assert.True(TestHelpers.Get<bool>(form, "finished"));
+			Assert.True(TestHelpers.PumpUntil(() => TestHelpers.Get<bool>(form, "finished"), 10000));
 			return form;
 		}
 
@@ -194,16 +187,16 @@ namespace MonoScan.Tests
 			Assert.Contains(Line(0x07F0), text);
 			Assert.DoesNotContain("  0800 :", text);
 
-			string[] hex = File.ReadAllLines(TestHelpers.SaveAs(form, "dataSaveAsMenuItem", TempFile(".hex")));
+			string[] hex = File.ReadAllLines(TestHelpers.SaveAs(form, "dataSaveAsMenuItem", TestHelpers.TempFile(".hex")));
 			Assert.Equal(0x70 + 1, hex.Length);
 			Assert.StartsWith(":1003F000" + Line(0x03F0).Substring(9).Replace(" ", ""), hex[0x3F]);
 			Assert.StartsWith(":10050000", hex[0x40]);
 			Assert.Equal(":00000001FF", hex.Last());
-			Assert.Contains(Line(0x0500), File.ReadAllText(TestHelpers.SaveAs(form, "dataSaveAsMenuItem", TempFile(".txt"))));
+			Assert.Contains(Line(0x0500), File.ReadAllText(TestHelpers.SaveAs(form, "dataSaveAsMenuItem", TestHelpers.TempFile(".txt"))));
 
 			// The protected range leaves a hole that binary files cannot hold
 			string errors;
-			TestHelpers.SaveAs(form, "saveAsMenuItem", TempFile(".bin"), out errors);
+			TestHelpers.SaveAs(form, "saveAsMenuItem", TestHelpers.TempFile(".bin"), out errors);
 			Assert.Contains("Non continued data cannot be saved in binary format", errors);
 		}
 
@@ -212,7 +205,7 @@ namespace MonoScan.Tests
 		{
 			DataForm form = Read("Read EPROM...");
 
-			byte[] data = File.ReadAllBytes(TestHelpers.SaveAs(form, "dataSaveAsMenuItem", TempFile(".bin")));
+			byte[] data = File.ReadAllBytes(TestHelpers.SaveAs(form, "dataSaveAsMenuItem", TestHelpers.TempFile(".bin")));
 			Assert.Equal(0x8000, data.Length);
 			Assert.Contains(String.Format("  7F00 :  {0:X2} {1:X2}", data[0x7F00], data[0x7F01]), TestHelpers.Text(form));
 		}

@@ -58,9 +58,7 @@ namespace MonoScan.Tests
 			TestHelpers.CheckGraphing(form, "measurements", "Speeds", "Engine Speed");
 
 			// Group 3: the oil level through the ZoneStrings table, ending in the warning lamps (status bits)
-			ComboBox groupComboBox = TestHelpers.Get<ComboBox>(form, "groupComboBox");
-			groupComboBox.SelectedIndex = 2;
-			TestHelpers.Call(form, "groupComboBox_SelectionChangeCommitted", groupComboBox, EventArgs.Empty);
+			TestHelpers.Commit(form, "groupComboBox", 2);
 			zoneIndicators = TestHelpers.Get<ZoneIndicator[]>(form, "zoneIndicators");
 			Assert.Equal("Oil level OK", zoneIndicators[1].Value.String);
 			Assert.IsType<ZoneStatusIndicator>(zoneIndicators[3]);
@@ -75,9 +73,7 @@ namespace MonoScan.Tests
 		public void MeasureZones()
 		{
 			MeasurementsForm form = OpenWindow<MeasurementsForm>("Measure Zones");
-			ComboBox groupComboBox = TestHelpers.Get<ComboBox>(form, "groupComboBox");
-			groupComboBox.SelectedIndex = 1;
-			TestHelpers.Call(form, "groupComboBox_SelectionChangeCommitted", groupComboBox, EventArgs.Empty);
+			TestHelpers.Commit(form, "groupComboBox", 1);
 
 			ZoneIndicator zoneIndicator = TestHelpers.Get<ZoneIndicator[]>(form, "zoneIndicators").Single();
 			ZoneGraph zoneGraph = TestHelpers.Get<ZoneGraph>(form, "zoneGraph");
@@ -90,27 +86,12 @@ namespace MonoScan.Tests
 		[Fact]
 		public void TestActuators()
 		{
-			string[] captions = { "Speedometer", "Tachometer", "Fuel Gauge", "Coolant Temperature Gauge" };
-			using (DialogAnswerer answerer = new DialogAnswerer(null))
-			{
-				TestHelpers.Click(mainForm, "Instruments", "Test Actuators...");
-				for (int i = 0; i < captions.Length; i++)
-				{
-					Assert.EndsWith("Actuators - " + captions[i], TestHelpers.Status(mainForm));
-					TestHelpers.Click(mainForm, "Instruments", "Next Actuator");
-				}
-				TestHelpers.Pump(300);
-				Assert.Contains("Actuators test completed", string.Join("", answerer.Texts));
-			}
-			Assert.DoesNotContain("Actuators", TestHelpers.Status(mainForm));
-			TestHelpers.FindMenuItem(mainForm.ControlUnitMenuItem.DropDownItems, "Test Actuators...");
+			TestHelpers.CheckTestActuators(mainForm, "Instruments", "Speedometer", "Tachometer", "Fuel Gauge", "Coolant Temperature Gauge");
 		}
 
 		private static AdaptionsForm SelectChannel(AdaptionsForm form, int index)
 		{
-			ComboBox channelComboBox = TestHelpers.Get<ComboBox>(form, "channelComboBox");
-			channelComboBox.SelectedIndex = index;
-			TestHelpers.Call(form, "channelComboBox_SelectionChangeCommitted", channelComboBox, EventArgs.Empty);
+			TestHelpers.Commit(form, "channelComboBox", index);
 			return form;
 		}
 

@@ -31,11 +31,7 @@ namespace MonoScan.Tests
 		private void Connect(string system, string menu)
 		{
 			this.menu = menu;
-			using (DialogAnswerer answerer = new DialogAnswerer(null))
-			{
-				TestHelpers.Connect(mainForm, system);
-				Assert.Empty(answerer.Texts);
-			}
+			TestHelpers.Connect(mainForm, system);
 			Assert.Equal(Protocol.Vag2000, mainForm.ConnectionProtocol);
 		}
 
@@ -173,16 +169,7 @@ namespace MonoScan.Tests
 		[Fact]
 		public void TesterPresentKeepsTheSessionWhileIdle()
 		{
-			using (DialogAnswerer answerer = new DialogAnswerer(f =>
-			{
-				OptionsForm optionsForm = f as OptionsForm;
-				if (optionsForm == null)
-					return false;
-				optionsForm.MessageLevel = MonoComm.MessageLevel.Log2;
-				optionsForm.DialogResult = DialogResult.OK;
-				return true;
-			}))
-				TestHelpers.Click(mainForm, "Tools", "Options...");
+			TestHelpers.SetOptions(mainForm, options => options.MessageLevel = MonoComm.MessageLevel.Log2);
 			Connect("Auto Trans", "Transmission");
 			mainForm.ClearLogMessages();
 			TestHelpers.Pump(1200);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
@@ -20,11 +21,6 @@ namespace MonoScan.Tests
 		private static ToolStripMenuItem ConnectMenu(MainForm form)
 		{
 			return TestHelpers.Get<ToolStripMenuItem>(form, "scannerConnectMenuItem");
-		}
-
-		private static string TempFile(string extension)
-		{
-			return Path.Combine(Path.GetTempPath(), "MainFormTests-" + Guid.NewGuid().ToString("N") + extension);
 		}
 
 		[Fact]
@@ -174,9 +170,8 @@ namespace MonoScan.Tests
 
 				// OK applies each field; the protocol rebuilds the Connect menu.
 				OptionsForm shown = null;
-				using (DialogAnswerer answerer = new DialogAnswerer(f =>
+				TestHelpers.SetOptions(form, options =>
 				{
-					OptionsForm options = (OptionsForm)f;
 					shown = options;
 					Assert.Equal(MonoScan.Protocol.VagAuto, options.Protocol);
 					Assert.Equal(new uint[] { 9600, 10400, 4800, 2000, 1200 }, options.BaudRates);
@@ -187,12 +182,7 @@ namespace MonoScan.Tests
 					options.BaudRates = new uint[] { 4800, 9600 };
 					options.GraphCursorType = ZoneGraphCursorType.Point;
 					options.VagBlockTimeout = 800;
-					options.DialogResult = DialogResult.OK;
-					return true;
-				}))
-				{
-					TestHelpers.Click(form, "Tools", "Options...");
-				}
+				});
 				Assert.NotNull(shown);
 				Assert.Equal(MonoScan.Protocol.Iso2000, form.Protocol);
 				Assert.Equal(3, form.Port);
@@ -233,20 +223,14 @@ namespace MonoScan.Tests
 			MainForm form = TestHelpers.CreateMainForm();
 			try
 			{
-				using (DialogAnswerer answerer = new DialogAnswerer(f =>
+				List<string> texts;
+				TestHelpers.SetOptions(form, options =>
 				{
-					if (!(f is OptionsForm))
-						return false;
-					((OptionsForm)f).Protocol = MonoScan.Protocol.Iso2000;
-					TestHelpers.Get<TextBox>(f, "baudRatesTextBox").Text = "9600, fast";
-					f.DialogResult = DialogResult.OK;
-					return true;
-				}))
-				{
-					TestHelpers.Click(form, "Tools", "Options...");
-					Assert.Single(answerer.Texts);
-					Assert.Contains("Could not apply options", answerer.Texts[0]);
-				}
+					options.Protocol = MonoScan.Protocol.Iso2000;
+					TestHelpers.Get<TextBox>(options, "baudRatesTextBox").Text = "9600, fast";
+				}, out texts);
+				Assert.Single(texts);
+				Assert.Contains("Could not apply options", texts[0]);
 				// Every value is read before any is applied.
 				Assert.Equal(MonoScan.Protocol.VagAuto, form.Protocol);
 				Assert.Equal(new uint[] { 9600, 10400, 4800, 2000, 1200 }, form.BaudRates);
@@ -266,15 +250,7 @@ namespace MonoScan.Tests
 			MainForm form = TestHelpers.CreateMainForm();
 			try
 			{
-				using (DialogAnswerer answerer = new DialogAnswerer(f =>
-				{
-					((OptionsForm)f).Protocol = MonoScan.Protocol.Iso2000;
-					f.DialogResult = DialogResult.OK;
-					return true;
-				}))
-				{
-					TestHelpers.Click(form, "Tools", "Options...");
-				}
+				TestHelpers.SetOptions(form, options => options.Protocol = MonoScan.Protocol.Iso2000);
 				TestHelpers.Click(form, "Connection", "Connect", "OBD-II");
 				Assert.Equal("[]", TestHelpers.Status(form));
 				Assert.Equal("KW2000", Protocol(form));
@@ -324,7 +300,7 @@ namespace MonoScan.Tests
 		{
 			TestHelpers.DeleteConfiguration();
 			MainForm form = TestHelpers.CreateMainForm();
-			string path = TempFile(".txt");
+			string path = TestHelpers.TempFile(".txt");
 			try
 			{
 				Logger logger = TestHelpers.Get<Logger>(form, "logger");
@@ -369,7 +345,7 @@ namespace MonoScan.Tests
 		public void OpenFileShowsGraphsAndTexts()
 		{
 			TestHelpers.DeleteConfiguration();
-			string msg = TempFile(".msg"), rtf = TempFile(".rtf"), txt = TempFile(".txt"), other = TempFile(".xyz");
+			string msg = TestHelpers.TempFile(".msg"), rtf = TestHelpers.TempFile(".rtf"), txt = TestHelpers.TempFile(".txt"), other = TestHelpers.TempFile(".xyz");
 			// A graph as a graph window saves it: its caption, then the graph.
 			using (ZoneGraph graph = new ZoneGraph())
 			{
@@ -406,7 +382,7 @@ namespace MonoScan.Tests
 				Assert.Contains("Measurements - " + Path.GetFileName(msg), graphForm.Text);
 				FileTextForm[] textForms = Array.ConvertAll(Array.FindAll(children, c => c is FileTextForm), c => (FileTextForm)c);
 				Assert.Equal(2, textForms.Length);
-				string texts = TestHelpers.Get<RichTextBox>(textForms[0], "richTextBox").Text + "|" + TestHelpers.Get<RichTextBox>(textForms[1], "richTextBox").Text;
+				string texts = TestHelpers.Text(textForms[0]) + "|" + TestHelpers.Text(textForms[1]);
 				Assert.Contains("Faults of 17", texts);
 				Assert.Contains("Descriptions of 17", texts);
 				// The rich text keeps its formatting
@@ -435,7 +411,7 @@ namespace MonoScan.Tests
 		public void WindowMenuArrangesSelectsAndClosesWindows()
 		{
 			TestHelpers.DeleteConfiguration();
-			string[] paths = { TempFile(".txt"), TempFile(".txt"), TempFile(".txt") };
+			string[] paths = { TestHelpers.TempFile(".txt"), TestHelpers.TempFile(".txt"), TestHelpers.TempFile(".txt") };
 			MainForm form = TestHelpers.CreateMainForm();
 			try
 			{
@@ -502,8 +478,7 @@ namespace MonoScan.Tests
 					TestHelpers.Click(form, "Help", "MonoScan Manual");
 					TestHelpers.Click(form, "Help", "USB-KL Manual");
 					TestHelpers.Click(form, "Help", "RS232-KL Manual");
-					for (int i = 0; i < 50 && (!File.Exists(opened) || File.ReadAllLines(opened).Length < 3); i++)
-						TestHelpers.Pump(100);
+					TestHelpers.PumpUntil(() => File.Exists(opened) && File.ReadAllLines(opened).Length >= 3, 5000);
 					Assert.Empty(answerer.Texts);
 
 					TestHelpers.Click(form, "Help", "About...");

@@ -116,28 +116,14 @@ namespace MonoScan.Tests
 		[Fact]
 		public void TestActuators()
 		{
-			using (DialogAnswerer answerer = new DialogAnswerer(null))
-			{
-				TestHelpers.Click(mainForm, "Mono Motronic", "Test Actuators...");
-				foreach (string caption in new[] { "Injector", "Idle Stabilizer", "Fuel Pump Relay" })
-				{
-					Assert.EndsWith(caption, TestHelpers.Status(mainForm));
-					TestHelpers.Click(mainForm, "Mono Motronic", "Next Actuator");
-				}
-				TestHelpers.Pump(200);
-				Assert.Contains("Actuators test completed", string.Join("", answerer.Texts));
-			}
-			Assert.DoesNotContain("Actuators", TestHelpers.Status(mainForm));
-			TestHelpers.FindMenuItem(mainForm.ControlUnitMenuItem.DropDownItems, "Test Actuators...");
+			TestHelpers.CheckTestActuators(mainForm, "Mono Motronic", "Injector", "Idle Stabilizer", "Fuel Pump Relay");
 		}
 
 		[Fact]
 		public void ReadRam()
 		{
 			DataForm form = Open<DataForm>("Read RAM...");
-			for (int i = 0; i < 50 && !TestHelpers.Get<bool>(form, "finished"); i++)
-				TestHelpers.Pump(100);
-			Assert.True(TestHelpers.Get<bool>(form, "finished"));
+			Assert.True(TestHelpers.PumpUntil(() => TestHelpers.Get<bool>(form, "finished"), 5000));
 			// RAM ends at 0x00FF; 0x0080-0x00FF is protected and stays unread.
 			Assert.Equal(0x100, TestHelpers.Get<int>(form, "dataSize"));
 			string text = TestHelpers.Text(form);

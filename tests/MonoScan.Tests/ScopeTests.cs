@@ -61,21 +61,21 @@ namespace MonoScan.Tests
 			// and the lambda sensor's 0.1..0.9 V.
 			double[] values = Needles(form);
 			Assert.InRange(values[0], 13.0, 15.0);
-			Commit(form, "modeComboBox1", 1);
-			Commit(form, "modeComboBox2", 1);
-			Commit(form, "voltageComboBox1", 11);
-			Commit(form, "voltageComboBox2", 11);
+			TestHelpers.Commit(form, "modeComboBox1", 1);
+			TestHelpers.Commit(form, "modeComboBox2", 1);
+			TestHelpers.Commit(form, "voltageComboBox1", 11);
+			TestHelpers.Commit(form, "voltageComboBox2", 11);
 			values = Needles(form);
 			Assert.InRange(values[0], 1.35, 1.47);
 			Assert.InRange(values[1], 0.03, 0.97);
 			// Every range of both tables measures without closing the window.
 			for (int mode = 0; mode < 2; mode++)
 				for (int range = 0; range < 18; range++) {
-					Commit(form, "modeComboBox1", mode);
-					Commit(form, "voltageComboBox1", range);
-					Commit(form, "voltageComboBox2", range);
+					TestHelpers.Commit(form, "modeComboBox1", mode);
+					TestHelpers.Commit(form, "voltageComboBox1", range);
+					TestHelpers.Commit(form, "voltageComboBox2", range);
 				}
-			Commit(form, "modeComboBox2", 2);
+			TestHelpers.Commit(form, "modeComboBox2", 2);
 			Assert.Contains("Channel 2 : NA", CopyText(form, "Multimeter"));
 
 			Item(form, "Multimeter", "Graphing").PerformClick();
@@ -100,16 +100,16 @@ namespace MonoScan.Tests
 			TestHelpers.Click(mainForm, "Scope", "Oscilloscope");
 			OscilloscopeForm form = mainForm.MdiChildren.OfType<OscilloscopeForm>().Single();
 			// 250 kHz, channel 1 plain volts on 0..4 V (the BNC's 1.41 V and its ripple).
-			Commit(form, "timeComboBox", 7);
-			Commit(form, "couplingComboBox1", 2);
-			Commit(form, "voltageComboBox1", 11);
+			TestHelpers.Commit(form, "timeComboBox", 7);
+			TestHelpers.Commit(form, "couplingComboBox1", 2);
+			TestHelpers.Commit(form, "voltageComboBox1", 11);
 
 			// Single run: one frame, then the button reads Start again.
 			Button start = TestHelpers.Get<Button>(form, "startButton");
-			Commit(form, "runningModeComboBox", 1);
+			TestHelpers.Commit(form, "runningModeComboBox", 1);
 			start.PerformClick();
 			Assert.Equal("Stop", start.Text);
-			Assert.True(PumpUntil(() => start.Text == "Start", 5000));
+			Assert.True(TestHelpers.PumpUntil(() => start.Text == "Start", 5000));
 			string[][] rows = Rows(CopyText(form, "Oscilloscope"));
 			Assert.Equal(4096, rows.Length);
 			Assert.Equal("4", rows[1][0]);
@@ -117,14 +117,14 @@ namespace MonoScan.Tests
 
 			// Triggered on channel 1 at the level of its trace (1.41 V on the bar's 0..4 V): a frame comes
 			// only when the level the window sends is the one the bar shows.
-			Commit(form, "triggerComboBox", 1);
+			TestHelpers.Commit(form, "triggerComboBox", 1);
 			TestHelpers.Get<TrackBar>(form, "triggerLevelTrackBar").Value = (int)Math.Round(1.41 * 255 / 4.0);
 			start.PerformClick();
-			Assert.True(PumpUntil(() => start.Text == "Start", 5000));
+			Assert.True(TestHelpers.PumpUntil(() => start.Text == "Start", 5000));
 
 			// Repeated run keeps taking frames until Stop.
-			Commit(form, "runningModeComboBox", 0);
-			Commit(form, "triggerComboBox", 0);
+			TestHelpers.Commit(form, "runningModeComboBox", 0);
+			TestHelpers.Commit(form, "triggerComboBox", 0);
 			start.PerformClick();
 			TestHelpers.Pump(1000);
 			Assert.Equal("Stop", start.Text);
@@ -176,14 +176,6 @@ namespace MonoScan.Tests
 
 		// --- helpers ---
 
-		private static bool PumpUntil(Func<bool> done, int milliseconds)
-		{
-			DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
-			while (!done() && DateTime.Now < end)
-				TestHelpers.Pump(10);
-			return done();
-		}
-
 		/// <summary>Connection > Disconnect: the scope's item, which follows the vehicle's of the same text.</summary>
 		private void DisconnectScope()
 		{
@@ -203,15 +195,6 @@ namespace MonoScan.Tests
 		private string StatusText()
 		{
 			return TestHelpers.Get<StatusBarPanel>(mainForm, "scopeConnectionStatusBarPanel").Text;
-		}
-
-		/// <summary>Chooses an entry of a combo box of the window as the user does.</summary>
-		private static void Commit(Form form, string comboBox, int index)
-		{
-			ComboBox box = TestHelpers.Get<ComboBox>(form, comboBox);
-			box.SelectedIndex = index;
-			TestHelpers.Call(box, "OnSelectionChangeCommitted", EventArgs.Empty);
-			TestHelpers.Pump(50);
 		}
 
 		/// <summary>An item of the window's menu, as merged into the main window's menu bar.</summary>

@@ -18,7 +18,8 @@
 //   answerer.Errors, the form gets the default answer and Dispose throws it): a MessageForm presses its first button
 //   (OK / Yes), any other form is cancelled. answerer.Texts lists the text of every MessageForm seen (its labels).
 //   TestHelpers.ChooseFile(f, path) fills a (Mono) file dialog with path and presses Open/Save; false if f is no file dialog.
-//   TestHelpers.Pump(ms) runs the message loop; TestHelpers.Call(obj, "name", args) calls a private method by name;
+//   TestHelpers.Pump(ms) runs the message loop; TestHelpers.PumpUntil(done, ms) runs it until done() or ms have passed;
+//   TestHelpers.Call(obj, "name", args) calls a private method by name;
 //   TestHelpers.Get<T>(obj, "field") reads a private field.
 using System;
 using System.Collections.Generic;
@@ -65,6 +66,28 @@ namespace MonoScan.Tests
 			File.Delete(Path.Combine(Folder, "MonoScan.cfg"));
 		}
 
+		private static readonly List<string> tempFiles = new List<string>();
+
+		/// <summary>
+		/// A new path in the temporary folder, with extension; DeleteTempFiles removes the files.
+		/// </summary>
+		public static string TempFile(string extension)
+		{
+			string path = Path.Combine(Path.GetTempPath(), "MonoScan.Tests-" + Guid.NewGuid().ToString("N") + extension);
+			tempFiles.Add(path);
+			return path;
+		}
+
+		/// <summary>
+		/// Deletes the files of the paths TempFile gave (the tests run one after another).
+		/// </summary>
+		public static void DeleteTempFiles()
+		{
+			foreach (string path in tempFiles)
+				File.Delete(path);
+			tempFiles.Clear();
+		}
+
 		/// <summary>
 		/// Runs the message loop for about ms milliseconds.
 		/// </summary>
@@ -76,6 +99,17 @@ namespace MonoScan.Tests
 				System.Windows.Forms.Application.DoEvents();
 				Thread.Sleep(10);
 			} while (DateTime.Now < end);
+		}
+
+		/// <summary>
+		/// Runs the message loop until done() or for about ms milliseconds; returns done().
+		/// </summary>
+		public static bool PumpUntil(Func<bool> done, int ms)
+		{
+			DateTime end = DateTime.Now.AddMilliseconds(ms);
+			while (!done() && DateTime.Now < end)
+				Pump(10);
+			return done();
 		}
 
 		/// <summary>
@@ -136,12 +170,63 @@ namespace MonoScan.Tests
 		}
 
 		/// <summary>
-		/// Connects to a system of the Connection > Connect menu.
+		/// Connects to a system of the Connection > Connect menu, where no message box may show.
 		/// </summary>
 		public static void Connect(MainForm mainForm, params string[] system)
 		{
-			Click(mainForm, new[] { "Connection", "Connect" }.Concat(system).ToArray());
-			Pump(200);
+			using (DialogAnswerer answerer = new DialogAnswerer(null))
+			{
+				Click(mainForm, new[] { "Connection", "Connect" }.Concat(system).ToArray());
+				Pump(200);
+				Assert.Empty(answerer.Texts);
+			}
+		}
+
+		/// <summary>
+		/// Tools > Options...: set changes the options dialog, which is then closed with OK; texts gets
+		/// the texts of the message boxes shown.
+		/// </summary>
+		public static void SetOptions(MainForm mainForm, Action<OptionsForm> set, out List<string> texts)
+		{
+			bool shown = false;
+			using (DialogAnswerer answerer = new DialogAnswerer(f =>
+			{
+				OptionsForm optionsForm = f as OptionsForm;
+				if (optionsForm == null)
+					return false;
+				shown = true;
+				set(optionsForm);
+				optionsForm.DialogResult = DialogResult.OK;
+				return true;
+			}))
+			{
+				Click(mainForm, "Tools", "Options...");
+				texts = answerer.Texts;
+			}
+			if (!shown)
+				throw new InvalidOperationException("No Options dialog");
+		}
+
+		/// <summary>
+		/// The same, where no message box may show.
+		/// </summary>
+		public static void SetOptions(MainForm mainForm, Action<OptionsForm> set)
+		{
+			List<string> texts;
+			SetOptions(mainForm, set, out texts);
+			if (texts.Count != 0)
+				throw new InvalidOperationException(String.Join("\n", texts));
+		}
+
+		/// <summary>
+		/// Chooses an entry of a combo box of a window as the user does.
+		/// </summary>
+		public static void Commit(Form form, string comboBox, int index)
+		{
+			ComboBox box = Get<ComboBox>(form, comboBox);
+			box.SelectedIndex = index;
+			Call(box, "OnSelectionChangeCommitted", EventArgs.Empty);
+			Pump(50);
 		}
 
 		/// <summary>
@@ -230,6 +315,27 @@ namespace MonoScan.Tests
 			Get<ToolStripMenuItem>(form, prefix + "GraphingMenuItem").PerformClick();
 			Assert.DoesNotContain(zoneGraph, form.Controls.Cast<Control>());
 			Assert.Contains(zoneCaption, File.ReadAllText(SaveAs(form, prefix + "SaveAsMenuItem", path + ".txt")));
+		}
+
+		/// <summary>
+		/// The menu's (the unit's) Test Actuators...: the status text shows each actuator of captions in turn,
+		/// Next Actuator moves on; after the last one the test completes and the item is back.
+		/// </summary>
+		public static void CheckTestActuators(MainForm mainForm, string menu, params string[] captions)
+		{
+			using (DialogAnswerer answerer = new DialogAnswerer(null))
+			{
+				Click(mainForm, menu, "Test Actuators...");
+				foreach (string caption in captions)
+				{
+					Assert.EndsWith("Actuators - " + caption, Status(mainForm));
+					Click(mainForm, menu, "Next Actuator");
+				}
+				Pump(300);
+				Assert.Contains("Actuators test completed", string.Join("", answerer.Texts));
+			}
+			Assert.DoesNotContain("Actuators", Status(mainForm));
+			FindMenuItem(mainForm.ControlUnitMenuItem.DropDownItems, "Test Actuators...");
 		}
 
 		/// <summary>
