@@ -27,8 +27,8 @@ typedef void (*McMessageHandler)(void *contextPtr, const char *message);
 static void *messageContext;
 static McMessageHandler messageHandler;
 static uint32_t messageLevel = MC_LEVEL_ERROR;
-static const McSettings defaultSettings = { { 50, 20, 3, 3, 0xF1 }, { 1000, 60, 3, 3, 3 }, { 1 } };
-static McSettings settings = { { 50, 20, 3, 3, 0xF1 }, { 1000, 60, 3, 3, 3 }, { 1 } };
+#define DEFAULT_SETTINGS { { 50, 20, 3, 3, 0xF1 }, { 1000, 60, 3, 3, 3 }, { 1 } }
+static McSettings settings = DEFAULT_SETTINGS;
 
 static int session = SESSION_NONE;
 static uint8_t sessionAddress;
@@ -37,7 +37,7 @@ static uint8_t blockCounter;
 
 static const char *const levelNames[] = { "", "Error", "Warning", "Log0", "Log1", "Log2" };
 
-void McMessage(unsigned level, const char *format, ...)
+static void McMessage(unsigned level, const char *format, ...)
 {
     char text[512];
     int length;
@@ -110,16 +110,18 @@ static double Now(void)
 /* A request needs an open session of the given kind; a unit left alone too long has dropped it. */
 static uint32_t Request(int kind, const char *service, uint8_t title, const uint8_t *data, int count)
 {
+    double now;
     if (session != kind)
         return Result(service, MC_NOT_CONNECTED);
-    if (Now() - lastRequest > SESSION_TIMEOUT)
+    now = Now();
+    if (now - lastRequest > SESSION_TIMEOUT)
     {
         McMessage(MC_LEVEL_LOG0, "Session with %02X lost", sessionAddress);
         VehicleSessionEnd(sessionAddress);
         session = SESSION_NONE;
         return Result(service, MC_SESSION_LOST);
     }
-    lastRequest = Now();
+    lastRequest = now;
     Block("TX", title, data, count);
     return MC_OK;
 }
@@ -203,8 +205,6 @@ static McZone *CopyZones(const McZones *zones)
 
 static uint32_t ZonesResult(const char *service, uint32_t status, McZones *zones, uint32_t *count, McZone **zonesPtr)
 {
-    *count = 0;
-    *zonesPtr = NULL;
     if (status == MC_OK)
     {
         *count = zones->count;
@@ -213,12 +213,16 @@ static uint32_t ZonesResult(const char *service, uint32_t status, McZones *zones
     return Result(service, status);
 }
 
-/* ---- General ------------------------------------------------------------------------------- */
-
-void *McAllocate(size_t size)
+/* On success the count and a copy of the n items; a refused answer leaves the zeroed outputs. */
+static void *CopyAnswer(uint32_t status, const void *data, int n, size_t size, uint32_t *count)
 {
-    return malloc(size);
+    if (status != MC_OK)
+        return NULL;
+    *count = n;
+    return CopyBlock(data, n * size);
 }
+
+/* ---- General ------------------------------------------------------------------------------- */
 
 void McFree(void *buffer)
 {
@@ -230,7 +234,7 @@ uint32_t McConstruct(void *contextPtr, McMessageHandler handler)
     messageContext = contextPtr;
     messageHandler = handler;
     messageLevel = MC_LEVEL_ERROR;
-    settings = defaultSettings;
+    settings = (McSettings)DEFAULT_SETTINGS;
     session = SESSION_NONE;
     VehicleReset();
     McMessage(MC_LEVEL_LOG0, "Adapter driver started");
@@ -341,11 +345,7 @@ uint32_t McVagGetFaults(uint32_t *count, McFault **faultsPtr)
     if (status != MC_OK)
         return status;
     status = VehicleFaults(sessionAddress, faults, &n);
-    if (status == MC_OK)
-    {
-        *count = n;
-        *faultsPtr = CopyBlock(faults, n * sizeof(McFault));
-    }
+    *faultsPtr = CopyAnswer(status, faults, n, sizeof(McFault), count);
     return Result("Read faults", status);
 }
 
@@ -422,11 +422,8 @@ uint32_t McVagGetMeasurements(uint32_t mode, uint32_t *count, uint8_t **zonesPtr
         return status;
     status = VehicleBasicSettings(sessionAddress, mode, bytes, &n);
     if (status == MC_OK)
-    {
-        *count = n;
-        *zonesPtr = CopyBlock(bytes, n);
         Block("RX", 0xF4, bytes, n);
-    }
+    *zonesPtr = CopyAnswer(status, bytes, n, 1, count);
     return Result("Read basic settings", status);
 }
 
@@ -571,11 +568,7 @@ uint32_t McIsoReadDtc(uint32_t *count, uint16_t **codesPtr)
     if (status != MC_OK)
         return status;
     status = VehicleObdDtcs(sessionAddress, codes, &n);
-    if (status == MC_OK)
-    {
-        *count = n;
-        *codesPtr = CopyBlock(codes, n * sizeof(uint16_t));
-    }
+    *codesPtr = CopyAnswer(status, codes, n, sizeof(uint16_t), count);
     return Result("Read DTC", status);
 }
 
@@ -583,12 +576,9 @@ uint32_t McVagIsoReadEcuIdentificationGeneral(McIdentificationGeneral *identific
 {
     uint8_t option = 0x9B;
     uint32_t status = Request(SESSION_KW2000, "Read ECU identification", 0x1A, &option, 1);
-    if (status != MC_OK)
-    {
-        memset(identification, 0, sizeof(*identification));
-        return status;
-    }
-    return Result("Read ECU identification", VehicleIdentification(sessionAddress, identification));
+    memset(identification, 0, sizeof(*identification));
+    return status != MC_OK ? status
+        : Result("Read ECU identification", VehicleIdentification(sessionAddress, identification));
 }
 
 uint32_t McVagIsoReadCapabilities(uint32_t *capabilities)
@@ -630,11 +620,7 @@ uint32_t McVagIsoReadDtcByStatusExtended(uint32_t dtcStatus, uint32_t group, uin
     if (status != MC_OK)
         return status;
     status = VehicleDtcs(sessionAddress, dtcStatus, group, dtcs, &n);
-    if (status == MC_OK)
-    {
-        *count = n;
-        *dtcsPtr = CopyBlock(dtcs, n * sizeof(McFault));
-    }
+    *dtcsPtr = CopyAnswer(status, dtcs, n, sizeof(McFault), count);
     return Result("Read DTC by status", status);
 }
 

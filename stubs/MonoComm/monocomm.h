@@ -103,9 +103,6 @@ typedef struct
 #define MC_EPROM  1
 #define MC_EEPROM 2
 
-/* monocomm.c: messages to the handler given to McConstruct. */
-void McMessage(unsigned level, const char *format, ...);
-
 /* vehicle.c: the car. Each function answers for the unit at address; the status is returned. */
 void VehicleReset(void);
 double VehicleTime(void);

@@ -9,7 +9,7 @@
  *
  * THE WORLD (all units see the same car)
  *   A car on the workshop floor, engine idling and warming up. t = seconds since McConstruct
- *   (or since the library was loaded).
+ *   (or, before any McConstruct, since the first call that reached the car).
  *     coolant temperature  = 90 - 70 exp(-t/150) degC        (20 -> 90)
  *     engine oil temp      = 90 - 70 exp(-t/300) degC
  *     gearbox oil temp     = 80 - 60 exp(-t/400) degC
@@ -121,7 +121,7 @@
  *     SetCoding, Login, ClearAdaptions, groups: Rejected; zones, adaptions: NotAvailable).
  *   Faults: 522 sub 31; 537 sub 27 sporadic. ClearFaults empties; for 2 s after ClearFaults
  *     Idle answers Busy (the unit writes its fault memory).
- *   Basic settings (GetMeasurements Body=BasicSettings): 6 raw bytes
+ *   Basic settings (GetMeasurements Basic=Body): 6 raw bytes
  *     1 engine speed / 10 (max 255)   2 coolant + 50 degC   3 lambda 128 + 4 * %
  *     4 throttle angle * 2 (0.5 deg)  5 intake air + 50 degC 6 supply voltage * 16
  *     During a throttle blip (engine > 2000 /min) it answers NotAvailable.
@@ -175,8 +175,8 @@
  *     unit); AllGroups both. Freeze frames: 1276 [7 speed 0] [6 supply voltage 13.85];
  *     283 [7 speed 31] [16 mask 0x03: bit 0 brake light, bit 1 pump running; 0x01].
  *   Local IDs: 1: wheel speeds [7 front left = 0 (sensor G47 faulty)] [7 FR] [7 RL] [7 RR]
- *     (all 0 at standstill); 2: [6 supply voltage] [16 mask 0x03 brake light / pump (while
- *     actuator 1 runs)].
+ *     (all 0 at standstill); 2: [6 supply voltage] [16 mask 0x03: bit 0 brake light, never set;
+ *     bit 1 pump, while actuator 1 runs, switching every 0.5 s].
  *   Actuators: 1 return pump (V39), 2 inlet valve FL (N101), 3 outlet valve FL (N99); steps
  *     and zones as for unit 02.
  *
@@ -280,7 +280,7 @@ static Unit *Find(uint8_t address)
     int i;
     if (startTime < 0)
         VehicleReset();
-    for (i = 0; i < 6; i++)
+    for (i = 0; i < sizeof(units) / sizeof(units[0]); i++)
         if (units[i].address == address)
             return &units[i];
     return NULL;
@@ -351,8 +351,6 @@ uint32_t VehicleKw1281Init(uint8_t address, uint32_t baudRate)
         return baudRate == 10400 ? MC_USE_KWP2000 : MC_INVALID_CHECKSUM;
     if ((uint32_t)unit->baudRate != baudRate)
         return MC_INVALID_CHECKSUM;
-    unit->loggedIn = 0;
-    unit->actuator = 0;
     return MC_OK;
 }
 
@@ -366,8 +364,6 @@ uint32_t VehicleKw2000Init(uint8_t address, int fast)
     if (!(fast ? unit->fastInit : unit->slowInit))
         return MC_NO_ANSWER;
     unit->session = 0x81;
-    unit->actuator = 0;
-    unit->actuatorRunning = 0;
     return MC_OK;
 }
 
@@ -428,18 +424,32 @@ uint32_t VehicleIdle(uint8_t address)
     return MC_OK;
 }
 
-uint32_t VehicleFaults(uint8_t address, McFault *faults, int *count)
+/* DTC group 0 is all faults, 1 the emissions-related ones. */
+static int InGroup(const Fault *fault, uint32_t group)
 {
-    Unit *unit = Find(address);
-    int i;
+    return group != 1 || fault->emissions;
+}
+
+/* The unit's faults of the group as the adapter passes them on; returns their count. */
+static int CopyFaults(Unit *unit, uint32_t group, McFault *faults)
+{
+    int i, count = 0;
     for (i = 0; i < unit->faultCount; i++)
     {
-        faults[i].sporadic = unit->faults[i].sporadic;
-        faults[i].code = unit->faults[i].code;
-        faults[i].subCode = unit->faults[i].subCode;
-        faults[i].reserved = 0;
+        if (!InGroup(&unit->faults[i], group))
+            continue;
+        faults[count].sporadic = unit->faults[i].sporadic;
+        faults[count].code = unit->faults[i].code;
+        faults[count].subCode = unit->faults[i].subCode;
+        faults[count].reserved = 0;
+        count++;
     }
-    *count = unit->faultCount;
+    return count;
+}
+
+uint32_t VehicleFaults(uint8_t address, McFault *faults, int *count)
+{
+    *count = CopyFaults(Find(address), 0, faults);
     if (*count == 0)
     {
         /* An empty fault memory reads as the "no fault" entry. */
@@ -490,6 +500,15 @@ uint32_t VehicleLogin(uint8_t address, uint32_t workshopCode, uint16_t passCode)
         return MC_REJECTED;
     unit->loggedIn = passCode == PASSCODE;
     return unit->loggedIn ? MC_OK : MC_ACCESS_DENIED;
+}
+
+/* The instruments' values: vehicle speed, engine speed, fuel level (0.1 l), coolant (0.1 degC). */
+static void InstrumentValues(double t, int *values)
+{
+    values[0] = 0;
+    values[1] = Round(EngineSpeed(t));
+    values[2] = Round(FuelLevel(t) * 10);
+    values[3] = Round(Coolant(t) * 10);
 }
 
 static void Zone(McZones *zones, uint8_t type, int32_t value)
@@ -557,7 +576,7 @@ uint32_t VehicleGroup(uint8_t address, uint32_t mode, uint8_t group, McZones *zo
 uint32_t VehicleMeasurement(uint8_t address, uint8_t zone, uint16_t *value)
 {
     double t = VehicleTime();
-    *value = 0;
+    int values[4];
     if (address == 0x01)
         return MC_NOT_AVAILABLE;
     if (address == 0x25)
@@ -570,14 +589,10 @@ uint32_t VehicleMeasurement(uint8_t address, uint8_t zone, uint16_t *value)
             return MC_NOT_AVAILABLE;
         return MC_OK;
     }
-    switch (zone)
-    {
-    case 1: *value = 0; break;
-    case 2: *value = (uint16_t)Round(EngineSpeed(t)); break;
-    case 3: *value = (uint16_t)Round(FuelLevel(t) * 10); break;
-    case 4: *value = (uint16_t)Round(Coolant(t) * 10); break;
-    default: return MC_NOT_AVAILABLE;
-    }
+    if (zone < 1 || zone > 4)
+        return MC_NOT_AVAILABLE;
+    InstrumentValues(t, values);
+    *value = (uint16_t)values[zone - 1];
     return MC_OK;
 }
 
@@ -600,7 +615,6 @@ static void BasicSettingsBytes(double t, uint8_t *bytes)
 uint32_t VehicleBasicSettings(uint8_t address, uint32_t mode, uint8_t *bytes, int *count)
 {
     double t = VehicleTime();
-    *count = 0;
     if (address != 0x01 || mode != 1)
         return MC_REJECTED;
     if (EngineSpeed(t) > 2000.0)
@@ -632,7 +646,6 @@ uint32_t VehicleAdaption(uint8_t address, int action, uint32_t workshopCode, uin
     uint16_t current;
     uint16_t maximum;
     zones->count = 0;
-    *value = 0;
     if (address == 0x17 && channel == 9)
     {
         current = (uint16_t)(unit->odometer / 10);
@@ -701,10 +714,7 @@ static int MemoryByte(Unit *unit, int kind, int address, double t)
                 return -2;
             if (address >= 0x400 && address < 0x500)
                 return -1;
-            words[0] = 0;
-            words[1] = Round(EngineSpeed(t));
-            words[2] = Round(FuelLevel(t) * 10);
-            words[3] = Round(Coolant(t) * 10);
+            InstrumentValues(t, words);
             if (address < 0x08)
                 return (words[address / 2] >> (8 * (address % 2))) & 0xFF;
             if (address < 0x0C)
@@ -792,7 +802,6 @@ uint32_t VehicleMemory(uint8_t address, int kind, uint16_t start, int count, uin
 uint32_t VehicleIdentification(uint8_t address, McIdentificationGeneral *identification)
 {
     Unit *unit = Find(address);
-    memset(identification, 0, sizeof(*identification));
     if (!IsKw2000Vag(unit))
         return MC_REJECTED;
     snprintf(identification->partNumber, sizeof(identification->partNumber), "%s",
@@ -808,7 +817,6 @@ uint32_t VehicleIdentification(uint8_t address, McIdentificationGeneral *identif
 uint32_t VehicleCapabilities(uint8_t address, uint32_t *capabilities)
 {
     Unit *unit = Find(address);
-    *capabilities = 0;
     if (!IsKw2000Vag(unit))
         return MC_REJECTED;
     *capabilities = address == 0x02 ? 0x3F : 0x0F;
@@ -824,24 +832,19 @@ uint32_t VehicleDiagnosticSession(uint8_t address, uint32_t mode)
     return MC_OK;
 }
 
+/* The ABS (not an emissions unit) refuses group 1. */
+static int GroupOk(Unit *unit, uint32_t group)
+{
+    return IsKw2000Vag(unit) && group <= 1 && !(group == 1 && unit->address == 0x03);
+}
+
 uint32_t VehicleDtcs(uint8_t address, uint32_t status, uint32_t group, McFault *dtcs, int *count)
 {
     Unit *unit = Find(address);
-    int i;
     (void)status;
-    *count = 0;
-    if (!IsKw2000Vag(unit) || group > 1 || (group == 1 && address == 0x03))
+    if (!GroupOk(unit, group))
         return MC_REJECTED;
-    for (i = 0; i < unit->faultCount; i++)
-    {
-        if (group == 1 && !unit->faults[i].emissions)
-            continue;
-        dtcs[*count].sporadic = unit->faults[i].sporadic;
-        dtcs[*count].code = unit->faults[i].code;
-        dtcs[*count].subCode = unit->faults[i].subCode;
-        dtcs[*count].reserved = 0;
-        (*count)++;
-    }
+    *count = CopyFaults(unit, group, dtcs);
     return MC_OK;
 }
 
@@ -849,10 +852,10 @@ uint32_t VehicleClearDtcs(uint8_t address, uint32_t group)
 {
     Unit *unit = Find(address);
     int i, kept = 0;
-    if (!IsKw2000Vag(unit) || group > 1 || (group == 1 && address == 0x03))
+    if (!GroupOk(unit, group))
         return MC_REJECTED;
     for (i = 0; i < unit->faultCount; i++)
-        if (group == 1 && !unit->faults[i].emissions)
+        if (!InGroup(&unit->faults[i], group))
             unit->faults[kept++] = unit->faults[i];
     unit->faultCount = kept;
     return MC_OK;
@@ -980,7 +983,6 @@ uint32_t VehicleObdDtcs(uint8_t address, uint16_t *codes, int *count)
 {
     Unit *unit = Find(address);
     int i;
-    *count = 0;
     if (unit == NULL || unit->address != 0x33)
         return MC_REJECTED;
     for (i = 0; i < unit->obdCount; i++)

@@ -2,7 +2,7 @@
 // MonoScan drives the Velleman PCSU1000 two-channel USB oscilloscope (Connection > Connect Scope,
 // the Scope menu, the Multimeter and Oscilloscope windows) and shows or hides the vendor's own panel.
 // No device is here, so this simulates one. Channel 1 probes the car's supply through an x10 probe
-// (1.41 V at the BNC, i.e. 14.1 V, with alternator ripple); channel 2 a lambda sensor (0.1..0.9 V
+// (1.41 V at the BNC, i.e. 14.1 V, with alternator ripple); channel 2 a lambda sensor (0.05..0.85 V
 // switching about once a second); the external input gets a 25 Hz cam pulse. Every frame holds 4096
 // samples taken at the rate of the time division (125 per division), scaled by the voltage division
 // (8 divisions full scale, 0..255 counts), shifted by the Y position and coupled (Dc, Ac without the
