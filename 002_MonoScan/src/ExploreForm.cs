@@ -91,7 +91,7 @@ namespace MonoScan
             | System.Windows.Forms.AnchorStyles.Right)));
 			this.actionLabel.Location = new System.Drawing.Point(2, 30);
 			this.actionLabel.Name = "actionLabel";
-			this.actionLabel.Size = new System.Drawing.Size(587, 13);
+			this.actionLabel.Size = new System.Drawing.Size(587, 14); // Mono draws no line of this font in 13 pixels
 			this.actionLabel.TabIndex = 1;
 			// 
 			// checkBox

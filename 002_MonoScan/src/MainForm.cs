@@ -2087,8 +2087,8 @@ namespace MonoScan
                         // The bounds apply once the window is restored from maximised; they are
                         // set to three quarters of the client area, offset by 14.
                         exploreForm.SetBounds(14, 14, (int)(0.75f * this.ClientRectangle.Width), (int)(0.75f * this.ClientRectangle.Height));
-                        exploreForm.WindowState = FormWindowState.Maximized;
                         exploreForm.MdiParent = this;
+                        exploreForm.WindowState = FormWindowState.Maximized; // Mono loses the bounds of a form maximised before its MdiParent is set
                         exploreForm.Show();
                         // The handler is attached only after Show succeeds, and exploreForm is
                         // cleared by the Finished event, which re-enables Connect and Explore.
@@ -2221,11 +2221,11 @@ namespace MonoScan
                     FileGraphForm graphForm = new FileGraphForm(this);
                     try {
                         graphForm.SetBounds(14, 14, (int)(0.75f * this.ClientRectangle.Width), (int)(0.75f * this.ClientRectangle.Height));
-                        graphForm.WindowState = FormWindowState.Maximized;
                         // The file is loaded before the window is parented and shown, so a file
                         // that fails to load never appears as an empty window.
                         graphForm.Execute(openFileDialog.FileName);
                         graphForm.MdiParent = this;
+                        graphForm.WindowState = FormWindowState.Maximized; // Mono loses the bounds of a form maximised before its MdiParent is set
                         graphForm.Show();
                     }
                     catch {
@@ -2238,9 +2238,9 @@ namespace MonoScan
                     FileTextForm textForm = new FileTextForm(this);
                     try {
                         textForm.SetBounds(14, 14, (int)(0.75f * this.ClientRectangle.Width), (int)(0.75f * this.ClientRectangle.Height));
-                        textForm.WindowState = FormWindowState.Maximized;
                         textForm.Execute(openFileDialog.FileName);
                         textForm.MdiParent = this;
+                        textForm.WindowState = FormWindowState.Maximized; // Mono loses the bounds of a form maximised before its MdiParent is set
                         textForm.Show();
                     }
                     catch {

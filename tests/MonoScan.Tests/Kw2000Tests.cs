@@ -95,6 +95,17 @@ namespace MonoScan.Tests
 		}
 
 		[Fact]
+		public void MeasureGroupsRestoredFromMaximisedTakesItsBounds()
+		{
+			Connect("ABS Brakes - KW2000, Fast", "Control Unit");
+			MeasurementsForm form = Open<MeasurementsForm>("Measure Groups");
+			Assert.Equal(FormWindowState.Maximized, form.WindowState);
+			form.WindowState = FormWindowState.Normal;
+			// Three quarters of the main window's client area (Scanner.AddForm)
+			Assert.Equal(new System.Drawing.Size(75 * mainForm.ClientRectangle.Width / 100, 75 * mainForm.ClientRectangle.Height / 100), form.Size);
+		}
+
+		[Fact]
 		public void TestActuators()
 		{
 			Connect("Auto Trans", "Transmission");

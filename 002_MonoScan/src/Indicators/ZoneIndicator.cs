@@ -16,6 +16,7 @@ namespace MonoScan.Indicators
             // User painting with double buffering and no separate background erase avoids flicker
             // when the gauge redraws often.
             SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.DoubleBuffer, true);
+            ResizeRedraw = true; // Mono ignores the class styles CS_HREDRAW/CS_VREDRAW (CreateParams)
         }
 
         private void InitializeComponent()

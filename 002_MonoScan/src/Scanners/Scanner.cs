@@ -133,10 +133,10 @@ namespace MonoScan.Scanners
 			form.SetBounds(14, 14, 
 				width * mainForm.ClientRectangle.Width / 100,
 				height * mainForm.ClientRectangle.Height / 100);
-			form.WindowState = formWindowState;
 			formArrayList.Add(form);
 			form.Disposed += new EventHandler(form_Disposed);
 			form.MdiParent = (Form)mainForm;
+			form.WindowState = formWindowState; // Mono loses the bounds of a form maximised before its MdiParent is set
 			form.Show();
 		}
 

@@ -231,7 +231,7 @@ namespace MonoScan.Scanners.Vag
                         | AnchorStyles.Right)));
             actionLabel.Location = new Point(2, 30);
             actionLabel.Name = "actionLabel";
-            actionLabel.Size = new Size(587, 13);
+            actionLabel.Size = new Size(587, 14); // Mono draws no line of this font in 13 pixels
             actionLabel.TabIndex = 1;
             // 
             // ExploreButton
