@@ -6,6 +6,7 @@ namespace MonoScan
     public class DataWriter : IDisposable
     {
         Stream stream;
+        int extendedAddress;
         public DataWriter(Stream stream)
         {
             this.stream = stream;
@@ -81,16 +82,19 @@ namespace MonoScan
         {
             if (endDataIndex > startDataIndex)
             {
+                // A data record holds only the low 16 address bits; the upper 16 go before it in an
+                // extended linear address record (type 04) whenever they change.
+                if ((dataAddress >> 16) != extendedAddress)
+                {
+                    extendedAddress = dataAddress >> 16;
+                    byte extendedSum = (byte)(2 + 4 + (byte)extendedAddress + (byte)(extendedAddress >> 8));
+                    streamWriter.Write(":02000004{0:X4}{1:X2}\r\n", extendedAddress, (byte)(-extendedSum));
+                }
                 int byteCount = endDataIndex - startDataIndex;
-                streamWriter.Write(":{0:X2}{1:X4}00", byteCount, dataAddress);
+                streamWriter.Write(":{0:X2}{1:X4}00", byteCount, dataAddress & 0xFFFF);
                 byte sum = (byte)byteCount;
-                // Address bytes above 16 bits enter the sum although X4 prints only the low four
-                // digits, so addresses from 0x10000 up give a checksum that does not match the
-                // printed record.
                 sum += (byte)dataAddress;
                 sum += (byte)(dataAddress >> 8);
-                sum += (byte)(dataAddress >> 16);
-                sum += (byte)(dataAddress >> 24);
                 for (int i = startDataIndex; i < endDataIndex; i++)
                 {
                     int value = data[i];

@@ -1380,7 +1380,7 @@ namespace MonoScan
 		/// <summary>
 		/// The extension selects the format. XML merges the result into an existing configuration
 		/// or creates a new one. Other types dump the text box. An existing file is rewritten
-		/// through a sibling .tmp file and File.Replace, e.g. "a.txt" via "a.tmp", so the original
+		/// through a sibling .tmp file and File.Replace, e.g. "a.txt" via "a.txt.tmp", so the original
 		/// stays intact if writing fails.
 		/// </summary>
 		private void Save(string fileName)
@@ -1392,7 +1392,7 @@ namespace MonoScan
 				{
 					if(File.Exists(fileName))
 					{
-						string tempFileName = Path.ChangeExtension(fileName, ".tmp");
+						string tempFileName = fileName + ".tmp";
 						// The original stays open and only readable by others while the temporary
 						// copy is written. It is closed before File.Replace, which needs it free.
 						using(FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.ReadWrite, FileShare.Read,
@@ -1526,7 +1526,7 @@ namespace MonoScan
 			}
 			else if(File.Exists(fileName))
 			{
-				string tempFileName = Path.ChangeExtension(fileName, ".tmp");
+				string tempFileName = fileName + ".tmp";
 				FileStream fileStream = new FileStream(tempFileName, FileMode.Create, FileAccess.Write, FileShare.Read, 4096);
 				try
 				{

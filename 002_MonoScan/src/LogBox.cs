@@ -536,10 +536,14 @@ namespace MonoScan {
 						return;
 
 					case Win32.SB_THUMBTRACK :
-						// The high word of wParam holds the thumb position, which is the new top
-						// line, so it is turned into a relative line scroll.
-						int newTopLineIndex = wparam >> 16;
-						this.ScrollByLine (newTopLineIndex - this.topLineIndex);
+						// The thumb position is the new top line, so it is turned into a relative
+						// line scroll. It is read whole from the scroll bar, as the high word of
+						// wParam holds only 16 bits of it.
+						Win32.SCROLLINFO si = new Win32.SCROLLINFO();
+						si.Size = (uint) Marshal.SizeOf (typeof (Win32.SCROLLINFO));
+						si.Mask = Win32.SIF_TRACKPOS;
+						Win32.GetScrollInfo (this.Handle, Win32.SB_VERT, ref si);
+						this.ScrollByLine (si.TrackPos - this.topLineIndex);
 						return;
 				}
 			}
@@ -641,7 +645,7 @@ namespace MonoScan {
 				if (File.Exists (saveFileDialog.FileName)) {
 					// save a temporary file
 
-					string tmpFile = Path.ChangeExtension (saveFileDialog.FileName, ".tmp");
+					string tmpFile = saveFileDialog.FileName + ".tmp";
 					FileStream fileStream = new FileStream (tmpFile, FileMode.Create, FileAccess.Write, FileShare.Read, 4096);
 					try {
 						using (fileStream) {

@@ -195,7 +195,16 @@ namespace MonoScan
 				int oldLineCount = lineArrayList.Count;
 				stringBuilder.Append(text);
 				// Update line array list.
-				for (int index = 0; index < text.Length; index++) {
+				// A pair split between the last append and this one is a line break too, unless
+				// the last character already ended a pair.
+				int start = 0;
+				if (oldLength > 0 && text.Length > 0 && (int)lineArrayList[oldLineCount - 1] != oldLength &&
+					((stringBuilder[oldLength - 1] == '\n' && text[0] == '\r') ||
+					(stringBuilder[oldLength - 1] == '\r' && text[0] == '\n'))) {
+					lineArrayList.Add(oldLength + 1);
+					start = 1;
+				}
+				for (int index = start; index < text.Length; index++) {
 					if (index + 1 < text.Length &&
 						((text[index] == '\n' && text[index + 1] == '\r') ||
 						(text[index] == '\r' && text[index + 1] == '\n'))) {
@@ -564,7 +573,7 @@ namespace MonoScan
 						string fileType = Path.GetExtension(saveFileDialog.FileName);
 						if (File.Exists(saveFileDialog.FileName)) {
 							// Try to replace file.
-							string tempFilePath = Path.ChangeExtension(saveFileDialog.FileName, ".tmp");
+							string tempFilePath = saveFileDialog.FileName + ".tmp";
 							// Order: Use fileStream in try block follows by using statement.
 							FileStream tempFileStream = new FileStream(
 								tempFilePath, FileMode.Create, FileAccess.Write, FileShare.Read, 0x1000);

@@ -3005,7 +3005,7 @@ namespace MonoScan
                 // An existing file is replaced through a temporary file, so an interrupted write
                 // never leaves a half-written MonoScan.cfg. File.Replace requires the destination
                 // to exist, hence the separate branch below.
-                string tmpFile = Path.ChangeExtension(cfgFile, ".tmp");
+                string tmpFile = cfgFile + ".tmp";
                 FileStream fs = new FileStream(tmpFile, FileMode.Create, FileAccess.Write, FileShare.Read, 4096);
                 try {
                     using (fs) {

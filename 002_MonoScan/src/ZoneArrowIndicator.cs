@@ -87,8 +87,9 @@ namespace MonoScan {
             set {
                 if (value == null || value.Length < 2) throw new ArgumentException("Invalid points array");
                 // The X values must strictly increase and the Y steps must not change sign. A flat
-                // segment (step 0) passes this check.
+                // segment (step 0) passes this check, but the curve as a whole must rise or fall.
                 int delta = value[value.Length - 1].Y - value[0].Y;
+                if (delta == 0) throw new ArgumentException("Invalid points array");
                 for (int i = 1; i < value.Length; i++) {
                      if (value[i].X - value[i - 1].X <= 0) throw new ArgumentException("Invalid points array");
                      if ((value[i].Y - value[i - 1].Y) * delta < 0) throw new ArgumentException("Invalid points array");
@@ -116,6 +117,7 @@ namespace MonoScan {
 
         protected override void OnDoubleClick(EventArgs e) {
             rawMode = !rawMode; UpdatePaint();
+            base.OnDoubleClick(e);
         }
 
         protected virtual void UpdatePaint() {
@@ -181,7 +183,8 @@ namespace MonoScan {
         protected override void OnPaint(PaintEventArgs pe) {
             pe.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
        
-            // First we draw the control's background
+            // First we draw the control's background (the Opaque style leaves it to OnPaint)
+            pe.Graphics.Clear(BackColor);
             Rectangle borderRectangle = ClientRectangle;
 
             if (borderRectangle.Width < 2 || borderRectangle.Height < 2) return;
@@ -229,8 +232,7 @@ namespace MonoScan {
             PointF center = new PointF((availableRectangle.Left + availableRectangle.Right) / 2f, (captionRectangle.Bottom + vmargin + availableRectangle.Bottom - radius * (1.07f + (float)Math.Cos(DegreesToRadians((360 - circleAngle) / 2))) - captionHeight) / 2f + radius);
 
             // Path defining the dial circle and the arc together
-            GraphicsPath circlePath = new GraphicsPath();
-            {
+            using (GraphicsPath circlePath = new GraphicsPath()) {
                 RectangleF circleRectangle = new RectangleF(center.X - radius, center.Y - radius, 2 * radius, 2 * radius);
                 // GDI+ angles run clockwise from the positive X axis, so 90 + 45 = 135 degrees
                 // starts the arc at the lower left. Closing the figure adds the chord across the
@@ -285,8 +287,7 @@ namespace MonoScan {
 
             // Needle
             if (valuePaint != NotAvailableValue) {
-                GraphicsPath arrowPath = new GraphicsPath();
-                {
+                using (GraphicsPath arrowPath = new GraphicsPath()) {
                     // Needle drawing
                     float angle = GetValueAngle(valuePaint);
                     float arrowRadius = radius * arrowRadiusPer / 100;  // Radius of the needle circle touching the circle at the bottom
@@ -297,17 +298,18 @@ namespace MonoScan {
                     arrowPath.AddLine(center.X - 1, center.Y + arrowLenght, center.X + 1, center.Y + arrowLenght);
                     arrowPath.AddLine(center.X + 1, center.Y + arrowLenght, center.X + arrowRadius, center.Y);
                     arrowPath.AddArc(center.X - arrowRadius, center.Y - arrowRadius, 2 * arrowRadius, 2 * arrowRadius, 180, 180);
-                    Matrix pinMatrix = new Matrix();
-                    // Straight down is 90 degrees in GDI+, and the arc starts at 135 degrees. So
-                    // the needle is turned by 45 + angle. A value at rangePaint.Min turns it by 45
-                    // degrees, which points it at the start of the arc.
-                    pinMatrix.RotateAt(90 - (360 - circleAngle) / 2 + angle, center);
-                    arrowPath.Transform(pinMatrix);
-                }
+                    using (Matrix pinMatrix = new Matrix()) {
+                        // Straight down is 90 degrees in GDI+, and the arc starts at 135 degrees. So
+                        // the needle is turned by 45 + angle. A value at rangePaint.Min turns it by 45
+                        // degrees, which points it at the start of the arc.
+                        pinMatrix.RotateAt(90 - (360 - circleAngle) / 2 + angle, center);
+                        arrowPath.Transform(pinMatrix);
+                    }
 
-                // Needle painting
-                using (Brush redBrush = new SolidBrush(Color.Red)) {
-                    pe.Graphics.FillPath(redBrush, arrowPath);
+                    // Needle painting
+                    using (Brush redBrush = new SolidBrush(Color.Red)) {
+                        pe.Graphics.FillPath(redBrush, arrowPath);
+                    }
                 }
             }
 
@@ -344,6 +346,7 @@ namespace MonoScan {
 
         protected override void OnResize(EventArgs e) {
             Invalidate();
+            base.OnResize(e);
         }
 
         /// <summary>

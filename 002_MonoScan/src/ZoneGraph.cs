@@ -509,6 +509,13 @@ namespace MonoScan
             valuesCount = value;
             capacity = value;
 
+            // With no samples kept, the graph is empty as after ClearValues.
+            if (value == 0)
+            {
+              ClearValues();
+              return;
+            }
+
             // Сдвигаем левое время
             int lastValueTime = newValues[0, value - 1];
             // This is the end of the last whole page that holds the last sample, with pages of
@@ -581,6 +588,12 @@ namespace MonoScan
       if (values.Length != zonesLength)
       {
         throw new ArgumentException("Invalid values count");
+      }
+
+      // A graph of capacity 0 keeps no values.
+      if (capacity == 0)
+      {
+        return;
       }
 
       // Проверяем, не вышли ли мы за пределы
@@ -937,9 +950,9 @@ namespace MonoScan
             // Читаем и интерпретируем информацию о зонах
             int zonesValueLength = binaryReader.ReadInt32();
             int newValuesCount = binaryReader.ReadInt32();
-            // The zone count is limited by the colour tables, because painting picks colours by
-            // zone index. The sample block size is checked against the bytes left, so a damaged
-            // count fails here before any large allocation.
+            // The zone count is limited to the length of the colour tables. The sample block size
+            // is checked against the bytes left, so a damaged count fails here before any large
+            // allocation.
             if (zonesValueLength < 1 || zonesValueLength - 1 > whiteColors.Length ||
               zonesValueLength - 1 > blackColors.Length || newValuesCount < 0 ||
               (long)zonesValueLength * newValuesCount * sizeof(int) > GetRemainingLength(binaryReader))
@@ -1342,8 +1355,10 @@ namespace MonoScan
         Brush[] zoneBrushes = new Brush[zonesLength];
         for (int index = 0; index < zoneBrushes.Length; ++index)
         {
-          zoneBrushes[index] = new SolidBrush(zoneColors[index]);
+          zoneBrushes[index] = new SolidBrush(zoneColors[index % zoneColors.Length]);
         }
+
+        StringFormat leftFormat = new StringFormat();
 
         // Освобождаем кисти надписей зон после использования
         try
@@ -1352,7 +1367,6 @@ namespace MonoScan
           int strXWidth = (int)(0.32F * desRect.Width);
           int strYWidth = (int)(0.15F * desRect.Width);
           int strTimeWidth = (int)(0.06F * desRect.Width);
-          StringFormat leftFormat = new StringFormat();
           leftFormat.Alignment = StringAlignment.Near;
           leftFormat.FormatFlags = StringFormatFlags.NoWrap;
 
@@ -1475,7 +1489,7 @@ namespace MonoScan
               // in the trigger zone's colour.
               Range range = new Range(0, 255);
               int triggerY = GetValueY(range, desRect2.Height, triggerValue);
-              pen.Color = zoneColors[triggerZone];
+              pen.Color = zoneColors[triggerZone % zoneColors.Length];
               pen.DashPattern = new float[] {1, 6};
               pen.Width = 1.0F;
               pe.Graphics.DrawLine(
@@ -1489,7 +1503,7 @@ namespace MonoScan
               ZonePaint zonePaint = zonePaints[index];
               if (zonePaint.normalRange.Min != zonePaint.normalRange.Max)
               {
-                pen.Color = zoneColors[index];
+                pen.Color = zoneColors[index % zoneColors.Length];
                 pen.DashPattern = new float[] {1, 6};
                 pen.Width = 1.0F;
                 int rangeY = GetValueY(zonePaint.range, desRect2.Height, zonePaint.normalRange.Min);
@@ -1594,14 +1608,14 @@ namespace MonoScan
                   // Lines are clipped to the graph area so points outside the page, and the extra
                   // step added above, do not draw over the frame or the captions. The previous
                   // clip is restored afterwards.
-                  pe.Graphics.Clip = new Region(desRect2);
+                  pe.Graphics.SetClip(desRect2);
 
                   // Обходим все значения
                   for (int zoneIndex = 0; zoneIndex < zonesLength; ++zoneIndex)
                   {
                     // Получаем значения пера
                     ZonePaint zonePaint = zonePaints[zoneIndex];
-                    pen.Color = zoneColors[zoneIndex];
+                    pen.Color = zoneColors[zoneIndex % zoneColors.Length];
                     pen.DashStyle = DashStyle.Solid;
                     pen.Width = penWidth;
 
@@ -1727,6 +1741,7 @@ namespace MonoScan
 
                   // Устанавливаем предыдущее значение clip
                   pe.Graphics.Clip = clip;
+                  clip.Dispose();
                 }
               }
             }
@@ -1877,6 +1892,7 @@ namespace MonoScan
           {
             zoneBrushes[index].Dispose();
           }
+          leftFormat.Dispose();
         }
       }
     }

@@ -58,7 +58,8 @@ namespace MonoScan {
             get { return bits; }
             set {
                 // Index must stay in 0..31, because OnPaint tests 1 << Index against an int Value.
-                for (int i = 0; i < value.Length; i++) {
+                // A null array means no flags.
+                for (int i = 0; value != null && i < value.Length; i++) {
                     int index = value[i].Index;
                     if (index < 0 || index > 31) throw new ArgumentException("Invalid bits array");
                 }
@@ -70,8 +71,7 @@ namespace MonoScan {
             get { return length; }
             set { 
                 if (value != length) { 
-                    // This checks the stored length, not the new value.
-                    if (length < 0 || length > 32) throw new ArgumentException("Invalid length");
+                    if (value < 0 || value > 32) throw new ArgumentException("Invalid length");
                     length = value; UpdatePaint(); 
                 }
             }
@@ -105,7 +105,8 @@ namespace MonoScan {
         protected override void OnPaint(PaintEventArgs pe) {
             pe.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
        
-            // First we draw the control's background
+            // First we draw the control's background (the Opaque style leaves it to OnPaint)
+            pe.Graphics.Clear(BackColor);
             Rectangle borderRectangle = ClientRectangle;
 
             if (borderRectangle.Width < 2 || borderRectangle.Height < 2) return;
@@ -129,10 +130,12 @@ namespace MonoScan {
             RectangleF availableRectangle = new RectangleF(clientRectangle.Left + hmargin, clientRectangle.Top + vmargin, clientRectangle.Width - 2f * hmargin, clientRectangle.Height - 2f * vmargin);
 
             // Caption
-            using (Brush textBrush = new SolidBrush(SystemColors.WindowText)) {
+            using (Brush textBrush = new SolidBrush(SystemColors.WindowText))
+            using (StringFormat centeredFormat = new StringFormat())
+            using (GraphicsPath bitPath = new GraphicsPath())
+            using (Matrix bitMatrix = new Matrix()) {
                 float captionHeight = pe.Graphics.MeasureString("X", Font).Height;  // Seems to be a hack but it works
                 if (availableRectangle.Height < captionHeight) return;
-                StringFormat centeredFormat = new StringFormat();
                 centeredFormat.Alignment = StringAlignment.Center;
                 centeredFormat.LineAlignment = StringAlignment.Center;
                 centeredFormat.FormatFlags = StringFormatFlags.LineLimit;
@@ -152,7 +155,6 @@ namespace MonoScan {
                 // the code falls back to the binary text alone.
                 if (availableRectangle.Height >= (captionHeight + vmargin) + (bitCount + 1) * bitHeight) {  
                     RectangleF bitRectangle = new RectangleF(availableRectangle.Left + (availableRectangle.Width - bitWidth) / 2, availableRectangle.Top + (captionHeight + vmargin) + (bitSpacing - bitHeight) / 2, bitWidth, bitHeight);
-                    GraphicsPath bitPath = new GraphicsPath();
                     float curveRadius = cornerRadiusPer * Math.Min(bitHeight, bitWidth) / 100; 
                     bitPath.AddArc(bitRectangle.Left, bitRectangle.Top, 2*curveRadius, 2*curveRadius, 180, 90);
                     bitPath.AddLine(bitRectangle.Left+curveRadius, bitRectangle.Top, bitRectangle.Right-curveRadius,bitRectangle.Top);
@@ -165,7 +167,6 @@ namespace MonoScan {
                     // The path is moved down one slot after each box, in step with bitRectangle.
                     // After the loop, bitRectangle is the last slot, which is used for the value
                     // text.
-                    Matrix bitMatrix = new Matrix();
                     bitMatrix.Translate(0, bitSpacing);
                     using (Pen borderPen = new Pen(SystemColors.ControlDark)) {
                          using (Brush falseBrush = new SolidBrush(Color.White)) {
@@ -201,6 +202,7 @@ namespace MonoScan {
 
         protected override void OnResize(EventArgs e) {
             Invalidate();
+            base.OnResize(e);
         }
     }
 }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace MonoScan.Tests
@@ -51,6 +52,9 @@ namespace MonoScan.Tests
 				WriteData(w => w.WriteIntelHex(0x10, 2, new ushort[] { 1, 2 }, 16), out stream));
 			Assert.Equal(":0100000001FE\r\n:0100020002FB\r\n:00000001FF",
 				WriteData(w => w.WriteIntelHex(0, 3, new ushort[] { 1, 0x100, 2 }, 16), out stream));
+			// Above 64K: an extended linear address record, then four address digits.
+			Assert.Equal(":020000040001F9\r\n:020000000102FB\r\n:00000001FF",
+				WriteData(w => w.WriteIntelHex(0x10000, 2, new ushort[] { 1, 2 }, 16), out stream));
 
 			// Text: lineSize cells a line, empty cells as XX.
 			Assert.Equal("\r\n  0100 :  12 XX\r\n  0102 :  34",
@@ -106,6 +110,28 @@ namespace MonoScan.Tests
 			}
 			Assert.Contains("0; 800; 60", table);
 			Assert.Contains("200; 900; NA", table);
+		}
+
+		[Fact]
+		public void ZoneGraphPaintsMoreZonesThanItHasColours()
+		{
+			ZoneNumeric[] zones = new ZoneNumeric[11];
+			for (int i = 0; i < zones.Length; i++)
+			{
+				zones[i] = new ZoneNumeric();
+				zones[i].Range = new Range(0, 255);
+			}
+			using (ZoneGraph zoneGraph = new ZoneGraph())
+			using (Bitmap bitmap = new Bitmap(600, 400))
+			using (Graphics graphics = Graphics.FromImage(bitmap))
+			{
+				zoneGraph.Size = bitmap.Size;
+				zoneGraph.Zones = zones;
+				zoneGraph.Capacity = 10;
+				zoneGraph.AddValues(1000, new int[zones.Length]);
+				zoneGraph.AddValues(1200, new int[zones.Length]);
+				TestHelpers.Call(zoneGraph, "OnPaint", new PaintEventArgs(graphics, new Rectangle(Point.Empty, bitmap.Size)));
+			}
 		}
 
 		[Fact]

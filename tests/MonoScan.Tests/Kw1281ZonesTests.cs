@@ -51,6 +51,8 @@ namespace MonoScan.Tests
 			Assert.EndsWith("/min", zoneIndicators[1].ToString());
 			Assert.InRange(zoneIndicators[1].Value.Int, 800, 1200);
 			Assert.Equal("Oil pressure OK", zoneIndicators[2].Value.String);
+			zoneIndicators[2].SetIntValue(5);
+			Assert.Equal("Oil Pressure : 5", zoneIndicators[2].ToString());
 			int count = ValueCount(zoneGraph);
 			TestHelpers.Pump(500);
 			Assert.True(ValueCount(zoneGraph) > count);
@@ -63,6 +65,15 @@ namespace MonoScan.Tests
 			Assert.Equal("Oil level OK", zoneIndicators[1].Value.String);
 			Assert.IsType<ZoneStatusIndicator>(zoneIndicators[3]);
 			Assert.Equal(MonoScan.ValueType.Int, zoneIndicators[3].Value.Type);
+
+			// A graph capacity of 0 keeps no values, and the window goes on measuring.
+			TestHelpers.SetOptions(mainForm, o => o.GraphCapacity = 0);
+			using (DialogAnswerer answerer = new DialogAnswerer(null))
+			{
+				TestHelpers.Pump(500);
+				Assert.Empty(answerer.Texts);
+			}
+			Assert.Equal(0, ValueCount(zoneGraph));
 
 			form.Close();
 			TestHelpers.Pump(100);

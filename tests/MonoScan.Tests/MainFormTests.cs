@@ -301,6 +301,7 @@ namespace MonoScan.Tests
 			TestHelpers.DeleteConfiguration();
 			MainForm form = TestHelpers.CreateMainForm();
 			string path = TestHelpers.TempFile(".txt");
+			string sibling = Path.ChangeExtension(path, ".tmp");
 			try
 			{
 				Logger logger = TestHelpers.Get<Logger>(form, "logger");
@@ -326,6 +327,20 @@ namespace MonoScan.Tests
 				}
 				Assert.Equal(logger.Text, File.ReadAllText(path));
 
+				// Saved over it again (the dialog asks nothing): a file of its base name with .tmp is left as it was.
+				File.WriteAllText(sibling, "kept");
+				logger.AppendText("More\r\n");
+				using (DialogAnswerer answerer = new DialogAnswerer(f =>
+				{
+					((SaveFileDialog)TestHelpers.GetFileDialog(f)).OverwritePrompt = false;
+					return TestHelpers.ChooseFile(f, path);
+				}))
+				{
+					TestHelpers.FindMenuItem(menu.Items, "Save As...").PerformClick();
+				}
+				Assert.Equal(logger.Text, File.ReadAllText(path));
+				Assert.Equal("kept", File.ReadAllText(sibling));
+
 				TestHelpers.FindMenuItem(menu.Items, "Clear").PerformClick();
 				Assert.Equal("", logger.Text);
 				menu.Close();
@@ -337,6 +352,7 @@ namespace MonoScan.Tests
 			{
 				form.Dispose();
 				File.Delete(path);
+				File.Delete(sibling);
 				TestHelpers.DeleteConfiguration();
 			}
 		}

@@ -70,12 +70,15 @@ namespace MonoScan.Indicators
 				// caption
 
 				using (Font fontCaption = new Font(Font.FontFamily, CaptionFontSize))
+				using (StringFormat strFormat = new StringFormat())
+				using (GraphicsPath pathCircle = new GraphicsPath())
+				using (GraphicsPath path = new GraphicsPath())
+				using (Matrix m = new Matrix())
 				{
 					float captionHeight = pe.Graphics.MeasureString("X", fontCaption).Height;
 					if (rectIn.Height < captionHeight)
 						return;
 
-					StringFormat strFormat = new StringFormat();
 					strFormat.Alignment = StringAlignment.Center;
 					strFormat.FormatFlags = StringFormatFlags.NoWrap;
 
@@ -133,7 +136,6 @@ namespace MonoScan.Indicators
 					{
 						// clear circle area
 
-						GraphicsPath pathCircle = new GraphicsPath();
 						// GDI+ angles run clockwise from the positive x-axis, so 135° is the
 						// lower-left end of the dial and 45° is the lower-right end. CloseFigure
 						// joins the two ends with a chord.
@@ -162,7 +164,7 @@ namespace MonoScan.Indicators
 					pen.Color = SystemColors.ControlDark;
 					// The two arcs together cover 135°..405°, which is the whole 270° dial. The
 					// upper-left part is dark and the right part is light.
-					pe.Graphics.DrawArc(pen, rectCircle.Left, rectCircle.Top, rectCircle.Width, rectCircle.Height, 135, 189);
+					pe.Graphics.DrawArc(pen, rectCircle.Left, rectCircle.Top, rectCircle.Width, rectCircle.Height, 135, 190);
 
 					pen.Color = SystemColors.ControlLightLight;
 					pe.Graphics.DrawArc(pen, rectCircle.Left, rectCircle.Top, rectCircle.Width, rectCircle.Height, 325, 80f);
@@ -210,7 +212,6 @@ namespace MonoScan.Indicators
 
 					if (valuePaint != NotAvailable)
 					{
-						GraphicsPath path = new GraphicsPath();
 						float valueAngle = GetValueAngle(valuePaint);
 						float arrowRadius = radius * arrowRadiusPer / 100;
 						float arrowLength = radius * arrowLengthPer / 100;
@@ -238,7 +239,6 @@ namespace MonoScan.Indicators
 
 						path.AddArc(centerOfCircle.X - arrowRadius, centerOfCircle.Y - arrowRadius, 2 * arrowRadius, 2 * arrowRadius, 180, 180);
 						
-						Matrix m = new Matrix();
 						// The pointer is built pointing straight down, which is 90°. Adding 45
 						// puts the value at angle 0 on 135°, matching the arc start and tick 0.
 						m.RotateAt(45 + valueAngle, centerOfCircle);

@@ -49,12 +49,12 @@ namespace MonoScan.Indicators
                         rc.Left + marginX, rc.Top + marginY,
                         rc.Width - 2 * marginX, rc.Height - 2 * marginY);
                     using (Brush br = new SolidBrush(SystemColors.WindowText))
+                    using (StringFormat fmt = new StringFormat())
                     {
                         // The height of a single "X" is taken as the caption line height. The
                         // caption strip has that height at the top of the margined area.
                         int heightCaption = (int)(pe.Graphics.MeasureString("X", Font).Height);
                         if (rcMargined.Height < heightCaption) return;
-                        StringFormat fmt = new StringFormat();
                         fmt.Alignment = StringAlignment.Center;
                         fmt.LineAlignment = StringAlignment.Center;
                         fmt.FormatFlags = StringFormatFlags.NoWrap;
@@ -194,12 +194,13 @@ namespace MonoScan.Indicators
                         }
                     }
                 }
-                pe.Graphics.DrawImage(bmp, rc, rc, GraphicsUnit.Pixel);
             }
             finally
             {
-                // Runs on every exit, including the early returns and exceptions, so the bitmap is
-                // always released.
+                // Runs on every exit, including the early returns and exceptions, so what was drawn
+                // (at least the cleared background) reaches the screen and the bitmap is always
+                // released.
+                pe.Graphics.DrawImage(bmp, rc, rc, GraphicsUnit.Pixel);
                 Application.DestroyBitmap(bmp);
             }
         }

@@ -89,8 +89,7 @@ namespace MonoScan.Indicators
 			{
 				if (value != this.length)
 				{
-					// The check tests the current length, not the incoming value.
-					if (this.length < 0 || this.length > 32)
+					if (value < 0 || value > 32)
 						throw new ArgumentException("Invalid length");
 
 					this.length = value;
@@ -107,10 +106,9 @@ namespace MonoScan.Indicators
 			set
 			{
 				// Builds the mask of bit positions that have descriptions; any index outside 0..31
-				// rejects the whole array before the current bits change. A null array throws on
-				// Length.
+				// rejects the whole array before the current bits change. A null array means no bits.
 				uint thisMask = 0;
-				for (int index = 0; index < value.Length; index++)
+				for (int index = 0; value != null && index < value.Length; index++)
 				{
 					int bitIndex = value[index].Index;
 					if (bitIndex < 0 || bitIndex > 31)
@@ -254,6 +252,8 @@ namespace MonoScan.Indicators
 			this.rawView = !this.rawView;
 
 			this.UpdatePaint();
+
+			base.OnDoubleClick(e);
 		}
 
 		protected virtual void UpdatePaint()
@@ -267,7 +267,7 @@ namespace MonoScan.Indicators
 					this.valueText = Configuration.GetValueStatusText(this.length, this.mask, this.value.Int);
 			}
 			else if (this.value.Type == ValueType.String)
-				this.valueText = "TEXT";
+				this.valueText = this.value.String;
 			else
 			{
 				this.valueText = "NA";
@@ -315,13 +315,17 @@ namespace MonoScan.Indicators
 				using (Brush textBrush = new SolidBrush(SystemColors.WindowText))
 				{
 					using (Font captionFont = new Font(this.Font.FontFamily, this.CaptionFontSize))
+					using (StringFormat format = new StringFormat())
+					using (GraphicsPath roundPath = new GraphicsPath())
+					using (GraphicsPath lineTopPath = new GraphicsPath())
+					using (GraphicsPath lineBottomPath = new GraphicsPath())
+					using (Matrix matrix = new Matrix())
 					{
 						// measure caption size
 						float captionHeight = pe.Graphics.MeasureString("X", captionFont).Height;
 						if (clientRect.Height < captionHeight)
 							return;
 
-						StringFormat format = new StringFormat();
 						format.Alignment     = StringAlignment.Center;
 						format.LineAlignment = StringAlignment.Center;
 						format.FormatFlags   = StringFormatFlags.NoWrap;
@@ -354,8 +358,6 @@ namespace MonoScan.Indicators
 								indicatorCenterWidth, indicatorCenterHeight);
 
 							// create rounded rectangle
-							GraphicsPath roundPath = new GraphicsPath();
-
 							// Corner radius is 20% of the smaller cell side; e.g. a cell 14 high
 							// and 100 wide gives a radius of 2.8.
 							float cornerRadius = ZoneStatusIndicator.cornerRadiusPer * Math.Min(indicatorCenterHeight, indicatorCenterWidth) /  100;
@@ -369,10 +371,6 @@ namespace MonoScan.Indicators
 							roundPath.AddLine(centeredRect.Left, centeredRect.Bottom - cornerRadius, centeredRect.Left, centeredRect.Top + cornerRadius);
 
 							// create rounded rectangle lines
-							GraphicsPath lineTopPath = new GraphicsPath();
-
-							GraphicsPath lineBottomPath = new GraphicsPath();
-
 							// The outline is split into two halves so the upper-left edge is drawn
 							// dark and the lower-right edge light, giving a sunken look.
 							lineTopPath.AddLine(centeredRect.Left, centeredRect.Bottom - cornerRadius, centeredRect.Left, centeredRect.Top + cornerRadius);
@@ -386,8 +384,6 @@ namespace MonoScan.Indicators
 							lineBottomPath.AddArc(centeredRect.Left,                       centeredRect.Bottom - 2 * cornerRadius,  2 * cornerRadius, 2 * cornerRadius, 90, 90);
 
 							// create transforms
-							Matrix matrix = new Matrix();
-
 							// After each cell the paths move down by one row; centeredRect is
 							// moved by the same amount, so after the loop it sits on the final row
 							// where the value text goes.

@@ -177,7 +177,7 @@ namespace MonoScan.Indicators
     /// </summary>
     protected void UpdatePaint()
     {
-      if (value.Type == ValueType.Int) valuePaint   = "NUMBER";
+      if (value.Type == ValueType.Int) valuePaint   = value.Int.ToString();
       else if (value.Type == ValueType.NotAvailable) valuePaint = "NA";
       else valuePaint = value.String;
       Invalidate();
@@ -220,6 +220,7 @@ namespace MonoScan.Indicators
 
         using (Brush lbrush    = new SolidBrush(SystemColors.WindowText))
         using (Font  lcaptionFont = new Font(this.Font.FontFamily, CaptionFontSize))
+        using (StringFormat lformat = new StringFormat())
         {
 
         // Measuring one letter gives the height of a single caption line; the width is ignored.
@@ -229,8 +230,6 @@ namespace MonoScan.Indicators
 
         // Stop if not even the caption line fits.
         if (lraim1.Height < lheight) return;
-
-        StringFormat     lformat               = new StringFormat();
 
         lformat.Alignment                      = StringAlignment.Center;
         lformat.LineAlignment                  = StringAlignment.Center;
@@ -253,9 +252,8 @@ namespace MonoScan.Indicators
         
         // Only a String reading gets a white fill.
         if (value.Type == ValueType.String)
+        using (GraphicsPath lpath = new GraphicsPath())
         {
-          GraphicsPath   lpath                 = new GraphicsPath();
-          
           lpath.AddArc(lrect2.Left, lrect2.Top, 2 * lcornerRadius, 2 * lcornerRadius, 180, 90);
           lpath.AddLine(lrect2.Left + lcornerRadius, lrect2.Top, lrect2.Right - lcornerRadius, lrect2.Top);
           lpath.AddArc(lrect2.Right - 2 * lcornerRadius, lrect2.Top, 2 * lcornerRadius, 2 * lcornerRadius, 270, 90);

@@ -226,7 +226,7 @@ namespace MonoScan.Scanners.Iso
                     // File.Replace, so a failed write leaves the old file intact.
                     if (File.Exists(dlgFile.FileName))
                     {
-                        string tempName = Path.ChangeExtension(dlgFile.FileName, ".tmp");
+                        string tempName = dlgFile.FileName + ".tmp";
                         FileStream fileStream = new FileStream(tempName, FileMode.Create, FileAccess.Write, FileShare.Read, 4096);
                         try
                         {

@@ -388,13 +388,13 @@ namespace MonoScan.Scanners.Vag
         if (!graphing)
         {
             SuspendLayout();
-            // Controls are removed from the end so the loop's indices stay valid after each
-            // RemoveAt.
+            // The old indicators are disposed, which removes them from Controls; the loop runs
+            // from the end so its indices stay valid after each removal.
             for (int i = Controls.Count - 1; i >= 0; i--)
             {
                 if (Controls[i] is ZoneIndicator)
                 {
-                    Controls.RemoveAt(i);
+                    Controls[i].Dispose();
                 }
             }
             Controls.AddRange(zoneIndicators);
@@ -801,11 +801,11 @@ namespace MonoScan.Scanners.Vag
                     return;
                 }
                 string fileType = Path.GetExtension(saveFileDialog.FileName);
-                // An existing file is replaced through a ".tmp" sibling, so a failed write leaves
-                // the old file intact. Any existing ".tmp" with that name is overwritten.
+                // An existing file is replaced through its name plus ".tmp", so a failed write
+                // leaves the old file intact.
                 if (File.Exists(saveFileDialog.FileName))
                 {
-                    string tempFilename = Path.ChangeExtension(saveFileDialog.FileName, ".tmp");
+                    string tempFilename = saveFileDialog.FileName + ".tmp";
                     FileStream tempFileStream = new FileStream(tempFilename, FileMode.Create, FileAccess.Write, FileShare.Read, 4096);
                     try
                     {

@@ -587,12 +587,12 @@ namespace MonoScan.Scanners.Vag
             if (!graphing)
             {
                 SuspendLayout();
-                    // remove any zone indicators
+                    // remove and dispose the old zone indicators
                     for (int i = Controls.Count - 1; i >= 0; i--)
                     {
                         if (Controls[i] is ZoneIndicator)
                         {
-                            Controls.RemoveAt(i);
+                            Controls[i].Dispose();
                         }
                     }
 
@@ -1264,10 +1264,9 @@ namespace MonoScan.Scanners.Vag
                 // save to a temporary file name...
                 if (File.Exists(saveFileDialog.FileName))
                 {
-                    string tempFileName = Path.ChangeExtension(saveFileDialog.FileName, ".tmp");
-                    // The temporary file sits beside the target with a .tmp extension, so
-                    // File.Replace stays on one volume; an existing file of that name is
-                    // overwritten by FileMode.Create.
+                    string tempFileName = saveFileDialog.FileName + ".tmp";
+                    // The temporary file sits beside the target, its name plus .tmp, so
+                    // File.Replace stays on one volume.
                     FileStream fileStream = new FileStream(tempFileName,
                         FileMode.Create, FileAccess.Write, FileShare.Read, 4096);
                     try

@@ -606,7 +606,7 @@ namespace MonoScan.Scanners.Vag
 			string fileType = Path.GetExtension(fileName);
 			if (File.Exists(fileName))
 			{
-				string tmpFileName = Path.ChangeExtension(fileName, ".tmp");
+				string tmpFileName = fileName + ".tmp";
 				FileStream fileStream = new FileStream(tmpFileName, FileMode.Create,
 					FileAccess.Write, FileShare.Read, 4096);
 				try

@@ -482,7 +482,7 @@ namespace MonoScan.Scanners.Vag
 					if (File.Exists(saveFileDialog.FileName))
 					{
 						// replace file
-						string tempName = Path.ChangeExtension(saveFileDialog.FileName, ".tmp");
+						string tempName = saveFileDialog.FileName + ".tmp";
 
 						// Opened before the try block, so if creation fails there is nothing to
 						// delete.

@@ -1989,9 +1989,9 @@ namespace MonoScan.Scanners.Vag
                 {
                     if (File.Exists(fileName))
                     {
-                        // The temporary name shares the base name, so saving a.xml overwrites any
-                        // a.tmp beside it.
-                        string tmpFileName = Path.ChangeExtension(fileName, ".tmp");
+                        // The temporary name is the file name plus .tmp, so saving a.xml writes
+                        // a.xml.tmp beside it.
+                        string tmpFileName = fileName + ".tmp";
 
                         using (FileStream fileStream = new FileStream(fileName, FileMode.Open,
                             FileAccess.ReadWrite, FileShare.Read, 4096))
@@ -2199,7 +2199,7 @@ namespace MonoScan.Scanners.Vag
             else
                 if (File.Exists(fileName))
             {
-                string tmpFileName = Path.ChangeExtension(fileName, ".tmp");
+                string tmpFileName = fileName + ".tmp";
                 FileStream fileStream = new FileStream(tmpFileName, FileMode.Create,
                     FileAccess.Write, FileShare.Read, 4096);
                 try

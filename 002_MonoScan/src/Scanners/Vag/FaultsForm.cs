@@ -599,9 +599,9 @@ namespace MonoScan.Scanners.Vag
 					if (File.Exists(fileDialog.FileName))
 					{
 						// The existing file is left untouched until the new content is complete.
-						// The data is written to a .tmp sibling and swapped in with File.Replace,
-						// and any existing file with that .tmp name is overwritten.
-						fileTempPath = Path.ChangeExtension(fileDialog.FileName, ".tmp");
+						// The data is written to the file name plus .tmp and swapped in with
+						// File.Replace.
+						fileTempPath = fileDialog.FileName + ".tmp";
 						FileStream fileStream = new FileStream(fileTempPath, FileMode.Create, FileAccess.Write, FileShare.Read, 0x1000);
 						try
 						{

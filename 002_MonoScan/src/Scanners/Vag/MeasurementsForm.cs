@@ -535,11 +535,11 @@ namespace MonoScan.Scanners.Vag
             if (this.graphing == false)
             {
                 this.SuspendLayout();
-                // Controls are walked backwards so that RemoveAt does not shift the items still to
-                // be checked.
+                // The old indicators are disposed, which removes them from Controls; the loop
+                // runs backwards so that a removal does not shift the items still to be checked.
                 for (int i = this.Controls.Count - 1; i >= 0; i--)
                     if (this.Controls[i] is Indicators.ZoneIndicator)
-                        this.Controls.RemoveAt(i);
+                        this.Controls[i].Dispose();
                 this.Controls.AddRange(this.zoneIndicators);
                 this.ResumeLayout();
             }
@@ -1035,7 +1035,7 @@ namespace MonoScan.Scanners.Vag
                 if (File.Exists(fileDialog.FileName))
                 {
                     // Create temporary file path
-                    String tempFilePath = Path.ChangeExtension(fileDialog.FileName, ".tmp");
+                    String tempFilePath = fileDialog.FileName + ".tmp";
 
                     // Save temporary file
                     FileStream fileStream = new FileStream(tempFilePath, FileMode.Create, FileAccess.Write, FileShare.Read, 4096);

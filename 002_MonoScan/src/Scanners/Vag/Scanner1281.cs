@@ -681,9 +681,12 @@ namespace MonoScan.Scanners.Vag {
                                         "Test Actuators...";
                                     mainForm.PopStatusMessage(statusMessageId);
 
+                                    // The test is torn down already, so an error while this box
+                                    // shows is reported at once (NoThrow) and not passed to the
+                                    // cleanup below.
                                     mainForm.ShowDialogBox(mainForm, "Actuators test completed",
                                         MessageFormButtons.Ok, MessageFormIcon.Asterisk,
-                                        ShowDialogOptions.Throw);
+                                        ShowDialogOptions.NoThrow);
                                 }
                             }
                             catch {
@@ -717,9 +720,11 @@ namespace MonoScan.Scanners.Vag {
                                     "Test Actuators...";
                                 mainForm.PopStatusMessage(statusMessageId);
 
+                                // As at start, NoThrow keeps an error while this box shows out
+                                // of the cleanup below.
                                 mainForm.ShowDialogBox(mainForm, "Actuators test completed",
                                     MessageFormButtons.Ok, MessageFormIcon.Asterisk,
-                                    ShowDialogOptions.Throw);
+                                    ShowDialogOptions.NoThrow);
                             }
                         }
                         catch {

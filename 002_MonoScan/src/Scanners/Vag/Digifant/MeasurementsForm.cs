@@ -1191,8 +1191,7 @@ namespace MonoScan.Scanners.Vag.Digifant
 				if (System.IO.File.Exists(saveDialog.FileName))
 				{
 					// Overwrite existing file
-					string temporaryFileName = System.IO.Path.ChangeExtension(
-						saveDialog.FileName, ".tmp");
+					string temporaryFileName = saveDialog.FileName + ".tmp";
 					System.IO.FileStream fileStream = new System.IO.FileStream(
 						temporaryFileName, System.IO.FileMode.Create,
 						System.IO.FileAccess.Write, System.IO.FileShare.Read, 4096);

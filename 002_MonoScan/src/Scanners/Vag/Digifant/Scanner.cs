@@ -551,8 +551,10 @@ namespace MonoScan.Scanners.Vag.Digifant {
                                 controlUnitTestActuatorsMenuItem.Text = "Test Actuators...";
                                 caption = "Actuators test completed";
 
+                                // The test is torn down already, so an error while this box shows
+                                // is reported at once (NoThrow) and not passed to the cleanup below.
                                 mainForm.ShowDialogBox(caption, MessageBoxButtons.OK, MessageBoxIcon.Information,
-                                    ShowDialogOptions.Throw);
+                                    ShowDialogOptions.NoThrow);
                             }
                         }
                         catch {
@@ -577,8 +579,10 @@ namespace MonoScan.Scanners.Vag.Digifant {
                             controlUnitTestActuatorsMenuItem.Text = "Test Actuators...";
                             caption = "Actuators test completed";
 
+                            // As at start, NoThrow keeps an error while this box shows out of the
+                            // cleanup below.
                             mainForm.ShowDialogBox(caption, MessageBoxButtons.OK, MessageBoxIcon.Information,
-                                ShowDialogOptions.Throw);
+                                ShowDialogOptions.NoThrow);
                         }
                     }
                     catch {

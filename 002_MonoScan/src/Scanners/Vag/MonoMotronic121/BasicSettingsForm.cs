@@ -671,7 +671,7 @@ namespace MonoScan.Scanners.Vag.MonoMotronic121
                 // File.Replace, so a failed write leaves the old file intact.
                 if (File.Exists(saveFileDialog.FileName))
                 {
-                    string tempFileName = Path.ChangeExtension(saveFileDialog.FileName, ".tmp");
+                    string tempFileName = saveFileDialog.FileName + ".tmp";
                     FileStream fileStream = new FileStream(tempFileName, FileMode.Create, FileAccess.Write, FileShare.Read, 4096);
                     try
                     {

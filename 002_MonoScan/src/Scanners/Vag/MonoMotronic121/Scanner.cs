@@ -529,6 +529,9 @@ namespace MonoScan.Scanners.Vag.MonoMotronic121
                                     // so the status bar is already cleared while the dialog shows.
                                     mainForm.PopStatusMessage(this.statusMessageId);
 
+                                    // The test is torn down already, so an error while this box
+                                    // shows is reported at once (NoThrow) and not passed to the
+                                    // cleanup below.
                                     message = "Actuators test completed";
                                     result = mainForm.ShowDialogBox
                                     (
@@ -536,7 +539,7 @@ namespace MonoScan.Scanners.Vag.MonoMotronic121
                                         message,
                                         MessageFormButtons.Ok,
                                         MessageFormIcon.Asterisk,
-                                        ShowDialogOptions.Throw
+                                        ShowDialogOptions.NoThrow
                                     );
                                 }
                             }
@@ -571,6 +574,8 @@ namespace MonoScan.Scanners.Vag.MonoMotronic121
                                 this.monoMotronicTestActuatorsMenuItem.Text = "Test Actuators...";
                                 mainForm.PopStatusMessage(this.statusMessageId);
 
+                                // As at start, NoThrow keeps an error while this box shows
+                                // out of the cleanup below.
                                 string message = "Actuators test completed";
                                 DialogResult result = mainForm.ShowDialogBox
                                 (
@@ -578,7 +583,7 @@ namespace MonoScan.Scanners.Vag.MonoMotronic121
                                     message,
                                     MessageFormButtons.Ok,
                                     MessageFormIcon.Asterisk,
-                                    ShowDialogOptions.Throw
+                                    ShowDialogOptions.NoThrow
                                 );
                             }
                         }

@@ -940,7 +940,7 @@ namespace MonoScan.Scanners.Velleman.Pcsu1000
                 // so a failed save leaves the old file intact.
                 if (File.Exists(saveFileDialog.FileName))
                 {
-                    string tempFile = Path.ChangeExtension(saveFileDialog.FileName, ".tmp");
+                    string tempFile = saveFileDialog.FileName + ".tmp";
                     FileStream tempFileStream = new FileStream(tempFile, FileMode.Create, FileAccess.Write, FileShare.Read, 4096);
 
                     // Write measurement file replacing existing...

@@ -514,10 +514,10 @@ public class OscilloscopeForm: ChildForm
 		System.Threading.Thread.Sleep(50);
 		zoneGraph.TriggerZone = 0;
 		triggerSource = 0;
-		// The midpoint of 0..255 rounds up to 128. It is sent uninverted here, unlike in
+		// The midpoint of 0..255 rounds up to 128. It is sent inverted, as in
 		// triggerLevelTrackBar_ValueChanged; 128 inverts to 127.
 		triggerLevelTrackBar.Value = (triggerLevelTrackBar.Minimum + triggerLevelTrackBar.Maximum + 1) / 2;
-		global::Velleman.Pcsu1000.TrgLevel(triggerLevelTrackBar.Value);
+		global::Velleman.Pcsu1000.TrgLevel((triggerLevelTrackBar.Maximum + triggerLevelTrackBar.Minimum) - triggerLevelTrackBar.Value);
 		System.Threading.Thread.Sleep(50);
 		zoneGraph.TriggerValue = (byte)triggerLevelTrackBar.Value;
 		triggerLevel = triggerLevelTrackBar.Value;
@@ -1061,7 +1061,7 @@ public class OscilloscopeForm: ChildForm
 			{
 				string tempFileName;
 				FileStream fileStream;
-				tempFileName = Path.ChangeExtension(saveFileDialog.FileName, ".tmp");
+				tempFileName = saveFileDialog.FileName + ".tmp";
 				fileStream = new FileStream(tempFileName, FileMode.Create, FileAccess.Write, FileShare.Read, 4096);
 				try 
 				{
