@@ -950,11 +950,9 @@ namespace MonoScan
             // Читаем и интерпретируем информацию о зонах
             int zonesValueLength = binaryReader.ReadInt32();
             int newValuesCount = binaryReader.ReadInt32();
-            // The zone count is limited to the length of the colour tables. The sample block size
-            // is checked against the bytes left, so a damaged count fails here before any large
-            // allocation.
-            if (zonesValueLength < 1 || zonesValueLength - 1 > whiteColors.Length ||
-              zonesValueLength - 1 > blackColors.Length || newValuesCount < 0 ||
+            // Each zone takes at least a byte of the file, and the sample block size is checked
+            // against the bytes left, so a damaged count fails here before any large allocation.
+            if (zonesValueLength < 1 || zonesValueLength - 1 > GetRemainingLength(binaryReader) || newValuesCount < 0 ||
               (long)zonesValueLength * newValuesCount * sizeof(int) > GetRemainingLength(binaryReader))
             {
               throw new IOException("Invalid file format");

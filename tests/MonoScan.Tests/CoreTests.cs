@@ -131,6 +131,10 @@ namespace MonoScan.Tests
 				zoneGraph.AddValues(1000, new int[zones.Length]);
 				zoneGraph.AddValues(1200, new int[zones.Length]);
 				TestHelpers.Call(zoneGraph, "OnPaint", new PaintEventArgs(graphics, new Rectangle(Point.Empty, bitmap.Size)));
+				MemoryStream stream = new MemoryStream();
+				zoneGraph.Write(new BinaryWriter(stream));
+				zoneGraph.Read(new BinaryReader(new MemoryStream(stream.ToArray())));
+				Assert.Equal(zones.Length, zoneGraph.Zones.Length);
 			}
 		}
 

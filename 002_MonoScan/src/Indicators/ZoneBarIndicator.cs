@@ -198,7 +198,7 @@ namespace MonoScan.Indicators
             finally
             {
                 // Runs on every exit, including the early returns and exceptions, so what was drawn
-                // (at least the cleared background) reaches the screen and the bitmap is always
+                // (at least the cleared background) reaches the screen before the bitmap is
                 // released.
                 pe.Graphics.DrawImage(bmp, rc, rc, GraphicsUnit.Pixel);
                 Application.DestroyBitmap(bmp);
