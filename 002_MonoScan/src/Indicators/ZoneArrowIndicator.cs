@@ -71,9 +71,6 @@ namespace MonoScan.Indicators
 
 				using (Font fontCaption = new Font(Font.FontFamily, CaptionFontSize))
 				using (StringFormat strFormat = new StringFormat())
-				using (GraphicsPath pathCircle = new GraphicsPath())
-				using (GraphicsPath path = new GraphicsPath())
-				using (Matrix m = new Matrix())
 				{
 					float captionHeight = pe.Graphics.MeasureString("X", fontCaption).Height;
 					if (rectIn.Height < captionHeight)
@@ -133,6 +130,7 @@ namespace MonoScan.Indicators
 						);
 
 					if (valuePaint != NotAvailable)
+					using (GraphicsPath pathCircle = new GraphicsPath())
 					{
 						// clear circle area
 
@@ -211,6 +209,8 @@ namespace MonoScan.Indicators
 					// arrow
 
 					if (valuePaint != NotAvailable)
+					using (GraphicsPath path = new GraphicsPath())
+					using (Matrix m = new Matrix())
 					{
 						float valueAngle = GetValueAngle(valuePaint);
 						float arrowRadius = radius * arrowRadiusPer / 100;
