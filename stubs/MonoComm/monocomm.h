@@ -1,7 +1,7 @@
 /*
  * monocomm.h - stand-in for MonoComm.dll (the K-line adapter driver): the types shared by the
  * adapter (monocomm.c) and the simulated car (vehicle.c). The layouts match the structures
- * declared in 002_MonoScan/src/MonoComm.cs.
+ * declared in src/MonoComm.cs.
  */
 #ifndef MONOCOMM_H
 #define MONOCOMM_H

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Windows kernel32.dll entry points that MonoScan's Win32 class imports
- * (002_MonoScan/src/Win32.cs), built as libkernel32.so so that Mono on Linux finds them for
+ * (src/Win32.cs), built as libkernel32.so so that Mono on Linux finds them for
  * DllImport("kernel32") (Mono maps the name "kernel32.dll" to its own runtime).
  * - GetTickCount: milliseconds since the system started (CLOCK_BOOTTIME), wrapping at 2^32
  *   like the real one.

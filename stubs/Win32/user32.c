@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Windows user32.dll entry points that MonoScan's Win32 class imports
- * (002_MonoScan/src/Win32.cs), built as libuser32.so so that Mono on Linux finds them for
+ * (src/Win32.cs), built as libuser32.so so that Mono on Linux finds them for
  * DllImport("user32.dll").
  *
  * The window handles are those of Mono's own Windows Forms, which draws the windows itself, so
