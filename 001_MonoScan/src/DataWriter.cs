@@ -52,12 +52,12 @@ namespace MonoScan
                     // 255 so the count fits its two hex digits.
                     if (i - blockStartIndex == lineSize)
                     {
-                        WriteHexBlock0(streamWriter, dataAddress + blockStartIndex, blockStartIndex, i, data);
+                        WriteHexDataRecord(streamWriter, dataAddress + blockStartIndex, blockStartIndex, i, data);
                         blockStartIndex = i;
                     }
                     else if (data[i] > 0xff)
                     {
-                        WriteHexBlock0(streamWriter, dataAddress + blockStartIndex, blockStartIndex, i, data);
+                        WriteHexDataRecord(streamWriter, dataAddress + blockStartIndex, blockStartIndex, i, data);
                         i++;
                         for(;i < dataSize;i++)
                         {
@@ -74,11 +74,11 @@ namespace MonoScan
                     }
                 }
                 // Flushes the last run; an empty run writes nothing.
-                WriteHexBlock0(streamWriter, dataAddress + blockStartIndex, blockStartIndex, i, data);
-                WriteHexBlock1(streamWriter);
+                WriteHexDataRecord(streamWriter, dataAddress + blockStartIndex, blockStartIndex, i, data);
+                WriteHexEndRecord(streamWriter);
             }
         }
-        void WriteHexBlock0(StreamWriter streamWriter,int dataAddress,int startDataIndex,int endDataIndex,ushort[] data)
+        void WriteHexDataRecord(StreamWriter streamWriter,int dataAddress,int startDataIndex,int endDataIndex,ushort[] data)
         {
             if (endDataIndex > startDataIndex)
             {
@@ -108,7 +108,7 @@ namespace MonoScan
                 streamWriter.Write("{0:X2}\r\n", sum);
             }
         }
-        void WriteHexBlock1(StreamWriter streamWriter)
+        void WriteHexEndRecord(StreamWriter streamWriter)
         {
             streamWriter.Write(":00000001FF");
         }
