@@ -956,21 +956,21 @@ public class OscilloscopeForm: ChildForm
 					int dt = 1000000 / data1[0];
 					int offset1 = data1[2];
 					int offset2 = data2[2];
-					int i1 = (voltageRange1.range.Max - voltageRange1.range.Min);
-					int i2 = (voltageRange2.range.Max - voltageRange2.range.Min);
+					int span1 = (voltageRange1.range.Max - voltageRange1.range.Min);
+					int span2 = (voltageRange2.range.Max - voltageRange2.range.Min);
 					int t = 0;
 					// Samples start at index 3 of the buffer, after the header words used above,
 					// and exactly 4096 are copied, matching zoneGraph.Capacity; the 5000-element
 					// buffers leave room past 3 + 4095.
 					for (int i = 0; i < 4096; i++) 
 					{
-						int i0 = 3 + i;
+						int dataIndex = 3 + i;
 						// Raw samples are 0..255; subtracting the offset read from data1[2] and
 						// scaling by the range span maps them onto the zone's Min..Max. Example:
 						// the -800..800 range has span 1600, so a sample 128 above the offset
 						// becomes 128 * 1600 / 255 = 803.
-						values[0] = ((data1[i0] - offset1) * i1) / 255;
-						values[1] = ((data2[i0] - offset2) * i2) / 255;
+						values[0] = ((data1[dataIndex] - offset1) * span1) / 255;
+						values[1] = ((data2[dataIndex] - offset2) * span2) / 255;
 						zoneGraph.SetValues(i, t, values);
 						t += dt;
 					}
@@ -980,11 +980,11 @@ public class OscilloscopeForm: ChildForm
 					global::Velleman.Pcsu1000.ReadCh1(data1);
 					int dt = 1000000 / data1[0];
 					int offset = data1[2];
-					int i2 = (voltageRange1.range.Max - voltageRange1.range.Min);
+					int span = (voltageRange1.range.Max - voltageRange1.range.Min);
 					int t = 0;
 					for (int i = 0; i < 4096; i++) 
 					{
-						values[0] = ((data1[3 + i] - offset) * i2) / 255;
+						values[0] = ((data1[3 + i] - offset) * span) / 255;
 						values[1] = Int32.MinValue;
 						zoneGraph.SetValues(i, t, values);
 						t += dt;
@@ -995,12 +995,12 @@ public class OscilloscopeForm: ChildForm
 					global::Velleman.Pcsu1000.ReadCh2(data2);
 					int dt = 1000000 / data2[0];
 					int offset = data2[2];
-					int i2 = (voltageRange2.range.Max - voltageRange2.range.Min);
+					int span = (voltageRange2.range.Max - voltageRange2.range.Min);
 					int t = 0;
 					for (int i = 0; i < 4096; i++) 
 					{
 						values[0] = Int32.MinValue;
-						values[1] = ((data2[3 + i] - offset) * i2) / 255;
+						values[1] = ((data2[3 + i] - offset) * span) / 255;
 						zoneGraph.SetValues(i, t, values);
 						t += dt;
 					}
