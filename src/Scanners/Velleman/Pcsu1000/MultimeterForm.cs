@@ -514,8 +514,8 @@ namespace MonoScan.Scanners.Velleman.Pcsu1000
             // Aggregate data...
             int value = 0;
             // dataMaxOffset is 3 + 4096 = 4099, so the last index read is 3 + 63 * 64 = 4035.
-            for (int dataRange = 3; dataRange < dataMaxOffset; dataRange += samples)
-                value += data[dataRange];
+            for (int dataIndex = 3; dataIndex < dataMaxOffset; dataIndex += samples)
+                value += data[dataIndex];
             value /= samples;
             // For example, on a -800..800 range with an average of 200 and data[2] = 128: (200 -
             // 128) * 1600 / 255 = 451. Integer division truncates the result.
