@@ -874,14 +874,14 @@ namespace MonoScan.Scanners.Velleman.Pcsu1000
             try
             {
                 Application.Update();
-                System.Text.StringBuilder writeHistory = new System.Text.StringBuilder();
-                using (StringWriter copyStream = new StringWriter(writeHistory))
+                System.Text.StringBuilder copyText = new System.Text.StringBuilder();
+                using (StringWriter copyWriter = new StringWriter(copyText))
                 {
                     // Write measurements on clipboard...
-                    Write(copyStream);
+                    Write(copyWriter);
                 }
                 // Passing true keeps the text on the clipboard after the application exits.
-                Clipboard.SetDataObject(writeHistory.ToString(), true);
+                Clipboard.SetDataObject(copyText.ToString(), true);
             }
             catch (Exception ex)
             {
