@@ -274,34 +274,34 @@ namespace MonoScan
         /// </summary>
         public static int GetPointedValue(Point[] points, int value)
         {
-            int pos1, pos2;
+            int low, high;
             if (value <= points[0].X)
             {
-                pos1 = 0;
-                pos2 = 1;
+                low = 0;
+                high = 1;
             }
             else if (value >= points[points.Length - 1].X)
             {
-                pos1 = points.Length - 2;
-                pos2 = points.Length - 1;
+                low = points.Length - 2;
+                high = points.Length - 1;
             }
             else
             {
-                // Binary search that keeps points[pos1].X <= value < points[pos2].X.
-                pos1 = 0;
-                pos2 = points.Length - 1;
-                while (pos2 - pos1 > 1)
+                // Binary search that keeps points[low].X <= value < points[high].X.
+                low = 0;
+                high = points.Length - 1;
+                while (high - low > 1)
                 {
-                    int pos0 = (pos1 + pos2) / 2;
-                    if (value < points[pos0].X)
-                        pos2 = pos0;
+                    int middle = (low + high) / 2;
+                    if (value < points[middle].X)
+                        high = middle;
                     else
-                        pos1 = pos0;
+                        low = middle;
                 }
             }
 
-            Point point1 = points[pos1];
-            Point point2 = points[pos2];
+            Point point1 = points[low];
+            Point point2 = points[high];
             return point1.Y + (int)((long)(value - point1.X) * (point2.Y - point1.Y) / (point2.X - point1.X));
         }
     }
