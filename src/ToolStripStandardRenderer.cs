@@ -72,8 +72,8 @@ namespace MonoScan
 				Rectangle rect = e.ImageRectangle;
 				// Grows the image box by one pixel on each side, so a 16x16 image at (4,2) gets
 				// its frame at (3,1) sized 18x18.
-				Rectangle fillrect = new Rectangle(rect.Left - 1, e.ImageRectangle.Top - 1, e.ImageRectangle.Width + 2, e.ImageRectangle.Height + 2);
-				DrawBorder3D(e.Graphics, fillrect);
+				Rectangle frameRect = new Rectangle(rect.Left - 1, e.ImageRectangle.Top - 1, e.ImageRectangle.Width + 2, e.ImageRectangle.Height + 2);
+				DrawBorder3D(e.Graphics, frameRect);
 			}
 
 			ToolStripItem toolStripItem = e.Item;
@@ -97,8 +97,8 @@ namespace MonoScan
 			ToolStripItem toolStripItem = e.Item;
 
 			Rectangle rect = e.ImageRectangle;
-			Rectangle fillrect = new Rectangle(rect.Left - 1, e.ImageRectangle.Top - 1, e.ImageRectangle.Width + 2, e.ImageRectangle.Height + 2);
-			DrawBorder3D(e.Graphics, fillrect);
+			Rectangle frameRect = new Rectangle(rect.Left - 1, e.ImageRectangle.Top - 1, e.ImageRectangle.Width + 2, e.ImageRectangle.Height + 2);
+			DrawBorder3D(e.Graphics, frameRect);
 
 			Color transparentColor;
 			if (toolStripItem.Selected)
