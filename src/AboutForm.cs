@@ -151,10 +151,10 @@ namespace MonoScan
         historyTextBox.Focus();
         System.Diagnostics.Process.Start("http://www.carclub.example/forum/index.php?showtopic=51356");
       }
-      catch (Exception lexc)
+      catch (Exception ex)
       {
         // Reported here so the exception does not leave the click handler.
-        mainForm.HandleException("Could not start internet browser", lexc);
+        mainForm.HandleException("Could not start internet browser", ex);
       }
     }
 
@@ -165,9 +165,9 @@ namespace MonoScan
         historyTextBox.Focus();
         System.Diagnostics.Process.Start("mailto:support@mail.example");
       }
-      catch (Exception lexc)
+      catch (Exception ex)
       {
-        mainForm.HandleException("Could not start mail editor", lexc);
+        mainForm.HandleException("Could not start mail editor", ex);
       }
     }
 
