@@ -165,8 +165,7 @@ namespace MonoScan
                 // released with Free, so nothing references native memory afterwards.
                 while ((stringPtr = Marshal.ReadIntPtr(descriptionsPtr, arrayList.Count * IntPtr.Size)) != IntPtr.Zero)
                 {
-                    string @string = Marshal.PtrToStringAnsi(stringPtr);
-                    arrayList.Add(@string);
+                    arrayList.Add(Marshal.PtrToStringAnsi(stringPtr));
 
                     Free(stringPtr);
                 }
@@ -210,8 +209,7 @@ namespace MonoScan
                 // Connect.
                 while ((stringPtr = Marshal.ReadIntPtr(descriptionsPtr, arrayList.Count * IntPtr.Size)) != IntPtr.Zero)
                 {
-                    string @string = Marshal.PtrToStringAnsi(stringPtr);
-                    arrayList.Add(@string);
+                    arrayList.Add(Marshal.PtrToStringAnsi(stringPtr));
 
                     Free(stringPtr);
                 }
