@@ -349,12 +349,12 @@ namespace MonoScan
 						rectangleF.Y += lineHeight;
 					}
 					// Draw last line.
-					int startPos1 = (int)lineArrayList[index];
+					int lastStartPos = (int)lineArrayList[index];
 					// The last line in the log has no following start offset, so it runs to the
 					// end of the text.
-					int endPos1 = bot < lineArrayList.Count ? (int)lineArrayList[bot] - 2 : stringBuilder.Length;
-					string text1 = stringBuilder.ToString(startPos1, endPos1 - startPos1);
-					pe.Graphics.DrawString(text1, Font, brush, rectangleF, stringFormat);
+					int lastEndPos = bot < lineArrayList.Count ? (int)lineArrayList[bot] - 2 : stringBuilder.Length;
+					string lastText = stringBuilder.ToString(lastStartPos, lastEndPos - lastStartPos);
+					pe.Graphics.DrawString(lastText, Font, brush, rectangleF, stringFormat);
 				}
 				finally {
 					if (brush != null)
@@ -370,9 +370,9 @@ namespace MonoScan
 				base.OnResize(e);
 				return;
 			}
-			Rectangle lastRectangle = ClientRectangle;
-			if (lastRectangle.Height != clientRectangle.Height) {
-				pageLineCount = lastRectangle.Height / lineHeight;
+			Rectangle newClientRectangle = ClientRectangle;
+			if (newClientRectangle.Height != clientRectangle.Height) {
+				pageLineCount = newClientRectangle.Height / lineHeight;
 				// Order: scrollInfo is local.
 				// scrollInfo is then used to update local topLineIndex.
 				Win32.SCROLLINFO scrollInfo = new Win32.SCROLLINFO();
@@ -384,9 +384,9 @@ namespace MonoScan
 				int newTopLineIndex = Win32.SetScrollInfo(Handle, SB.VERT, ref scrollInfo, true);
 				if (newTopLineIndex == topLineIndex) {
 					// Invalidate to bottom.
-					int startPos = Math.Min(clientRectangle.Bottom, lastRectangle.Bottom) / lineHeight * lineHeight;
-					Rectangle rectangle = new Rectangle(lastRectangle.Left, startPos,
-						lastRectangle.Width, lastRectangle.Bottom - startPos);
+					int startPos = Math.Min(clientRectangle.Bottom, newClientRectangle.Bottom) / lineHeight * lineHeight;
+					Rectangle rectangle = new Rectangle(newClientRectangle.Left, startPos,
+						newClientRectangle.Width, newClientRectangle.Bottom - startPos);
 					Invalidate(rectangle);
 				}
 				else {
@@ -394,16 +394,16 @@ namespace MonoScan
 					Invalidate();
 				}
 			}
-			if (lastRectangle.Width != clientRectangle.Width) {
+			if (newClientRectangle.Width != clientRectangle.Width) {
 				// Invalidate one more char width in case something is cut off.
-				int startPos = Math.Min(clientRectangle.Right, lastRectangle.Right) - charWidth;
-				Rectangle rectangle = new Rectangle(startPos, lastRectangle.Top,
-					lastRectangle.Right - startPos, lastRectangle.Height);
+				int startPos = Math.Min(clientRectangle.Right, newClientRectangle.Right) - charWidth;
+				Rectangle rectangle = new Rectangle(startPos, newClientRectangle.Top,
+					newClientRectangle.Right - startPos, newClientRectangle.Height);
 				Invalidate(rectangle);
 			}
 			// The stored rectangle is only updated after both comparisons, which need the old
 			// size.
-			clientRectangle = lastRectangle;
+			clientRectangle = newClientRectangle;
 			base.OnResize(e);
 		}
 
