@@ -618,8 +618,7 @@ namespace MonoScan
 			// partial file in the caller.
 			if (string.Equals(fileType, ".txt", StringComparison.OrdinalIgnoreCase)) {
 				using (StreamWriter streamWriter = new StreamWriter(fileStream)) {
-					string text = stringBuilder.ToString();
-					streamWriter.Write(text);
+					streamWriter.Write(stringBuilder.ToString());
 				}
 			}
 			else
