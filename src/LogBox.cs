@@ -515,9 +515,7 @@ namespace MonoScan {
 
 			if (m.Msg == Win32.WM_VSCROLL) {
 
-				int wparam = m.WParam.ToInt32();
-
-				switch (wparam & 0xffff) {
+				switch (m.WParam.ToInt32() & 0xffff) {
 
 					case Win32.SB_LINEUP :
 						this.ScrollByLine (-1);
@@ -609,11 +607,11 @@ namespace MonoScan {
 		private void contextMenu_Popup (object sender, EventArgs e) {
 
 			// Copy, Clear and Save As are enabled only while the log holds some text.
-			int capacity = this.stringBuilder.Length;
+			int length = this.stringBuilder.Length;
 
-			this.copyMenuItem.Enabled = capacity != 0;
-			this.saveAsMenuItem.Enabled = capacity != 0;
-			this.clearMenuItem.Enabled = capacity != 0;
+			this.copyMenuItem.Enabled = length != 0;
+			this.saveAsMenuItem.Enabled = length != 0;
+			this.clearMenuItem.Enabled = length != 0;
 		}
 
 		private void copyMenuItem_Click (object sender, EventArgs e) {
@@ -686,8 +684,7 @@ namespace MonoScan {
 				throw new Exception (String.Format ("Unsupported file type '{0}'", fileType));
 
 			using (StreamWriter sw = new StreamWriter (fileStream)) {
-				string log = this.stringBuilder.ToString();
-				sw.Write (log);
+				sw.Write (this.stringBuilder.ToString());
 			}
 		}
 
