@@ -593,12 +593,11 @@ namespace MonoScan
             // SetStyle(UserPaint | AllPaintingInWmPaint | OptimizedDoubleBuffer, true)
             MethodInfo methodInfo = typeof(MdiClient).GetMethod("SetStyle", BindingFlags.NonPublic | BindingFlags.Instance);
             if (methodInfo != null) {
-                object[] paramsValues = new object[] { ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true };
-                methodInfo.Invoke(this.mdiClient, paramsValues);
+                methodInfo.Invoke(this.mdiClient, new object[] { ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true });
             }
 
             // CS_HREDRAW | CS_VREDRAW
-            int style = (int)(IntPtr)Win32.GetClassLongPtr(this.mdiClient.Handle, Win32.GCL_STYLE);
+            int style = (int)Win32.GetClassLongPtr(this.mdiClient.Handle, Win32.GCL_STYLE);
             style |= Win32.CS_HREDRAW | Win32.CS_VREDRAW;
             Win32.SetClassLongPtr(this.mdiClient.Handle, Win32.GCL_STYLE, (IntPtr)style);
         }
