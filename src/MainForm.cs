@@ -1473,10 +1473,9 @@ namespace MonoScan
                     this.scanner = this.CreateVagScanner1281(kwp1281Descriptions, (int)(blockCharTime / 4));
                     try {
                         this.scanner.Execute();
-                        string message = this.GetStatusMessage1281(kwp1281Descriptions);
                         // The connected message is pushed last; its id is what SetDescriptions and
                         // Disconnect use later.
-                        this.connectedStatusMessageId = this.PushStatusMessage(message);
+                        this.connectedStatusMessageId = this.PushStatusMessage(this.GetStatusMessage1281(kwp1281Descriptions));
                         this.protocolStatusBarPanel.Text = "KW1281";
                         this.connectionStatusBarPanel.Text = actualBaudRate.ToString(CultureInfo.InvariantCulture);
                         this.connectionProtocol = MonoScan.Protocol.Vag1281;
@@ -1540,8 +1539,7 @@ namespace MonoScan
                         this.scanner = this.CreateVagScanner2000(identificationGeneral, (int)(blockCharTime / 4));
                         try {
                             this.scanner.Execute();
-                            string message = this.GetStatusMessage2000(identificationGeneral);
-                            this.connectedStatusMessageId = this.PushStatusMessage(message);
+                            this.connectedStatusMessageId = this.PushStatusMessage(this.GetStatusMessage2000(identificationGeneral));
                             this.protocolStatusBarPanel.Text = "KW2000";
                             this.connectionStatusBarPanel.Text = "10400";
                             this.connectionProtocol = MonoScan.Protocol.Vag2000;
@@ -1600,8 +1598,7 @@ namespace MonoScan
                         this.scanner = this.CreateVagScanner2000(identificationGeneral, (int)(blockCharTime / 4));
                         try {
                             this.scanner.Execute();
-                            string message = this.GetStatusMessage2000(identificationGeneral);
-                            this.connectedStatusMessageId = this.PushStatusMessage(message);
+                            this.connectedStatusMessageId = this.PushStatusMessage(this.GetStatusMessage2000(identificationGeneral));
                             this.protocolStatusBarPanel.Text = "KW2000";
                             this.connectionStatusBarPanel.Text = "10400";
                             this.connectionProtocol = MonoScan.Protocol.Vag2000;
@@ -1727,8 +1724,7 @@ namespace MonoScan
                 this.scanner = this.CreateVagScanner2000(identificationGeneral, (int)(blockCharTime / 4));
                 try {
                     this.scanner.Execute();
-                    string message = this.GetStatusMessage2000(identificationGeneral);
-                    this.connectedStatusMessageId = this.PushStatusMessage(message);
+                    this.connectedStatusMessageId = this.PushStatusMessage(this.GetStatusMessage2000(identificationGeneral));
                     this.protocolStatusBarPanel.Text = "KW2000";
                     this.connectionStatusBarPanel.Text = "10400";
                     this.connectionProtocol = MonoScan.Protocol.Vag2000;
@@ -1807,8 +1803,7 @@ namespace MonoScan
                 this.scanner = this.CreateVagScanner1281(kwp1281Descriptions, (int)(blockCharTime / 4));
                 try {
                     this.scanner.Execute();
-                    string message = this.GetStatusMessage1281(kwp1281Descriptions);
-                    this.connectedStatusMessageId = this.PushStatusMessage(message);
+                    this.connectedStatusMessageId = this.PushStatusMessage(this.GetStatusMessage1281(kwp1281Descriptions));
                     this.protocolStatusBarPanel.Text = "KW1281";
                     this.connectionStatusBarPanel.Text = actualBaudRate.ToString(CultureInfo.InvariantCulture);
                     this.connectionProtocol = MonoScan.Protocol.Vag1281;
@@ -1909,13 +1904,12 @@ namespace MonoScan
         private string GetStatusMessage2000(MonoComm.Vag.Iso.IdentificationGeneral identificationGeneral) {
             // Numeric fields are zero-padded to fixed widths. For example, coding 42 appears as
             // 000042 and workshop code 7 as 00007.
-            string message = string.Format("[{0} | {1} | {2:D6} | {3:D5} | {4:D3}]",
+            return string.Format("[{0} | {1} | {2:D6} | {3:D5} | {4:D3}]",
                 identificationGeneral.partNumber.Trim(),
                 identificationGeneral.partName.Trim(),
                 identificationGeneral.coding,
                 identificationGeneral.workshopCode,
                 identificationGeneral.importerCode);
-            return message;
         }
 
         private string GetStatusMessage1281(string[] descriptions) {
@@ -2907,8 +2901,7 @@ namespace MonoScan
                 this.logger.AppendText(String.Format("Loaded '{0}'\r\n", xmlFile));
             }
             catch (Exception ex) {
-                string message = "Could not load MonoScan.xml\n\n" + ex.Message;
-                throw new Exception(message, ex);
+                throw new Exception("Could not load MonoScan.xml\n\n" + ex.Message, ex);
             }
         }
 
@@ -2924,8 +2917,7 @@ namespace MonoScan
             }
             // Exact string comparison: "10" and "010" do not match.
             if (version != MainForm.currentConfigurationVersion) {
-                string message = String.Format("MonoScan.xml schema version is invalid {0} vs {1}\n\nUpgrade or replace MonoScan.xml", version, MainForm.currentConfigurationVersion);
-                throw new Exception(message);
+                throw new Exception(String.Format("MonoScan.xml schema version is invalid {0} vs {1}\n\nUpgrade or replace MonoScan.xml", version, MainForm.currentConfigurationVersion));
             }
         }
 
