@@ -1017,8 +1017,7 @@ namespace MonoScan
                 if (this.dialogForm == null) {
                     // Looks up the file dialog by its title. If two top-level windows share that
                     // title, the first one found is the one ended.
-                    IntPtr handle = Win32.FindWindow(null, this.dialogTitle);
-                    Win32.EndDialog(handle, IntPtr.Zero);
+                    Win32.EndDialog(Win32.FindWindow(null, this.dialogTitle), IntPtr.Zero);
                     // Under Mono the file dialog is a form of its own, which the native calls
                     // above do not reach; it is ended like the other dialogs.
                     foreach (Form form in System.Windows.Forms.Application.OpenForms) {
