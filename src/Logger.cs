@@ -53,7 +53,6 @@ namespace MonoScan
 			clientRectangle = ClientRectangle;
 			// Only whole lines count toward the page. A partly visible last row is not included.
 			pageLineCount = clientRectangle.Height / lineHeight;
-			// Order: scrollInfo is local.
 			Win32.SCROLLINFO scrollInfo = new Win32.SCROLLINFO();
 			scrollInfo.Size = (uint)Marshal.SizeOf(typeof(Win32.SCROLLINFO));
 			scrollInfo.Mask = Win32.SIF.RANGE | Win32.SIF.PAGE | Win32.SIF.POS | Win32.SIF.DISABLENOSCROLL;
@@ -169,8 +168,6 @@ namespace MonoScan
 					}
 				}
 				// Set scroll bar.
-				// Order: scrollInfo is local.
-				// scrollInfo is then used to update local topLineIndex.
 				Win32.SCROLLINFO scrollInfo = new Win32.SCROLLINFO();
 				scrollInfo.Size = (uint)Marshal.SizeOf(typeof(Win32.SCROLLINFO));
 				scrollInfo.Mask = Win32.SIF.RANGE | Win32.SIF.PAGE | Win32.SIF.POS | Win32.SIF.DISABLENOSCROLL;
@@ -215,11 +212,9 @@ namespace MonoScan
 					}
 				}
 				// Update scroll bar.
-				// Order: scrollInfo is local.
 				if (oldLineCount <= topLineIndex + pageLineCount && lineArrayList.Count > topLineIndex + pageLineCount) {
 					// Lines beyond the bottom just got displayed.
 					// Scroll to bottom.
-					// scrollInfo is then used to update local topLineIndex.
 					Win32.SCROLLINFO scrollInfo = new Win32.SCROLLINFO();
 					scrollInfo.Size = (uint)Marshal.SizeOf(typeof(Win32.SCROLLINFO));
 					scrollInfo.Mask = Win32.SIF.RANGE | Win32.SIF.PAGE | Win32.SIF.POS | Win32.SIF.DISABLENOSCROLL;
@@ -236,8 +231,6 @@ namespace MonoScan
 				}
 				else {
 					// Update scroll bar.
-					// Order: scrollInfo is local.
-					// scrollInfo is then used to update local topLineIndex.
 					if (lineArrayList.Count > oldLineCount) {
 						Win32.SCROLLINFO scrollInfo = new Win32.SCROLLINFO();
 						scrollInfo.Size = (uint)Marshal.SizeOf(typeof(Win32.SCROLLINFO));
@@ -274,7 +267,6 @@ namespace MonoScan
 			// Clear line array list.
 			lineArrayList.Clear();
 			lineArrayList.Add(0);
-			// Order: scrollInfo is local.
 			Win32.SCROLLINFO scrollInfo = new Win32.SCROLLINFO();
 			scrollInfo.Size = (uint)Marshal.SizeOf(typeof(Win32.SCROLLINFO));
 			scrollInfo.Mask = Win32.SIF.RANGE | Win32.SIF.PAGE | Win32.SIF.POS | Win32.SIF.DISABLENOSCROLL;
@@ -373,8 +365,6 @@ namespace MonoScan
 			Rectangle newClientRectangle = ClientRectangle;
 			if (newClientRectangle.Height != clientRectangle.Height) {
 				pageLineCount = newClientRectangle.Height / lineHeight;
-				// Order: scrollInfo is local.
-				// scrollInfo is then used to update local topLineIndex.
 				Win32.SCROLLINFO scrollInfo = new Win32.SCROLLINFO();
 				scrollInfo.Size = (uint)Marshal.SizeOf(typeof(Win32.SCROLLINFO));
 				scrollInfo.Mask = Win32.SIF.DISABLENOSCROLL | Win32.SIF.PAGE;
@@ -428,8 +418,6 @@ namespace MonoScan
 					message.Result = IntPtr.Zero;
 					break;
 				case Win32.SB_THUMBTRACK:
-					// Order: local scrollInfo is done after local trackPos is used.
-					// Order: local topLinIndex is done after local trackPos is used.
 					Win32.SCROLLINFO scrollInfo = new Win32.SCROLLINFO();
 					scrollInfo.Size = (uint)Marshal.SizeOf(typeof(Win32.SCROLLINFO));
 					scrollInfo.Mask = Win32.SIF.TRACKPOS;
@@ -448,16 +436,13 @@ namespace MonoScan
 
 		private void ScrollByLine(int lineCount)
 		{
-			// Order: scrollInfo is local.
 			Win32.SCROLLINFO scrollInfo = new Win32.SCROLLINFO();
 			scrollInfo.Size = (uint)Marshal.SizeOf(typeof(Win32.SCROLLINFO));
 			scrollInfo.Mask = Win32.SIF.POS | Win32.SIF.DISABLENOSCROLL;
 			scrollInfo.Pos = topLineIndex + lineCount;
-			// scrollInfo is then used to update local topLineIndex.
 			int newTopLineIndex = Win32.SetScrollInfo(Handle, SB.VERT, ref scrollInfo, true);
 			if (newTopLineIndex != topLineIndex) {
 				topLineIndex = newTopLineIndex;
-				// Order: Scroll rectangle is local.
 				Win32.RECT scrollRectangle = new Win32.RECT();
 				scrollRectangle.Left = clientRectangle.Left;
 				scrollRectangle.Top = clientRectangle.Top;
@@ -465,7 +450,6 @@ namespace MonoScan
 				// Only the area of whole lines is shifted. The partial row under the page is left
 				// to normal painting.
 				scrollRectangle.Bottom = clientRectangle.Top + lineHeight * pageLineCount;
-				// Order: invalidateRectangle is local.
 				Win32.RECT invalidateRectangle;
 				// Existing pixels are moved and only the exposed strip is marked for repainting,
 				// which is cheaper than redrawing the page.
@@ -477,12 +461,10 @@ namespace MonoScan
 
 		private void ScrollByPage(int pageCount)
 		{
-			// Order: scrollInfo is local.
 			Win32.SCROLLINFO scrollInfo = new Win32.SCROLLINFO();
 			scrollInfo.Size = (uint)Marshal.SizeOf(typeof(Win32.SCROLLINFO));
 			scrollInfo.Mask = Win32.SIF.POS | Win32.SIF.DISABLENOSCROLL;
 			scrollInfo.Pos = topLineIndex + pageCount * pageLineCount;
-			// scrollInfo is then used to update local topLineIndex.
 			int newTopLineIndex = Win32.SetScrollInfo(Handle, SB.VERT, ref scrollInfo, true);
 			if (newTopLineIndex != topLineIndex) {
 				topLineIndex = newTopLineIndex;
@@ -498,8 +480,6 @@ namespace MonoScan
 				charWidth = (int)Math.Ceiling(sizeF.Width);
 			}
 			pageLineCount = clientRectangle.Height / lineHeight;
-			// Order: scrollInfo is local.
-			// scrollInfo is then used to update local topLineIndex.
 			Win32.SCROLLINFO scrollInfo = new Win32.SCROLLINFO();
 			scrollInfo.Size = (uint)Marshal.SizeOf(typeof(Win32.SCROLLINFO));
 			scrollInfo.Mask = Win32.SIF.DISABLENOSCROLL | Win32.SIF.PAGE;
@@ -574,7 +554,6 @@ namespace MonoScan
 						if (File.Exists(saveFileDialog.FileName)) {
 							// Try to replace file.
 							string tempFilePath = saveFileDialog.FileName + ".tmp";
-							// Order: Use fileStream in try block follows by using statement.
 							FileStream tempFileStream = new FileStream(
 								tempFilePath, FileMode.Create, FileAccess.Write, FileShare.Read, 0x1000);
 							try {
@@ -591,7 +570,6 @@ namespace MonoScan
 							}
 						}
 						else {
-							// Order: Use fileStream in try block follows by using statement.
 							FileStream fileStream = new FileStream(
 								saveFileDialog.FileName, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 0x1000);
 							try {
