@@ -283,21 +283,21 @@ namespace MonoScan.Scanners.Vag
 			else
 			{
 				// run kwp2000 description
-				String[] desciptions;
+				String[] descriptions;
 
-				Status status = VagDiag.GetDescriptions(out desciptions);
+				Status status = VagDiag.GetDescriptions(out descriptions);
 				if (status != Status.Ok)
 					throw new MonoComm.Exception(status);
 
 				// add text
-				for (int description = 0; description < desciptions.Length; description++)
+				for (int index = 0; index < descriptions.Length; index++)
 				{
 					// create strings
-					string str = desciptions[description];
+					string str = descriptions[index];
 
 					// Description codes in the configuration are 1-based while the array is
 					// 0-based, so entry 0 is looked up as Code=1.
-					XmlNode node = Configuration.FindXmlNode(xmlNode, "Description[@Code={0}]", description + 1);
+					XmlNode node = Configuration.FindXmlNode(xmlNode, "Description[@Code={0}]", index + 1);
 					string name = Configuration.FindXmlNodeAttribute(node, "Caption");
 
 					// Entries tagged $SC: or $WC: lose only their four-character prefix and are
@@ -322,13 +322,13 @@ namespace MonoScan.Scanners.Vag
 						str = str.Trim();
 
 						if (name == null)
-							name = "Description " + (description + 1);
+							name = "Description " + (index + 1);
 					}
 
 					string line = "\r\n     " + name +  " : " + str;
 
 					// append text
-					if (description == 0)
+					if (index == 0)
 					{
 						this.richTextBox.SelectionColor = Color.DarkBlue;
 						this.richTextBox.AppendText(line);
