@@ -250,17 +250,17 @@ namespace MonoScan.Scanners.Vag
 			XmlNode xmlFaultNode;
 			string subFaultDescription;
 			MonoComm.Vag.Zone[] isoZones;
-			XmlNode xmlZonesNode, xmlIsoZonesNode;
+			XmlNode xmlZonesNode, xmlZoneTypesNode;
 			int isoZonesIndex;
 			XmlNode xmlZoneNode;
 			string zoneCaption;
 			MonoComm.Vag.Zone isoZone;
 			string zoneText;
 			byte high, low;
-			XmlNode xmlDataTypeNode;
-			string dataTypeScale;
+			XmlNode xmlZoneTypeNode;
+			string zoneTypeScale;
 			int scaleValue;
-			string dataTypeUnit;
+			string zoneTypeUnit;
 			MonoComm.Vag.Fault[] earlyFaults;
 			MonoComm.Status earlyResult;
 			MonoComm.Vag.Fault earlyFault;
@@ -333,7 +333,7 @@ namespace MonoScan.Scanners.Vag
 							// xmlFaultNode may be null here when the code was found only in the
 							// shared descriptions. Zone captions then fall back to "Zone n".
 							xmlZonesNode = Configuration.FindXmlNode(xmlFaultNode, "Zones");
-							xmlIsoZonesNode = Configuration.GetXmlNode(scanner.MainForm.XmlNode, "Vag/ZoneTypes");
+							xmlZoneTypesNode = Configuration.GetXmlNode(scanner.MainForm.XmlNode, "Vag/ZoneTypes");
 							for (isoZonesIndex = 0; isoZonesIndex < isoZones.Length; isoZonesIndex++)
 							{
 								// Zone captions are matched by 1-based position, so the first zone
@@ -367,23 +367,23 @@ namespace MonoScan.Scanners.Vag
 								}
 								else if (isoZone.Type != 0)
 								{
-									xmlDataTypeNode = Configuration.FindXmlNode(xmlIsoZonesNode, "ZoneType[@Code=\"{0}\"]", isoZone.Type);
-									dataTypeScale = Configuration.FindXmlNodeAttribute(xmlDataTypeNode, "Scale");
-									if (dataTypeScale != null)
+									xmlZoneTypeNode = Configuration.FindXmlNode(xmlZoneTypesNode, "ZoneType[@Code=\"{0}\"]", isoZone.Type);
+									zoneTypeScale = Configuration.FindXmlNodeAttribute(xmlZoneTypeNode, "Scale");
+									if (zoneTypeScale != null)
 									{
 										// A non-numeric Scale attribute makes int.Parse throw and
 										// aborts the whole listing.
-										scaleValue = int.Parse(dataTypeScale);
+										scaleValue = int.Parse(zoneTypeScale);
 										zoneText = Configuration.GetValueNumericText(scaleValue, isoZone.Int);
 									}
 									else
 									{
 										zoneText = isoZone.Int.ToString();
 									}
-									dataTypeUnit = Configuration.FindXmlNodeAttribute(xmlDataTypeNode, "Unit");
-									if (dataTypeUnit != null)
+									zoneTypeUnit = Configuration.FindXmlNodeAttribute(xmlZoneTypeNode, "Unit");
+									if (zoneTypeUnit != null)
 									{
-										zoneText += " " + dataTypeUnit;
+										zoneText += " " + zoneTypeUnit;
 									}
 								}
 								else
