@@ -444,7 +444,7 @@ namespace MonoScan.Scanners.Vag
 							xmlSubfaultNode = Configuration.FindXmlNode(xmlFaultNode, "SubFaults/SubFault[@Code=\"{0}\"]", earlyFault.SubCode);
 							if (xmlSubfaultNode != null)
 							{
-								subFaultDescription = subFaultDescription = Configuration.FindXmlNodeAttribute(xmlSubfaultNode, "Description");
+								subFaultDescription = Configuration.FindXmlNodeAttribute(xmlSubfaultNode, "Description");
 							}
 							else
 							{
