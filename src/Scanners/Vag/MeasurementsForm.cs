@@ -570,7 +570,7 @@ namespace MonoScan.Scanners.Vag
                     MonoComm.Status status = MonoComm.Vag.CloseGroupMeasurements(this.groupCode);
                     // A failed close throws before the buffers are reset. The selection handler
                     // then closes the form.
-                    if (status != 0)
+                    if (status != MonoComm.Status.Ok)
                         throw new MonoComm.Exception(status);
 
                     // Reset zone buffer
@@ -605,10 +605,10 @@ namespace MonoScan.Scanners.Vag
                     status = MonoComm.Vag.GetGroupMeasurements(this.measurementMode, this.groupCode, ref this.groupZones);
 
                 // Check status
-                if (status == 0)
+                if (status == MonoComm.Status.Ok)
                     // Set zones available flag
                     this.zonesAvailable = true;
-                else if ((uint)status >= 256u)
+                else if (status >= MonoComm.Status.Error)
                     // Reset zones available flag
                 {
                     this.zonesAvailable = false;
@@ -700,7 +700,7 @@ namespace MonoScan.Scanners.Vag
             {
                 // A single zone is read as one raw 16-bit value, whatever the protocol.
                 MonoComm.Status status = MonoComm.Vag.GetMeasurement(this.zoneCode, out this.zone);
-                if (status == 0)
+                if (status == MonoComm.Status.Ok)
                     // Set zones available flag
                 {
                     this.zonesAvailable = true;
@@ -722,7 +722,7 @@ namespace MonoScan.Scanners.Vag
                     }
                     this.zoneGraph.AddValues(tickCount, this.graphZones);
                 }
-                else if ((int)status == 256)
+                else if (status == MonoComm.Status.NotAvailable)
                     //Reset zones available flag
                 {
                     this.zonesAvailable = false;
