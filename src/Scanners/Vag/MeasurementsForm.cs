@@ -718,7 +718,7 @@ namespace MonoScan.Scanners.Vag
                         if (this.zoneGraph.Zones[0].Signed)
                             this.graphZones[0] = (Int16)this.zone;
                         else
-                            this.graphZones[0] = (int)this.zone;
+                            this.graphZones[0] = this.zone;
                     }
                     this.zoneGraph.AddValues(tickCount, this.graphZones);
                 }
@@ -860,8 +860,7 @@ namespace MonoScan.Scanners.Vag
                 {
                     // The user has to confirm before basic settings mode is switched on. Cancel
                     // puts the box back to unchecked and keeps the current mode.
-                    string text = string.Format("Basic Settings mode will be activated for the selected group");
-                    DialogResult result = this.scanner.MainForm.ShowDialogBox(this, text, MessageFormButtons.OkCancel, MessageFormIcon.Exclamation, ShowDialogOptions.Throw);
+                    DialogResult result = this.scanner.MainForm.ShowDialogBox(this, "Basic Settings mode will be activated for the selected group", MessageFormButtons.OkCancel, MessageFormIcon.Exclamation, ShowDialogOptions.Throw);
                     if (result == DialogResult.Cancel)
                     {
                         this.basicSettingsCheckBox.Checked = false;
@@ -1145,7 +1144,7 @@ namespace MonoScan.Scanners.Vag
             }
             else
                 // Throw an exception
-                throw new Exception(("Unsupported file type '" + fileType) + "'");
+                throw new Exception("Unsupported file type '" + fileType + "'");
         }
 
         private void Write(TextWriter textWriter)
