@@ -674,8 +674,8 @@ namespace MonoScan.Scanners.Vag
                         Indicators.ZoneIndicator zoneIndicator = this.zoneIndicators[i];
                         if (zoneIndicator.Code > 0 && zoneIndicator.Code <= this.groupZones.Length)
                         {
-                            MonoComm.Vag.Zone value = this.groupZones[zoneIndicator.Code - 1];
-                            SetZoneIndicatorValue(zoneIndicator, ref value);
+                            MonoComm.Vag.Zone zone = this.groupZones[zoneIndicator.Code - 1];
+                            SetZoneIndicatorValue(zoneIndicator, ref zone);
                         }
                         else
                             zoneIndicator.SetNotAvailableValue();
@@ -687,8 +687,8 @@ namespace MonoScan.Scanners.Vag
                     ZoneNumeric zone = this.zoneGraph.Zones[j];
                     if (zone.Code > 0 && zone.Code <= this.groupZones.Length)
                     {
-                        MonoComm.Vag.Zone data = this.groupZones[zone.Code - 1];
-                        SetGraphZoneValue(zone, out this.graphZones[j], ref data);
+                        MonoComm.Vag.Zone measurementZone = this.groupZones[zone.Code - 1];
+                        SetGraphZoneValue(zone, out this.graphZones[j], ref measurementZone);
                     }
                     else
                         this.graphZones[j] = int.MinValue;
