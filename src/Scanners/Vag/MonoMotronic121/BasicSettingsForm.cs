@@ -268,8 +268,7 @@ namespace MonoScan.Scanners.Vag.MonoMotronic121
         {
             // ShowDialogOptions.Throw is passed, so a failing dialog aborts Execute before any
             // indicators or timer are set up.
-            DialogResult idling = scanner.MainForm.ShowDialogBox(scanner.MainForm, "Is engine idling ?", MessageFormButtons.YesNo, MessageFormIcon.Question, ShowDialogOptions.Throw);
-            bool engineIdling = idling == DialogResult.Yes;
+            bool engineIdling = scanner.MainForm.ShowDialogBox(scanner.MainForm, "Is engine idling ?", MessageFormButtons.YesNo, MessageFormIcon.Question, ShowDialogOptions.Throw) == DialogResult.Yes;
 
             // load indicators
             ArrayList zoneIndicatorList = new ArrayList();
@@ -466,8 +465,7 @@ namespace MonoScan.Scanners.Vag.MonoMotronic121
             // area through its Dock setting.
             if (!graphing && zoneIndicators != null)
             {
-                Rectangle rectangle = ClientRectangle;
-                LayoutZoneIndicators(zoneIndicators, rectangle);
+                LayoutZoneIndicators(zoneIndicators, ClientRectangle);
             }
         }
 
