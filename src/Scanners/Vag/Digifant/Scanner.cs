@@ -14,9 +14,9 @@ namespace MonoScan.Scanners.Vag.Digifant {
         public Scanner(MainForm mainForm, XmlNode controlUnitXmlNode, XmlNode configurationXmlNode, int idleInterval) :
                             base(mainForm, controlUnitXmlNode, configurationXmlNode, idleInterval) {
             XmlNode xmlNode;
-            string s;
-            MenuItem.MenuItemCollection idx;
-            MenuItem t;
+            string caption;
+            MenuItem.MenuItemCollection mainMenuItems;
+            MenuItem firstMenuItem;
 
             // Every item is created up front, even if the configuration never lists it. Popup and
             // Dispose touch the items without null checks.
@@ -40,11 +40,11 @@ namespace MonoScan.Scanners.Vag.Digifant {
             // added and no Popup handler is attached.
             xmlNode = Configuration.FindXmlNode(configurationXmlNode, "Functions");
             if (xmlNode != null) {
-                s = Configuration.FindXmlNodeAttribute(xmlNode, "Caption");
+                caption = Configuration.FindXmlNodeAttribute(xmlNode, "Caption");
                 // This caption is used when the Functions element has no Caption attribute. The
                 // ampersand marks the access key.
-                if (s == null) s = "Control &Unit";
-                controlUnitMenuItem.Text = s;
+                if (caption == null) caption = "Control &Unit";
+                controlUnitMenuItem.Text = caption;
 
                 // Popup re-evaluates which items are enabled each time the menu opens, based on
                 // the activity flags.
@@ -57,16 +57,16 @@ namespace MonoScan.Scanners.Vag.Digifant {
 
             // -- Insert control unit menu into main menu
 
-            idx = mainForm.MainMenu.MenuItems;
+            mainMenuItems = mainForm.MainMenu.MenuItems;
             // The control unit menu is placed first in the main menu. Only the item at index 0 is
             // kept and added back after Clear, so the main menu must hold at least one item here
             // or the indexer throws.
-            t = idx[0];
+            firstMenuItem = mainMenuItems[0];
             // Clearing and re-adding is how the new menu gets in front of the existing first item.
             // Any other top-level items present at this point are not restored.
-            idx.Clear();
-            idx.Add(controlUnitMenuItem);
-            idx.Add(t);
+            mainMenuItems.Clear();
+            mainMenuItems.Add(controlUnitMenuItem);
+            mainMenuItems.Add(firstMenuItem);
 
             // All activity flags start cleared, so every function is enabled the first time the
             // menu opens.
@@ -112,81 +112,81 @@ namespace MonoScan.Scanners.Vag.Digifant {
             XmlNodeList xmlNodeList;
             int i;
             XmlNode xmlFunctionNode;
-            string s;
-            MenuItem t;
+            string functionName;
+            MenuItem menuItem;
 
             xmlNodeList = xmlNode.ChildNodes;
             for (i = 0; i < xmlNodeList.Count; i++) {
                 xmlFunctionNode = xmlNodeList[i];
                 if (xmlFunctionNode.Name == "Function") {
-                    s = Configuration.GetXmlNodeAttribute(xmlFunctionNode, "Name");
-                    if (s == "ReadDescriptions") {
+                    functionName = Configuration.GetXmlNodeAttribute(xmlFunctionNode, "Name");
+                    if (functionName == "ReadDescriptions") {
                         controlUnitReadDescriptionsMenuItem.Text = "Read Descriptions";
                         controlUnitReadDescriptionsMenuItem.Click += new EventHandler(controlUnitReadDescriptionsMenuItem_Click);
                         parentMenuItem.MenuItems.Add(controlUnitReadDescriptionsMenuItem);
                     }
-                    else if (s == "ReadFaults") {
+                    else if (functionName == "ReadFaults") {
                         controlUnitReadFaultsMenuItem.Text = "Read Faults";
                         controlUnitReadFaultsMenuItem.Click += new EventHandler(controlUnitReadFaultsMenuItem_Click);
                         parentMenuItem.MenuItems.Add(controlUnitReadFaultsMenuItem);
                     }
-                    else if (s == "ClearFaults") {
+                    else if (functionName == "ClearFaults") {
                         controlUnitClearFaultsMenuItem.Text = "Clear Faults...";
                         controlUnitClearFaultsMenuItem.Click += new EventHandler(controlUnitClearFaultsMenuItem_Click);
                         parentMenuItem.MenuItems.Add(controlUnitClearFaultsMenuItem);
                     }
-                    else if (s == "MeasureGroups") {
+                    else if (functionName == "MeasureGroups") {
                         controlUnitReadGroupMeasurementsMenuItem.Text = "Measure Groups";
                         controlUnitReadGroupMeasurementsMenuItem.Click += new EventHandler(controlUnitReadGroupMeasurementsMenuItem_Click);
                         parentMenuItem.MenuItems.Add(controlUnitReadGroupMeasurementsMenuItem);
                     }
-                    else if (s == "MeasureZones") {
+                    else if (functionName == "MeasureZones") {
                         controlUnitReadZoneMeasurementsMenuItem.Text = "Measure Zones";
                         controlUnitReadZoneMeasurementsMenuItem.Click += new EventHandler(controlUnitReadZoneMeasurementsMenuItem_Click);
                         parentMenuItem.MenuItems.Add(controlUnitReadZoneMeasurementsMenuItem);
                     }
-                    else if (s == "TestActuators") {
+                    else if (functionName == "TestActuators") {
                         controlUnitTestActuatorsMenuItem.Text = "Test Actuators...";
                         controlUnitTestActuatorsMenuItem.Click += new EventHandler(controlUnitTestActuatorsMenuItem_Click);
                         parentMenuItem.MenuItems.Add(controlUnitTestActuatorsMenuItem);
                     }
-                    else if (s == "ReadAdaptions") {
+                    else if (functionName == "ReadAdaptions") {
                         controlUnitReadAdaptionsMenuItem.Text = "Read Adaptions";
                         controlUnitReadAdaptionsMenuItem.Click += new EventHandler(controlUnitReadAdaptionsMenuItem_Click);
                         parentMenuItem.MenuItems.Add(controlUnitReadAdaptionsMenuItem);
                     }
-                    else if (s == "ClearAdaptions") {
+                    else if (functionName == "ClearAdaptions") {
                         controlUnitClearAdaptionsMenuItem.Text = "Clear Adaptions...";
                         controlUnitClearAdaptionsMenuItem.Click += new EventHandler(controlUnitClearAdaptionsMenuItem_Click);
                         parentMenuItem.MenuItems.Add(controlUnitClearAdaptionsMenuItem);
                     }
-                    else if (s == "Recode") {
+                    else if (functionName == "Recode") {
                         controlUnitRecodeMenuItem.Text = "Recode...";
                         controlUnitRecodeMenuItem.Click += new EventHandler(controlUnitRecodeMenuItem_Click);
                         parentMenuItem.MenuItems.Add(controlUnitRecodeMenuItem);
                     }
-                    else if (s == "Login") {
+                    else if (functionName == "Login") {
                         controlUnitLoginMenuItem.Text = "Login...";
                         controlUnitLoginMenuItem.Click += new EventHandler(controlUnitLoginMenuItem_Click);
                         parentMenuItem.MenuItems.Add(controlUnitLoginMenuItem);
                     }
-                    else if (s == "Explore") {
+                    else if (functionName == "Explore") {
                         controlUnitExploreMenuItem.Text = "Explore...";
                         controlUnitExploreMenuItem.Click += new EventHandler(controlUnitExploreMenuItem_Click);
                         parentMenuItem.MenuItems.Add(controlUnitExploreMenuItem);
                     }
-                    else if (s == "ReadRam") {
+                    else if (functionName == "ReadRam") {
                         controlUnitReadRamMenuItem.Text = "Read RAM...";
                         controlUnitReadRamMenuItem.Click += new EventHandler(controlUnitReadRamMenuItem_Click);
                         parentMenuItem.MenuItems.Add(controlUnitReadRamMenuItem);
                     }
-                    else if (s == "ReadEprom")
+                    else if (functionName == "ReadEprom")
                     {
                         controlUnitReadEpromMenuItem.Text = "Read EPROM...";
                         controlUnitReadEpromMenuItem.Click += new EventHandler(controlUnitReadEpromMenuItem_Click);
                         parentMenuItem.MenuItems.Add(controlUnitReadEpromMenuItem);
                     }
-                    else if (s == "ReadEeprom")
+                    else if (functionName == "ReadEeprom")
                     {
                         controlUnitReadEepromMenuItem.Text = "Read EEPROM...";
                         controlUnitReadEepromMenuItem.Click += new EventHandler(controlUnitReadEepromMenuItem_Click);
@@ -195,21 +195,21 @@ namespace MonoScan.Scanners.Vag.Digifant {
                     else {
                         // An unknown function name aborts building the menu, so a bad
                         // configuration fails here rather than silently dropping an entry.
-                        throw new Exception(string.Format("Invalid function name '{0}'", s));
+                        throw new Exception(string.Format("Invalid function name '{0}'", functionName));
                     }
                 }
                 else if (xmlFunctionNode.Name == "Separator" || xmlFunctionNode.Name == "FunctionSeparator") {
-                    t = new MenuItem();
-                    t.Text = "-";
-                    parentMenuItem.MenuItems.Add(t);
+                    menuItem = new MenuItem();
+                    menuItem.Text = "-";
+                    parentMenuItem.MenuItems.Add(menuItem);
                 }
                 else if (xmlFunctionNode.Name == "Advanced") {
-                    t = new MenuItem();
-                    t.Text = "Advanced";
+                    menuItem = new MenuItem();
+                    menuItem.Text = "Advanced";
                     // The Advanced submenu is filled before it is attached to the parent. Its
                     // contents follow the same rules, including nested Advanced elements.
-                    AddFunctions(t, xmlFunctionNode);
-                    parentMenuItem.MenuItems.Add(t);
+                    AddFunctions(menuItem, xmlFunctionNode);
+                    parentMenuItem.MenuItems.Add(menuItem);
                 }
             }
         }
