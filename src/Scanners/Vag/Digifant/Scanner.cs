@@ -398,15 +398,15 @@ namespace MonoScan.Scanners.Vag.Digifant {
         /// anything is sent to the unit.
         /// </summary>
         private void controlUnitClearFaultsMenuItem_Click(object sender, EventArgs e) {
-            string caption;
+            string message;
             DialogResult dialogResult;
             int statusMessageId;
             MonoComm.Status status;
 
             try {
-                caption = "Control unit fault memory will be cleared";
+                message = "Control unit fault memory will be cleared";
 
-                dialogResult = mainForm.ShowDialogBox(caption, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation,
+                dialogResult = mainForm.ShowDialogBox(message, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation,
                                     ShowDialogOptions.Throw);
                 if (dialogResult == DialogResult.Cancel) return;
 
@@ -517,19 +517,19 @@ namespace MonoScan.Scanners.Vag.Digifant {
         }
 
         private void controlUnitTestActuatorsMenuItem_Click(object sender, EventArgs e) {
-            string caption;
+            string message;
             DialogResult dialogResult;
             XmlNode xmlNode;
-            bool idle;
+            bool active;
             
             try {
                 // One menu item drives the whole test. The first click starts the test and renames
                 // the item; each later click advances to the next actuator.
                 if (actuatorsTest == null) {
-                    caption = "Actuators test will be started. Make sure the engine is stopped\n\n" +
+                    message = "Actuators test will be started. Make sure the engine is stopped\n\n" +
                                     "Use menu Next Actuator to move to the next actuator";
 
-                    dialogResult = mainForm.ShowDialogBox(caption, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation,
+                    dialogResult = mainForm.ShowDialogBox(message, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation,
                                     ShowDialogOptions.Throw);
                     if (dialogResult == DialogResult.Cancel) return;
 
@@ -544,16 +544,16 @@ namespace MonoScan.Scanners.Vag.Digifant {
                             // A false result from Start or Next means the sequence has ended. The
                             // test object is then disposed and the menu returns to its starting
                             // state.
-                            idle = actuatorsTest.Start();
-                            if (!idle) {
+                            active = actuatorsTest.Start();
+                            if (!active) {
                                 actuatorsTest.Dispose();
                                 actuatorsTest = null;
                                 controlUnitTestActuatorsMenuItem.Text = "Test Actuators...";
-                                caption = "Actuators test completed";
+                                message = "Actuators test completed";
 
                                 // The test is torn down already, so an error while this box shows
                                 // is reported at once (NoThrow) and not passed to the cleanup below.
-                                mainForm.ShowDialogBox(caption, MessageBoxButtons.OK, MessageBoxIcon.Information,
+                                mainForm.ShowDialogBox(message, MessageBoxButtons.OK, MessageBoxIcon.Information,
                                     ShowDialogOptions.NoThrow);
                             }
                         }
@@ -572,16 +572,16 @@ namespace MonoScan.Scanners.Vag.Digifant {
                     try {
                         // This is reached only while a test is active, so actuatorsTest is
                         // non-null here.
-                        idle = actuatorsTest.Next();
-                        if (!idle) {
+                        active = actuatorsTest.Next();
+                        if (!active) {
                             actuatorsTest.Dispose();
                             actuatorsTest = null;
                             controlUnitTestActuatorsMenuItem.Text = "Test Actuators...";
-                            caption = "Actuators test completed";
+                            message = "Actuators test completed";
 
                             // As at start, NoThrow keeps an error while this box shows out of the
                             // cleanup below.
-                            mainForm.ShowDialogBox(caption, MessageBoxButtons.OK, MessageBoxIcon.Information,
+                            mainForm.ShowDialogBox(message, MessageBoxButtons.OK, MessageBoxIcon.Information,
                                 ShowDialogOptions.NoThrow);
                         }
                     }
@@ -642,7 +642,7 @@ namespace MonoScan.Scanners.Vag.Digifant {
         }
 
         private void controlUnitClearAdaptionsMenuItem_Click(object sender, EventArgs e) {
-            string caption;
+            string message;
             DialogResult dialogResult;
             int statusMessageId;
             MonoComm.Status status;
@@ -650,10 +650,10 @@ namespace MonoScan.Scanners.Vag.Digifant {
             try {
                 // The workshop code is shown in the confirmation because the same value is sent
                 // with the clear request.
-                caption = "All control unit adaption values will be cleared\n\n" + 
+                message = "All control unit adaption values will be cleared\n\n" + 
                     "Workshop Code : " + mainForm.WorkshopCode.ToString();
 
-                dialogResult = mainForm.ShowDialogBox(caption, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation,
+                dialogResult = mainForm.ShowDialogBox(message, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation,
                                     ShowDialogOptions.Throw);
                 if (dialogResult == DialogResult.Cancel) return;
 
