@@ -1333,9 +1333,9 @@ namespace MonoScan.Scanners.Vag.Digifant
 				// Make sound
 				Win32.MessageBeep(Win32.MB_ICONINFORMATION);
 			}
-			catch (Exception e2)
+			catch (Exception ex)
 			{
-				this.scanner.MainForm.HandleException("Could not flush measurements", e2);
+				this.scanner.MainForm.HandleException("Could not flush measurements", ex);
 			}
 		}
 		#endregion
