@@ -1258,11 +1258,8 @@ namespace MonoScan.Scanners.Vag.Digifant
 				// tells which way to switch.
 				if (!this.mainBasicSettingsMenuItem.Checked)
 				{
-					string message = string.Format(
-						"Basic Settings mode will be activated for the selected group");
-
 					DialogResult dialogResult =
-						scanner.MainForm.ShowDialogBox(message,
+						scanner.MainForm.ShowDialogBox("Basic Settings mode will be activated for the selected group",
 						MessageBoxButtons.OKCancel, MessageBoxIcon.Warning,
 						ShowDialogOptions.Throw);
 
@@ -1432,11 +1429,9 @@ namespace MonoScan.Scanners.Vag.Digifant
 		{
 			// Produces e.g. "Group 'Idle speed'", "Basic Settings 'Idle speed'" or "Zone
 			// 'Coolant'", without the combo text's leading space.
-			string caption = string.Format("{0} '{1}'", this.index < this.groupCount ?
+			return string.Format("{0} '{1}'", this.index < this.groupCount ?
 				(this.measurementMode == MonoComm.Vag.MeasurementMode.Default ? "Group" : "Basic Settings") :
 				"Zone", this.groupComboBox.Text.Remove(0, 1));
-
-			return caption;
 		}
 		#endregion
 	}
