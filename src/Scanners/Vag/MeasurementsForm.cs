@@ -681,7 +681,7 @@ namespace MonoScan.Scanners.Vag
                             zoneIndicator.SetNotAvailableValue();
                     }
 
-                int tickCount2 = (int)Win32.GetTickCount();
+                int timestamp = (int)Win32.GetTickCount();
                 for (int i = this.zoneGraph.Zones.Length, j = 0; j < i; j++)
                 {
                     ZoneNumeric zone = this.zoneGraph.Zones[j];
@@ -693,7 +693,7 @@ namespace MonoScan.Scanners.Vag
                     else
                         this.graphZones[j] = int.MinValue;
                 }
-                this.zoneGraph.AddValues(tickCount2, this.graphZones);
+                this.zoneGraph.AddValues(timestamp, this.graphZones);
             }
             else
                 // Zone
