@@ -122,7 +122,7 @@ namespace MonoScan.Scanners
 			form.SetBounds(14, 14, 0, 0, BoundsSpecified.Location);
 			formArrayList.Add(form);
 			form.Disposed += new EventHandler(form_Disposed);
-			form.MdiParent = (Form)mainForm;
+			form.MdiParent = mainForm;
 			form.Show();
 		}
 
@@ -135,7 +135,7 @@ namespace MonoScan.Scanners
 				height * mainForm.ClientRectangle.Height / 100);
 			formArrayList.Add(form);
 			form.Disposed += new EventHandler(form_Disposed);
-			form.MdiParent = (Form)mainForm;
+			form.MdiParent = mainForm;
 			form.WindowState = formWindowState; // Mono loses the bounds of a form maximised before its MdiParent is set
 			form.Show();
 		}
