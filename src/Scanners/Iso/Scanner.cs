@@ -37,16 +37,16 @@ namespace MonoScan.Scanners.Iso
       {
          try
          {
-            MonoComm.Status Status = MonoComm.Iso.TesterPresent();
+            MonoComm.Status status = MonoComm.Iso.TesterPresent();
             // Only status values below 256 count as failures here; any other non-success value
             // lets the idle tick continue as if the tester-present request had succeeded.
-            if ((Status != MonoComm.Status.Success) && ((uint)Status < 256))
-               throw new MonoComm.Exception(Status);
+            if ((status != MonoComm.Status.Success) && ((uint)status < 256))
+               throw new MonoComm.Exception(status);
             base.OnIdle();
          }
-         catch (Exception Exception)
+         catch (Exception exception)
          {
-            mainForm.HandleException("Could not keep idling", Exception);
+            mainForm.HandleException("Could not keep idling", exception);
          }
       }
 
@@ -80,21 +80,21 @@ namespace MonoScan.Scanners.Iso
          try
          {
             Application.Update();
-            int PushStatusMessage = mainForm.PushStatusMessage("Reading faults");
+            int statusMessageId = mainForm.PushStatusMessage("Reading faults");
             try
             {
-               System.Xml.XmlNode XmlNode = Configuration.FindXmlNode(mainForm.XmlNode, "Iso/Faults");
-               FaultsForm FaultsForm = new FaultsForm(this, XmlNode);
+               System.Xml.XmlNode faultsXmlNode = Configuration.FindXmlNode(mainForm.XmlNode, "Iso/Faults");
+               FaultsForm faultsForm = new FaultsForm(this, faultsXmlNode);
                try
                {
-                  FaultsForm.Execute();
+                  faultsForm.Execute();
                   // The form is added only after Execute succeeds; on failure it is disposed here
                   // because nothing else holds it yet.
-                  AddForm(FaultsForm);
+                  AddForm(faultsForm);
                }
                catch
                {
-                  FaultsForm.Dispose();
+                  faultsForm.Dispose();
                   throw;
                }
             }
@@ -102,12 +102,12 @@ namespace MonoScan.Scanners.Iso
             {
                // The status message is popped by the handle that was pushed, even when reading
                // throws.
-               mainForm.PopStatusMessage(PushStatusMessage);
+               mainForm.PopStatusMessage(statusMessageId);
             }
          }
-         catch (Exception Exception)
+         catch (Exception exception)
          {
-            mainForm.HandleException("Could not read faults", Exception);
+            mainForm.HandleException("Could not read faults", exception);
          }
       }
 
@@ -116,28 +116,28 @@ namespace MonoScan.Scanners.Iso
          try
          {
             Application.Update();
-            string Text = "Control unit fault memory will be cleared";
+            string message = "Control unit fault memory will be cleared";
             // ShowDialogOptions.Throw is passed, so a dialog failure goes to the outer catch and
             // nothing is cleared.
-            DialogResult DialogResult = mainForm.ShowDialogBox(mainForm, Text, MessageFormButtons.OkCancel, MessageFormIcon.Exclamation, ShowDialogOptions.Throw);
-            if (DialogResult == DialogResult.Cancel)
+            DialogResult dialogResult = mainForm.ShowDialogBox(mainForm, message, MessageFormButtons.OkCancel, MessageFormIcon.Exclamation, ShowDialogOptions.Throw);
+            if (dialogResult == DialogResult.Cancel)
                return;
-            int PushStatusMessage = mainForm.PushStatusMessage("Clearing faults");
+            int statusMessageId = mainForm.PushStatusMessage("Clearing faults");
             try
             {
-               MonoComm.Status Status = MonoComm.Iso.ClearDiagnosticInformation();
+               MonoComm.Status status = MonoComm.Iso.ClearDiagnosticInformation();
                // Unlike the idle check, any non-success status here is treated as a failure.
-               if (Status != MonoComm.Status.Success)
-                  throw new MonoComm.Exception(Status);
+               if (status != MonoComm.Status.Success)
+                  throw new MonoComm.Exception(status);
             }
             finally
             {
-               mainForm.PopStatusMessage(PushStatusMessage);
+               mainForm.PopStatusMessage(statusMessageId);
             }
          }
-         catch (Exception Exception)
+         catch (Exception exception)
          {
-            mainForm.HandleException("Could not clear faults", Exception);
+            mainForm.HandleException("Could not clear faults", exception);
          }
       }
    }
