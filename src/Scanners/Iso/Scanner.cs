@@ -40,7 +40,7 @@ namespace MonoScan.Scanners.Iso
             MonoComm.Status status = MonoComm.Iso.TesterPresent();
             // Only status values below 256 count as failures here; any other non-success value
             // lets the idle tick continue as if the tester-present request had succeeded.
-            if ((status != MonoComm.Status.Success) && ((uint)status < 256))
+            if ((status != MonoComm.Status.Success) && (status < MonoComm.Status.Error))
                throw new MonoComm.Exception(status);
             base.OnIdle();
          }
