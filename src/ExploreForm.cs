@@ -598,7 +598,7 @@ namespace MonoScan
 				MonoComm.Status     status;
 				uint                supportedBaudRate      = 0;
 				string[]            descriptions1281       = null;
-				uint                feature7;
+				uint                blockCharTime;
 
 				// Starts as ReceiveNoAnswer so an empty loop or an immediate no-answer leads to
 				// the KW2000 fast attempt. A no-answer after an earlier protocol error or mismatch
@@ -610,7 +610,7 @@ namespace MonoScan
 				for(int baudRateIndex = 0; baudRateIndex < baudRates.Length; baudRateIndex++)
 				{
 					supportedBaudRate = baudRates[baudRateIndex];
-					MonoComm.Status connectStatus = MonoComm.Vag.Connect(commPortName, supportedBaudRate, systemCode, out descriptions1281, out feature7);
+					MonoComm.Status connectStatus = MonoComm.Vag.Connect(commPortName, supportedBaudRate, systemCode, out descriptions1281, out blockCharTime);
 					if(connectStatus == MonoComm.Status.Success)
 					{
 						status = MonoComm.Status.Success;
@@ -1092,7 +1092,7 @@ namespace MonoScan
 				MonoComm.Status     status;
 				uint                supportedBaudRate      = 0;
 				string[]            descriptions1281       = null;
-				uint                feature7;
+				uint                blockCharTime;
 
 				status = MonoComm.Status.ReceiveNoAnswer;
 				// Unlike the auto mode, every keyword mismatch and protocol error moves to the
@@ -1100,7 +1100,7 @@ namespace MonoScan
 				for(int baudRateIndex = 0; baudRateIndex < baudRates.Length; baudRateIndex++)
 				{
 					supportedBaudRate = baudRates[baudRateIndex];
-					MonoComm.Status connectStatus = MonoComm.Vag.Connect(commPortName, supportedBaudRate, systemCode, out descriptions1281, out feature7);
+					MonoComm.Status connectStatus = MonoComm.Vag.Connect(commPortName, supportedBaudRate, systemCode, out descriptions1281, out blockCharTime);
 					if(connectStatus == MonoComm.Status.Success)
 					{
 						status = MonoComm.Status.Success;
