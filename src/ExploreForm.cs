@@ -451,7 +451,7 @@ namespace MonoScan
 						// and caption, so a saved result still lists all configured systems.
 						while(systemIndex < systemsXmlNodeList.Count)
 						{
-							XmlNode systemXmlNode = (XmlNode)systemsXmlNodeList[systemIndex];
+							XmlNode systemXmlNode = systemsXmlNodeList[systemIndex];
 
 							string code = Configuration.GetXmlNodeAttribute(systemXmlNode, "Code");
 							string caption = Configuration.FindXmlNodeAttribute(systemXmlNode, "Caption");
@@ -509,7 +509,7 @@ namespace MonoScan
 					Cursor.Current = Cursors.WaitCursor;
 					try
 					{
-						XmlNode systemXmlNode = (XmlNode)systemsXmlNodeList[systemIndex];
+						XmlNode systemXmlNode = systemsXmlNodeList[systemIndex];
 						if(protocol == Protocol.VagAuto)
 						{
 							ExploreVagAuto(systemXmlNode);
@@ -719,7 +719,7 @@ namespace MonoScan
 							}
 							else if(status == MonoComm.Status.NoResponse || status == MonoComm.Status.ReceiveNoAnswer ||
 								status == MonoComm.Status.ProtocolError || status == MonoComm.Status.KeywordMismatch ||
-								status == MonoComm.Status.Rejected || status == MonoComm.Status.Busy || (uint)status >= (uint)MonoComm.Status.FirstManufacturerError)
+								status == MonoComm.Status.Rejected || status == MonoComm.Status.Busy || status >= MonoComm.Status.FirstManufacturerError)
 							{
 								MonoComm.Iso.StopCommunication();
 
@@ -747,7 +747,7 @@ namespace MonoScan
 						}
 						else if(status == MonoComm.Status.NoResponse || status == MonoComm.Status.ReceiveNoAnswer ||
 							status == MonoComm.Status.ProtocolError || status == MonoComm.Status.KeywordMismatch ||
-							status == MonoComm.Status.Rejected || status == MonoComm.Status.Busy || (uint)status >= (uint)MonoComm.Status.FirstManufacturerError)
+							status == MonoComm.Status.Rejected || status == MonoComm.Status.Busy || status >= MonoComm.Status.FirstManufacturerError)
 						{
 							if(systemCount == 0)
 							{
@@ -841,7 +841,7 @@ namespace MonoScan
 							}
 							else if(status == MonoComm.Status.NoResponse || status == MonoComm.Status.ReceiveNoAnswer ||
 								status == MonoComm.Status.KeywordMismatch || status == MonoComm.Status.Rejected ||
-								status == MonoComm.Status.Busy || (uint)status >= (uint)MonoComm.Status.FirstManufacturerError)
+								status == MonoComm.Status.Busy || status >= MonoComm.Status.FirstManufacturerError)
 							{
 								MonoComm.Iso.StopCommunication();
 
@@ -868,7 +868,7 @@ namespace MonoScan
 							}
 						}
 						else if(status == MonoComm.Status.NoResponse || status == MonoComm.Status.KeywordMismatch ||
-							status == MonoComm.Status.Rejected || status == MonoComm.Status.Busy || (uint)status >= (uint)MonoComm.Status.FirstManufacturerError)
+							status == MonoComm.Status.Rejected || status == MonoComm.Status.Busy || status >= MonoComm.Status.FirstManufacturerError)
 						{
 							if(systemCount == 0)
 							{
@@ -1010,7 +1010,7 @@ namespace MonoScan
 					}
 					else if(status == MonoComm.Status.NoResponse || status == MonoComm.Status.ReceiveNoAnswer ||
 						status == MonoComm.Status.ProtocolError || status == MonoComm.Status.KeywordMismatch ||
-						status == MonoComm.Status.Rejected || status == MonoComm.Status.Busy || (uint)status >= (uint)MonoComm.Status.FirstManufacturerError)
+						status == MonoComm.Status.Rejected || status == MonoComm.Status.Busy || status >= MonoComm.Status.FirstManufacturerError)
 					{
 						MonoComm.Iso.StopCommunication();
 
@@ -1038,7 +1038,7 @@ namespace MonoScan
 				}
 				else if(status == MonoComm.Status.NoResponse || status == MonoComm.Status.ProtocolError ||
 					status == MonoComm.Status.KeywordMismatch || status == MonoComm.Status.Rejected ||
-					status == MonoComm.Status.Busy || (uint)status >= (uint)MonoComm.Status.FirstManufacturerError)
+					status == MonoComm.Status.Busy || status >= MonoComm.Status.FirstManufacturerError)
 				{
 					if(systemCount == 0)
 					{
