@@ -1430,29 +1430,29 @@ namespace MonoScan
 							}
 
 							// Get or create "Vag" child node
-							XmlNode xmlNode = Configuration.FindXmlNode(mainXmlNode, "Vag");
-							if(xmlNode == null)
+							XmlNode vagXmlNode = Configuration.FindXmlNode(mainXmlNode, "Vag");
+							if(vagXmlNode == null)
 							{
-								xmlNode = Configuration.CreateChildXmlNodes(mainXmlNode, "Vag");
+								vagXmlNode = Configuration.CreateChildXmlNodes(mainXmlNode, "Vag");
 							}
 
 							// Any previous generated Systems and the comment directly before it
 							// are removed, so repeated saves do not pile up sections.
-							XmlNode systemsXmlNode = Configuration.FindXmlNode(xmlNode, "Systems");
-							if(systemsXmlNode != null)
+							XmlNode existingSystemsXmlNode = Configuration.FindXmlNode(vagXmlNode, "Systems");
+							if(existingSystemsXmlNode != null)
 							{
 								// Remove the comment before the systems, if any
-								XmlNode xmlCommentNode = systemsXmlNode.PreviousSibling;
+								XmlNode xmlCommentNode = existingSystemsXmlNode.PreviousSibling;
 								if(xmlCommentNode != null && xmlCommentNode.NodeType == XmlNodeType.Comment)
 								{
-									xmlNode.RemoveChild(xmlCommentNode);
+									vagXmlNode.RemoveChild(xmlCommentNode);
 								}
 
-								xmlNode.RemoveChild(systemsXmlNode);
+								vagXmlNode.RemoveChild(existingSystemsXmlNode);
 							}
 							string text1 = "Automatically generated systems";
-							Configuration.CreateChildXmlComment(xmlNode, text1);
-							xmlNode.AppendChild(this.systemsXmlNode);
+							Configuration.CreateChildXmlComment(vagXmlNode, text1);
+							vagXmlNode.AppendChild(systemsXmlNode);
 
 							FileStream tempFileStream = new FileStream(tempFileName, FileMode.Create, FileAccess.Write, FileShare.Read, 4096);
 							try
@@ -1490,10 +1490,10 @@ namespace MonoScan
 					{
 						XmlNode mainXmlNode = Configuration.CreateRootXmlNode(xmlDocument, "MonoScan");
 						Configuration.CreateXmlNodeAttribute(mainXmlNode, "SchemaVersion", "10");
-						XmlNode xmlNode = Configuration.CreateChildXmlNodes(mainXmlNode, "Vag");
+						XmlNode vagXmlNode = Configuration.CreateChildXmlNodes(mainXmlNode, "Vag");
 						string text = "Automatically generated systems";
-						Configuration.CreateChildXmlComment(xmlNode, text);
-						xmlNode.AppendChild(systemsXmlNode);
+						Configuration.CreateChildXmlComment(vagXmlNode, text);
+						vagXmlNode.AppendChild(systemsXmlNode);
 						// CreateNew fails if the file appeared since the check, rather than
 						// overwriting it. A partly written new file is deleted.
 						FileStream fileStream = new FileStream(fileName, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 4096);
