@@ -1450,8 +1450,7 @@ namespace MonoScan
 
 								vagXmlNode.RemoveChild(existingSystemsXmlNode);
 							}
-							string text1 = "Automatically generated systems";
-							Configuration.CreateChildXmlComment(vagXmlNode, text1);
+							Configuration.CreateChildXmlComment(vagXmlNode, "Automatically generated systems");
 							vagXmlNode.AppendChild(systemsXmlNode);
 
 							FileStream tempFileStream = new FileStream(tempFileName, FileMode.Create, FileAccess.Write, FileShare.Read, 4096);
@@ -1491,8 +1490,7 @@ namespace MonoScan
 						XmlNode mainXmlNode = Configuration.CreateRootXmlNode(xmlDocument, "MonoScan");
 						Configuration.CreateXmlNodeAttribute(mainXmlNode, "SchemaVersion", "10");
 						XmlNode vagXmlNode = Configuration.CreateChildXmlNodes(mainXmlNode, "Vag");
-						string text = "Automatically generated systems";
-						Configuration.CreateChildXmlComment(vagXmlNode, text);
+						Configuration.CreateChildXmlComment(vagXmlNode, "Automatically generated systems");
 						vagXmlNode.AppendChild(systemsXmlNode);
 						// CreateNew fails if the file appeared since the check, rather than
 						// overwriting it. A partly written new file is deleted.
