@@ -542,7 +542,7 @@ namespace MonoScan.Scanners.Vag
                 {
                     // A status of 0x100 or more is taken as a refusal rather than a link failure.
                     // Exploration then goes on with a fixed capability mask. Lower statuses abort.
-                    if ((uint)status >= 0x100)
+                    if (status >= Status.Error)
                         capabilities = (Capabilities)0x3F;
                     else
                         throw new MonoComm.Exception(status);
@@ -1009,7 +1009,7 @@ namespace MonoScan.Scanners.Vag
                     }
                 }
                 else
-                    if ((int)status == 0x100)
+                    if (status == Status.NotAvailable)
                 {
                     string text = String.Format("\r\n     Descriptions : 0 descriptions found\r\n");
                     richTextBox.AppendText(text);
@@ -1076,7 +1076,7 @@ namespace MonoScan.Scanners.Vag
                     groupCount++;
                 }
                 else
-                    if ((uint)status < 0x100)
+                    if (status < Status.Error)
                 {
                     throw new MonoComm.Exception(status);
                 }
@@ -1155,7 +1155,7 @@ namespace MonoScan.Scanners.Vag
                     zoneCount++;
                 }
                 else
-                    if (status != (Status)0x100)
+                    if (status != Status.NotAvailable)
                 {
                     throw new MonoComm.Exception(status);
                 }
@@ -1274,7 +1274,7 @@ namespace MonoScan.Scanners.Vag
                     }
                 }
                 else
-                    if ((uint)status >= 0x100)
+                    if (status >= Status.Error)
                 {
                     string text = String.Format("\r\n     Actuators : {0} actuators found\r\n", actuatorCount);
                     richTextBox.AppendText(text);
@@ -1386,7 +1386,7 @@ namespace MonoScan.Scanners.Vag
             {
                 // Data refused with status 0x100 or more still counts as success. The actuator is
                 // then listed without zones.
-                if ((uint)status >= 0x0100)
+                if (status >= Status.Error)
                 {
                     zones = null;
                 }
@@ -1453,7 +1453,7 @@ namespace MonoScan.Scanners.Vag
                     adaptionCount++;
                 }
                 else
-                    if (status != (Status)0x100)
+                    if (status != Status.NotAvailable)
                 {
                     throw new MonoComm.Exception(status);
                 }
@@ -1515,7 +1515,7 @@ namespace MonoScan.Scanners.Vag
                     memoryCount++;
                 }
                 else
-                    if (status == (Status)0x100)
+                    if (status == Status.NotAvailable)
                     ramMemory = false;
                 else
                     throw new MonoComm.Exception(status);
@@ -1544,7 +1544,7 @@ namespace MonoScan.Scanners.Vag
                     memoryCount++;
                 }
                 else
-                    if (status == (Status)0x100)
+                    if (status == Status.NotAvailable)
                     epromMemory = false;
                 else
                     throw new MonoComm.Exception(status);
@@ -1571,7 +1571,7 @@ namespace MonoScan.Scanners.Vag
                     memoryCount++;
                 }
                 else
-                    if (status == (Status)0x100)
+                    if (status == Status.NotAvailable)
                     eepromMemory = false;
                 else
                     throw new MonoComm.Exception(status);
