@@ -1708,9 +1708,9 @@ namespace MonoScan.Scanners.Vag
         /// comment after each element carries the readable value. Text wins over type; after that
         /// the type picks the form.
         /// </summary>
-        private void CreateChildZonesXmlNodes(XmlNode xmlNode, Zone[] zones)
+        private void CreateChildZonesXmlNodes(XmlNode parentXmlNode, Zone[] zones)
         {
-            XmlNode xmlNode1 = Configuration.CreateChildXmlNodes(xmlNode, "Zones");
+            XmlNode childZonesXmlNode = Configuration.CreateChildXmlNodes(parentXmlNode, "Zones");
 
             for (int i = 0; i < zones.Length; i++)
             {
@@ -1718,16 +1718,16 @@ namespace MonoScan.Scanners.Vag
 
                 if (zone.String != null)
                 {
-                    XmlNode xmlNode2 = Configuration.CreateChildXmlNodes(xmlNode1, "ZoneText");
-                    Configuration.CreateXmlNodeAttribute(xmlNode2, "Code", (i + 1).ToString());
-                    Configuration.CreateChildXmlComment(xmlNode1, zone.String);
+                    XmlNode zoneXmlNode = Configuration.CreateChildXmlNodes(childZonesXmlNode, "ZoneText");
+                    Configuration.CreateXmlNodeAttribute(zoneXmlNode, "Code", (i + 1).ToString());
+                    Configuration.CreateChildXmlComment(childZonesXmlNode, zone.String);
                 }
                 else
                     if ((zone.Type == 0x10) || (zone.Type == 0x88))
                 {
                     int value = zone.Int;
 
-                    XmlNode zoneXmlNode = Configuration.CreateChildXmlNodes(xmlNode1, "ZoneStatus");
+                    XmlNode zoneXmlNode = Configuration.CreateChildXmlNodes(childZonesXmlNode, "ZoneStatus");
                     Configuration.CreateXmlNodeAttribute(zoneXmlNode, "Code", (i + 1).ToString());
 
                     XmlNode bitsXmlNode = Configuration.CreateChildXmlNodes(zoneXmlNode, "Bits");
@@ -1743,7 +1743,7 @@ namespace MonoScan.Scanners.Vag
                     }
 
                     string title = GetZoneStatusValueText(value);
-                    Configuration.CreateChildXmlComment(xmlNode1, title);
+                    Configuration.CreateChildXmlComment(childZonesXmlNode, title);
                 }
                 else
                     if (zone.Type == 0x25)
@@ -1753,24 +1753,24 @@ namespace MonoScan.Scanners.Vag
                     if (text == null)
                         text = "String " + zone.Int.ToString();
 
-                    XmlNode xmlNode2 = Configuration.CreateChildXmlNodes(xmlNode1, "ZoneText");
-                    Configuration.CreateXmlNodeAttribute(xmlNode2, "Code", (i + 1).ToString());
-                    Configuration.CreateChildXmlComment(xmlNode1, text);
+                    XmlNode zoneXmlNode = Configuration.CreateChildXmlNodes(childZonesXmlNode, "ZoneText");
+                    Configuration.CreateXmlNodeAttribute(zoneXmlNode, "Code", (i + 1).ToString());
+                    Configuration.CreateChildXmlComment(childZonesXmlNode, text);
                 }
                 else
                     if (zone.Type != 0x00)
                 {
-                    XmlNode xmlNode2 = Configuration.CreateChildXmlNodes(xmlNode1, "Zone");
-                    Configuration.CreateXmlNodeAttribute(xmlNode2, "Code", (i + 1).ToString());
+                    XmlNode zoneXmlNode = Configuration.CreateChildXmlNodes(childZonesXmlNode, "Zone");
+                    Configuration.CreateXmlNodeAttribute(zoneXmlNode, "Code", (i + 1).ToString());
                     string title = GetZoneNumericValueText(zone.Type, zone.Int);
-                    Configuration.CreateChildXmlComment(xmlNode1, title);
+                    Configuration.CreateChildXmlComment(childZonesXmlNode, title);
                 }
                 else
                 {
                     // Type 0 carries no usable value, so it is recorded as NA.
-                    XmlNode xmlNode2 = Configuration.CreateChildXmlNodes(xmlNode1, "Zone");
-                    Configuration.CreateXmlNodeAttribute(xmlNode2, "Code", (i + 1).ToString());
-                    Configuration.CreateChildXmlComment(xmlNode1, "NA");
+                    XmlNode zoneXmlNode = Configuration.CreateChildXmlNodes(childZonesXmlNode, "Zone");
+                    Configuration.CreateXmlNodeAttribute(zoneXmlNode, "Code", (i + 1).ToString());
+                    Configuration.CreateChildXmlComment(childZonesXmlNode, "NA");
                 }
             }
         }
@@ -1780,17 +1780,17 @@ namespace MonoScan.Scanners.Vag
         /// Byte variant: each byte becomes a Zone with a 1-based Code, and its decimal value goes
         /// in a comment.
         /// </summary>
-        private void CreateChildZonesXmlNodes(XmlNode xmlNode, byte[] zones)
+        private void CreateChildZonesXmlNodes(XmlNode parentXmlNode, byte[] zones)
         {
-            XmlNode xmlNode1 = Configuration.CreateChildXmlNodes(xmlNode, "Zones");
+            XmlNode childZonesXmlNode = Configuration.CreateChildXmlNodes(parentXmlNode, "Zones");
 
             for (int i = 0; i < zones.Length; i++)
             {
                 byte value = zones[i];
 
-                XmlNode zoneXmlNode = Configuration.CreateChildXmlNodes(xmlNode1, "Zone");
+                XmlNode zoneXmlNode = Configuration.CreateChildXmlNodes(childZonesXmlNode, "Zone");
                 Configuration.CreateXmlNodeAttribute(zoneXmlNode, "Code", (i + 1).ToString());
-                Configuration.CreateChildXmlComment(xmlNode1, value.ToString());
+                Configuration.CreateChildXmlComment(childZonesXmlNode, value.ToString());
             }
         }
 
