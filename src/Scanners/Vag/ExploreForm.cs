@@ -2112,13 +2112,13 @@ namespace MonoScan.Scanners.Vag
 
                             // The temporary file is written while the original is still open for
                             // reading. The replace waits until that stream is closed.
-                            FileStream fileStream1 = new FileStream(tmpFileName, FileMode.Create,
+                            FileStream tmpFileStream = new FileStream(tmpFileName, FileMode.Create,
                                 FileAccess.Write, FileShare.Read, 4096);
                             try
                             {
-                                using (fileStream1)
+                                using (tmpFileStream)
                                 {
-                                    using (XmlTextWriter xmlTextWriter = new XmlTextWriter(fileStream1, Encoding.UTF8))
+                                    using (XmlTextWriter xmlTextWriter = new XmlTextWriter(tmpFileStream, Encoding.UTF8))
                                     {
                                         xmlTextWriter.IndentChar = '\t';
                                         xmlTextWriter.Indentation = 1;
