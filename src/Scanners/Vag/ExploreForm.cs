@@ -1505,8 +1505,7 @@ namespace MonoScan.Scanners.Vag
                     richTextBox.AppendText("\r\n");
                     richTextBox.ScrollToCaret();
 
-                    string text = "     RAM\r\n";
-                    richTextBox.AppendText(text);
+                    richTextBox.AppendText("     RAM\r\n");
                     richTextBox.ScrollToCaret();
                     richTextBox.Update();
 
@@ -1534,8 +1533,7 @@ namespace MonoScan.Scanners.Vag
                         richTextBox.ScrollToCaret();
                     }
 
-                    string text = "     EPROM\r\n";
-                    richTextBox.AppendText(text);
+                    richTextBox.AppendText("     EPROM\r\n");
                     richTextBox.ScrollToCaret();
                     richTextBox.Update();
 
@@ -1561,8 +1559,7 @@ namespace MonoScan.Scanners.Vag
                         richTextBox.ScrollToCaret();
                     }
 
-                    string text = "     EEPROM\r\n";
-                    richTextBox.AppendText(text);
+                    richTextBox.AppendText("     EEPROM\r\n");
                     richTextBox.ScrollToCaret();
                     richTextBox.Update();
 
@@ -1578,8 +1575,7 @@ namespace MonoScan.Scanners.Vag
 
                 progressBar.Value += 1;
 
-                string text2 = String.Format("\r\n     Memory : {0} memory kinds found\r\n", memoryCount);
-                richTextBox.AppendText(text2);
+                richTextBox.AppendText(String.Format("\r\n     Memory : {0} memory kinds found\r\n", memoryCount));
                 richTextBox.ScrollToCaret();
 
                 //Exit
