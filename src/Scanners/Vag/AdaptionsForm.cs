@@ -7,7 +7,6 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 using Zone = MonoScan.MonoComm.Vag.Zone;
-using Monoception = global::MonoScan;
 
 namespace MonoScan.Scanners.Vag
 {
@@ -1126,7 +1125,7 @@ namespace MonoScan.Scanners.Vag
             try
             {
                 // 'refresh' the application, closing the context menu
-                Monoception.Application.Update();
+                Application.Update();
 
                 if (graphing)
                 {
@@ -1214,7 +1213,7 @@ namespace MonoScan.Scanners.Vag
             try
             {
                 // 'refresh' the application, closing the context menu
-                Monoception.Application.Update();
+                Application.Update();
 
                 StringBuilder stringBuilder = new StringBuilder();
                 using (StringWriter stringWriter = new StringWriter(stringBuilder))
@@ -1235,7 +1234,7 @@ namespace MonoScan.Scanners.Vag
             try
             {
                 // 'refresh' the application, closing the context menu
-                Monoception.Application.Update();
+                Application.Update();
 
                 SaveFileDialog saveFileDialog = new SaveFileDialog();
                 saveFileDialog.Title = " Save Adaptions";
@@ -1322,7 +1321,7 @@ namespace MonoScan.Scanners.Vag
                 if (graphing)
                 {
                     // 'refresh' the application, closing the context menu
-                    Monoception.Application.Update();
+                    Application.Update();
 
                     zoneGraph.ClearValues();
                 }
