@@ -954,7 +954,7 @@ namespace MonoScan.Scanners.Vag
                     return;
                 }
 
-                int statusMessage = scanner.MainForm.PushStatusMessage("Saving adaption");
+                int statusMessageId = scanner.MainForm.PushStatusMessage("Saving adaption");
                 try
                 {
                     ushort value;
@@ -970,7 +970,7 @@ namespace MonoScan.Scanners.Vag
                 }
                 finally
                 {
-                    scanner.MainForm.PopStatusMessage(statusMessage);
+                    scanner.MainForm.PopStatusMessage(statusMessageId);
                 }
             }
             catch (Exception exception)
