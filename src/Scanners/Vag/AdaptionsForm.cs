@@ -505,7 +505,7 @@ namespace MonoScan.Scanners.Vag
             }
 
             // get the zone definitions from the configuration
-            ArrayList zoneIndicatorsArray = new ArrayList();
+            ArrayList list = new ArrayList();
 
             XmlNode zonesXmlNode = Configuration.FindXmlNode(
                 adaptionXmlNode, "Zones");
@@ -522,7 +522,7 @@ namespace MonoScan.Scanners.Vag
                     ZoneIndicator zoneIndicator = CreateZoneIndicator(zoneXmlNode);
                     if (zoneIndicator != null)
                     {
-                        zoneIndicatorsArray.Add(zoneIndicator);
+                        list.Add(zoneIndicator);
                     }
                 }
             }
@@ -533,20 +533,20 @@ namespace MonoScan.Scanners.Vag
                 ZoneTextIndicator unknownZoneTextIndicator;
                 unknownZoneTextIndicator = new ZoneTextIndicator();
                 unknownZoneTextIndicator.Code = 0;
-                zoneIndicatorsArray.Add(unknownZoneTextIndicator);
+                list.Add(unknownZoneTextIndicator);
                 unknownZoneTextIndicator = new ZoneTextIndicator();
                 unknownZoneTextIndicator.Code = 0;
-                zoneIndicatorsArray.Add(unknownZoneTextIndicator);
+                list.Add(unknownZoneTextIndicator);
                 unknownZoneTextIndicator = new ZoneTextIndicator();
                 unknownZoneTextIndicator.Code = 0;
-                zoneIndicatorsArray.Add(unknownZoneTextIndicator);
+                list.Add(unknownZoneTextIndicator);
             }
 
             // convert the ArrayList into an array
             zoneIndicators = (ZoneIndicator[])
-                zoneIndicatorsArray.ToArray(typeof(ZoneIndicator));
+                list.ToArray(typeof(ZoneIndicator));
 
-            zoneIndicatorsArray.Clear();
+            list.Clear();
 
             // for each zone indicator...
             for (int j = 0; j < zoneIndicators.Length; j++)
@@ -559,18 +559,18 @@ namespace MonoScan.Scanners.Vag
                     // create a graph line from it
                     ZoneNumeric graphZone = CreateGraphZone(zoneNumericIndicator);
 
-                    zoneIndicatorsArray.Add(graphZone);
+                    list.Add(graphZone);
                 }
             }
 
             // One graph line per numeric indicator, in indicator order; MeasureAdaption relies on
             // this order.
             zoneGraph.Zones = (ZoneNumeric[])
-                zoneIndicatorsArray.ToArray(typeof(ZoneNumeric));
+                list.ToArray(typeof(ZoneNumeric));
 
             // One slot per graph line, reused on every reading so AddValues receives a value for
             // every line.
-            graphZones = new int[zoneIndicatorsArray.Count];
+            graphZones = new int[list.Count];
 
             zoneTypesSet = false;
 
