@@ -54,7 +54,7 @@ namespace MonoScan.Scanners.Vag
         {
             ushort actuatorCode;
             MonoComm.Status status = MonoComm.Vag.TestActuator(out actuatorCode);
-            if (status != 0)
+            if (status != MonoComm.Status.Success)
                 throw new MonoComm.Exception(status);
 
             // Show the running actuator in the status bar
