@@ -456,7 +456,7 @@ namespace MonoScan.Scanners.Vag
 						}
 					}
 					else
-						if (status == (MonoComm.Status)0x100)
+						if (status == MonoComm.Status.NotAvailable)
 					{
 						end = true;
 						break;
