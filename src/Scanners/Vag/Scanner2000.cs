@@ -348,7 +348,7 @@ namespace MonoScan.Scanners.Vag
                     {
                         // Group code 0 is passed as the group for clearing all stored faults; any
                         // status other than success is an error here, with no 0x100 threshold.
-                        Status status = Iso.ClearDiagnosticInformationExtended((Iso.DtcGroupCode)0);
+                        Status status = Iso.ClearDiagnosticInformationExtended(Iso.DtcGroupCode.AllGroups);
                         if (status != Status.Success) throw new MonoComm.Exception(status);
                     }
                     finally
