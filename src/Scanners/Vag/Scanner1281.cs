@@ -155,12 +155,12 @@ namespace MonoScan.Scanners.Vag {
             if (functionsXmlNode != null) {
                 // Set caption
 
-                string s = Configuration.FindXmlNodeAttribute(
+                string caption = Configuration.FindXmlNodeAttribute(
                     functionsXmlNode, "Caption");
-                if (s == null) {
-                    s = "Control Unit";
+                if (caption == null) {
+                    caption = "Control Unit";
                 }
-                controlUnitMenuItem.Text = s;
+                controlUnitMenuItem.Text = caption;
 
                 // Add functions
 
