@@ -850,9 +850,9 @@ namespace MonoScan.Scanners.Vag {
 
                         int statusMessageId = mainForm.PushStatusMessage("Coding");
                         try {
-                            string[] coding1281;
+                            string[] descriptions;
                             MonoComm.Status status = MonoComm.Vag.SetCoding(
-                                mainForm.WorkshopCode, coding, out coding1281);
+                                mainForm.WorkshopCode, coding, out descriptions);
 
                             if (status != MonoComm.Status.Success) {
                                 throw new MonoComm.Exception(status);
@@ -860,7 +860,7 @@ namespace MonoScan.Scanners.Vag {
 
                             // The unit sends back its identification after recoding, and this
                             // refreshes the descriptions shown on the main form.
-                            mainForm.SetDescriptions(coding1281);
+                            mainForm.SetDescriptions(descriptions);
                         }
                         finally {
                             mainForm.PopStatusMessage(statusMessageId);
