@@ -534,7 +534,7 @@ namespace MonoScan.Scanners.Vag {
                     Application.Update();
 
                     // The message stays up while the form lives. It is popped in
-                    // measurementsForm_Disposed, or in the catch below if the form never starts.
+                    // groupMeasurementsForm_Disposed, or in the catch below if the form never starts.
                     statusMessageId = mainForm.PushStatusMessage("Measurements");
                     try {
                         XmlNode measurementsXmlNode = Configuration.FindXmlNode(configurationXmlNode,
@@ -549,7 +549,7 @@ namespace MonoScan.Scanners.Vag {
                             // The handler is attached only after a successful start, so a form
                             // that failed never pops the message twice.
                             measurementsForm.Disposed += new EventHandler(
-                                 measurementsForm_Disposed);
+                                 groupMeasurementsForm_Disposed);
 
                             groupMeasurements = true;
                         }
@@ -573,7 +573,7 @@ namespace MonoScan.Scanners.Vag {
         /// Ends the group measurement session when its form goes away, whether the user closed it
         /// or it was disposed on shutdown.
         /// </summary>
-        private void measurementsForm_Disposed(Object sender, EventArgs e) {
+        private void groupMeasurementsForm_Disposed(Object sender, EventArgs e) {
             mainForm.PopStatusMessage(statusMessageId);
             groupMeasurements = false;
         }
@@ -601,7 +601,7 @@ namespace MonoScan.Scanners.Vag {
                             AddForm(measurementsForm, 50, 50, FormWindowState.Normal);
 
                             measurementsForm.Disposed += new EventHandler(
-                                 measurementForm_Disposed);
+                                 zoneMeasurementsForm_Disposed);
 
                             zoneMeasurementsCount++;
                         }
@@ -626,7 +626,7 @@ namespace MonoScan.Scanners.Vag {
             }
         }
 
-        private void measurementForm_Disposed(Object sender, EventArgs e) {
+        private void zoneMeasurementsForm_Disposed(Object sender, EventArgs e) {
             // The last zone form to close removes the shared message. The check comes before the
             // decrement, so a count of 1 means this is that last form.
             if (zoneMeasurementsCount == 1) {
