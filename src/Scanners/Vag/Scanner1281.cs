@@ -672,8 +672,7 @@ namespace MonoScan.Scanners.Vag {
                                 // A false result means there was nothing to test. The test is torn
                                 // down at once and reported as completed, so no session is left
                                 // half open.
-                                bool started = actuatorsTest.Start();
-                                if (!started) {
+                                if (!actuatorsTest.Start()) {
                                     actuatorsTest.Dispose();
                                     actuatorsTest = null;
 
@@ -711,8 +710,7 @@ namespace MonoScan.Scanners.Vag {
                         try {
                             // A false result means the last actuator is done. The session ends and
                             // the item goes back to starting a new test.
-                            bool next = actuatorsTest.Next();
-                            if (!next) {
+                            if (!actuatorsTest.Next()) {
                                 actuatorsTest.Dispose();
                                 actuatorsTest = null;
 
