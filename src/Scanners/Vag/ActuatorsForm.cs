@@ -315,9 +315,8 @@ namespace MonoScan.Scanners.Vag
     private void SelectActuator(ushort actuatorCode)
     {
         // Read configuration
-        XmlNode actuatorsXmlNode = xmlNode;
         const string ACTUATOR_XPATH = "Actuator[@Code=\"{0}\"]";
-        XmlNode actuatorXmlNode = Configuration.FindXmlNode(actuatorsXmlNode, ACTUATOR_XPATH, actuatorCode);
+        XmlNode actuatorXmlNode = Configuration.FindXmlNode(xmlNode, ACTUATOR_XPATH, actuatorCode);
         if (actuatorXmlNode == null)
         {
             actuatorXmlNode = Configuration.FindXmlNode(xmlNode, "Actuator[@Code=\"Default\"]");
