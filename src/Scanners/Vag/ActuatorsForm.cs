@@ -299,14 +299,14 @@ namespace MonoScan.Scanners.Vag
         }
         // Parse zone information
         Zone firstZone = actuatorZones[0];
-        ushort firstActuatorCode = (ushort)firstZone.Int;
-        if (firstActuatorCode == 0)
+        ushort nextActuatorCode = (ushort)firstZone.Int;
+        if (nextActuatorCode == 0)
         {
             Close();
             return;
         }
         // Read configuration
-        SelectActuator(firstActuatorCode);
+        SelectActuator(nextActuatorCode);
     }
     /// <summary>
     /// Builds indicators and graph zones for one device from its "Actuator" entry, falling back to
