@@ -192,7 +192,7 @@ namespace MonoScan.Scanners.Vag
         actuatorsMenuItem.DropDownOpening += new EventHandler(actuatorsMenuItem_DropDownOpening);
         actuatorsGraphingMenuItem.Image = MonoScan.Properties.Resources.Graphing;
         actuatorsGraphingMenuItem.Name = "actuatorsGraphingMenuItem";
-        actuatorsGraphingMenuItem.ShortcutKeys = ((Keys)((Keys.G | Keys.Control)));
+        actuatorsGraphingMenuItem.ShortcutKeys = Keys.G | Keys.Control;
         actuatorsGraphingMenuItem.Size = new Size(165, 22);
         actuatorsGraphingMenuItem.Text = "Graphing   ";
         actuatorsGraphingMenuItem.Click += new EventHandler(graphingMenuItem_Click);
@@ -200,7 +200,7 @@ namespace MonoScan.Scanners.Vag
         menuItem3.Size = new Size(162, 6);
         actuatorsCopyMenuItem.Image = MonoScan.Properties.Resources.Copy;
         actuatorsCopyMenuItem.Name = "actuatorsCopyMenuItem";
-        actuatorsCopyMenuItem.ShortcutKeys = ((Keys)((Keys.C | Keys.Control)));
+        actuatorsCopyMenuItem.ShortcutKeys = Keys.C | Keys.Control;
         actuatorsCopyMenuItem.Size = new Size(165, 22);
         actuatorsCopyMenuItem.Text = "Copy   ";
         actuatorsCopyMenuItem.Click += new EventHandler(copyMenuItem_Click);
