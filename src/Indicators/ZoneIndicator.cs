@@ -55,7 +55,7 @@ namespace MonoScan.Indicators
                 CreateParams cp = base.CreateParams;
                 // Horizontal and vertical redraw styles make the whole control repaint on resize
                 // instead of only the newly exposed strip.
-                cp.ClassStyle |= 0x3; // CS_VREDRAW | CS_HREDRAW
+                cp.ClassStyle |= Win32.CS_VREDRAW | Win32.CS_HREDRAW;
                 return cp;
             }
         }
