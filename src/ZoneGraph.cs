@@ -2037,7 +2037,7 @@ namespace MonoScan
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
       // Обрабатываем события без нажатия клавиши Shift
-      if (keyData == (Keys.Left | Keys.Space | Keys.Control))
+      if (keyData == (Keys.Left | Keys.Control))
       {
         // Скроллируем влево на LargeChange
         if (positionScrollBar.Value > positionScrollBar.Minimum)
@@ -2081,7 +2081,7 @@ namespace MonoScan
         }
         return true;
       }
-      else if (keyData == (Keys.Right | Keys.Space | Keys.Control))
+      else if (keyData == (Keys.Right | Keys.Control))
       {
         // Скроллируем вправо на LargeChange
         int lastValue = positionScrollBar.Maximum - positionScrollBar.LargeChange + 1;
@@ -2127,7 +2127,7 @@ namespace MonoScan
         }
         return true;
       }
-      else if (keyData == (Keys.Back | Keys.Space | Keys.Control))
+      else if (keyData == (Keys.Down | Keys.Control))
       {
         // Уменьшаем масштаб на LargeChange
         if (scaleScrollBar.Value > scaleScrollBar.Minimum)
@@ -2228,7 +2228,7 @@ namespace MonoScan
       if (cursorTime != -1 && cursorTime >= leftTime && cursorTime <= leftTime + timeDuration)
       {
         // Обрабатываем события с нажатой клавишей Shift
-        if (keyData == (Keys.Left | Keys.Space | Keys.Shift | Keys.Control))
+        if (keyData == (Keys.Left | Keys.Shift | Keys.Control))
         {
           // Сдвигаем курсор влево на величину деления
           cursorTime -= timeDuration / stepCount;
@@ -2242,7 +2242,7 @@ namespace MonoScan
 
           return true;
         }
-        else if (keyData == (Keys.Left | Keys.Space | Keys.Shift))
+        else if (keyData == (Keys.Left | Keys.Shift))
         {
           // Сдвигаем курсор влево на один пиксел
           int unitTimeDuration = timeDuration / graphDrawRectangle.Width;
@@ -2257,7 +2257,7 @@ namespace MonoScan
 
           return true;
         }
-        else if (keyData == (Keys.Right | Keys.Left | Keys.Space | Keys.Shift | Keys.Control))
+        else if (keyData == (Keys.Right | Keys.Shift | Keys.Control))
         {
           // Сдвигаем курсор вправо на величину деления
           cursorTime += timeDuration / stepCount;
@@ -2271,7 +2271,7 @@ namespace MonoScan
 
           return true;
         }
-        else if (keyData == (Keys.Right | Keys.Left | Keys.Space | Keys.Shift))
+        else if (keyData == (Keys.Right | Keys.Shift))
         {
           // Сдвигаем курсор вправо на один пиксел
           int unitTimeDuration = timeDuration / graphDrawRectangle.Width;
@@ -2324,7 +2324,7 @@ namespace MonoScan
 
             return true;
           }
-          else if (keyData == (Keys.Back | Keys.Space | Keys.Shift | Keys.Control))
+          else if (keyData == (Keys.Down | Keys.Shift | Keys.Control))
           {
             // Опускаем курсор на величину деления
             cursorHeight -= 0.1F;
@@ -2341,7 +2341,7 @@ namespace MonoScan
 
             return true;
           }
-          else if (keyData == (Keys.Back | Keys.Space | Keys.Shift))
+          else if (keyData == (Keys.Down | Keys.Shift))
           {
             // Опускаем курсор на один пиксел
             float unitHeight = 1.0F / graphDrawRectangle.Height;
