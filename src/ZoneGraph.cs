@@ -1332,10 +1332,10 @@ namespace MonoScan
         int rowHeight = (int)Math.Ceiling(pe.Graphics.MeasureString("X", Font).Height);
 
         // Получаем количество знакомест слева
-        int n1 = Math.Max((zonesLength + 1) / 2, 1);
+        int rowCount = Math.Max((zonesLength + 1) / 2, 1);
 
         // Проверяем, осталось ли место для рисования и надписей и графиков зон
-        if (desRect.Height < n1 * rowHeight)
+        if (desRect.Height < rowCount * rowHeight)
         {
           return;
         }
@@ -1356,20 +1356,20 @@ namespace MonoScan
           zoneBrushes[index] = new SolidBrush(zoneColors[index % zoneColors.Length]);
         }
 
-        StringFormat leftFormat = new StringFormat();
+        StringFormat textFormat = new StringFormat();
 
         // Освобождаем кисти надписей зон после использования
         try
         {
           // Получаем ширины надписей зон, значений в точке курсора и времени курсора
-          int strXWidth = (int)(0.32F * desRect.Width);
-          int strYWidth = (int)(0.15F * desRect.Width);
-          int strTimeWidth = (int)(0.06F * desRect.Width);
-          leftFormat.Alignment = StringAlignment.Near;
-          leftFormat.FormatFlags = StringFormatFlags.NoWrap;
+          int captionWidth = (int)(0.32F * desRect.Width);
+          int cursorValueWidth = (int)(0.15F * desRect.Width);
+          int cursorTimeWidth = (int)(0.06F * desRect.Width);
+          textFormat.Alignment = StringAlignment.Near;
+          textFormat.FormatFlags = StringFormatFlags.NoWrap;
 
           // Рисуем надписи зон
-          Rectangle layoutRect = new Rectangle(desRect.Left, desRect.Top, strXWidth, rowHeight);
+          Rectangle layoutRect = new Rectangle(desRect.Left, desRect.Top, captionWidth, rowHeight);
           Brush captionBrush = new SolidBrush(SystemColors.WindowText);
           try
           {
@@ -1377,15 +1377,15 @@ namespace MonoScan
             {
               ZonePaint zonePaint = zonePaints[index];
               DrawZoneString(
-                pe.Graphics, zonePaint.captionText, Font, zoneBrushes[index], captionBrush, pen, layoutRect, leftFormat);
+                pe.Graphics, zonePaint.captionText, Font, zoneBrushes[index], captionBrush, pen, layoutRect, textFormat);
               // After the last row of the left column, the layout switches to right-aligned text
               // at the top of the right column.
-              if (index == n1 - 1)
+              if (index == rowCount - 1)
               {
-                leftFormat.Alignment = StringAlignment.Far;
-                layoutRect.X = desRect.Right - strXWidth;
+                textFormat.Alignment = StringAlignment.Far;
+                layoutRect.X = desRect.Right - captionWidth;
                 layoutRect.Y = desRect.Top;
-                layoutRect.Width = strXWidth;
+                layoutRect.Width = captionWidth;
               }
               else
               {
@@ -1400,21 +1400,21 @@ namespace MonoScan
           }
 
           // Проверяем, осталось ли место для рисования и графиков зон
-          if (desRect.Height < n1 * rowHeight + margin)
+          if (desRect.Height < rowCount * rowHeight + margin)
           {
             return;
           }
 
           // Получаем максимальный прямоугольник для рисования времени, значений координат по времени и графиков зон
-          Rectangle desRect1 = new Rectangle(
-            desRect.Left, desRect.Top + n1 * rowHeight + margin, desRect.Width,
-            desRect.Height - n1 * rowHeight - margin);
+          Rectangle graphAreaRect = new Rectangle(
+            desRect.Left, desRect.Top + rowCount * rowHeight + margin, desRect.Width,
+            desRect.Height - rowCount * rowHeight - margin);
 
           // Получаем размер полос прокручивания
           int scrollsSize = positionScrollBar.Height + 1;
 
           // Проверяем, осталось ли место для рисования графиков зон
-          if (desRect1.Height < scrollsSize)
+          if (graphAreaRect.Height < scrollsSize)
           {
             // Прячем полосы скроллирования
             positionScrollBar.Hide();
@@ -1424,8 +1424,8 @@ namespace MonoScan
           }
 
           // Получаем прямоугольник для рисования графиков зон
-          Rectangle desRect2 = new Rectangle(
-            desRect1.X + 1, desRect1.Y + 1, desRect1.Width - 2, desRect1.Height - 1 - scrollsSize);
+          Rectangle graphRect = new Rectangle(
+            graphAreaRect.X + 1, graphAreaRect.Y + 1, graphAreaRect.Width - 2, graphAreaRect.Height - 1 - scrollsSize);
 
           // Создаём кисть для рисования фона графика и рисуем его
           Color backColor;
@@ -1440,44 +1440,44 @@ namespace MonoScan
           Brush backBrush = new SolidBrush(backColor);
           try
           {
-            pe.Graphics.FillRectangle(backBrush, desRect1);
+            pe.Graphics.FillRectangle(backBrush, graphAreaRect);
 
             // Рисуем рамку графика
             pen.Color = SystemColors.ControlDark;
             pen.DashStyle = DashStyle.Solid;
             pen.Width = 1.0F;
-            pe.Graphics.DrawLine(pen, desRect1.Left, desRect1.Bottom, desRect1.Left, desRect1.Top);
-            pe.Graphics.DrawLine(pen, desRect1.Left, desRect1.Top, desRect1.Right, desRect1.Top);
+            pe.Graphics.DrawLine(pen, graphAreaRect.Left, graphAreaRect.Bottom, graphAreaRect.Left, graphAreaRect.Top);
+            pe.Graphics.DrawLine(pen, graphAreaRect.Left, graphAreaRect.Top, graphAreaRect.Right, graphAreaRect.Top);
             pen.Color = SystemColors.ControlLightLight;
-            pe.Graphics.DrawLine(pen, desRect1.Right, desRect1.Top, desRect1.Right, desRect1.Bottom);
-            pe.Graphics.DrawLine(pen, desRect1.Right, desRect1.Bottom, desRect1.Left, desRect1.Bottom);
+            pe.Graphics.DrawLine(pen, graphAreaRect.Right, graphAreaRect.Top, graphAreaRect.Right, graphAreaRect.Bottom);
+            pe.Graphics.DrawLine(pen, graphAreaRect.Right, graphAreaRect.Bottom, graphAreaRect.Left, graphAreaRect.Bottom);
 
             // Получаем длину основной линии для отсечек на полях координат графика
-            int markLength = Math.Min(desRect1.Width, desRect1.Height - scrollsSize) / 100 * markLengthPer;
+            int markLength = Math.Min(graphAreaRect.Width, graphAreaRect.Height - scrollsSize) / 100 * markLengthPer;
 
             // Рисуем отметки на осях графика
             pen.Color = Color.Gray;
 
             // stepCount divides the graph into ten parts, matching SmallChange and the Ctrl cursor
             // step. The -1 bound keeps a tick from landing on the frame.
-            float xStep = (float)desRect2.Width / stepCount;
-            for (float x = desRect2.Left + xStep; x< desRect2.Right - 1; x += xStep)
+            float xStep = (float)graphRect.Width / stepCount;
+            for (float x = graphRect.Left + xStep; x< graphRect.Right - 1; x += xStep)
             {
-              pe.Graphics.DrawLine(pen, (int)x, desRect2.Top, (int)x, desRect2.Top + markLength);
+              pe.Graphics.DrawLine(pen, (int)x, graphRect.Top, (int)x, graphRect.Top + markLength);
             }
-            for (float x = desRect2.Left + xStep; x< desRect2.Right - 1; x += xStep)
+            for (float x = graphRect.Left + xStep; x< graphRect.Right - 1; x += xStep)
             {
-              pe.Graphics.DrawLine(pen, (int)x, desRect2.Bottom - markLength, (int)x, desRect2.Bottom);
+              pe.Graphics.DrawLine(pen, (int)x, graphRect.Bottom - markLength, (int)x, graphRect.Bottom);
             }
 
-            float yStep = (float)desRect2.Height / stepCount;
-            for (float y = desRect2.Top + yStep; y< desRect2.Bottom - 1; y += yStep)
+            float yStep = (float)graphRect.Height / stepCount;
+            for (float y = graphRect.Top + yStep; y< graphRect.Bottom - 1; y += yStep)
             {
-              pe.Graphics.DrawLine(pen, desRect2.Left, (int)y, desRect2.Left + markLength, (int)y);
+              pe.Graphics.DrawLine(pen, graphRect.Left, (int)y, graphRect.Left + markLength, (int)y);
             }
-            for (float y = desRect2.Top + yStep; y< desRect2.Bottom - 1; y += yStep)
+            for (float y = graphRect.Top + yStep; y< graphRect.Bottom - 1; y += yStep)
             {
-              pe.Graphics.DrawLine(pen, desRect2.Right - markLength, (int)y, desRect2.Right, (int)y);
+              pe.Graphics.DrawLine(pen, graphRect.Right - markLength, (int)y, graphRect.Right, (int)y);
             }
 
             // Рисуем линии детектора
@@ -1486,13 +1486,13 @@ namespace MonoScan
               // The trigger level is drawn on a fixed 0..255 scale, not on the zone's own range,
               // in the trigger zone's colour.
               Range range = new Range(0, 255);
-              int triggerY = GetValueY(range, desRect2.Height, triggerValue);
+              int triggerY = GetValueY(range, graphRect.Height, triggerValue);
               pen.Color = zoneColors[triggerZone % zoneColors.Length];
               pen.DashPattern = new float[] {1, 6};
               pen.Width = 1.0F;
               pe.Graphics.DrawLine(
-                pen, desRect2.Left + markLength, desRect2.Bottom - triggerY,
-                desRect2.Right - markLength, desRect2.Bottom - triggerY);
+                pen, graphRect.Left + markLength, graphRect.Bottom - triggerY,
+                graphRect.Right - markLength, graphRect.Bottom - triggerY);
             }
 
             // Рисуем линии нормального диапазона параметров
@@ -1504,14 +1504,14 @@ namespace MonoScan
                 pen.Color = zoneColors[index % zoneColors.Length];
                 pen.DashPattern = new float[] {1, 6};
                 pen.Width = 1.0F;
-                int rangeY = GetValueY(zonePaint.range, desRect2.Height, zonePaint.normalRange.Min);
+                int rangeY = GetValueY(zonePaint.range, graphRect.Height, zonePaint.normalRange.Min);
                 pe.Graphics.DrawLine(
-                  pen, desRect2.Left + markLength, desRect2.Bottom - rangeY,
-                  desRect2.Right - markLength, desRect2.Bottom - rangeY);
-                rangeY = GetValueY(zonePaint.range, desRect2.Height, zonePaint.normalRange.Max);
+                  pen, graphRect.Left + markLength, graphRect.Bottom - rangeY,
+                  graphRect.Right - markLength, graphRect.Bottom - rangeY);
+                rangeY = GetValueY(zonePaint.range, graphRect.Height, zonePaint.normalRange.Max);
                 pe.Graphics.DrawLine(
-                  pen, desRect2.Left + markLength, desRect2.Bottom - rangeY,
-                  desRect2.Right - markLength, desRect2.Bottom - rangeY);
+                  pen, graphRect.Left + markLength, graphRect.Bottom - rangeY,
+                  graphRect.Right - markLength, graphRect.Bottom - rangeY);
               }
 
               // Устанавливаем значение надписи
@@ -1533,11 +1533,11 @@ namespace MonoScan
               // Отсекаем по координатам
               int  currentLeftValueIndex;
               int currentRightValueIndex;
-              if (pe.ClipRectangle.Left > desRect2.Left)
+              if (pe.ClipRectangle.Left > graphRect.Left)
               {
                 // Получаем левое время видимой области
-                int clipLeftTime = leftTime + (int)((long)timeDuration * (pe.ClipRectangle.Left - desRect2.Left) /
-                  desRect2.Width);
+                int clipLeftTime = leftTime + (int)((long)timeDuration * (pe.ClipRectangle.Left - graphRect.Left) /
+                  graphRect.Width);
                 // Searches only within the visible indices. -1 means every visible sample is later
                 // than the clip edge, so the visible start is used.
                 currentLeftValueIndex = GetLeftValuesIndex(leftValueIndex, rightValueIndex, clipLeftTime);
@@ -1550,11 +1550,11 @@ namespace MonoScan
               {
                 currentLeftValueIndex = leftValueIndex;
               }
-              if (pe.ClipRectangle.Right < desRect2.Right)
+              if (pe.ClipRectangle.Right < graphRect.Right)
               {
                 // Получаем правое время видимой области
-                int clipRightTime = timeRight - (int)((long)timeDuration * (desRect2.Right - pe.ClipRectangle.Right) /
-                  desRect2.Width);
+                int clipRightTime = timeRight - (int)((long)timeDuration * (graphRect.Right - pe.ClipRectangle.Right) /
+                  graphRect.Width);
                 currentRightValueIndex = GetRightValuesIndex(leftValueIndex, rightValueIndex, clipRightTime);
                 if (currentRightValueIndex == -1)
                 {
@@ -1570,7 +1570,7 @@ namespace MonoScan
               if (currentRightValueIndex != currentLeftValueIndex)
               {
                 // Получаем фактор редуцирования
-                int reduceFactor = (int)((long)desRect2.Width * (values[0, rightValueIndex] - values[0, leftValueIndex]) /
+                int reduceFactor = (int)((long)graphRect.Width * (values[0, rightValueIndex] - values[0, leftValueIndex]) /
                   timeDuration / 2);
                 if (reduceFactor != 0)
                 {
@@ -1606,7 +1606,7 @@ namespace MonoScan
                   // Lines are clipped to the graph area so points outside the page, and the extra
                   // step added above, do not draw over the frame or the captions. The previous
                   // clip is restored afterwards.
-                  pe.Graphics.SetClip(desRect2);
+                  pe.Graphics.SetClip(graphRect);
 
                   // Обходим все значения
                   for (int zoneIndex = 0; zoneIndex < zonesLength; ++zoneIndex)
@@ -1633,8 +1633,8 @@ namespace MonoScan
                       {
                         // Получаем координаты точки графика
                         int time = values[0, valueIndex];
-                        point.X = desRect2.Left + GetTimeX(desRect2.Width, time);
-                        point.Y = desRect2.Bottom - GetValueY(zonePaint.range, desRect2.Height, value);
+                        point.X = graphRect.Left + GetTimeX(graphRect.Width, time);
+                        point.Y = graphRect.Bottom - GetValueY(zonePaint.range, graphRect.Height, value);
 
                         // Сохраняем точку
                         points[pointsCount] = point;
@@ -1751,20 +1751,20 @@ namespace MonoScan
               Brush brush = new SolidBrush(SystemColors.WindowText);
               try
               {
-                leftFormat.Alignment = StringAlignment.Near;
-                leftFormat.FormatFlags = StringFormatFlags.NoWrap;
-                layoutRect = new Rectangle(desRect.Left + strXWidth, desRect.Top, strYWidth, rowHeight);
+                textFormat.Alignment = StringAlignment.Near;
+                textFormat.FormatFlags = StringFormatFlags.NoWrap;
+                layoutRect = new Rectangle(desRect.Left + captionWidth, desRect.Top, cursorValueWidth, rowHeight);
                 for (int index = 0; index < zonesLength; ++index)
                 {
                   ZonePaint zonePaint = zonePaints[index];
                   DrawZoneString(
-                    pe.Graphics, zonePaint.cursorValueText, Font, zoneBrushes[index], brush, pen, layoutRect, leftFormat);
-                  if (index == n1 - 1)
+                    pe.Graphics, zonePaint.cursorValueText, Font, zoneBrushes[index], brush, pen, layoutRect, textFormat);
+                  if (index == rowCount - 1)
                   {
-                    leftFormat.Alignment = StringAlignment.Far;
-                    layoutRect.X = desRect.Right - strXWidth - strYWidth;
+                    textFormat.Alignment = StringAlignment.Far;
+                    layoutRect.X = desRect.Right - captionWidth - cursorValueWidth;
                     layoutRect.Y = desRect.Top;
-                    layoutRect.Width = strYWidth;
+                    layoutRect.Width = cursorValueWidth;
                   }
                   else
                   {
@@ -1773,11 +1773,11 @@ namespace MonoScan
                 }
 
                 // Записываем обозначающую курсор строку
-                string timeDurationStr = GetTimeText(cursorTime - firstTime);
-                RectangleF layoutRect1 = new RectangleF(
-                  desRect.Left + strXWidth + strYWidth, desRect.Top + (n1 - 1) * rowHeight, strTimeWidth, rowHeight);
-                leftFormat.Alignment = StringAlignment.Center;
-                pe.Graphics.DrawString(timeDurationStr, Font, brush, layoutRect1, leftFormat);
+                string cursorTimeText = GetTimeText(cursorTime - firstTime);
+                RectangleF cursorTimeRect = new RectangleF(
+                  desRect.Left + captionWidth + cursorValueWidth, desRect.Top + (rowCount - 1) * rowHeight, cursorTimeWidth, rowHeight);
+                textFormat.Alignment = StringAlignment.Center;
+                pe.Graphics.DrawString(cursorTimeText, Font, brush, cursorTimeRect, textFormat);
               }
               finally
               {
@@ -1785,8 +1785,8 @@ namespace MonoScan
               }
 
               // Получаем X кисти курсора
-              int cursorX = desRect2.Left + (int)Math.Round(
-                (float)(cursorTime - leftTime) * (float)desRect2.Width / (float)timeDuration);
+              int cursorX = graphRect.Left + (int)Math.Round(
+                (float)(cursorTime - leftTime) * (float)graphRect.Width / (float)timeDuration);
 
               // Рисуем линию курсора
               pen.Color = (blackBackground ? Color.White : Color.Black);
@@ -1795,37 +1795,37 @@ namespace MonoScan
               if (cursorType == ZoneGraphCursorType.Point)
               {
                 // Рисуем круглый курсор
-                int cursorY = desRect2.Bottom - (int)Math.Round(cursorHeight * desRect2.Height);
+                int cursorY = graphRect.Bottom - (int)Math.Round(cursorHeight * graphRect.Height);
                 pe.Graphics.DrawArc(
                   pen, cursorX - cursorRadius, cursorY - cursorRadius, 2 * cursorRadius, 2 * cursorRadius, 0, 360);
               }
               else
               {
                 // Рисуем линейный курсор
-                pe.Graphics.DrawLine(pen, cursorX, desRect2.Top, cursorX, desRect2.Bottom);
+                pe.Graphics.DrawLine(pen, cursorX, graphRect.Top, cursorX, graphRect.Bottom);
               }
             }
 
             // Проверяем, осталось ли место для рисования строк зон - справа и слева
-            if (desRect2.Height >= (2 * n1 + 1) * rowHeight + 2 * markLength)
+            if (graphRect.Height >= (2 * rowCount + 1) * rowHeight + 2 * markLength)
             {
               // Создаём кисть для рисования строк координат
               Brush coordinateBrush = new SolidBrush(Color.Gray);
               try
               {
                 // Рисуем строки координат графика
-                string stringLeft = GetTimeText(leftTime - firstTime);
-                Rectangle rect3 = new Rectangle(desRect2.Left + markLength, (desRect2.Top + desRect2.Bottom - rowHeight) / 2,
-                  desRect2.Width / 2 - markLength, rowHeight);
-                leftFormat.Alignment = StringAlignment.Near;
-                leftFormat.FormatFlags = StringFormatFlags.NoWrap;
-                DrawSolidString(pe.Graphics, stringLeft, Font, coordinateBrush, backBrush, rect3, leftFormat);
+                string timeText = GetTimeText(leftTime - firstTime);
+                Rectangle timeRect = new Rectangle(graphRect.Left + markLength, (graphRect.Top + graphRect.Bottom - rowHeight) / 2,
+                  graphRect.Width / 2 - markLength, rowHeight);
+                textFormat.Alignment = StringAlignment.Near;
+                textFormat.FormatFlags = StringFormatFlags.NoWrap;
+                DrawSolidString(pe.Graphics, timeText, Font, coordinateBrush, backBrush, timeRect, textFormat);
 
-                stringLeft = GetTimeText(leftTime - firstTime + timeDuration);
-                rect3.X = desRect2.Right - desRect2.Width / 2;
-                rect3.Width = desRect2.Width / 2 - markLength;
-                leftFormat.Alignment = StringAlignment.Far;
-                DrawSolidString(pe.Graphics, stringLeft, Font, coordinateBrush, backBrush, rect3, leftFormat);
+                timeText = GetTimeText(leftTime - firstTime + timeDuration);
+                timeRect.X = graphRect.Right - graphRect.Width / 2;
+                timeRect.Width = graphRect.Width / 2 - markLength;
+                textFormat.Alignment = StringAlignment.Far;
+                DrawSolidString(pe.Graphics, timeText, Font, coordinateBrush, backBrush, timeRect, textFormat);
               }
               finally
               {
@@ -1833,28 +1833,28 @@ namespace MonoScan
               }
 
               // Рисуем строки максимальной и минимальной координат зон
-              leftFormat.Alignment = StringAlignment.Near;
-              leftFormat.FormatFlags = StringFormatFlags.NoWrap;
+              textFormat.Alignment = StringAlignment.Near;
+              textFormat.FormatFlags = StringFormatFlags.NoWrap;
               Rectangle upperRect = new Rectangle(
-                desRect2.Left + markLength, desRect2.Top + markLength, desRect2.Width / 2 - markLength, rowHeight);
-              Rectangle lowerRect = new Rectangle(desRect2.Left + markLength, 
-                desRect2.Bottom - n1 * rowHeight - markLength, desRect2.Width / 2 - markLength, rowHeight);
+                graphRect.Left + markLength, graphRect.Top + markLength, graphRect.Width / 2 - markLength, rowHeight);
+              Rectangle lowerRect = new Rectangle(graphRect.Left + markLength, 
+                graphRect.Bottom - rowCount * rowHeight - markLength, graphRect.Width / 2 - markLength, rowHeight);
               for (int index = 0; index < zonesLength; ++index)
               {
                 ZonePaint zonePaint = zonePaints[index];
                 DrawSolidString(
-                  pe.Graphics, zonePaint.maxRangeText, Font, zoneBrushes[index], backBrush, upperRect, leftFormat);
+                  pe.Graphics, zonePaint.maxRangeText, Font, zoneBrushes[index], backBrush, upperRect, textFormat);
                 DrawSolidString(
-                  pe.Graphics, zonePaint.minRangeText, Font, zoneBrushes[index], backBrush, lowerRect, leftFormat);
-                if (index == n1 - 1)
+                  pe.Graphics, zonePaint.minRangeText, Font, zoneBrushes[index], backBrush, lowerRect, textFormat);
+                if (index == rowCount - 1)
                 {
-                  leftFormat.Alignment = StringAlignment.Far;
-                  upperRect.X = desRect2.Right - desRect2.Width / 2;
-                  upperRect.Y = desRect2.Top + markLength;
-                  upperRect.Width = desRect2.Width / 2 - markLength;
-                  lowerRect.X = desRect2.Right - desRect2.Width / 2;
-                  lowerRect.Y = desRect2.Bottom - n1 * rowHeight - markLength;
-                  lowerRect.Width = desRect2.Width / 2 - markLength;
+                  textFormat.Alignment = StringAlignment.Far;
+                  upperRect.X = graphRect.Right - graphRect.Width / 2;
+                  upperRect.Y = graphRect.Top + markLength;
+                  upperRect.Width = graphRect.Width / 2 - markLength;
+                  lowerRect.X = graphRect.Right - graphRect.Width / 2;
+                  lowerRect.Y = graphRect.Bottom - rowCount * rowHeight - markLength;
+                  lowerRect.Width = graphRect.Width / 2 - markLength;
                 }
                 else
                 {
@@ -1870,18 +1870,18 @@ namespace MonoScan
           }
 
           // Размещаем полосы прокручивания
-          int halfScaleScrollWidth = desRect2.Width / 2;
+          int halfScaleScrollWidth = graphRect.Width / 2;
           // The scale bar takes the left half under the graph and the position bar the right half.
           // The height is not set, so each keeps its default height.
-          scaleScrollBar.SetBounds(desRect2.Left, desRect2.Bottom + 1, halfScaleScrollWidth + 1, 0, 
+          scaleScrollBar.SetBounds(graphRect.Left, graphRect.Bottom + 1, halfScaleScrollWidth + 1, 0, 
             BoundsSpecified.X | BoundsSpecified.Y | BoundsSpecified.Width);
           scaleScrollBar.Show();
-          positionScrollBar.SetBounds(desRect2.Left + halfScaleScrollWidth + 1, desRect2.Bottom + 1,
-            desRect2.Width - halfScaleScrollWidth, 0, BoundsSpecified.X | BoundsSpecified.Y | BoundsSpecified.Width);
+          positionScrollBar.SetBounds(graphRect.Left + halfScaleScrollWidth + 1, graphRect.Bottom + 1,
+            graphRect.Width - halfScaleScrollWidth, 0, BoundsSpecified.X | BoundsSpecified.Y | BoundsSpecified.Width);
           positionScrollBar.Show();
 
           // Запоминаем прямоугольник для рисования графика, курсора и боковых надписей
-          graphDrawRectangle = desRect2;
+          graphDrawRectangle = graphRect;
         }
         finally
         {
@@ -1890,7 +1890,7 @@ namespace MonoScan
           {
             zoneBrushes[index].Dispose();
           }
-          leftFormat.Dispose();
+          textFormat.Dispose();
         }
       }
     }
