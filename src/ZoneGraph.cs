@@ -2434,10 +2434,10 @@ namespace MonoScan
       leftTime = newValue;
 
       // Получаем индекс первого элемента графика
-      int beginIndex = GetLeftValuesIndex(leftValueIndex, valuesCount - 1, newValue);
-      if (beginIndex != -1)
+      int newLeftValueIndex = GetLeftValuesIndex(leftValueIndex, valuesCount - 1, newValue);
+      if (newLeftValueIndex != -1)
       {
-        leftValueIndex = beginIndex;
+        leftValueIndex = newLeftValueIndex;
       }
 
       // Получаем индекс последнего элемента графика
@@ -2569,9 +2569,9 @@ namespace MonoScan
 
         // The text starts 5 pixels after the swatch; for right-aligned captions the swatch is on
         // the right and the text ends 5 pixels before it.
-        Rectangle layoutRect1 = new Rectangle(fillRect.Right + 5, layoutRectangle.Top,
+        Rectangle textRect = new Rectangle(fillRect.Right + 5, layoutRectangle.Top,
           layoutRectangle.Width - fillRect.Width - 5, layoutRectangle.Height);
-        graphics.DrawString(s, font, brush, layoutRect1, stringFormat);
+        graphics.DrawString(s, font, brush, textRect, stringFormat);
       }
       else if (stringFormat.Alignment == StringAlignment.Far)
       {
@@ -2587,9 +2587,9 @@ namespace MonoScan
         graphics.DrawLine(pen, fillRect.Right, fillRect.Bottom, fillRect.Right, fillRect.Top);
         graphics.DrawLine(pen, fillRect.Right, fillRect.Bottom, fillRect.Left, fillRect.Bottom);
 
-        Rectangle layoutRect1 = new Rectangle(layoutRectangle.Left, layoutRectangle.Top,
+        Rectangle textRect = new Rectangle(layoutRectangle.Left, layoutRectangle.Top,
           layoutRectangle.Width - fillRect.Width - 5, layoutRectangle.Height);
-        graphics.DrawString(s, font, brush, layoutRect1, stringFormat);
+        graphics.DrawString(s, font, brush, textRect, stringFormat);
       }
     }
 
