@@ -222,13 +222,13 @@ namespace MonoScan {
 
             // Remaining height area for painting the circle and text below for the value
             if (availableRectangle.Bottom - captionRectangle.Bottom < 3f * captionHeight) return;
-            float width = availableRectangle.Width / 2f;
+            float radiusByWidth = availableRectangle.Width / 2f;
             // The arc leaves a 90 degree gap at the bottom. The circle therefore reaches 1 + cos
             // 45, about 1.71, radii down from its top. The 1.07 term adds room for the legend
             // below it. The height is what is left after the caption, the margin and one value
             // line.
-            float height = (availableRectangle.Bottom - captionRectangle.Bottom - vmargin - captionHeight) / (1.07f + (float)Math.Cos(DegreesToRadians((360 - circleAngle) / 2)));
-            float radius = Math.Min(width, height);
+            float radiusByHeight = (availableRectangle.Bottom - captionRectangle.Bottom - vmargin - captionHeight) / (1.07f + (float)Math.Cos(DegreesToRadians((360 - circleAngle) / 2)));
+            float radius = Math.Min(radiusByWidth, radiusByHeight);
             PointF center = new PointF((availableRectangle.Left + availableRectangle.Right) / 2f, (captionRectangle.Bottom + vmargin + availableRectangle.Bottom - radius * (1.07f + (float)Math.Cos(DegreesToRadians((360 - circleAngle) / 2))) - captionHeight) / 2f + radius);
 
             // Path defining the dial circle and the arc together
@@ -265,8 +265,8 @@ namespace MonoScan {
                 // Dial ticks
                 using (Pen pen = new Pen(Color.Black)) {
                     // Precalculated values saving convulted calculations per tick per frame
-                    float radiusTick1 = radius * 0.88f;
-                    float radiusTick2 = radius * 0.94f;
+                    float longTickRadius = radius * 0.88f;
+                    float shortTickRadius = radius * 0.94f;
                     // Twenty-one ticks mark 20 equal steps of 13.5 degrees over the 270 degree
                     // arc. Even ticks are long and odd ticks are short.
                     float anglePart = (float)(DegreesToRadians(circleAngle) / 20);
@@ -275,8 +275,8 @@ namespace MonoScan {
                     // Ticks, alternating long and short
                     for (int i = 0; i < 21; i++) {
                         float tickRadius;
-                        if (i % 2 == 0) tickRadius = radiusTick1;
-                        else tickRadius = radiusTick2;
+                        if (i % 2 == 0) tickRadius = longTickRadius;
+                        else tickRadius = shortTickRadius;
                         // Sin and cos are taken with the sign flipped from the usual form, so an
                         // angle of 45 degrees lands at the lower left of the centre.
                         pe.Graphics.DrawLine(pen, center.X - radius * (float)Math.Sin(radians), center.Y + radius * (float)Math.Cos(radians), center.X - tickRadius * (float)Math.Sin(radians), center.Y + tickRadius * (float)Math.Cos(radians));
@@ -291,12 +291,12 @@ namespace MonoScan {
                     // Needle drawing
                     float angle = GetValueAngle(valuePaint);
                     float arrowRadius = radius * arrowRadiusPer / 100;  // Radius of the needle circle touching the circle at the bottom
-                    float arrowLenght = radius * arrowLengthPer / 100;
+                    float arrowLength = radius * arrowLengthPer / 100;
                     // The needle is built pointing straight down (+Y) from the hub. The rotation
                     // below turns it to the value's angle.
-                    arrowPath.AddLine(center.X - arrowRadius, center.Y, center.X - 1, center.Y + arrowLenght);
-                    arrowPath.AddLine(center.X - 1, center.Y + arrowLenght, center.X + 1, center.Y + arrowLenght);
-                    arrowPath.AddLine(center.X + 1, center.Y + arrowLenght, center.X + arrowRadius, center.Y);
+                    arrowPath.AddLine(center.X - arrowRadius, center.Y, center.X - 1, center.Y + arrowLength);
+                    arrowPath.AddLine(center.X - 1, center.Y + arrowLength, center.X + 1, center.Y + arrowLength);
+                    arrowPath.AddLine(center.X + 1, center.Y + arrowLength, center.X + arrowRadius, center.Y);
                     arrowPath.AddArc(center.X - arrowRadius, center.Y - arrowRadius, 2 * arrowRadius, 2 * arrowRadius, 180, 180);
                     using (Matrix pinMatrix = new Matrix()) {
                         // Straight down is 90 degrees in GDI+, and the arc starts at 135 degrees. So
@@ -328,17 +328,17 @@ namespace MonoScan {
                 float valueRadius = Math.Min(availableRectangle.Width / 2f - sideLen, sideLen / 2);
 
                 // Min range
-                float legendHeight = center.Y + legendMargin + 0.07f * radius;
-                RectangleF minTextRectangle = new RectangleF(center.X - sideLen - valueRadius, legendHeight, 2 * valueRadius, captionRectangle.Height);
+                float legendTop = center.Y + legendMargin + 0.07f * radius;
+                RectangleF minTextRectangle = new RectangleF(center.X - sideLen - valueRadius, legendTop, 2 * valueRadius, captionRectangle.Height);
                 pe.Graphics.DrawString(minRangeText, Font, textBrush, minTextRectangle, centeredFormat);
 
                 // Max range
-                RectangleF maxTextRectangle = new RectangleF(center.X + sideLen - valueRadius, legendHeight, 2 * valueRadius, captionRectangle.Height);
+                RectangleF maxTextRectangle = new RectangleF(center.X + sideLen - valueRadius, legendTop, 2 * valueRadius, captionRectangle.Height);
                 pe.Graphics.DrawString(maxRangeText, Font, textBrush, maxTextRectangle, centeredFormat);
 
                 // Normal range
                 if (normalText != null) {
-                    RectangleF normalTextRectangle = new RectangleF(center.X - sideLen + valueRadius, legendHeight, 2 * (sideLen - valueRadius), captionRectangle.Height);
+                    RectangleF normalTextRectangle = new RectangleF(center.X - sideLen + valueRadius, legendTop, 2 * (sideLen - valueRadius), captionRectangle.Height);
                     pe.Graphics.DrawString(normalText, Font, textBrush, normalTextRectangle, centeredFormat);
                 }
             }
@@ -374,17 +374,17 @@ namespace MonoScan {
                 while (pos2 - pos1 > 1) {
                     // Binary search that keeps points[pos1].X <= value < points[pos2].X. On an
                     // exact match, the matching point and the one after it are used.
-                    int pos0 = (pos1 + pos2) / 2;
-                    Point ptest = points[pos0];
+                    int posMiddle = (pos1 + pos2) / 2;
+                    Point ptest = points[posMiddle];
                     if (value < ptest.X) {
-                        pos2 = pos0;
+                        pos2 = posMiddle;
                     }
                     else if (value > ptest.X) {
-                        pos1 = pos0;
+                        pos1 = posMiddle;
                     }
                     else {
-                        pos1 = pos0;
-                        pos2 = pos0 + 1;
+                        pos1 = posMiddle;
+                        pos2 = posMiddle + 1;
                     }
                 }
             }
