@@ -417,7 +417,7 @@ namespace MonoScan {
         }
 
         protected double DegreesToRadians(double degrees) {
-            return degrees * Math.PI / 180L;
+            return degrees * Math.PI / 180;
         }
     }
 }
