@@ -100,19 +100,19 @@ namespace MonoScan.Indicators
 
 					// arrow
 
-					float arrowWidth = rectIn.Width / 2;
+					float radiusByWidth = rectIn.Width / 2;
 					// This is the largest dial radius that fits below the caption and margin. The
 					// dial needs radius·(1 + cos45°) from its top to the chord, then a 0.07·radius
 					// gap, then one footer line. For example, with 100 px of space and a 15 px
 					// footer, (100 − 15) / 1.777 ≈ 47.8.
-					float arrowDiameter = 
+					float radiusByHeight = 
 						(rectIn.Bottom - rectCaption.Bottom - marginVertical - footerHeight) / 
 						(1.07f + (float)Math.Cos(DegreesToRadians(45)));
 
-					float radius = Math.Min(arrowWidth, arrowDiameter);
-					float arrowRectMaxWidth = radius * (float)Math.Cos(DegreesToRadians(45));
+					float radius = Math.Min(radiusByWidth, radiusByHeight);
+					float chordDistance = radius * (float)Math.Cos(DegreesToRadians(45));
 
-					float aForRectMaxWidth = radius * (float)Math.Sin(DegreesToRadians(45));
+					float halfChordLength = radius * (float)Math.Sin(DegreesToRadians(45));
 
 					// Centres the block of radius·(1.07 + cos45°) + footerHeight vertically in the
 					// space below the caption. Adding the radius then moves from the block's top
@@ -169,10 +169,10 @@ namespace MonoScan.Indicators
 
 					pe.Graphics.DrawLine(
 						pen,
-						centerOfCircle.X - aForRectMaxWidth,
-						centerOfCircle.Y + arrowRectMaxWidth,
-						centerOfCircle.X + aForRectMaxWidth,
-						centerOfCircle.Y + arrowRectMaxWidth
+						centerOfCircle.X - halfChordLength,
+						centerOfCircle.Y + chordDistance,
+						centerOfCircle.X + halfChordLength,
+						centerOfCircle.Y + chordDistance
 						);
 
 					// ticks
@@ -258,7 +258,7 @@ namespace MonoScan.Indicators
 						{
 							RectangleF rectValue = new RectangleF(
 								rectIn.Left,
-								centerOfCircle.Y + (arrowRectMaxWidth - footerHeight) / 2,
+								centerOfCircle.Y + (chordDistance - footerHeight) / 2,
 								rectIn.Width,
 								footerHeight);
 
@@ -267,13 +267,13 @@ namespace MonoScan.Indicators
 
 						// Caps the label width so the min and max labels stay inside the control.
 						// It also keeps them clear of the normal-range label between them.
-						float maxMinWidth = Math.Min(rectIn.Width / 2 - aForRectMaxWidth, aForRectMaxWidth / 2);
-						float minValuesTop = centerOfCircle.Y + arrowRectMaxWidth + 0.07f * radius;
+						float maxMinWidth = Math.Min(rectIn.Width / 2 - halfChordLength, halfChordLength / 2);
+						float minValuesTop = centerOfCircle.Y + chordDistance + 0.07f * radius;
 
 						// min range text
 
 						RectangleF rectMinRange = new RectangleF(
-							centerOfCircle.X - aForRectMaxWidth - maxMinWidth,
+							centerOfCircle.X - halfChordLength - maxMinWidth,
 							minValuesTop,
 							2 * maxMinWidth,
 							footerHeight);
@@ -283,7 +283,7 @@ namespace MonoScan.Indicators
 						// max range text
 
 						RectangleF rectMaxRange = new RectangleF(
-							centerOfCircle.X + aForRectMaxWidth - maxMinWidth,
+							centerOfCircle.X + halfChordLength - maxMinWidth,
 							minValuesTop,
 							2 * maxMinWidth,
 							footerHeight);
@@ -295,9 +295,9 @@ namespace MonoScan.Indicators
 						if (normalText != null)
 						{
 							RectangleF rectNormalRange = new RectangleF(
-								centerOfCircle.X - aForRectMaxWidth + maxMinWidth,
+								centerOfCircle.X - halfChordLength + maxMinWidth,
 								minValuesTop,
-								2 * (aForRectMaxWidth - maxMinWidth),
+								2 * (halfChordLength - maxMinWidth),
 								footerHeight);
 
 							pe.Graphics.DrawString(normalText, Font, brushText, rectNormalRange, strFormat);
