@@ -179,31 +179,31 @@ namespace MonoScan.Indicators
 
 					radius -= 1;
 
-					float longerRadius = radius * 0.9f;
-					float shorterRadius = radius * 0.95f;
+					float longTickRadius = radius * 0.9f;
+					float shortTickRadius = radius * 0.95f;
 
 					// 270° / 20 gives 13.5° between the 21 ticks, so ticks 0 and 20 sit on the
 					// dial ends.
-					float routeInRadian = (float)(DegreesToRadians(circleAngle) / 20);
+					float tickStepRadians = (float)(DegreesToRadians(circleAngle) / 20);
 					// Tick angles are measured clockwise from straight down, so 45° here is the
 					// same lower-left point as 135° in the arcs.
-					float startAngleRad = (float)DegreesToRadians(45);
+					float tickAngleRad = (float)DegreesToRadians(45);
 					
 					pen.Color = SystemColors.ControlDark;
 
 					for (int i = 0; i <= 20; i++)
 					{
 						// Even ticks stop at 0.9·radius, so they are longer than odd ticks.
-						float r = i % 2 == 0 ? longerRadius : shorterRadius;
+						float r = i % 2 == 0 ? longTickRadius : shortTickRadius;
 						pe.Graphics.DrawLine(
 							pen,
-							centerOfCircle.X - radius * (float)Math.Sin(startAngleRad),
-							centerOfCircle.Y + radius * (float)Math.Cos(startAngleRad),
-							centerOfCircle.X - r * (float)Math.Sin(startAngleRad),
-							centerOfCircle.Y + r * (float)Math.Cos(startAngleRad)
+							centerOfCircle.X - radius * (float)Math.Sin(tickAngleRad),
+							centerOfCircle.Y + radius * (float)Math.Cos(tickAngleRad),
+							centerOfCircle.X - r * (float)Math.Sin(tickAngleRad),
+							centerOfCircle.Y + r * (float)Math.Cos(tickAngleRad)
 							);
 
-						startAngleRad += routeInRadian;
+						tickAngleRad += tickStepRadians;
 					}
 
 					// arrow
