@@ -180,9 +180,9 @@ namespace MonoScan.Indicators
                             }
                             // The outline is drawn after the fills so the segments do not cover
                             // it.
-                            using (Pen brPen = new Pen(Color.Black))
+                            using (Pen penOutline = new Pen(Color.Black))
                             {
-                                g.DrawRectangle(brPen, rcBar);
+                                g.DrawRectangle(penOutline, rcBar);
                             }
                             using (Font fontBold = new Font(
                                 Font.Name, Font.Size, Font.Style | FontStyle.Bold))
