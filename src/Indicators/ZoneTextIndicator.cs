@@ -198,25 +198,25 @@ namespace MonoScan.Indicators
       {
         /// draw 3D border
 
-        Rectangle    lraim                     = new Rectangle(lrect.Left + 1, lrect.Top + 1, lrect.Width - 2, lrect.Height - 2);
+        Rectangle    lborder                   = new Rectangle(lrect.Left + 1, lrect.Top + 1, lrect.Width - 2, lrect.Height - 2);
 
-        pe.Graphics.DrawLine(lpen, lraim.Left, lraim.Bottom, lraim.Left, lraim.Top);
-        pe.Graphics.DrawLine(lpen, lraim.Left, lraim.Top, lraim.Right, lraim.Top);
+        pe.Graphics.DrawLine(lpen, lborder.Left, lborder.Bottom, lborder.Left, lborder.Top);
+        pe.Graphics.DrawLine(lpen, lborder.Left, lborder.Top, lborder.Right, lborder.Top);
 
         lpen.Color                             = SystemColors.ControlDark;
-        pe.Graphics.DrawLine(lpen, lraim.Right, lraim.Top, lraim.Right, lraim.Bottom);
-        pe.Graphics.DrawLine(lpen, lraim.Right, lraim.Bottom, lraim.Left, lraim.Bottom);
+        pe.Graphics.DrawLine(lpen, lborder.Right, lborder.Top, lborder.Right, lborder.Bottom);
+        pe.Graphics.DrawLine(lpen, lborder.Right, lborder.Bottom, lborder.Left, lborder.Bottom);
 
         /// draw inside
 
-        float        lmargin                   = lraim.Width * marginPer / 100;
+        float        lmarginx                  = lborder.Width * marginPer / 100;
         // Both margins use integer division before becoming float, so a 98-pixel width gives 4,
         // not 4.9.
-        float        lmarginy                  = lraim.Height * marginPer / 100;
+        float        lmarginy                  = lborder.Height * marginPer / 100;
 
-        if (lraim.Height < 2 * lmarginy || lraim.Width < 2 * lmargin) return;
+        if (lborder.Height < 2 * lmarginy || lborder.Width < 2 * lmarginx) return;
 
-        RectangleF   lraim1                    = new RectangleF(lraim.Left + lmargin, lraim.Top + lmarginy, lraim.Width - 2 * lmargin, lraim.Height - 2 * lmarginy);
+        RectangleF   linner                    = new RectangleF(lborder.Left + lmarginx, lborder.Top + lmarginy, lborder.Width - 2 * lmarginx, lborder.Height - 2 * lmarginy);
 
         using (Brush lbrush    = new SolidBrush(SystemColors.WindowText))
         using (Font  lcaptionFont = new Font(this.Font.FontFamily, CaptionFontSize))
@@ -229,24 +229,24 @@ namespace MonoScan.Indicators
         float            lheight               = lsize.Height;
 
         // Stop if not even the caption line fits.
-        if (lraim1.Height < lheight) return;
+        if (linner.Height < lheight) return;
 
         lformat.Alignment                      = StringAlignment.Center;
         lformat.LineAlignment                  = StringAlignment.Center;
         lformat.FormatFlags                    = StringFormatFlags.NoWrap;
         
-        RectangleF       lrect1                = new RectangleF(lraim1.Left, lraim1.Top, lraim1.Width, lheight);
+        RectangleF       lrect1                = new RectangleF(linner.Left, linner.Top, linner.Width, lheight);
 
         pe.Graphics.DrawString(caption, lcaptionFont, lbrush, lrect1, lformat);
 
         float            lsizex                = pe.Graphics.MeasureString(@"X", this.Font).Height;
         float            lsizey                = heightPer * lsizex / 100;
-        float            lsizex1               = widthPer * lraim1.Width / 100;
+        float            lsizex1               = widthPer * linner.Width / 100;
 
         // The value box needs the caption line, one margin gap and its own height.
-        if (lraim1.Height < lheight + lmarginy + lsizey) return;
+        if (linner.Height < lheight + lmarginy + lsizey) return;
 
-        RectangleF       lrect2                = new RectangleF(lraim1.Left + (lraim1.Width - lsizex1) / 2, (lraim1.Top + lheight + lmarginy + lraim1.Bottom - lsizey) / 2, lsizex1, lsizey);
+        RectangleF       lrect2                = new RectangleF(linner.Left + (linner.Width - lsizex1) / 2, (linner.Top + lheight + lmarginy + linner.Bottom - lsizey) / 2, lsizex1, lsizey);
         // A 70 by 22 box gives a radius of 4.4.
         float            lcornerRadius         = cornerRadiusPer * Math.Min(lsizex1, lsizey) / 100;
         
