@@ -226,62 +226,62 @@ namespace MonoScan.Indicators
         // Measuring one letter gives the height of a single caption line; the width is ignored.
         SizeF            lsize                 = pe.Graphics.MeasureString(@"X", lcaptionFont);
 
-        float            lheight               = lsize.Height;
+        float            lcaptionHeight        = lsize.Height;
 
         // Stop if not even the caption line fits.
-        if (linner.Height < lheight) return;
+        if (linner.Height < lcaptionHeight) return;
 
         lformat.Alignment                      = StringAlignment.Center;
         lformat.LineAlignment                  = StringAlignment.Center;
         lformat.FormatFlags                    = StringFormatFlags.NoWrap;
         
-        RectangleF       lrect1                = new RectangleF(linner.Left, linner.Top, linner.Width, lheight);
+        RectangleF       lcaptionRect          = new RectangleF(linner.Left, linner.Top, linner.Width, lcaptionHeight);
 
-        pe.Graphics.DrawString(caption, lcaptionFont, lbrush, lrect1, lformat);
+        pe.Graphics.DrawString(caption, lcaptionFont, lbrush, lcaptionRect, lformat);
 
-        float            lsizex                = pe.Graphics.MeasureString(@"X", this.Font).Height;
-        float            lsizey                = heightPer * lsizex / 100;
-        float            lsizex1               = widthPer * linner.Width / 100;
+        float            ltextHeight           = pe.Graphics.MeasureString(@"X", this.Font).Height;
+        float            lboxHeight            = heightPer * ltextHeight / 100;
+        float            lboxWidth             = widthPer * linner.Width / 100;
 
         // The value box needs the caption line, one margin gap and its own height.
-        if (linner.Height < lheight + lmarginy + lsizey) return;
+        if (linner.Height < lcaptionHeight + lmarginy + lboxHeight) return;
 
-        RectangleF       lrect2                = new RectangleF(linner.Left + (linner.Width - lsizex1) / 2, (linner.Top + lheight + lmarginy + linner.Bottom - lsizey) / 2, lsizex1, lsizey);
+        RectangleF       lboxRect              = new RectangleF(linner.Left + (linner.Width - lboxWidth) / 2, (linner.Top + lcaptionHeight + lmarginy + linner.Bottom - lboxHeight) / 2, lboxWidth, lboxHeight);
         // A 70 by 22 box gives a radius of 4.4.
-        float            lcornerRadius         = cornerRadiusPer * Math.Min(lsizex1, lsizey) / 100;
+        float            lcornerRadius         = cornerRadiusPer * Math.Min(lboxWidth, lboxHeight) / 100;
         
         // Only a String reading gets a white fill.
         if (value.Type == ValueType.String)
         using (GraphicsPath lpath = new GraphicsPath())
         {
-          lpath.AddArc(lrect2.Left, lrect2.Top, 2 * lcornerRadius, 2 * lcornerRadius, 180, 90);
-          lpath.AddLine(lrect2.Left + lcornerRadius, lrect2.Top, lrect2.Right - lcornerRadius, lrect2.Top);
-          lpath.AddArc(lrect2.Right - 2 * lcornerRadius, lrect2.Top, 2 * lcornerRadius, 2 * lcornerRadius, 270, 90);
-          lpath.AddLine(lrect2.Right, lrect2.Top + lcornerRadius, lrect2.Right, lrect2.Bottom - lcornerRadius);
-          lpath.AddArc(lrect2.Right - 2 * lcornerRadius, lrect2.Bottom - 2 * lcornerRadius, 2 * lcornerRadius, 2 * lcornerRadius, 0, 90);
-          lpath.AddLine(lrect2.Right - lcornerRadius, lrect2.Bottom, lrect2.Left + lcornerRadius, lrect2.Bottom);
-          lpath.AddArc(lrect2.Left, lrect2.Bottom - 2 * lcornerRadius, 2 * lcornerRadius, 2 * lcornerRadius, 90, 90);
-          lpath.AddLine(lrect2.Left, lrect2.Bottom - lcornerRadius, lrect2.Left, lrect2.Top + lcornerRadius);
+          lpath.AddArc(lboxRect.Left, lboxRect.Top, 2 * lcornerRadius, 2 * lcornerRadius, 180, 90);
+          lpath.AddLine(lboxRect.Left + lcornerRadius, lboxRect.Top, lboxRect.Right - lcornerRadius, lboxRect.Top);
+          lpath.AddArc(lboxRect.Right - 2 * lcornerRadius, lboxRect.Top, 2 * lcornerRadius, 2 * lcornerRadius, 270, 90);
+          lpath.AddLine(lboxRect.Right, lboxRect.Top + lcornerRadius, lboxRect.Right, lboxRect.Bottom - lcornerRadius);
+          lpath.AddArc(lboxRect.Right - 2 * lcornerRadius, lboxRect.Bottom - 2 * lcornerRadius, 2 * lcornerRadius, 2 * lcornerRadius, 0, 90);
+          lpath.AddLine(lboxRect.Right - lcornerRadius, lboxRect.Bottom, lboxRect.Left + lcornerRadius, lboxRect.Bottom);
+          lpath.AddArc(lboxRect.Left, lboxRect.Bottom - 2 * lcornerRadius, 2 * lcornerRadius, 2 * lcornerRadius, 90, 90);
+          lpath.AddLine(lboxRect.Left, lboxRect.Bottom - lcornerRadius, lboxRect.Left, lboxRect.Top + lcornerRadius);
 
-          using (Brush lbrush2     = new SolidBrush(Color.White))
-            pe.Graphics.FillPath(lbrush2, lpath);
+          using (Brush lwhiteBrush = new SolidBrush(Color.White))
+            pe.Graphics.FillPath(lwhiteBrush, lpath);
         }
 
         // Dark top and left with light right and bottom make the value box look sunken, the
         // reverse of the outer border.
         lpen.Color           = SystemColors.ControlDark;
-        pe.Graphics.DrawLine(lpen, lrect2.Left, lrect2.Bottom - lcornerRadius, lrect2.Left, lrect2.Top + lcornerRadius);
-        pe.Graphics.DrawArc(lpen, lrect2.Left, lrect2.Top, 2 * lcornerRadius, 2 * lcornerRadius, 180, 90);
-        pe.Graphics.DrawLine(lpen, lrect2.Left + lcornerRadius, lrect2.Top, lrect2.Right - lcornerRadius, lrect2.Top);
-        pe.Graphics.DrawArc(lpen, lrect2.Right - 2 * lcornerRadius, lrect2.Top, 2 * lcornerRadius, 2 * lcornerRadius, 270, 90);
+        pe.Graphics.DrawLine(lpen, lboxRect.Left, lboxRect.Bottom - lcornerRadius, lboxRect.Left, lboxRect.Top + lcornerRadius);
+        pe.Graphics.DrawArc(lpen, lboxRect.Left, lboxRect.Top, 2 * lcornerRadius, 2 * lcornerRadius, 180, 90);
+        pe.Graphics.DrawLine(lpen, lboxRect.Left + lcornerRadius, lboxRect.Top, lboxRect.Right - lcornerRadius, lboxRect.Top);
+        pe.Graphics.DrawArc(lpen, lboxRect.Right - 2 * lcornerRadius, lboxRect.Top, 2 * lcornerRadius, 2 * lcornerRadius, 270, 90);
         lpen.Color           = SystemColors.ControlLightLight;
-        pe.Graphics.DrawLine(lpen, lrect2.Right, lrect2.Top + lcornerRadius, lrect2.Right, lrect2.Bottom - lcornerRadius);
-        pe.Graphics.DrawArc(lpen, lrect2.Right - 2 * lcornerRadius, lrect2.Bottom - 2 * lcornerRadius, 2 * lcornerRadius, 2 * lcornerRadius, 0, 90);
-        pe.Graphics.DrawLine(lpen, lrect2.Right - lcornerRadius, lrect2.Bottom, lrect2.Left + lcornerRadius, lrect2.Bottom);
-        pe.Graphics.DrawArc(lpen, lrect2.Left, lrect2.Bottom - 2 * lcornerRadius, 2 * lcornerRadius, 2 * lcornerRadius, 90, 90);
+        pe.Graphics.DrawLine(lpen, lboxRect.Right, lboxRect.Top + lcornerRadius, lboxRect.Right, lboxRect.Bottom - lcornerRadius);
+        pe.Graphics.DrawArc(lpen, lboxRect.Right - 2 * lcornerRadius, lboxRect.Bottom - 2 * lcornerRadius, 2 * lcornerRadius, 2 * lcornerRadius, 0, 90);
+        pe.Graphics.DrawLine(lpen, lboxRect.Right - lcornerRadius, lboxRect.Bottom, lboxRect.Left + lcornerRadius, lboxRect.Bottom);
+        pe.Graphics.DrawArc(lpen, lboxRect.Left, lboxRect.Bottom - 2 * lcornerRadius, 2 * lcornerRadius, 2 * lcornerRadius, 90, 90);
 
         using (Font  lvalueFont   = new Font(this.Font, this.Font.Style | FontStyle.Bold))
-          pe.Graphics.DrawString(valuePaint, lvalueFont, lbrush, lrect2, lformat);
+          pe.Graphics.DrawString(valuePaint, lvalueFont, lbrush, lboxRect, lformat);
 
         }
       }
