@@ -107,18 +107,18 @@ namespace MonoScan.Indicators
 			{
 				// Builds the mask of bit positions that have descriptions; any index outside 0..31
 				// rejects the whole array before the current bits change. A null array means no bits.
-				uint thisMask = 0;
+				uint newMask = 0;
 				for (int index = 0; value != null && index < value.Length; index++)
 				{
 					int bitIndex = value[index].Index;
 					if (bitIndex < 0 || bitIndex > 31)
 						throw new ArgumentException("Invalid bits array");
 
-					thisMask |= (uint)(1 << bitIndex);
+					newMask |= (uint)(1 << bitIndex);
 				}
 
 				this.bits = value;
-				this.mask = thisMask;
+				this.mask = newMask;
 
 				this.UpdatePaint();
 			}
