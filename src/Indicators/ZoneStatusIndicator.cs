@@ -342,25 +342,25 @@ namespace MonoScan.Indicators
 
 						// Space below the caption is split into bitCount + 1 equal rows: one per
 						// bit and the last for the value text.
-						float indicatorHeight = (clientRect.Height - captionRect.Height - topMargin) / (bitCount + 1);
+						float rowHeight = (clientRect.Height - captionRect.Height - topMargin) / (bitCount + 1);
 
-						float indicatorCenterHeight = ZoneStatusIndicator.bitHeightPer * textHeight / 100;
-						float indicatorCenterWidth  = ZoneStatusIndicator.bitWidthPer * clientRect.Width / 100;
+						float cellHeight = ZoneStatusIndicator.bitHeightPer * textHeight / 100;
+						float cellWidth  = ZoneStatusIndicator.bitWidthPer * clientRect.Width / 100;
 
 						// Cells are drawn only if every row can hold a full-height cell; otherwise
 						// only the value text is centred in the remaining space, if a single text
 						// line fits.
-						if (clientRect.Height >= captionRect.Height + topMargin + (bitCount + 1) * indicatorCenterHeight)
+						if (clientRect.Height >= captionRect.Height + topMargin + (bitCount + 1) * cellHeight)
 						{
 							// calculate centered rectangle
-							RectangleF centeredRect = new RectangleF(clientRect.Left + (clientRect.Width - indicatorCenterWidth) / 2,
-								clientRect.Top + captionRect.Height + topMargin + (indicatorHeight - indicatorCenterHeight) / 2,
-								indicatorCenterWidth, indicatorCenterHeight);
+							RectangleF centeredRect = new RectangleF(clientRect.Left + (clientRect.Width - cellWidth) / 2,
+								clientRect.Top + captionRect.Height + topMargin + (rowHeight - cellHeight) / 2,
+								cellWidth, cellHeight);
 
 							// create rounded rectangle
 							// Corner radius is 20% of the smaller cell side; e.g. a cell 14 high
 							// and 100 wide gives a radius of 2.8.
-							float cornerRadius = ZoneStatusIndicator.cornerRadiusPer * Math.Min(indicatorCenterHeight, indicatorCenterWidth) /  100;
+							float cornerRadius = ZoneStatusIndicator.cornerRadiusPer * Math.Min(cellHeight, cellWidth) /  100;
 							roundPath.AddArc(centeredRect.Left,                       centeredRect.Top,                        2 * cornerRadius, 2 * cornerRadius, 180, 90);
 							roundPath.AddLine(centeredRect.Left + cornerRadius,       centeredRect.Top, centeredRect.Right - cornerRadius, centeredRect.Top);
 							roundPath.AddArc(centeredRect.Right - 2 * cornerRadius,   centeredRect.Top,                        2 * cornerRadius, 2 * cornerRadius, 270, 90);
@@ -387,7 +387,7 @@ namespace MonoScan.Indicators
 							// After each cell the paths move down by one row; centeredRect is
 							// moved by the same amount, so after the loop it sits on the final row
 							// where the value text goes.
-							matrix.Translate(0, indicatorHeight);
+							matrix.Translate(0, rowHeight);
 
 							using (Brush inactiveBrush = new SolidBrush(Color.White))
 							{
@@ -418,7 +418,7 @@ namespace MonoScan.Indicators
 										// paint string
 										pe.Graphics.DrawString(bit.Description, this.Font, textBrush, centeredRect, format);
 
-										centeredRect.Y += indicatorHeight;
+										centeredRect.Y += rowHeight;
 
 										roundPath.Transform(matrix);
 										lineTopPath.Transform(matrix);
@@ -437,8 +437,8 @@ namespace MonoScan.Indicators
 							using (Font indicatorFont = new Font(this.Font, this.Font.Style | FontStyle.Bold))
 							{
 								// paint indicator rectangles
-								RectangleF indicatorRect = new RectangleF(clientRect.Left + (clientRect.Width - indicatorCenterWidth) / 2,
-									(clientRect.Top + captionRect.Height + topMargin + clientRect.Bottom - textHeight) / 2, indicatorCenterWidth, textHeight);
+								RectangleF indicatorRect = new RectangleF(clientRect.Left + (clientRect.Width - cellWidth) / 2,
+									(clientRect.Top + captionRect.Height + topMargin + clientRect.Bottom - textHeight) / 2, cellWidth, textHeight);
 
 								pe.Graphics.DrawString(this.valueText, indicatorFont, textBrush, indicatorRect, format);
 							}
