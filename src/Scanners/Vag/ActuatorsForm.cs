@@ -542,7 +542,7 @@ namespace MonoScan.Scanners.Vag
                 }
                 zoneGraph.AddValues(time, graphZones);
             }
-            else if ((uint)status >= 0x100)
+            else if (status >= MonoComm.Status.Error)
             {
                 zonesAvailable = false;
                 // Update basic measurements

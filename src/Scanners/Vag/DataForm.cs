@@ -462,7 +462,7 @@ namespace MonoScan.Scanners.Vag
 						break;
 					}
 					else
-						if ((uint)status < 0x100)
+						if (status < MonoComm.Status.Error)
 						throw new MonoComm.Exception(status);
 
 					dataSize += BlockSize;

@@ -128,14 +128,14 @@ namespace MonoScan.Scanners.Vag
             // then skips StopDiagnosticSession.
             Status status = Iso.StartDiagnosticSession(Iso.DiagnosticSessionMode.ExtendedDiagnostics);
             if (status == Status.Success) diagnosticSessionMode = Iso.DiagnosticSessionMode.ExtendedDiagnostics;
-            else if ((int)status < 0x100) throw new MonoComm.Exception(status);
+            else if (status < Status.Error) throw new MonoComm.Exception(status);
             Iso.Capabilities newCapabilities;
             // When capabilities cannot be read and the status is 0x100 or higher, a fixed set is
             // assumed instead, so group measurements and actuator tests stay available; a status
             // below 0x100 aborts Execute before base.Execute runs.
             status = Iso.ReadCapabilities(out newCapabilities);
             if (status == Status.Success) capabilities = newCapabilities;
-            else if ((int)status >= 0x100) // ignore error
+            else if (status >= Status.Error) // ignore error
                 capabilities = Iso.Capabilities.Syncro | Iso.Capabilities.ClearAll | Iso.Capabilities.GroupMeasurements
                     | Iso.Capabilities.ActuatorTest | Iso.Capabilities.ReadSingle | Iso.Capabilities.ClearSingle;
             else throw new MonoComm.Exception(status);
@@ -149,7 +149,7 @@ namespace MonoScan.Scanners.Vag
                 Status status = Iso.TesterPresent();
                 // Only status codes below 0x100 are treated as failures here, matching the
                 // threshold used in Execute; higher codes are passed over and idling continues.
-                if (status != Status.Success && (int)status < 0x100) throw new MonoComm.Exception(status);
+                if (status != Status.Success && status < Status.Error) throw new MonoComm.Exception(status);
                 base.OnIdle();
             }
             catch (Exception x)
