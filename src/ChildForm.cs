@@ -49,7 +49,7 @@ namespace MonoScan
 			get
 			{
 				CreateParams createParams = base.CreateParams;
-				createParams.ClassStyle |= Win32.CS_HREDRAW | Win32.CS_VREDRAW; // CS_HREDRAW | CS_VREDRAW
+				createParams.ClassStyle |= Win32.CS_HREDRAW | Win32.CS_VREDRAW;
 				return createParams;
 			}
 		}
