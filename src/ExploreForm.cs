@@ -938,7 +938,7 @@ namespace MonoScan
 			{
 				MonoComm.Status     status;
 				string              usedStartCommType;
-				uint                supportedBaudRate      = 0;
+				uint                blockCharTime          = 0;
 
 				// SlowFast tries slow then fast, FastSlow tries fast then slow; the fallback happens
 				// only on ReceiveNoAnswer. usedStartCommType records the init that produced the
@@ -947,37 +947,37 @@ namespace MonoScan
 				{
 					usedStartCommType = "Slow";
 					// Try slow first
-					status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.SlowInit, systemCode, out supportedBaudRate);
+					status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.SlowInit, systemCode, out blockCharTime);
 					if(status ==  MonoComm.Status.ReceiveNoAnswer)
 					{
 						// Try fast next
 						usedStartCommType = "Fast";
-						status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.FastInit, systemCode, out supportedBaudRate);
+						status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.FastInit, systemCode, out blockCharTime);
 					}
 				}
 				else if(startCommType == StartCommType.FastSlow)
 				{
 					usedStartCommType = "Fast";
 					// Try fast first
-					status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.FastInit, systemCode, out supportedBaudRate);
+					status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.FastInit, systemCode, out blockCharTime);
 					if(status ==  MonoComm.Status.ReceiveNoAnswer)
 					{
 						// Try slow next
 						usedStartCommType = "Slow";
-						status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.SlowInit, systemCode, out supportedBaudRate);
+						status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.SlowInit, systemCode, out blockCharTime);
 					}
 				}
 				else if(startCommType == StartCommType.Slow)
 				{
 					// Try slow
 					usedStartCommType = "Slow";
-					status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.SlowInit, systemCode, out supportedBaudRate);
+					status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.SlowInit, systemCode, out blockCharTime);
 				}
 				else
 				{
 					// Try fast
 					usedStartCommType = "Fast";
-					status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.FastInit, systemCode, out supportedBaudRate);
+					status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.FastInit, systemCode, out blockCharTime);
 				}
 
 				if(status == MonoComm.Status.Success)
