@@ -688,7 +688,7 @@ namespace MonoScan
 					if(startCommType != StartCommType.Fast && supportedBaudRate == 10400)
 					{
 						// Try KW2000 slow 10400
-						status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.SlowInit, systemCode, out supportedBaudRate);
+						status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.SlowInit, systemCode, out blockCharTime);
 						if(status == MonoComm.Status.Success)
 						{
 							MonoComm.Vag.Iso.IdentificationGeneral identificationGeneral;
@@ -810,7 +810,7 @@ namespace MonoScan
 					if(startCommType != StartCommType.Slow)
 					{
 						// Try KW2000 fast
-						status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.FastInit, systemCode, out supportedBaudRate);
+						status = MonoComm.Vag.Iso.StartCommunication(commPortName, MonoComm.Iso.StartCommType.FastInit, systemCode, out blockCharTime);
 						if(status == MonoComm.Status.Success)
 						{
 							MonoComm.Vag.Iso.IdentificationGeneral identificationGeneral;
