@@ -1408,8 +1408,7 @@ namespace MonoScan
 							XmlNode mainXmlNode = Configuration.FindXmlNode(xmlDocument, "MonoScan");
 							if(mainXmlNode == null)
 							{
-								string text = string.Format("'{0}' is not a valid MonoScan configuration file", fileName);
-								throw new Exception(text);
+								throw new Exception(string.Format("'{0}' is not a valid MonoScan configuration file", fileName));
 							}
 							// The version comes from SchemaVersion, then Version, and defaults to
 							// "1". Only "10" is accepted, so older files are refused rather than
@@ -1425,8 +1424,7 @@ namespace MonoScan
 							}
 							if(schemaVersion != "10")
 							{
-								string text = string.Format("MonoScan configuration schema version is invalid {0} vs {1}", schemaVersion, "10");
-								throw new Exception(text);
+								throw new Exception(string.Format("MonoScan configuration schema version is invalid {0} vs {1}", schemaVersion, "10"));
 							}
 
 							// Get or create "Vag" child node
