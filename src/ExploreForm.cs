@@ -1422,9 +1422,9 @@ namespace MonoScan
 							{
 								schemaVersion = "1";
 							}
-							if(schemaVersion != "10")
+							if(schemaVersion != MainForm.currentConfigurationVersion)
 							{
-								throw new Exception(string.Format("MonoScan configuration schema version is invalid {0} vs {1}", schemaVersion, "10"));
+								throw new Exception(string.Format("MonoScan configuration schema version is invalid {0} vs {1}", schemaVersion, MainForm.currentConfigurationVersion));
 							}
 
 							// Get or create "Vag" child node
@@ -1486,7 +1486,7 @@ namespace MonoScan
 					else
 					{
 						XmlNode mainXmlNode = Configuration.CreateRootXmlNode(xmlDocument, "MonoScan");
-						Configuration.CreateXmlNodeAttribute(mainXmlNode, "SchemaVersion", "10");
+						Configuration.CreateXmlNodeAttribute(mainXmlNode, "SchemaVersion", MainForm.currentConfigurationVersion);
 						XmlNode vagXmlNode = Configuration.CreateChildXmlNodes(mainXmlNode, "Vag");
 						Configuration.CreateChildXmlComment(vagXmlNode, "Automatically generated systems");
 						vagXmlNode.AppendChild(systemsXmlNode);
