@@ -1379,18 +1379,18 @@ namespace MonoScan
 
             // Check if explicit communications protocol specified for this system
             Protocol commProtocol;
-            string protocol = Configuration.FindXmlNodeAttribute(systemXmlNode, "Protocol");
+            string protocolText = Configuration.FindXmlNodeAttribute(systemXmlNode, "Protocol");
             // A per-system Protocol attribute overrides the global protocol setting. Any value
             // other than Kw2000 or Kw1281 (compared case-insensitively) throws.
-            if (protocol != null) {
-                if (string.Equals(protocol, "Kw2000", StringComparison.OrdinalIgnoreCase)) {
+            if (protocolText != null) {
+                if (string.Equals(protocolText, "Kw2000", StringComparison.OrdinalIgnoreCase)) {
                     commProtocol = MonoScan.Protocol.Vag2000;
                 }
-                else if (string.Equals(protocol, "Kw1281", StringComparison.OrdinalIgnoreCase)) {
+                else if (string.Equals(protocolText, "Kw1281", StringComparison.OrdinalIgnoreCase)) {
                     commProtocol = MonoScan.Protocol.Vag1281;
                 }
                 else {
-                    throw new Exception(String.Format("Communication protocol is invalid : '{0}'", protocol));
+                    throw new Exception(String.Format("Communication protocol is invalid : '{0}'", protocolText));
                 }
             }
             else {
@@ -1630,16 +1630,16 @@ namespace MonoScan
             StartCommType commType;
             // A per-system StartCommType can only force Slow or Fast. The SlowFast and FastSlow
             // fallbacks come only from the global setting.
-            string startCommType = Configuration.FindXmlNodeAttribute(systemXmlNode, "StartCommType");
-            if (startCommType != null) {
-                if (string.Equals(startCommType, "Slow", StringComparison.OrdinalIgnoreCase)) {
+            string startCommTypeText = Configuration.FindXmlNodeAttribute(systemXmlNode, "StartCommType");
+            if (startCommTypeText != null) {
+                if (string.Equals(startCommTypeText, "Slow", StringComparison.OrdinalIgnoreCase)) {
                     commType = MonoScan.StartCommType.Slow;
                 }
-                else if (string.Equals(startCommType, "Fast", StringComparison.OrdinalIgnoreCase)) {
+                else if (string.Equals(startCommTypeText, "Fast", StringComparison.OrdinalIgnoreCase)) {
                     commType = MonoScan.StartCommType.Fast;
                 }
                 else {
-                    throw new Exception(String.Format("Start communication type is invalid : '{0}'", startCommType));
+                    throw new Exception(String.Format("Start communication type is invalid : '{0}'", startCommTypeText));
                 }
             }
             else {
