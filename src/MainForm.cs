@@ -2750,8 +2750,8 @@ namespace MonoScan
             // KW2000 options
             XmlNode kw2000XmlNode = Configuration.FindXmlNode(optionsXmlNode, "Kw2000");
             if (kw2000XmlNode != null) {
-                string startCommType = Configuration.GetXmlNodeAttribute(kw2000XmlNode, "StartCommType");
-                this.startCommType = (StartCommType)Enum.Parse(typeof(StartCommType), startCommType);
+                string startCommTypeText = Configuration.GetXmlNodeAttribute(kw2000XmlNode, "StartCommType");
+                this.startCommType = (StartCommType)Enum.Parse(typeof(StartCommType), startCommTypeText);
                 monoCommSettings.iso.blockTimeout = uint.Parse(Configuration.GetXmlNodeAttribute(kw2000XmlNode, "BlockTimeout"));
                 monoCommSettings.iso.byteTimeout = uint.Parse(Configuration.GetXmlNodeAttribute(kw2000XmlNode, "ByteTimeout"));
                 monoCommSettings.iso.connectAttemptCount = uint.Parse(Configuration.GetXmlNodeAttribute(kw2000XmlNode, "ConnectAttemptCount"));
