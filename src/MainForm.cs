@@ -360,7 +360,7 @@ namespace MonoScan
             this.windowMenuItem.Size = new System.Drawing.Size(53, 20);
             this.windowMenuItem.Text = "Window";
             this.windowMenuItem.DropDownClosed += new System.EventHandler(this.windowMenuItem_DropDownClosed);
-            this.windowMenuItem.DropDownOpening += new System.EventHandler(this.WindowMenuItem_DropDownOpening);
+            this.windowMenuItem.DropDownOpening += new System.EventHandler(this.windowMenuItem_DropDownOpening);
             // 
             // windowTileVerticallyMenuItem
             // 
@@ -2482,7 +2482,7 @@ namespace MonoScan
             return caption;
         }
 
-        private void WindowMenuItem_DropDownOpening(object sender, EventArgs e) {
+        private void windowMenuItem_DropDownOpening(object sender, EventArgs e) {
             // Update the state of menu items
             Form[] forms = this.MdiChildren;
             int numberOfForms = forms.Length;
