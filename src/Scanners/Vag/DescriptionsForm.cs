@@ -23,7 +23,7 @@ namespace MonoScan.Scanners.Vag
 		private System.ComponentModel.IContainer components;
 		private System.Windows.Forms.RichTextBox richTextBox;
 		private System.Windows.Forms.MenuStrip mainMenu;
-		private System.Windows.Forms.ToolStripMenuItem desctiptionsMenuItem;
+		private System.Windows.Forms.ToolStripMenuItem descriptionsMenuItem;
 		private System.Windows.Forms.ToolStripMenuItem descriptionsWrapMenuItem;
 		private System.Windows.Forms.ToolStripSeparator menuItem3;
 		private System.Windows.Forms.ToolStripMenuItem descriptionsCopyMenuItem;
@@ -69,7 +69,7 @@ namespace MonoScan.Scanners.Vag
 			this.menuItem1 = new System.Windows.Forms.ToolStripSeparator();
 			this.saveAsMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.mainMenu = new System.Windows.Forms.MenuStrip();
-			this.desctiptionsMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+			this.descriptionsMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.descriptionsWrapMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.menuItem3 = new System.Windows.Forms.ToolStripSeparator();
 			this.descriptionsCopyMenuItem = new System.Windows.Forms.ToolStripMenuItem();
@@ -153,7 +153,7 @@ namespace MonoScan.Scanners.Vag
 			// mainMenu
 			// 
 			this.mainMenu.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
-            this.desctiptionsMenuItem});
+            this.descriptionsMenuItem});
 			this.mainMenu.Location = new System.Drawing.Point(0, 0);
 			this.mainMenu.Name = "mainMenu";
 			this.mainMenu.Padding = new System.Windows.Forms.Padding(0, 2, 0, 2);
@@ -161,23 +161,23 @@ namespace MonoScan.Scanners.Vag
 			this.mainMenu.TabIndex = 1;
 			this.mainMenu.Visible = false;
 			// 
-			// desctiptionsMenuItem
+			// descriptionsMenuItem
 			// 
-			this.desctiptionsMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+			this.descriptionsMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.descriptionsWrapMenuItem,
             this.menuItem3,
             this.descriptionsCopyMenuItem,
             this.descriptionsSelectAllMenuItem,
             this.menuItem4,
             this.descriptionsSaveAsMenuItem});
-			this.desctiptionsMenuItem.MergeAction = System.Windows.Forms.MergeAction.Insert;
-			this.desctiptionsMenuItem.MergeIndex = 2;
-			this.desctiptionsMenuItem.Name = "desctiptionsMenuItem";
-			this.desctiptionsMenuItem.Padding = new System.Windows.Forms.Padding(2, 0, 2, 0);
-			this.desctiptionsMenuItem.Size = new System.Drawing.Size(73, 20);
-			this.desctiptionsMenuItem.Text = "Descriptions";
-			this.desctiptionsMenuItem.DropDownClosed += new System.EventHandler(this.desctiptionsMenuItem_DropDownClosed);
-			this.desctiptionsMenuItem.DropDownOpening += new System.EventHandler(this.desctiptionsMenuItem_DropDownOpening);
+			this.descriptionsMenuItem.MergeAction = System.Windows.Forms.MergeAction.Insert;
+			this.descriptionsMenuItem.MergeIndex = 2;
+			this.descriptionsMenuItem.Name = "descriptionsMenuItem";
+			this.descriptionsMenuItem.Padding = new System.Windows.Forms.Padding(2, 0, 2, 0);
+			this.descriptionsMenuItem.Size = new System.Drawing.Size(73, 20);
+			this.descriptionsMenuItem.Text = "Descriptions";
+			this.descriptionsMenuItem.DropDownClosed += new System.EventHandler(this.descriptionsMenuItem_DropDownClosed);
+			this.descriptionsMenuItem.DropDownOpening += new System.EventHandler(this.descriptionsMenuItem_DropDownOpening);
 			// 
 			// descriptionsWrapMenuItem
 			// 
@@ -367,7 +367,7 @@ namespace MonoScan.Scanners.Vag
 
 
 		// context menu functions
-		private void desctiptionsMenuItem_DropDownOpening(object sender, EventArgs e)
+		private void descriptionsMenuItem_DropDownOpening(object sender, EventArgs e)
 		{
 			// Sets check and enabled state to match the text box just before the menu shows.
 			this.descriptionsWrapMenuItem.Checked = this.richTextBox.WordWrap;
@@ -380,7 +380,7 @@ namespace MonoScan.Scanners.Vag
 		/// Re-enables the items after the menu closes, presumably so their shortcut keys keep
 		/// working when no menu is open.
 		/// </summary>
-		private void desctiptionsMenuItem_DropDownClosed(object sender, EventArgs e)
+		private void descriptionsMenuItem_DropDownClosed(object sender, EventArgs e)
 		{
 			this.descriptionsCopyMenuItem.Enabled = true;
 			this.descriptionsSelectAllMenuItem.Enabled = true;
