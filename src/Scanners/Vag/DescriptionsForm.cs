@@ -293,7 +293,7 @@ namespace MonoScan.Scanners.Vag
 				for (int index = 0; index < descriptions.Length; index++)
 				{
 					// create strings
-					string str = descriptions[index];
+					string description = descriptions[index];
 
 					// Description codes in the configuration are 1-based while the array is
 					// 0-based, so entry 0 is looked up as Code=1.
@@ -303,29 +303,29 @@ namespace MonoScan.Scanners.Vag
 					// Entries tagged $SC: or $WC: lose only their four-character prefix and are
 					// not trimmed; other entries are trimmed. A configured caption always wins
 					// over the default name.
-					if (str.StartsWith("$SC:"))
+					if (description.StartsWith("$SC:"))
 					{
-						str = str.Remove(0, 4);
+						description = description.Remove(0, 4);
 
 						if (name == null)
 							name = "Software Coding";
 					}
-					else if (str.StartsWith("$WC:"))
+					else if (description.StartsWith("$WC:"))
 					{
-						str = str.Remove(0, 4);
+						description = description.Remove(0, 4);
 
 						if (name == null)
 							name = "Workshop Code";
 					}
 					else
 					{
-						str = str.Trim();
+						description = description.Trim();
 
 						if (name == null)
 							name = "Description " + (index + 1);
 					}
 
-					string line = "\r\n     " + name +  " : " + str;
+					string line = "\r\n     " + name +  " : " + description;
 
 					// append text
 					if (index == 0)
