@@ -1800,9 +1800,8 @@ namespace MonoScan.Scanners.Vag
         {
             String text;
 
-            Object[] parameters = { zoneType };
             XmlNode typeXmlNode = Configuration.FindXmlNode(scanner.MainForm.XmlNode,
-                "Vag/ZoneTypes/ZoneType[@Code=\"{0}\"]", parameters);
+                "Vag/ZoneTypes/ZoneType[@Code=\"{0}\"]", zoneType);
 
             String scaleText = Configuration.FindXmlNodeAttribute(typeXmlNode, "Scale");
             if (scaleText != null)
