@@ -1738,8 +1738,7 @@ namespace MonoScan.Scanners.Vag
                         }
                     }
 
-                    string title = GetZoneStatusValueText(value);
-                    Configuration.CreateChildXmlComment(childZonesXmlNode, title);
+                    Configuration.CreateChildXmlComment(childZonesXmlNode, GetZoneStatusValueText(value));
                 }
                 else
                     if (zone.Type == 0x25)
@@ -1758,8 +1757,7 @@ namespace MonoScan.Scanners.Vag
                 {
                     XmlNode zoneXmlNode = Configuration.CreateChildXmlNodes(childZonesXmlNode, "Zone");
                     Configuration.CreateXmlNodeAttribute(zoneXmlNode, "Code", (i + 1).ToString());
-                    string title = GetZoneNumericValueText(zone.Type, zone.Int);
-                    Configuration.CreateChildXmlComment(childZonesXmlNode, title);
+                    Configuration.CreateChildXmlComment(childZonesXmlNode, GetZoneNumericValueText(zone.Type, zone.Int));
                 }
                 else
                 {
