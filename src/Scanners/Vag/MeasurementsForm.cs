@@ -70,7 +70,7 @@ namespace MonoScan.Scanners.Vag
         private bool zoneTypesSet;
         private bool zonesAvailable;
         private MonoComm.Vag.Zone[] groupZones;
-        private UInt16 zone;
+        private UInt16 zoneValue;
         private int[] graphZones;
 
         #endregion
@@ -699,7 +699,7 @@ namespace MonoScan.Scanners.Vag
                 // Zone
             {
                 // A single zone is read as one raw 16-bit value, whatever the protocol.
-                MonoComm.Status status = MonoComm.Vag.GetMeasurement(this.zoneCode, out this.zone);
+                MonoComm.Status status = MonoComm.Vag.GetMeasurement(this.zoneCode, out this.zoneValue);
                 if (status == MonoComm.Status.Ok)
                     // Set zones available flag
                 {
@@ -707,7 +707,7 @@ namespace MonoScan.Scanners.Vag
 
                     // Indicate zone
                     if (!this.graphing && this.zoneIndicators.Length > 0)
-                        this.zoneIndicators[0].SetShortValue(this.zone);
+                        this.zoneIndicators[0].SetShortValue(this.zoneValue);
 
                     // Add zone graph value
                     int tickCount = (int)Win32.GetTickCount();
@@ -716,9 +716,9 @@ namespace MonoScan.Scanners.Vag
                         // A signed series reads the raw 16-bit value as Int16, so 0xFFFF graphs as
                         // -1 and not as 65535.
                         if (this.zoneGraph.Zones[0].Signed)
-                            this.graphZones[0] = (Int16)this.zone;
+                            this.graphZones[0] = (Int16)this.zoneValue;
                         else
-                            this.graphZones[0] = this.zone;
+                            this.graphZones[0] = this.zoneValue;
                     }
                     this.zoneGraph.AddValues(tickCount, this.graphZones);
                 }
@@ -940,7 +940,7 @@ namespace MonoScan.Scanners.Vag
                             }
                         }
                         else if (this.zoneIndicators.Length > 0)
-                            this.zoneIndicators[0].SetShortValue(this.zone);
+                            this.zoneIndicators[0].SetShortValue(this.zoneValue);
                     }
                     else
                     {
