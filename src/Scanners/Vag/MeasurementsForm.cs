@@ -460,7 +460,7 @@ namespace MonoScan.Scanners.Vag
             this.index = index;
 
             // Create zone indicators
-            XmlNode targetXmlNode;
+            XmlNode zonesXmlNode;
             ArrayList zoneIndicatorList;
             if (index < this.groupCount)
                 // Select group
@@ -470,10 +470,10 @@ namespace MonoScan.Scanners.Vag
                 // configured code of 300 becomes 44.
                 this.groupCode = (byte)int.Parse(Configuration.GetXmlNodeAttribute(groupXmlNode, "Code"));
                 zoneIndicatorList = new ArrayList();
-                targetXmlNode = Configuration.FindXmlNode(groupXmlNode, "Zones");
-                if (targetXmlNode != null)
+                zonesXmlNode = Configuration.FindXmlNode(groupXmlNode, "Zones");
+                if (zonesXmlNode != null)
                 {
-                    XmlNodeList zoneXmlNodeList = targetXmlNode.ChildNodes;
+                    XmlNodeList zoneXmlNodeList = zonesXmlNode.ChildNodes;
                     for (int i = 0; i < zoneXmlNodeList.Count; i++)
                     {
                         XmlNode zoneXmlNode = zoneXmlNodeList[i];
