@@ -473,10 +473,10 @@ namespace MonoScan.Scanners.Vag
                 zonesXmlNode = Configuration.FindXmlNode(groupXmlNode, "Zones");
                 if (zonesXmlNode != null)
                 {
-                    XmlNodeList zoneXmlNodeList = zonesXmlNode.ChildNodes;
-                    for (int i = 0; i < zoneXmlNodeList.Count; i++)
+                    XmlNodeList zoneXmlNodes = zonesXmlNode.ChildNodes;
+                    for (int i = 0; i < zoneXmlNodes.Count; i++)
                     {
-                        XmlNode zoneXmlNode = zoneXmlNodeList[i];
+                        XmlNode zoneXmlNode = zoneXmlNodes[i];
                         Indicators.ZoneIndicator zoneIndicator = CreateZoneIndicator(zoneXmlNode);
                         if (zoneIndicator != null)
                             zoneIndicatorList.Add(zoneIndicator);
