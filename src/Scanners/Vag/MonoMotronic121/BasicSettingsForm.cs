@@ -271,7 +271,7 @@ namespace MonoScan.Scanners.Vag.MonoMotronic121
             bool engineIdling = scanner.MainForm.ShowDialogBox(scanner.MainForm, "Is engine idling ?", MessageFormButtons.YesNo, MessageFormIcon.Question, ShowDialogOptions.Throw) == DialogResult.Yes;
 
             // load indicators
-            ArrayList zoneIndicatorList = new ArrayList();
+            ArrayList list = new ArrayList();
             // The idling answer picks which Zones node is read, so idling and running use separate
             // indicator sets; with no matching node the form shows no indicators and an empty
             // graph.
@@ -287,16 +287,16 @@ namespace MonoScan.Scanners.Vag.MonoMotronic121
                     {
                         // 255 is applied to every indicator before any measurement is taken.
                         SetZoneIndicatorType(zoneIndicator, 255, null);
-                        zoneIndicatorList.Add(zoneIndicator);
+                        list.Add(zoneIndicator);
                     }
                 }
             }
             // The list is reused below for graph zones, so it is converted to an array before
             // being cleared.
-            zoneIndicators = (ZoneIndicator[])zoneIndicatorList.ToArray(typeof(ZoneIndicator));
+            zoneIndicators = (ZoneIndicator[])list.ToArray(typeof(ZoneIndicator));
 
             // load zones
-            zoneIndicatorList.Clear();
+            list.Clear();
             for (int i = 0; i < zoneIndicators.Length; i++)
             {
                 // Only arrow indicators get a graph zone, so graphZones indexes match
@@ -305,11 +305,11 @@ namespace MonoScan.Scanners.Vag.MonoMotronic121
                 if (zoneIndicator != null)
                 {
                     ZoneNumeric graphZone = CreateGraphZone(zoneIndicator);
-                    zoneIndicatorList.Add(graphZone);
+                    list.Add(graphZone);
                 }
             }
-            zoneGraph.Zones = (ZoneNumeric[])zoneIndicatorList.ToArray(typeof(ZoneNumeric));
-            graphZones = new int[zoneIndicatorList.Count];
+            zoneGraph.Zones = (ZoneNumeric[])list.ToArray(typeof(ZoneNumeric));
+            graphZones = new int[list.Count];
 
             // reset measurements
             zonesAvailable = false;
