@@ -70,7 +70,7 @@ namespace MonoScan.Scanners.Vag.Digifant
 		ZoneIndicator[] zoneIndicators;
 		bool zonesAvailable;
 		byte[] zones;
-		ushort zone;
+		ushort zoneValue;
 		int[] graphZones;
 
 		// ---------------------------------------------------------------------
@@ -745,7 +745,7 @@ namespace MonoScan.Scanners.Vag.Digifant
 		protected void MeasureZone()
 		{
 			MonoComm.Status status = MonoComm.Vag.GetMeasurement(
-				this.zoneCode, out this.zone);
+				this.zoneCode, out this.zoneValue);
 			if (status != MonoComm.Status.Success)
 			{
 				if (status == MonoComm.Status.MeasurementsUnavailable)
@@ -768,14 +768,14 @@ namespace MonoScan.Scanners.Vag.Digifant
 
 			this.zonesAvailable = true;
 			if (!this.graphing && this.zoneIndicators.Length > 0)
-				this.zoneIndicators[0].ShortValue = this.zone;
+				this.zoneIndicators[0].ShortValue = this.zoneValue;
 			int timestamp = (int)Win32.GetTickCount();
 			if (this.zoneGraph.Zones.Length > 0)
 			{
 				if (this.zoneGraph.Zones[0].Signed)
-					this.graphZones[0] = (short)this.zone;
+					this.graphZones[0] = (short)this.zoneValue;
 				else
-					this.graphZones[0] = this.zone;
+					this.graphZones[0] = this.zoneValue;
 			}
 			this.zoneGraph.AddValues(timestamp, this.graphZones);
 		}
@@ -1086,7 +1086,7 @@ namespace MonoScan.Scanners.Vag.Digifant
 						else
 						{
 							if (this.zoneIndicators.Length > 0)
-								this.zoneIndicators[0].ShortValue = this.zone;
+								this.zoneIndicators[0].ShortValue = this.zoneValue;
 						}
 					}
 					else
