@@ -1005,7 +1005,7 @@ namespace MonoScan.Scanners.Vag.Digifant
 
 				if (index != this.index)
 				{
-					int statusMessageHandle = this.scanner.MainForm.PushStatusMessage(
+					int statusMessageId = this.scanner.MainForm.PushStatusMessage(
 						"Selecting");
 					try
 					{
@@ -1015,7 +1015,7 @@ namespace MonoScan.Scanners.Vag.Digifant
 					}
 					finally
 					{
-						this.scanner.MainForm.PopStatusMessage(statusMessageHandle);
+						this.scanner.MainForm.PopStatusMessage(statusMessageId);
 					}
 				}
 			}
