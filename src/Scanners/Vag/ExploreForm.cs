@@ -543,7 +543,8 @@ namespace MonoScan.Scanners.Vag
                     // A status of 0x100 or more is taken as a refusal rather than a link failure.
                     // Exploration then goes on with a fixed capability mask. Lower statuses abort.
                     if (status >= Status.Error)
-                        capabilities = (Capabilities)0x3F;
+                        capabilities = Capabilities.Syncro | Capabilities.ClearAll | Capabilities.GroupMeasurements
+                            | Capabilities.ActuatorTest | Capabilities.ReadSingle | Capabilities.ClearSingle;
                     else
                         throw new MonoComm.Exception(status);
                 }
