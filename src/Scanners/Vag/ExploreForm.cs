@@ -2012,11 +2012,11 @@ namespace MonoScan.Scanners.Vag
                                     scannerXmlNode, "Version");
                             if (version == null)
                                 version = "1";
-                            if (version != "10")
+                            if (version != MainForm.currentConfigurationVersion)
                             {
                                 string text = String.Format(
                                     "MonoScan configuration schema version is invalid {0} vs {1}",
-                                    version, "10");
+                                    version, MainForm.currentConfigurationVersion);
                                 throw new Exception(text);
                             }
 
@@ -2145,7 +2145,7 @@ namespace MonoScan.Scanners.Vag
                         // A new file gets the root and schema version that the merge path checks
                         // for, so it can be merged into later.
                         XmlNode scannerXmlNode = Configuration.CreateRootXmlNode(xmlDocument, "MonoScan");
-                        Configuration.CreateXmlNodeAttribute(scannerXmlNode, "SchemaVersion", "10");
+                        Configuration.CreateXmlNodeAttribute(scannerXmlNode, "SchemaVersion", MainForm.currentConfigurationVersion);
 
                         XmlNode vagXmlNode = Configuration.CreateChildXmlNodes(scannerXmlNode, "Vag");
 
